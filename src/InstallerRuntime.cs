@@ -1,0 +1,90 @@
+using System;
+
+namespace IxdeTor
+{
+    [Flags]
+    internal enum SuperBundleTocFlags : uint
+    {
+        None = 0,
+        HasBaseBundles = 1 << 0,
+        HasBaseChunks = 1 << 1,
+        CompressedStrings = 1 << 2,
+    }
+
+    [Flags]
+    internal enum SuperBundleTocBundleFlags : uint
+    {
+        None = 0,
+        InlineRead = 1u << 30,
+        /// <summary>
+        /// Bit 31 is written 1u because 1 &lt;&lt; 31 as an int is negative and does not fit a uint
+        /// enum.
+        /// </summary>
+        MemoryResident = 1u << 31,
+        /// <summary>
+        /// All combines both bundle flags; it is not a general every-bit mask.
+        /// </summary>
+        All = InlineRead | MemoryResident,
+    }
+
+    internal struct CommonAssetIndex
+    {
+        public ushort SourceId;
+        public long FileOffset;
+        public int Length;
+        public uint OriginalSize;
+        public byte[] Sha1;
+        public ulong[] AddBundleNameHashes64;
+    }
+
+    internal struct BrtAddition
+    {
+        public string BundleRefPath;
+        public string ParentBundleRefPath;
+        public bool BundleRefOnly;
+    }
+
+    internal struct ModEbxEntry
+    {
+        public string Name;
+        public bool BundleAssignmentOnly;
+        public CommonAssetIndex Common;
+    }
+
+    internal struct ShaderRegistration
+    {
+        public ulong NewKey;
+        public int SourceKeyIndex;
+    }
+
+    internal struct ModResEntry
+    {
+        public string Name;
+        public uint ResType;
+        public ulong ResRid;
+        public byte[] ResMeta;
+        public bool BundleAssignmentOnly;
+        public CommonAssetIndex Common;
+        public ShaderRegistration[] ShaderRegistrations;
+    }
+
+    /// <summary>
+    /// The underlying type is byte, so every value must stay within 0 to 255; gaps between the
+    /// values are not filled.
+    /// </summary>
+    internal enum DbType : byte
+    {
+        Invalid = 0x00,
+        List = 0x01,
+        Object = 0x02,
+        Boolean = 0x06,
+        String = 0x07,
+        Int = 0x08,
+        Long = 0x09,
+        Float = 0x0B,
+        Double = 0x0C,
+        Guid = 0x0F,
+        Sha1 = 0x10,
+        ByteArray = 0x13
+    }
+}
