@@ -234,6 +234,7 @@ namespace IxdeTor
         }
     }
 
+#if OLDER_BRINEMEX_OPTIONS // an older copy of BrinemexOptions; BrinemexOptions.cs is built (README)
     public static class BrinemexOptions
     {
         public static readonly double[] Speeds =
@@ -443,4 +444,5 @@ namespace IxdeTor
             set { Set("mod_disabled", value); }
         }
     }
+#endif
 }

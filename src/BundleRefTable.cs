@@ -57,7 +57,7 @@ internal sealed class BundleRefTable
     public static BundleRefTable Read(byte[] data, FrostbiteGameProfile profile)
     {
         using MemoryStream ms = new(data, writable: false);
-        using BigEndianReader r = new(ms, bigEndian: false);
+        using BigEndianReader r = new(ms, leaveOpen: false);
 
         // Header pointers are absolute offsets into data; Write emits them in this same order.
         ulong  asPointers        = r.ReadUInt64LE();

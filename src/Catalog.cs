@@ -12,6 +12,14 @@ using System.Linq;
 
 namespace IxdeTor
 {
+    /// <summary>The catalog of parts that the service publishes.</summary>
+    public sealed class Catalog
+    {
+        /// <summary>The Dutch or the English text, as the launcher's language is; an empty one falls back to the other.</summary>
+        public static string InLanguage(string nl, string en) =>
+            T.Dutch ? (string.IsNullOrEmpty(nl) ? en : nl) : (string.IsNullOrEmpty(en) ? nl : en);
+    }
+
     /// <summary>One version of one part as the catalog lists it.</summary>
     public sealed class PartVersion
     {

@@ -68,6 +68,29 @@ namespace IxdeTor
         public ShaderRegistration[] ShaderRegistrations;
     }
 
+    internal struct ModChunkEntry
+    {
+        public Guid Id;
+        public ushort Flags;
+        public uint LogicalOffset;
+        public uint LogicalSize;
+        public int FirstMip;
+        public ulong H32;
+        public ulong LegacyFileNameHash;
+        public string LegacyFileName;
+        public uint[] AddSuperBundleNameHashes32;
+        public (ulong, uint, uint)[] BundleRanges;
+        public CommonAssetIndex Common;
+    }
+
+    /// <summary>The leading fields of a .fifamod container (FifamodFile.ReadHeader).</summary>
+    internal sealed class FifamodHeader
+    {
+        public string Path, Magic, Game, Title, Author, Category, ModVersion, Description;
+        public byte Version;
+        public uint Head, ExeChangelist;
+    }
+
     /// <summary>
     /// The underlying type is byte, so every value must stay within 0 to 255; gaps between the
     /// values are not filled.

@@ -592,3 +592,16 @@ public sealed class Backend
         catch (Exception) { }
     }
 }
+
+/// <summary>The signed-in member as /me and /releases return it.</summary>
+public sealed class Member
+{
+    public string? Name, Access, Tier;
+}
+
+/// <summary>A file to download and the sha256 and size it must have.</summary>
+public sealed class RemoteFile
+{
+    public string? Url, Sha256;
+    public long Size;
+}
