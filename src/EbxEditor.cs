@@ -151,7 +151,7 @@ namespace IxdeTor
         /// inserted there. The source, 200 + element·24, lies before end, so the insert does not
         /// move it.
         /// </summary>
-        public void AppendElement(EbxArray array, int element, int stride, Dictionary<int, int> retarget)
+        public void AppendElement(EbxArray array, int element, int stride, Dictionary<int, int> retarget = null)
         {
             int end = array.Offset + array.Count * stride;
             Insert(end, Pad16(stride));

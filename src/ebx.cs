@@ -157,6 +157,7 @@ namespace IxdeTor
         public ushort Flags, Type;
     }
 
+#if OLDER_EBX_EDITOR // an older copy of EbxEditor; EbxEditor.cs is built (README)
     /// <summary>
     /// Bouwt aan de payload met invoegpunten. Iedere relatieve pointer houdt zijn veld bij;
     /// na het invoegen van bytes worden alle offsets opnieuw berekend.
@@ -367,4 +368,5 @@ namespace IxdeTor
             if (bad.Count > 0) throw new InvalidOperationException($"{bad.Count} velden wijzen nergens heen, eerste {bad[0].Key} -> {bad[0].Value}");
         }
     }
+#endif
 }
