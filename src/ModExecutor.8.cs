@@ -557,6 +557,7 @@ namespace IxdeTor
             }
         }
 
+#if OLDER_MODEXECUTOR // older copies; the built ones are in the other ModExecutor files (README)
         /// <summary>
         /// A missing SHA-1 on either side always counts as different data, so the later mod
         /// replaces the asset.
@@ -565,7 +566,9 @@ namespace IxdeTor
         {
             return a.Sha1 != null && b.Sha1 != null && FrostbiteHashes.Sha1Equals(a.Sha1, b.Sha1) && a.OriginalSize == b.OriginalSize;
         }
+#endif
 
+#if OLDER_MODEXECUTOR // older copies; the built ones are in the other ModExecutor files (README)
         /// <summary>
         /// Null bundle lists count as empty. This entry's bundles come first, followed by the
         /// earlier ones it lacks.
@@ -575,5 +578,6 @@ namespace IxdeTor
             mine.AddBundleNameHashes64 = (mine.AddBundleNameHashes64 ?? Array.Empty<ulong>()).Union(earlier.AddBundleNameHashes64 ?? Array.Empty<ulong>()).ToArray();
             return mine;
         }
+#endif
     }
 }
