@@ -34,11 +34,16 @@ namespace IxdeTor
         public static string FilePath => Path.Combine(Backend.AppData, "compdata_limits.txt");
         // alle ids uit compids, een regel op
         public static string IdsPath => Path.Combine(Backend.AppData, "compdata_ids.txt");
+        // de code uit compobj bij elk id uit compids, in dezelfde volgorde
+        public static string CodesPath => Path.Combine(Backend.AppData, "compdata_codes.txt");
+
+        /// <summary>Id, title and the game's own limit of each limit that the merge counts.</summary>
+        public static IEnumerable<(int Id, string Titel, int Limit)> BuiltIn => Limits.Select(l => (l.Id, l.Titel, l.Limit));
 
         /// <summary>
         /// Errors are swallowed. A missing file or a failed delete leaves things as they are.
         /// </summary>
-        public static void ForgetIds() { try { if (File.Exists(IdsPath)) File.Delete(IdsPath); } catch (Exception) { } }
+        public static void ForgetIds() { try { if (File.Exists(IdsPath)) File.Delete(IdsPath); if (File.Exists(CodesPath)) File.Delete(CodesPath); } catch (Exception) { } }
 
         // de ids uit compids; null als er geen bestand is of het niet te lezen is
         public static List<int> Ids()
@@ -51,6 +56,13 @@ namespace IxdeTor
                 return File.ReadAllLines(IdsPath).Select(l => l.Trim()).Where(l => l.Length > 0)
                     .Select(int.Parse).ToList();
             }
+            catch (Exception) { return null; }
+        }
+
+        // de codes van die competities; null als er geen bestand is of het niet te lezen is
+        public static List<string> Codes()
+        {
+            try { return File.Exists(CodesPath) ? File.ReadAllLines(CodesPath).Select(l => l.Trim()).Where(l => l.Length > 0).ToList() : null; }
             catch (Exception) { return null; }
         }
 
@@ -89,6 +101,12 @@ namespace IxdeTor
                     // Keeps the first comma field of each line, and only fields that parse as an
                     // int.
                     File.WriteAllText(IdsPath, string.Join("\n", Encoding.UTF8.GetString(cids).Split('\n').Select(l => l.Split(',')[0].Trim()).Where(l => int.TryParse(l, out _))) + "\n");
+                    // With compobj beside it, each id's code too (compobj lines: id, kind, code, ...).
+                    if (compdata.TryGetValue("compobj", out var objs) && objs != null)
+                    {
+                        var code = Encoding.UTF8.GetString(objs).Split('\n').Select(l => l.Split(',')).Where(f => f.Length > 2).GroupBy(f => f[0].Trim()).ToDictionary(g => g.Key, g => g.Last()[2].Trim());
+                        File.WriteAllText(CodesPath, string.Join("\n", File.ReadAllLines(IdsPath).Select(id => code.TryGetValue(id, out var c) ? c : "?")) + "\n");
+                    }
                 }
                 var res = Compute(compids, compdata);
                 // Any exception also returns null.

@@ -241,6 +241,10 @@ namespace IxdeTor {
             // also counts as not refused.
             return t.Join(5000) && error != null;
         }
+        /// <summary>True when the action throws an exception of type E.</summary>
+        static bool Throws<E>(Action act) where E : Exception {
+            try { act(); return false; } catch (E) { return true; } catch (Exception) { return false; }
+        }
         /// <summary>A journal never reaches outside Live Editor's own folder, whatever the file says,
         /// and damaged game files are refused.</summary>
         static void DamagedFiles() {

@@ -591,6 +591,29 @@ public sealed class Backend
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
         catch (Exception) { }
     }
+
+    /// <summary>A link that may be opened in a browser: http or https with a host.</summary>
+    public static bool WebUrl(string? url) =>
+        Uri.TryCreate(url, UriKind.Absolute, out var u) && (u.Scheme == Uri.UriSchemeHttps || u.Scheme == Uri.UriSchemeHttp) && u.Host.Length > 0;
+
+    /// <summary>A launcher download comes from the host and port its stamp came from, over https, or over
+    /// plain http only when the stamp itself came over plain http.</summary>
+    public static bool DownloadUrlOk(string? url, string? stampFrom) =>
+        Uri.TryCreate(url, UriKind.Absolute, out var u) && Uri.TryCreate(stampFrom, UriKind.Absolute, out var s)
+        && (u.Scheme == Uri.UriSchemeHttps || u.Scheme == Uri.UriSchemeHttp && s.Scheme == Uri.UriSchemeHttp)
+        && string.Equals(u.Host, s.Host, StringComparison.OrdinalIgnoreCase) && u.Port == s.Port;
+
+    /// <summary>A mod file name to save in the Mods folder: a plain .fifamod name of at most 200
+    /// characters, with no folder, drive, stream, control or wildcard character, and no space or
+    /// dot at its ends.</summary>
+    public static bool SafeFileName(string? name) =>
+        !string.IsNullOrEmpty(name) && name.Length <= 200 && name == name.Trim() && !name.EndsWith(".")
+        && name.EndsWith(".fifamod", StringComparison.OrdinalIgnoreCase)
+        && name.All(c => c >= ' ' && "\\/:*?\"<>|".IndexOf(c) < 0);
+
+    /// <summary>Two sha256 texts are the same regardless of case and of space around them.</summary>
+    public static bool SameHash(string? a, string? b) =>
+        !string.IsNullOrWhiteSpace(a) && !string.IsNullOrWhiteSpace(b) && string.Equals(a.Trim(), b.Trim(), StringComparison.OrdinalIgnoreCase);
 }
 
 /// <summary>The signed-in member as /me and /releases return it.</summary>
