@@ -16,6 +16,30 @@ namespace IxdeTor
             public Dictionary<Guid, ModChunkEntry> Chunks = new Dictionary<Guid, ModChunkEntry>();
         }
 
+        /// <summary>Told the fraction done (0 to 1) while a build runs; ProgressNote says what runs now.</summary>
+        public static Action<double> Progress;
+        public static string ProgressNote;
+
+        private static void ReportProgress(double fraction) => Progress?.Invoke(Math.Max(0, Math.Min(1, fraction)));
+
+        /// <summary>True while the mod data is swapped into the game folder.</summary>
+        public static bool IsGameModded(string gameDir) => ModSwap.IsIn(gameDir);
+
+        /// <summary>Swaps the mod data out, so the game folder holds the game's own files again.</summary>
+        public static bool RestoreVanillaGame(string gameDir, Action<string> log) => ModSwap.Out(gameDir, log);
+
+        /// <summary>Reads the game's file index into the modding cache ahead of the first build.</summary>
+        public static void WarmupCache(string gameDir)
+        {
+            try
+            {
+                var profile = DetectGameProfile(gameDir);
+                OodleCompression.EnsureInitialized(gameDir);
+                ModdingCache.LoadOrCreate(new FrostbiteFileSystem(gameDir, profile), Path.Combine(Backend.AppData, "cache", profile.GameCode.ToLowerInvariant() + ".cache"), null);
+            }
+            catch (Exception) { } // the build itself reads the index again and reports what fails
+        }
+
         /// <summary>
         /// True when the mod data in the game folder was built for exactly these mods: its Mods.json
         /// is the manifest that a build of them would write now.
