@@ -74,7 +74,6 @@ namespace IxdeTor
         static IEnumerable<JObject> Objects(JObject o, string k) => (o?[k] as List<object> ?? new List<object>()).OfType<JObject>();
         static IEnumerable<string> Strings(JObject o, string k) => (o?[k] as List<object> ?? new List<object>()).OfType<string>();
 
-        static Member ToMember(JObject m) => m == null ? null : new Member { Name = S(m, "name"), Access = S(m, "access"), Tier = S(m, "tier") };
 
         /// <summary>
         /// Reads the catalog the service sends. Groups list their parts by id; a part without an id,
@@ -153,8 +152,8 @@ namespace IxdeTor
             }
             foreach (var o in Objects(doc, "tiers"))
                 c.Tiers.Add(new Tier { Id = S(o, "id"), Title = S(o, "title") ?? "", Cents = I(o, "cents") });
-            c.Member = ToMember(doc?["member"] as JObject);
-            c.Account = ToMember(doc?["account"] as JObject) ?? c.Member;
+            c.Member = Backend.ToMember(doc?["member"] as JObject);
+            c.Account = Backend.ToMember(doc?["account"] as JObject) ?? c.Member;
             c.AsTier = S(doc, "view_as");
             return c;
         }

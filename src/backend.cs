@@ -230,7 +230,7 @@ public sealed class Backend
 
     private static string? S(JObject? o, string k) => o?[k] as string;
 
-    private static Member? ToMember(JObject? m) => m == null
+    internal static Member? ToMember(JObject? m) => m == null
         ? null
         : new Member { Name = S(m, "name"), Access = S(m, "access"), Tier = S(m, "tier") };
 
