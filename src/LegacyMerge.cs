@@ -185,6 +185,9 @@ namespace IxdeTor
             return Kind.None;
         }
 
+        /// <summary>The short names of the tables in a database file, in the file's order.</summary>
+        internal static IEnumerable<string> DbTableNames(byte[] db) => EaDb.Parse(db).Order;
+
         private static byte[] Hex(string s)
         {
             // Reads two characters per byte in base 16; an odd trailing character is ignored,

@@ -147,9 +147,9 @@ namespace IxdeTor
                     if (!stats.TryGetValue(modName, out var st)) stats[modName] = st = new[] { 0, 0, 0 };
                     var game = ReadGameLegacyFile(userFs, gameCache, collectors, cachedTocs, kv.Key);
                     if (game == null) { st[2]++; if (shown++ < 40) log("MISSING " + modName + ": " + entry.LegacyFileName + (isAdded ? " (added)" : "")); continue; }
-                    // Any kind other than Binary counts as ok without a byte comparison. A null
+                    // Any kind other than None counts as ok without a byte comparison. A null
                     // name is treated as empty when the kind is detected.
-                    if (LegacyMerge.KindOf(entry.LegacyFileName ?? "") != LegacyMerge.FileKind.Binary) { st[0] += 1; continue; }
+                    if (LegacyMerge.KindOf(entry.LegacyFileName ?? "") != LegacyMerge.Kind.None) { st[0] += 1; continue; }
                     var mod2 = DecompressModPayload(streams, entry);
                     // Trims the payload to LogicalSize when that size is set and smaller. For
                     // example, a 4096-byte payload with LogicalSize 4000 is compared over its
@@ -205,7 +205,7 @@ namespace IxdeTor
             // Runs the real resolver for comparison with the scan. The method returns 0 when the
             // collector is found and 1 otherwise.
             var resolved = ResolveCollector(gameFs, gameCache, name, out var c);
-            log(resolved ? $"gevonden: manifest {c.manifest}, patch {c.inPatch}, super bundle {c.superBundle}" : "niet gevonden");
+            log(resolved ? $"gevonden: manifest {c.chunk}, patch {c.patch}, super bundle {c.sb}" : "niet gevonden");
             return resolved ? 0 : 1;
         }
 

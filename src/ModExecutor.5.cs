@@ -371,8 +371,8 @@ internal sealed partial class ModExecutor
 	/// </summary>
 	private static byte[] SquadAsDb(string path)
 	{
-		EaDb eaDb = EaDb.ParseSquad(File.ReadAllBytes(path));
-		eaDb.Tables.RemoveAll((EaTable t) => t.Short == "DbIl");
+		SquadDb eaDb = SquadDb.Parse(File.ReadAllBytes(path));
+		eaDb.Tables.RemoveAll((SquadTable t) => t.Short == "DbIl");
 		eaDb.Order.RemoveAll((string s) => s == "DbIl");
 		return eaDb.Build();
 	}

@@ -139,7 +139,7 @@ namespace IxdeTor
             foreach (var modPath in modPaths)
                 try
                 {
-                    var theirs = FifamodFile.Read(modPath).ChunkEntries
+                    var theirs = FifamodFile.Read(modPath, 0).ChunkEntries
                         .Where(c => c.IsLegacy && c.LegacyFileName != null && want.Contains(c.LegacyFileName.Replace('\\', '/')))
                         .ToList();
                     // A mod with no wanted chunk is skipped without opening its files.
@@ -351,10 +351,9 @@ namespace IxdeTor
                 var sub = new HashSet<string>(names.Select(Path.GetFileNameWithoutExtension), StringComparer.OrdinalIgnoreCase);
                 int cut = chain.FindLastIndex(x => sub.Contains(x.name)) + 1;
                 if (cut == 0) cut = chain.Count;
-                // This yields null while access is being swapped. Otherwise it prefers a database
-                // embedded in the in-memory file system and falls back to reading the game's file.
+                // This yields null while access is being swapped. Otherwise it reads the game's file.
                 Func<byte[]> gameDb = () => ModSwap.IsIn(fs.BasePath) ? null
-                    : (fs as IxdeTor.MemFS)?.ReadEmbedded(DbLegacyPath) ?? ReadGameLegacyFile(fs, cache, collectors, cachedTocs, dbHash);
+                    : ReadGameLegacyFile(fs, cache, collectors, cachedTocs, dbHash);
                 // Lazy, so the table names are gathered once and only when a wrapped entry is
                 // first read. It is the union over every version in the chain plus the game
                 // database, with unreadable versions ignored.

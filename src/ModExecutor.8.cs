@@ -113,7 +113,7 @@ namespace IxdeTor
                             // else: the later mod replaces this asset.
                         }
                         finalEbx[nameHash] = winner;
-                        if (StadiumRegistration.KindOf(entry.Name) != StadiumRegistration.RefKind.None)
+                        if (StadiumRegistration.KindOf(entry.Name) != StadiumRegistration.None)
                         {
                             List<ModEbxEntry> group;
                             if (!stadiumRegistrations.TryGetValue(nameHash, out group))
@@ -236,7 +236,7 @@ namespace IxdeTor
                         bool currentAsksToTake = (mod.Header.Head != 0 && mod.Header.Head < fs.HeadVersion) || (mod.Header.ExeChangelist != 0 && mod.Header.ExeChangelist < fs.ExeChangelist);
                         // Files that LegacyMerge can merge are kept even when outdated, so both
                         // mods' versions reach the merge.
-                        if (earlierUnchanged && currentAsksToTake && LegacyMerge.KindOf(chunk.LegacyFileName) == LegacyMerge.MergeKind.None)
+                        if (earlierUnchanged && currentAsksToTake && LegacyMerge.KindOf(chunk.LegacyFileName) == LegacyMerge.Kind.None)
                         {
                             log?.Invoke(T.S("Let op: verouderd bestand '" + (chunk.LegacyFileName ?? chunk.Id.ToString()) + "' uit " + Path.GetFileName(mod.Header.Path) + " overgeslagen (gemaakt voor oudere spelversie).", "Warning: skipped outdated file '" + (chunk.LegacyFileName ?? chunk.Id.ToString()) + "' from " + Path.GetFileName(mod.Header.Path) + " (made for an older game version)."));
                             continue;

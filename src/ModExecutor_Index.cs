@@ -541,7 +541,7 @@ namespace IxdeTor
                             // individual locations.
                             lpBundle.ManifestOffset = newManifestOffset;
                             lpBundle.ManifestSize = (uint)(newManifestPayload.Length + 4);
-                            lpBundle.CasFileNumber = currentCasNum;
+                            lpBundle.CasFileNumber = (byte)currentCasNum;
                             lpBundle.InPatch = true;
                             lpBundle.InstallChunkPersistentIndex = catalogIdx;
                             hasWork = true;
@@ -675,11 +675,11 @@ namespace IxdeTor
                             var lpBundle = new MutableSuperBundleToc.InlineReadBundle(
                                 newBundle, null,
                                 inPatch: true,
-                                installChunkPersistentIndex: catalogIdx,
-                                casFileNumber: currentCasNum,
+                                catalogIndex: catalogIdx,
+                                casNumber: (byte)currentCasNum,
                                 manifestOffset: manifestOffset,
                                 manifestSize: (uint)(manifestPayload.Length + 4),
-                                entriesProvider: () => newLpEntries)
+                                decodeFunc: () => newLpEntries)
                             {
                                 Entries = newLpEntries
                             };

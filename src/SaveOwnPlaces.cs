@@ -54,7 +54,7 @@ namespace IxdeTor
 
         internal static List<Gap> Find(Fce fce)
         {
-            var objs = fce.Objects();
+            Dictionary<int, (int Cls, int OwnerId, string Code, string Name)> objs = fce.Objects();
             var owns = SaveAddLeague.OwnObjects(fce);
             // Counts COMPTEAMS rows per competition id, taken from the first column.
             var have = fce.Rows("COMPTEAMS")

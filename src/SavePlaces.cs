@@ -28,7 +28,7 @@ namespace IxdeTor
         /// <param name="notes">Why a competition was left alone.</param>
         public static List<Swap> Plan(Fce fce, List<string> notes = null)
         {
-            var objs = fce.Objects();
+            Dictionary<int, (int Type, int Parent, string Name, string Comment)> objs = fce.Objects();
             var own = SaveAddLeague.OwnObjects(fce);
             var paths = fce.Paths();
             var standings = fce.T["STANDINGS"];
