@@ -81,6 +81,10 @@ namespace IxdeTor
         public uint[] AddSuperBundleNameHashes32;
         public (ulong, uint, uint)[] BundleRanges;
         public CommonAssetIndex Common;
+        /// <summary>Flag 0x02: the chunk is a legacy file, with its name hash and name.</summary>
+        public bool IsLegacy => (Flags & 0x02) != 0;
+        /// <summary>Flag 0x04: the chunk names a super bundle whose toc chunk table it enters.</summary>
+        public bool AddToTocChunkTable => (Flags & 0x04) != 0;
     }
 
     /// <summary>The leading fields of a .fifamod container (FifamodFile.ReadHeader).</summary>

@@ -8,6 +8,9 @@ namespace IxdeTor
 {
     internal sealed partial class ModExecutor
     {
+        /// <summary>The game's database and its meta file, as legacy files (the paths DbLimits names).</summary>
+        private const string DbLegacyPath = DbLimits.DbPath, DbMetaLegacyPath = DbLimits.MetaPath;
+
         /// <summary>The assets that the mods add to one bundle, by name; a later mod's entry replaces an earlier one.</summary>
         internal sealed class AddedBundleAssets
         {
