@@ -11,6 +11,43 @@ namespace IxdeTor
         /// <summary>The game's database and its meta file, as legacy files (the paths DbLimits names).</summary>
         private const string DbLegacyPath = DbLimits.DbPath, DbMetaLegacyPath = DbLimits.MetaPath;
 
+        /// <summary>The folder of the BRINEMEX's database patches among a mod's legacy files.</summary>
+        private const string BrinemexDbPatchFolder = "data/db/brinemex_patch/";
+
+        /// <summary>Compares byte arrays (SHA-1 keys) by content, so equal hashes are one key.</summary>
+        internal sealed class ByteArrayHashComparer : IEqualityComparer<byte[]>
+        {
+            public static readonly ByteArrayHashComparer Instance = new ByteArrayHashComparer();
+
+            public bool Equals(byte[] x, byte[] y) => ReferenceEquals(x, y) || (x != null && y != null && x.AsSpan().SequenceEqual(y));
+
+            public int GetHashCode(byte[] b)
+            {
+                var h = new HashCode();
+                h.AddBytes(b);
+                return h.ToHashCode();
+            }
+        }
+
+        /// <summary>Reads exactly count bytes; a stream that ends first throws EndOfStreamException.</summary>
+        private static void ReadExact(Stream s, byte[] buffer, int offset, int count) => s.ReadExactly(buffer, offset, count);
+
+        /// <summary>Orders GUIDs by their 16 raw bytes (Guid.ToByteArray), byte by byte.</summary>
+        private static int CompareGuidByRawBytes(Guid a, Guid b) => a.ToByteArray().AsSpan().SequenceCompareTo(b.ToByteArray());
+
+        /// <summary>
+        /// The first cas number that no cas_NN.cas of the game's Patch/Win32/&lt;catalog&gt; folder
+        /// uses: one above the highest, or 1 when there is none.
+        /// </summary>
+        private static int GetNextCasFileNumber(string gameDir, string catalogName)
+        {
+            var dir = Path.Combine(gameDir, "Patch", "Win32", catalogName.Replace('/', Path.DirectorySeparatorChar));
+            if (!Directory.Exists(dir)) return 1;
+            return Directory.GetFiles(dir, "cas_*.cas")
+                .Select(f => int.TryParse(Path.GetFileNameWithoutExtension(f).Substring(4), out int n) ? n : 0)
+                .DefaultIfEmpty(0).Max() + 1;
+        }
+
         /// <summary>The assets that the mods add to one bundle, by name; a later mod's entry replaces an earlier one.</summary>
         internal sealed class AddedBundleAssets
         {
