@@ -62,6 +62,33 @@ namespace IxdeTor
 
         private static void ReportProgress(double fraction) => Progress?.Invoke(Math.Max(0, Math.Min(1, fraction)));
 
+        /// <summary>
+        /// Where each phase of a build starts, as a fraction of the whole: reading the mods
+        /// (PCache), collecting and merging legacy files (PCollect to PLegacy), merging assets
+        /// (to PMerge), preparing the mod data folder (to PLink), writing the catalogs (to
+        /// PCatalogs) and the layout at the end. ProgressPlan moves them once the legacy merge's
+        /// length is known.
+        /// </summary>
+        private static double PCache = 0, PCollect = 0.1, PLegacy = 0.1, PMerge = 0.4, PLink = 0.45, PCatalogs = 0.95;
+
+        /// <summary>The seconds that a build takes besides the legacy merge, against which its estimate is weighed.</summary>
+        private const double BuildSecondsBesidesLegacy = 20;
+
+        /// <summary>
+        /// Gives the legacy merge its share of the progress after PCollect by its estimated
+        /// seconds (LegacyMerge.EstimateSeconds); the phases after it keep their proportions
+        /// in what is left.
+        /// </summary>
+        private static void ProgressPlan(double legacySeconds)
+        {
+            double share = Math.Max(0, legacySeconds) / (Math.Max(0, legacySeconds) + BuildSecondsBesidesLegacy);
+            PLegacy = PCollect + (1 - PCollect) * share;
+            double rest = 1 - PLegacy;
+            PMerge = PLegacy + rest * 0.3;
+            PLink = PLegacy + rest * 0.35;
+            PCatalogs = PLegacy + rest * 0.95;
+        }
+
         /// <summary>True while the mod data is swapped into the game folder.</summary>
         public static bool IsGameModded(string gameDir) => ModSwap.IsIn(gameDir);
 
