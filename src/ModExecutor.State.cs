@@ -32,6 +32,42 @@ namespace IxdeTor
         /// <summary>Reads exactly count bytes; a stream that ends first throws EndOfStreamException.</summary>
         private static void ReadExact(Stream s, byte[] buffer, int offset, int count) => s.ReadExactly(buffer, offset, count);
 
+        /// <summary>Reads length bytes of a cas file from offset; the game may hold the file open.</summary>
+        private static byte[] ReadCasSlice(string casPath, long offset, int length)
+        {
+            using var s = new FileStream(casPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            s.Position = offset;
+            var bytes = new byte[length];
+            ReadExact(s, bytes, 0, length);
+            return bytes;
+        }
+
+        /// <summary>
+        /// Reads a compressed payload of size bytes from a cas file and decompresses it. Without
+        /// an original size (0) the length is the sum of the blocks' own sizes.
+        /// </summary>
+        private static byte[] ReadAndDecompressFromCas(string casPath, long offset, int size, int originalSize = 0)
+        {
+            var comp = ReadCasSlice(casPath, offset, size);
+            return OodleCompression.DecompressFrostbiteBytes(comp, originalSize > 0 ? originalSize : DecompressedLength(comp));
+        }
+
+        /// <summary>The sum of the decompressed sizes in the 8-byte block headers of a Frostbite stream.</summary>
+        private static int DecompressedLength(byte[] comp)
+        {
+            int pos = 0, total = 0;
+            while (pos + 8 <= comp.Length)
+            {
+                uint w1 = FrostbiteHashes.ReadU32BE(comp, pos), w2 = FrostbiteHashes.ReadU32BE(comp, pos + 4);
+                int osz = (int)(w1 & 0xFFFFFF), csz = (int)(w2 & 0xFFFFF);
+                // A stored block of 0x40000 bytes writes its size as 0.
+                if (w2 >> 24 == 0 && csz == 0 && osz == 0x40000) csz = 0x40000;
+                total += osz;
+                pos += 8 + csz;
+            }
+            return total;
+        }
+
         /// <summary>Orders GUIDs by their 16 raw bytes (Guid.ToByteArray), byte by byte.</summary>
         private static int CompareGuidByRawBytes(Guid a, Guid b) => a.ToByteArray().AsSpan().SequenceCompareTo(b.ToByteArray());
 
