@@ -44,28 +44,22 @@ namespace IxdeTor
 
         /// <summary>
         /// Reads a compressed payload of size bytes from a cas file and decompresses it. Without
-        /// an original size (0) the length is the sum of the blocks' own sizes.
+        /// an original size (0) the length comes from the block headers (FrostbiteStreamSize).
         /// </summary>
         private static byte[] ReadAndDecompressFromCas(string casPath, long offset, int size, int originalSize = 0)
         {
             var comp = ReadCasSlice(casPath, offset, size);
-            return OodleCompression.DecompressFrostbiteBytes(comp, originalSize > 0 ? originalSize : DecompressedLength(comp));
+            return OodleCompression.DecompressFrostbiteBytes(comp, originalSize > 0 ? originalSize : FrostbiteStreamSize(comp));
         }
 
-        /// <summary>The sum of the decompressed sizes in the 8-byte block headers of a Frostbite stream.</summary>
-        private static int DecompressedLength(byte[] comp)
+        /// <summary>The compressed bytes of a mod's payload: Length bytes at FileOffset of the mod file that SourceId opened.</summary>
+        private static byte[] ReadModPayload(FileStream[] sourceStreams, CommonAssetIndex common)
         {
-            int pos = 0, total = 0;
-            while (pos + 8 <= comp.Length)
-            {
-                uint w1 = FrostbiteHashes.ReadU32BE(comp, pos), w2 = FrostbiteHashes.ReadU32BE(comp, pos + 4);
-                int osz = (int)(w1 & 0xFFFFFF), csz = (int)(w2 & 0xFFFFF);
-                // A stored block of 0x40000 bytes writes its size as 0.
-                if (w2 >> 24 == 0 && csz == 0 && osz == 0x40000) csz = 0x40000;
-                total += osz;
-                pos += 8 + csz;
-            }
-            return total;
+            var s = sourceStreams[common.SourceId];
+            var bytes = new byte[common.Length];
+            s.Position = common.FileOffset;
+            ReadExact(s, bytes, 0, bytes.Length);
+            return bytes;
         }
 
         /// <summary>Orders GUIDs by their 16 raw bytes (Guid.ToByteArray), byte by byte.</summary>
