@@ -238,7 +238,7 @@ namespace IxdeTor
             var list = new List<SaveAddLeague.Mod>();
             foreach (var path in Setup.GetActiveModPaths(env).Where(p => LeagueMods.Is(Path.GetFileName(p))))
             {
-                var m = SaveAddLeague.Mod.Read(path);
+                var m = SaveAddLeague.ReadMod(path, env.GameDir);
                 if (m != null) list.Add(m);
             }
             return list;
