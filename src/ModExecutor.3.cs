@@ -271,7 +271,7 @@ namespace IxdeTor {
             // Candidates are the mods' EBX names of a stadium kind plus the EA files of both
             // hooks, with duplicates removed case-insensitively.
             foreach (string name in mods.SelectMany(m => m.EbxEntries).Select(e => e.Name)
-                .Where(n => StadiumRegistration.KindOf(n) != RuntimeKind.None)
+                .Where(n => StadiumRegistration.KindOf(n) != StadiumRegistration.None)
                 .Concat(IntroHook.EaFiles).Concat(CrowdCardsHook.EaFiles).Distinct(StringComparer.OrdinalIgnoreCase)) {
                 byte[] ebx;
                 // An IOException is tolerated only for the hooks' EA files and counts as not

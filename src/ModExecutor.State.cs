@@ -62,6 +62,25 @@ namespace IxdeTor
             return bytes;
         }
 
+        /// <summary>Collector lookups by install, game version and name: found, and where.</summary>
+        private static readonly Dictionary<string, (bool, (Guid, bool, uint))> liveCollectors = new Dictionary<string, (bool, (Guid, bool, uint))>();
+
+        /// <summary>
+        /// Runs a build; when the game's index (the modding cache) turns out stale, the cache file
+        /// is deleted and the build runs once more on a new index.
+        /// </summary>
+        private static void AgainOnStaleIndex(string gameDir, IReadOnlyList<string> fifamodPaths, Action<string> log, Action run)
+        {
+            try { run(); }
+            catch (ModdingCache.StaleIndexException ex)
+            {
+                log?.Invoke(ex.Message + T.S(" De index wordt opnieuw gemaakt.", " The index is made again."));
+                var profile = DetectGameProfile(gameDir, fifamodPaths);
+                File.Delete(Path.Combine(Backend.AppData, "cache", profile.GameCode.ToLowerInvariant() + ".cache"));
+                run();
+            }
+        }
+
         /// <summary>Orders GUIDs by their 16 raw bytes (Guid.ToByteArray), byte by byte.</summary>
         private static int CompareGuidByRawBytes(Guid a, Guid b) => a.ToByteArray().AsSpan().SequenceCompareTo(b.ToByteArray());
 
