@@ -98,15 +98,15 @@ namespace IxdeTor
         /// </summary>
         static object Typed(EaRows rows, string name, string text)
         {
-            var pair = rows.Fields.FirstOrDefault(f => f.Name == name);
+            var pair = rows.Fields.FirstOrDefault(f => f.name == name);
             // A default tuple from FirstOrDefault has a null Def, which is how a field unknown to
             // this table shows up.
-            if (pair.Def == null) return null;                          // the caller filters by name first
-            if (text == "\0" && EaRows.IsString(pair.Def.Type)) return null;
+            if (pair.f == null) return null;                          // the caller filters by name first
+            if (text == "\0" && EaRows.IsString(pair.f.Type)) return null;
             // Int and Float parse with the invariant culture, so a malformed number throws instead
             // of being kept as text.
-            if (pair.Def.Type == DbfType.Int) return long.Parse(text, CultureInfo.InvariantCulture);
-            if (pair.Def.Type == DbfType.Float) return double.Parse(text, CultureInfo.InvariantCulture);
+            if (pair.f.Type == DbfType.Int) return long.Parse(text, CultureInfo.InvariantCulture);
+            if (pair.f.Type == DbfType.Float) return double.Parse(text, CultureInfo.InvariantCulture);
             return text;
         }
 
@@ -282,7 +282,7 @@ namespace IxdeTor
                 // Rows present before patching, compared by reference; the overflow step uses this
                 // set to tell patch-added rows from original ones.
                 var untouched = new HashSet<Dictionary<string, object>>(rows.Rows);
-                var names = new HashSet<string>(rows.Fields.Select(f => f.Name));
+                var names = new HashSet<string>(rows.Fields.Select(f => f.name));
 
                 // A field a patch names that this table does not have is left out of that
                 // operation; the rest of the operation still applies.
@@ -442,7 +442,7 @@ namespace IxdeTor
                     sidx = pending.Count - 1;
                 }
                 var sr3 = pending[sidx].Item2;
-                var fnames = rows.Fields.Select(f => f.Name).ToList();
+                var fnames = rows.Fields.Select(f => f.name).ToList();
                 // the overflow are the last records the patch added to the table
                 var over2 = rows.Rows.Where(r => !untouched.Contains(r)).Reverse().Take(over).ToList();
                 if (over2.Count < over || sr3.Rows.Count + over > 65535)
@@ -450,7 +450,7 @@ namespace IxdeTor
                 var drop = new HashSet<Dictionary<string, object>>(over2);
                 rows.Rows = rows.Rows.Where(r => !drop.Contains(r)).ToList();
                 foreach (var r in over2)
-                    sr3.Rows.Add(Enumerable.Range(0, fnames.Count).ToDictionary(i => sr3.Fields[i].Name, i => (object)r[fnames[i]]));
+                    sr3.Rows.Add(Enumerable.Range(0, fnames.Count).ToDictionary(i => sr3.Fields[i].name, i => (object)r[fnames[i]]));
                 log.Add($"  {over} nieuwe rijen van {tname} naar {pending[sidx].Item1} (vol)");
             }
 
