@@ -85,6 +85,10 @@ namespace IxdeTor
         public bool IsLegacy => (Flags & 0x02) != 0;
         /// <summary>Flag 0x04: the chunk names a super bundle whose toc chunk table it enters.</summary>
         public bool AddToTocChunkTable => (Flags & 0x04) != 0;
+        /// <summary>Flag 0x01 on a legacy chunk: a file the game does not have, added rather than replaced.</summary>
+        public bool IsLegacyAdded => IsLegacy && (Flags & 0x01) != 0;
+        /// <summary>Flag 0x40: the chunk only joins bundles and brings no data of its own.</summary>
+        public bool BundleAssignmentOnly => (Flags & 0x40) != 0;
     }
 
     /// <summary>The leading fields of a .fifamod container (FifamodFile.ReadHeader).</summary>
