@@ -113,6 +113,7 @@ namespace IxdeTor
             // Dedup: content-hash → (installChunkPersistentIndex, casFileNumber, inPatch, offset).
             var writtenLocations = new Dictionary<byte[], (uint InstallChunkIdx, byte CasFileNumber, bool InPatch, uint Offset)>(ByteArrayHashComparer.Instance);
             var chunkRangeCache = new Dictionary<(byte[] Sha1, uint BundleOffset, uint BundleSize), (uint Offset, uint Size)>();
+            using var layeredCas = OpenCallerCas(catalogIdx, catalogName, newCasDir, nextCasNum, sourceStreams, generatedPayloads, newLayeredCasFiles, writtenLocations);
 
             try
             {
@@ -541,7 +542,7 @@ namespace IxdeTor
                             // individual locations.
                             lpBundle.ManifestOffset = newManifestOffset;
                             lpBundle.ManifestSize = (uint)(newManifestPayload.Length + 4);
-                            lpBundle.CasFileNumber = (byte)currentCasNum;
+                            lpBundle.CasFileNumber = newSlot.CasFileNumber;
                             lpBundle.InPatch = true;
                             lpBundle.InstallChunkPersistentIndex = catalogIdx;
                             hasWork = true;
@@ -676,7 +677,7 @@ namespace IxdeTor
                                 newBundle, null,
                                 inPatch: true,
                                 catalogIndex: catalogIdx,
-                                casNumber: (byte)currentCasNum,
+                                casNumber: slot.CasFileNumber,
                                 manifestOffset: manifestOffset,
                                 manifestSize: (uint)(manifestPayload.Length + 4),
                                 decodeFunc: () => newLpEntries)
