@@ -19,6 +19,7 @@ namespace IxdeTor;
 public partial class ZendetiaWindow : Window
 {
     // --- beeld ---
+#if OLDER_ZENDETIAWINDOW
 
     private void RenderAction()
     {
@@ -236,6 +237,7 @@ public partial class ZendetiaWindow : Window
         }
     }
 
+#endif
     // Regels getrimd, '-' en '*' worden opsommingstekens. Hoogstens één lege regel tussen
     // alinea's, nooit aan het begin of het eind.
     private static string FormatTestAbout(string raw)
@@ -291,6 +293,7 @@ public partial class ZendetiaWindow : Window
         return (string.Join("\n", kept), truncated);
     }
 
+#if OLDER_ZENDETIAWINDOW
     // --- beweging ---
 
     // Windows zelf bepaalt de grens: aan/uit in het configuratiescherm, en hij volgt
@@ -530,4 +533,5 @@ public partial class ZendetiaWindow : Window
     private static TextBlock Glyphs(string glyph, double size, Brush color) => new()
     { Text = glyph, FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = size,
       Foreground = color, VerticalAlignment = VerticalAlignment.Center };
+#endif
 }

@@ -364,6 +364,7 @@ public partial class ZendetiaWindow : Window
         Root.Children.Add(codeOverlay);
     }
 
+#if OLDER_ZENDETIAWINDOW
     /// <summary>
     /// Can be called when no overlay is open; it only resets the field.
     /// </summary>
@@ -595,4 +596,5 @@ public partial class ZendetiaWindow : Window
         brush.Freeze();
         return brush;
     }
+#endif
 }
