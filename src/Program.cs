@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.CompilerServices;
 
 namespace IxdeTor;
@@ -16,9 +17,10 @@ public static class Program
             return Remote.TryForward(args, out int answered) ? answered : Remote.RunHere(args);
         if (args.Length > 0 && Mode(args[0]) is { } mode)
             return mode(args);
-#if WINDOWS
+#if ZENDETIA_WINDOW
         return Window();
 #else
+        Console.WriteLine("the launcher window is not in this build; give a mode (see README.md)");
         return 2;
 #endif
     }
@@ -55,7 +57,7 @@ public static class Program
         return 2;
     }
 
-#if WINDOWS
+#if ZENDETIA_WINDOW
     /// <summary>Kept apart from Main, so that the command-line modes load no WPF type.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     static int Window() => new Application().Run(new ZendetiaWindow());
