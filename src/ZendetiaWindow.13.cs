@@ -143,6 +143,7 @@ namespace IxdeTor
             }
         }
 
+#if OLDER_ZENDETIAWINDOW
         private sealed class PartGroupMatch
         {
             public Part part;
@@ -152,6 +153,7 @@ namespace IxdeTor
                 return g.Id == part.Group;
             }
         }
+#endif
 
         /// <summary>
         /// Shared state for one part's card: the installed version (have), the version to install
@@ -464,6 +466,7 @@ namespace IxdeTor
             }
         }
 
+#if OLDER_ZENDETIAWINDOW
         private sealed class GroupMatch
         {
             public string key;
@@ -476,6 +479,7 @@ namespace IxdeTor
                 return rows.groupOf[j] == key;
             }
         }
+#endif
 
         private sealed partial class hk
         {
