@@ -160,6 +160,7 @@ namespace IxdeTor
         /// (target), the part itself and the install delegates. The switch, buttons and open
         /// handler below all reach the window through it.
         /// </summary>
+#if OLDER_ZENDETIAWINDOW
         private sealed class PartCard
         {
             public PartVersion have;
@@ -292,6 +293,7 @@ namespace IxdeTor
                 card.window.RenderGroups();
             }
         }
+#endif
 
         private sealed class UpdateFilter
         {
