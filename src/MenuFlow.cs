@@ -42,17 +42,7 @@ namespace IxdeTor
             {
                 if (paths == null || paths.Any(IsBuiltIn)) return paths;
                 if (string.IsNullOrEmpty(gameDir) || !File.Exists(Path.Combine(gameDir, "FC27.exe"))) return paths;
-                using (var stream = typeof(MenuFlow).Assembly.GetManifestResourceStream(Resource))
-                {
-                    if (stream == null) return paths;
-                    var bytes = new MemoryStream();
-                    stream.CopyTo(bytes);
-                    if (!File.Exists(BuiltInPath) || !File.ReadAllBytes(BuiltInPath).SequenceEqual(bytes.ToArray()))
-                    {
-                        Directory.CreateDirectory(Path.GetDirectoryName(BuiltInPath));
-                        File.WriteAllBytes(BuiltInPath, bytes.ToArray());
-                    }
-                }
+                if (PatchCarrier.Ensure(Resource, BuiltInPath) == null) return paths;
                 return paths.Concat(new[] { BuiltInPath }).ToList();
             }
             catch

@@ -79,7 +79,7 @@ namespace IxdeTor
             {
                 if (paths == null || paths.Count == 0 || paths.Any(IsBuiltIn)) return paths;
                 if (string.IsNullOrEmpty(gameDir) || !File.Exists(Path.Combine(gameDir, "FC27.exe"))) return paths;
-                var file = Ensure();
+                var file = Ensure(Resource, BuiltInPath);
                 if (file == null) return paths;
                 // The carrier comes first. For example, ["a.fifamod", "b.fifamod"] becomes
                 // [BuiltInPath, "a.fifamod", "b.fifamod"].
@@ -93,9 +93,10 @@ namespace IxdeTor
             }
         }
 
-        private static string Ensure()
+        /// <summary>Writes a resource of the launcher to path unless the file there already holds it; the path, or null without the resource.</summary>
+        internal static string Ensure(string resource, string path)
         {
-            using (var stream = typeof(PatchCarrier).Assembly.GetManifestResourceStream(Resource))
+            using (var stream = typeof(PatchCarrier).Assembly.GetManifestResourceStream(resource))
             {
                 // A null stream means the resource is missing, and With then leaves the list
                 // alone.
@@ -109,7 +110,6 @@ namespace IxdeTor
                     if (n <= 0) break;
                     got += n;
                 }
-                var path = BuiltInPath;
                 // Lengths are compared first, so a file of another size is never read. The file is
                 // written only when it is missing or differs from the resource.
                 if (!File.Exists(path) || new FileInfo(path).Length != bytes.Length ||

@@ -116,14 +116,13 @@ namespace IxdeTor
             }
         }
 
-        static readonly string[] Collectors = { "core/chunkfiles/cfc_gamemodes", "core/chunkfiles/launch/cfc_gm_launch" };
         static readonly Dictionary<string, HashSet<string>> gameCodes = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>The database meta of the game that Env finds; empty when there is none.</summary>
         internal static Dictionary<string, EaMetaTable> BuiltInMeta()
         {
             string game = Env.Detect(Settings.Load(), null)?.GameDir;
-            var files = game == null ? new Dictionary<string, byte[]>() : ModExecutor.ReadGameLegacyFiles(game, Collectors, new[] { DbLimits.MetaPath });
+            var files = game == null ? new Dictionary<string, byte[]>() : ModExecutor.ReadGameLegacyFiles(game, SaveCrests.Collectors, new[] { DbLimits.MetaPath });
             return files.TryGetValue(DbLimits.MetaPath, out byte[] xml) ? EaMeta.Parse(System.Text.Encoding.UTF8.GetString(xml)) : new Dictionary<string, EaMetaTable>();
         }
 
@@ -178,7 +177,7 @@ namespace IxdeTor
             HashSet<string> game = null;
             if (gameDir != null && !gameCodes.TryGetValue(gameDir, out game))
             {
-                var g = ModExecutor.ReadGameLegacyFiles(gameDir, Collectors, new[] { LegacyMerge.CompdataDir + "compobj.txt", LegacyMerge.CompdataDir + "compids.txt" });
+                var g = ModExecutor.ReadGameLegacyFiles(gameDir, SaveCrests.Collectors, new[] { LegacyMerge.CompdataDir + "compobj.txt", LegacyMerge.CompdataDir + "compids.txt" });
                 game = g.Count == 2 ? new HashSet<string>(Codes(g)) : null;
                 if (game != null) gameCodes[gameDir] = game;
             }
@@ -322,9 +321,10 @@ namespace IxdeTor
             s.Sections["fcem"] = fce.Build();
             byte[] b = s.Build(title);
             var back = new CareerSave(b);
-            if (readBack && !CareerSave.Same(back.Fce().Build(), s.Sections["fcem"])) throw new InvalidDataException("read back: another engine");
+            var engine = back.Fce();
+            if (readBack && !CareerSave.Same(engine.Build(), s.Sections["fcem"])) throw new InvalidDataException("read back: another engine");
             log?.Add(string.Join(", ", what));
-            return done(b, SaveLimits.InfoOf(back.Fce()).Limits, back.Title);
+            return done(b, SaveLimits.InfoOf(engine).Limits, back.Title);
         }
 
         /// <summary>
