@@ -251,7 +251,7 @@ namespace IxdeTor
             return Output(Json.Write(Execute(new Launcher().Env(), verb, items, null, "geen venster")), outFile);
         }
 
-        static int Output(string answer, string outFile)
+        internal static int Output(string answer, string outFile)
         {
             // Written without a BOM, both to the file and to stdout.
             if (outFile != null) File.WriteAllText(outFile, answer, new UTF8Encoding(false));

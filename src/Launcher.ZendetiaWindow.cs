@@ -383,7 +383,7 @@ namespace IxdeTor
         }
 
         // A mod's icon if it has one, a mod's glyph if it doesn't.
-        private static System.Windows.FrameworkElement ModIcon(System.Windows.Media.ImageSource icon, double size)
+        private static System.Windows.FrameworkElement ModIcon(System.Windows.Media.ImageSource icon, double size = 36)
         {
             // The corner radius is 6 below size 36 and 10 from 36 up, the same for the image and
             // the glyph.

@@ -87,16 +87,16 @@ namespace IxdeTor
         /// <summary>
         /// Downloads what is missing of a release into its staging folder, puts the wanted files
         /// into FIFA Mod Manager's Mods folder and ticks them, and switches off and removes the
-        /// release files that are not wanted. Own test builds stay. hold keeps the game folder
-        /// locked for a later Play.
+        /// release files that are not wanted. Own test builds stay. The file kinds in hold keep
+        /// the version they have.
         /// </summary>
         public async Task<bool> Install(Release release, Action<Level, string> report, Action<long, long> progress,
-            CancellationToken cancel, ModSwap.Lock hold = null)
+            CancellationToken cancel, ICollection<string>? hold = null)
         {
             report ??= (l, t) => { };
             var staged = Path.Combine(Staged(release), IxdeTor.Env.ModsFolder);
             Directory.CreateDirectory(staged);
-            var wanted = release.Files.Where(f => f.Wanted).ToList();
+            var wanted = release.Files.Where(f => f.Wanted && hold?.Contains(f.Kind) != true).ToList();
             long total = wanted.Sum(f => f.Size), done = 0;
             try
             {
@@ -115,7 +115,7 @@ namespace IxdeTor
                 var on = Setup.Enabled(env);
                 // Own test builds that stand in for a part keep it out (Catalog.OverridesOn).
                 var standIns = Catalog.Current?.OverridesOn(env) ?? new Dictionary<string, string>();
-                foreach (var f in release.Files.Where(f => !f.Wanted && on.Contains(f.Name)))
+                foreach (var f in release.Files.Where(f => !f.Wanted && hold?.Contains(f.Kind) != true && on.Contains(f.Name)))
                     Setup.RemoveSingleMod(env, f.Name);
                 var add = new List<string>();
                 foreach (var f in wanted)

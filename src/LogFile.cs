@@ -18,6 +18,12 @@ namespace IxdeTor
 
         public static string Dir => Path.Combine(Backend.AppData, "logboek");
 
+        /// <summary>Behind an error message: where the user sends the log that holds the details.</summary>
+        public static string SendHint => T.S(" (Stuur je logs via Instellingen > Logs versturen.)", " (Send your logs through Settings > Send logs.)");
+
+        /// <summary>An exception with its stack, as one entry.</summary>
+        public static void Write(Exception ex) => Write(ex.ToString());
+
         // start van een sessie (leeg) of een regel met een tijdstempel en de tekst
         public static void Write(string line)
         {

@@ -164,8 +164,39 @@ namespace IxdeTor
         {
             string built = Path.Combine(ModSwap.Dir(gameDir), "Mods.json");
             if (!File.Exists(built)) return false;
-            var fs = new FrostbiteFileSystem(gameDir, DetectGameProfile(gameDir, modPaths.ToList()));
-            return File.ReadAllText(built) == BuildModsManifestJsonFromHeaders(fs, modPaths.Select(FifamodFile.ReadHeader).ToList());
+            var paths = WithBuiltIns(gameDir, modPaths.ToList());
+            var fs = new FrostbiteFileSystem(gameDir, DetectGameProfile(gameDir, paths));
+            return File.ReadAllText(built) == BuildModsManifestJsonFromHeaders(fs, paths.Select(FifamodFile.ReadHeader).ToList());
+        }
+
+        /// <summary>The mods with the launcher's built-in ones (the patch carrier and the menu flow) that go with them.</summary>
+        static IReadOnlyList<string> WithBuiltIns(string gameDir, IReadOnlyList<string> paths) => MenuFlow.With(gameDir, PatchCarrier.With(gameDir, paths));
+
+        /// <summary>
+        /// Builds the mods, with the built-in ones, into the game's mod data folder (ModSwap.Dir),
+        /// which ModSwap.In puts into the game when it starts.
+        /// </summary>
+        public static void BuildModData(string gameDir, IReadOnlyList<string> modPaths, Action<string> log)
+        {
+            var paths = WithBuiltIns(gameDir, modPaths);
+            var profile = DetectGameProfile(gameDir, paths);
+            OodleCompression.EnsureInitialized(gameDir);
+            var fs = new FrostbiteFileSystem(gameDir, profile);
+            string cachePath = Path.Combine(Backend.AppData, "cache", profile.GameCode.ToLowerInvariant() + ".cache");
+            AgainOnStaleIndex(gameDir, paths, log, () =>
+            {
+                var cache = ModdingCache.LoadOrCreate(fs, cachePath, log);
+                var mods = new List<FifamodFile>();
+                var sources = new List<string>();
+                foreach (var path in paths)
+                {
+                    var mod = FifamodFile.Read(path, (ushort)sources.Count);
+                    mods.Add(mod);
+                    sources.Add(path);
+                    sources.AddRange(mod.PartFiles);
+                }
+                ExecuteModBuild(fs, cache, mods, sources, ModSwap.Dir(gameDir), BuildModsManifestJson(fs, mods), log);
+            });
         }
 
         /// <summary>

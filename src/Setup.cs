@@ -422,5 +422,28 @@ namespace IxdeTor
             }
             Save(env, root);
         }
+
+        // ------------------------------------------------------------------ the game
+
+        /// <summary>Puts the launcher's own Live Editor scripts back in place (LuaScripts).</summary>
+        public void InstallBuiltInLiveEditorFiles() => LuaScripts.EnsureFolders(t => report(Level.Info, t));
+
+        /// <summary>Builds the mods that are on for the game (ModExecutor.BuildModData); Play puts them in.</summary>
+        public void ApplyModsToGame()
+        {
+            var paths = GetActiveModPaths(env);
+            if (paths.Count == 0) { report(Level.Warn, T.S("Er staan geen mods aan.", "No mods are on.")); return; }
+            ModExecutor.BuildModData(env.GameDir, paths, t => report(Level.Info, t));
+            BrinemexOptions.ModDisabled = false;
+            report(Level.Ok, T.S("De mods staan klaar: ze gaan mee als je speelt.", "The mods are ready: they come along when you play."));
+        }
+
+        /// <summary>Takes the mods out of the game folder, so FC 27 starts as EA made it, with its AntiCheat.</summary>
+        public void DisableModAndRestoreAntiCheat()
+        {
+            ModExecutor.RestoreVanillaGame(env.GameDir, t => report(Level.Info, t));
+            BrinemexOptions.ModDisabled = true;
+            report(Level.Ok, T.S("FC 27 start weer zonder mods, met EA AntiCheat.", "FC 27 starts without mods again, with EA AntiCheat."));
+        }
     }
 }

@@ -162,7 +162,7 @@ namespace IxdeTor
         private static readonly Brush Info = Frozen(180, 186, 194);
 
         // Runs a command against the engine on the Dispatcher, since the command touches WPF objects.
-        private Task<Newtonsoft.Json.Linq.JObject> CommandOnDispatcher(string verb, List<string> items)
+        private Task<JObject> CommandOnDispatcher(string verb, List<string> items)
             => Dispatcher.InvokeAsync(() => RemoteCommand(verb, items)).Task.Unwrap();
         /// <summary>
         /// Matches by Id against the openStadium field, so two Part objects with the same Id both

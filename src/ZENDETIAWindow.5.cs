@@ -171,6 +171,8 @@ namespace IxdeTor {
             var groupSize = groupOf.Where(k => k != null).GroupBy(k => k).ToDictionary(g => g.Key, g => g.Count());
             // Distinct UnitKey values of the movable mods; a group header finds its own arrows by
             // looking up "g:" plus its key here.
+            // A row's reorder unit: its group while that group shows two rows or more, else the mod.
+            string UnitKey(string name) { int i = shown.FindIndex(x => x.Item1 == name); return i < 0 || groupOf[i] == null || groupSize[groupOf[i]] < 2 ? "m:" + name : "g:" + groupOf[i]; }
             var units = movable.Select(UnitKey).Distinct().ToList();
             var done = new HashSet<string>();
             UIElement Row(int i) {
@@ -336,7 +338,7 @@ namespace IxdeTor {
 
         // One entry per fact worth saying: glyph, text, colour and the number
         // of files it concerns.
-        List<ValueTuple<string, string, Brush, int>> Notes(ValueTuple<string, string, bool, bool> m, ModMeta meta, uint gameCl, bool brinemexOn) {
+        List<(string glyph, string text, Brush brush, int size)> Notes(ValueTuple<string, string, bool, bool> m, ModMeta meta, uint gameCl, bool brinemexOn) {
             // Notes come in a fixed order: league status, the ZENDETIA part being stood in for, a build
             // mismatch, then one clash state. The clash notes appear only when the mod is on.
             var o = new List<ValueTuple<string, string, Brush, int>>();

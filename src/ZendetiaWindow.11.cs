@@ -36,10 +36,10 @@ namespace IxdeTor
             // and closes the window once AskSaves returns.
             if (Environment.GetEnvironmentVariable("BRINEMEX_SCREENSHOT_VIEW") == "saves" && !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("BRINEMEX_SCREENSHOT")))
             {
-                var want = IxdeTor.ZendetiaWindow.SaveLimits.Current();
+                var want = IxdeTor.SaveLimits.Current();
                 // Discovery runs on the thread pool so the UI thread stays responsive while it
                 // scans.
-                var found = await Task.Run(() => IxdeTor.ZendetiaWindow.SaveLimits.Discover());
+                var found = await Task.Run(() => IxdeTor.SaveLimits.Mismatched(want, (l, t) => { }));
                 saveShot = Environment.GetEnvironmentVariable("BRINEMEX_SCREENSHOT");
                 AskSaves(found, want); Close();
                 return;
@@ -49,7 +49,7 @@ namespace IxdeTor
             // Each remote command is marshalled onto the UI thread, and Unwrap turns the nested
             // task into one that completes with RemoteCommand's own result rather than when it was
             // merely scheduled.
-            IxdeTor.ZendetiaWindow.Remote.Serve((verb, items) => Dispatcher.InvokeAsync(() => RemoteCommand(verb, items)).Task.Unwrap());
+            IxdeTor.Remote.Serve((verb, items) => Dispatcher.InvokeAsync(() => RemoteCommand(verb, items)).Task.Unwrap());
             env = launcher.Env();
             // If env is null or has no game directory, both mod checks are skipped.
             string gDir = env?.GameDir;
@@ -57,16 +57,15 @@ namespace IxdeTor
             {
                 // These tasks are not awaited, so startup carries on while the game folder is
                 // cleaned (mods disabled and folder modded) or reassessed.
-                if (BrinemexOptions.ModDisabled && IxdeTor.ZendetiaWindow.ModExecutor.IsGameModded(gDir)) Task.Run(() => IxdeTor.ZendetiaWindow.ModExecutor.Clean(gDir));
-                else Task.Run(() => IxdeTor.ZendetiaWindow.ModExecutor.Reassess(gDir));
+                if (BrinemexOptions.ModDisabled && IxdeTor.ModExecutor.IsGameModded(gDir)) Task.Run(() => IxdeTor.ModExecutor.RestoreVanillaGame(gDir, LogFile.Write));
+                else Task.Run(() => IxdeTor.ModExecutor.WarmupCache(gDir));
             }
             // The local copy pins the closure to the env value at this moment, even if the field
             // is reassigned later.
             var warmEnv = env;
-            modsListed = Task.Run(() => InventoryInstall.Inventory.List(warmEnv));
-            // Drops the "survey" entry and maps the rest to InstalledOwnMod. If the listing
-            // faulted, t.Result rethrows inside this continuation.
-            ownModsWarm = modsListed.ContinueWith(t => t.Result.Where(x => x.Key != "survey").Select(x => new IxdeTor.ZendetiaWindow.ModExecutor.InstalledOwnMod { Key = x.Key, Source = x.Source, Archive = x.Archive, Config = x.Config }).ToList());
+            modsListed = Task.Run(() => WarmOwnMods(warmEnv));
+            // The own mods are warm once the listing is done.
+            ownModsWarm = modsListed;
             // Awaiting an empty delegate at Background priority lets pending layout and rendering
             // finish first, so the window paints before Startup runs.
             await Dispatcher.InvokeAsync(delegate { }, System.Windows.Threading.DispatcherPriority.Background);

@@ -469,7 +469,7 @@ public partial class ZendetiaWindow
         };
         // A part still in the queue gets its button shown as queued again. Otherwise a rebuild
         // would lose that state.
-        if (queue.Exists(s => s.part.Id == p.Id)) LookQueued(b);
+        if (queue.Exists(s => s.Part.Id == p.Id)) LookQueued(b);
         // The button is disabled at once so a second click cannot queue the part twice.
         // EnqueueAndRun gets the callback that enables it again.
         b.Click += (_, _) => { b.IsEnabled = false; EnqueueAndRun(p, () => b.IsEnabled = true); };
@@ -486,7 +486,7 @@ public partial class ZendetiaWindow
         // catalog gives no match.
         var g = catalog?.Groups.FirstOrDefault(x => string.Equals(x.Id, league, StringComparison.OrdinalIgnoreCase)
             || string.Equals(x.TitleNl, league, StringComparison.OrdinalIgnoreCase));
-        if (g != null) return (g.Title, GroupArt(g).logo);
+        if (g != null) return (g.Title, GroupArt(g).Logo);
         // Unmatched leagues fall back to the raw name with no logo, except eredivisie, which gets
         // a fixed title and logo file.
         return string.Equals(league, "eredivisie", StringComparison.OrdinalIgnoreCase)

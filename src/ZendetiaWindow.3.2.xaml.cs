@@ -128,7 +128,7 @@ namespace IxdeTor
                     while (sw.ElapsedMilliseconds < ms)
                         await Task.Delay(10);
                     // For example, shot.png becomes shot_120.png, shot_300.png and so on.
-                    await Capture(path.Replace(".png", $"_{ms}.png"));
+                    await Screenshot(path.Replace(".png", $"_{ms}.png"));
                 }
                 Close();
                 return;

@@ -169,7 +169,7 @@ namespace IxdeTor
 
         // De knop voor en in de menu die hem uit de groep haalt of erin terugzet: dezelfde rij,
         // dezelfde handeling, zelfde omschrijving.
-        Button GroupButton(string name, string grouping, double size)
+        Button GroupButton(string name, string grouping, double size = 32)
         {
             // A null grouping means the row gets no button, so the caller has to allow for a null
             // return. "out" gives the take-out action and any other value gives put-back; both
@@ -372,16 +372,16 @@ namespace IxdeTor
                 // members. Render is queued at ApplicationIdle so the list is rebuilt once the
                 // modal dialog has closed.
                 var acts = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-                acts.Children.Add(RowButton(Clean, T.S("Oude bestanden van een eerdere versie uit de spelmap opruimen: alleen deze groep","Clean up old files from an earlier version from the game folder: this group only"), true,
-                                            delegate { if (NeedFresh() && Ask(T.S("Eerst even opslaan?","Save first?"), T.S("Een groep opschonen gebruikt de volgorde zoals die NU staat, dus wat je aan het verplaatsen bent gaat dan verloren. Eerst ergens kiezen om op te slaan, of eerst de mods toepassen?","Cleaning a group uses the order as it is NOW, so what you are moving would be lost. First pick somewhere to save, or apply the mods first?"), T.S("Eerst opslaan...","Save first...")) != MessageBoxResult.Yes) return; new CleanWindow(this, members.Select(m => m.name).ToList()).ShowDialog();
+                acts.Children.Add(RowButton("\uEA99", T.S("Oude bestanden van een eerdere versie uit de spelmap opruimen: alleen deze groep","Clean up old files from an earlier version from the game folder: this group only"), true,
+                                            delegate { if (ModsStale() && Ask(T.S("Eerst even opslaan?","Save first?"), T.S("Een groep opschonen gebruikt de volgorde zoals die NU staat, dus wat je aan het verplaatsen bent gaat dan verloren. Eerst ergens kiezen om op te slaan, of eerst de mods toepassen?","Cleaning a group uses the order as it is NOW, so what you are moving would be lost. First pick somewhere to save, or apply the mods first?"), T.S("Eerst opslaan...","Save first...")) != MessageBoxResult.Yes) return; new CleanWindow(this, members.Select(m => m.name).ToList()).ShowDialog();
                                             Dispatcher.BeginInvoke(new Action(Render), System.Windows.Threading.DispatcherPriority.ApplicationIdle); }, compact ? 26 : 50));
                 // The group switch shows on when at least one member is on. canUp and canDown come
                 // from the caller, so the first and last groups can leave out the arrow that has
                 // nowhere to go.
                 acts.Children.Add(RowSwitch(members.Any(m => m.on)));
-                if (canUp) acts.Children.Add(RowButton(Up, T.S("De hele groep gaat een plek hoger: wie lager staat, wint straks het botsen", "The whole group moves up one place: whoever is lower down wins the clash"),
+                if (canUp) acts.Children.Add(RowButton("\uE70E", T.S("De hele groep gaat een plek hoger: wie lager staat, wint straks het botsen", "The whole group moves up one place: whoever is lower down wins the clash"),
                                  false, delegate { SwapOwnMods(0, false); }, compact ? 26 : 50));
-                if (canDown) acts.Children.Add(RowButton(Down, T.S("De hele groep gaat een plek lager: deze wint straks het botsen", "The whole group moves down one place: it wins the clash"),
+                if (canDown) acts.Children.Add(RowButton("\uE70D", T.S("De hele groep gaat een plek lager: deze wint straks het botsen", "The whole group moves down one place: it wins the clash"),
                                  false, delegate { SwapOwnMods(0, true); }, compact ? 26 : 50));
                 return acts;
             }

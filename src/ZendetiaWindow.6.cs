@@ -35,8 +35,8 @@ namespace IxdeTor
             {
                 // A hit needs both the write time and the length to match, so a change to either
                 // forces a fresh read.
-                if (touched.TryGetValue(path, out var hit) && hit.When == fi.LastWriteTimeUtc && hit.Size == fi.Length)
-                    return hit.Touch;
+                if (touched.TryGetValue(path, out var hit) && hit.Stamp == fi.LastWriteTimeUtc && hit.Size == fi.Length)
+                    return hit.Names;
             }
             var f = FifamodFile.Read(path, 0);
             // Keys ignore case, so two entries whose names differ only in case end up as one key,
@@ -51,7 +51,7 @@ namespace IxdeTor
                 if (e.BundleAssignmentOnly) continue;
                 // the pieces a package ships of a stadium are only the sum over every piece together, so a
                 // hash of one of them is not what that mod would change
-                if (StadiumRegistration.KindOf(e.Name) != StadiumRegistration.Kind.None) continue;
+                if (StadiumRegistration.KindOf(e.Name) != StadiumRegistration.None) continue;
                 // the file that switches the intro is shared by several intro mods
                 if (IntroHook.IsEaFile(e.Name)) continue;
                 // and the one that gives the club cards, written by several crowd card mods
@@ -271,7 +271,7 @@ namespace IxdeTor
                         // Every mod of this group is removed from the choice before the new pick
                         // is added, so the group holds at most one pick. Mods of other groups are
                         // left as they are, and clearing the selection leaves the group with none.
-                        choice.Mods.RemoveAll(m => g.Items.Any(i => i.Rel == m));
+                        choice.Mods.RemoveWhere(m => g.Items.Any(i => i.Rel == m));
                         if (mod != null && mod.Tag is PackageItem pi) choice.Mods.Add(pi.Rel);
                     };
                     search.TextChanged += (_, __) => Fill();
@@ -380,6 +380,12 @@ namespace IxdeTor
             bool picked = false;
             ok.Click += (_, __) => { picked = true; w.Close(); };
             cancel.Click += (_, __) => w.Close();
+            // The size of the picked mods, and the free space on the drive when it is known.
+            void Sizing()
+            {
+                long size = p.Items.Where(i => choice.Mods.Contains(i.Rel)).Sum(i => i.Size);
+                need.Text = T.S("Nodig: ", "Needed: ") + PkgSize(size) + (free >= 0 ? T.S(" · vrij op ", " · free on ") + drive + ": " + PkgSize(free) : "");
+            }
             // ShowDialog blocks until the dialog closes, so AddPackage waits at this point on the
             // UI thread.
             Sizing(); w.ShowDialog();

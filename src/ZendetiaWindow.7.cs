@@ -36,14 +36,14 @@ public partial class ZendetiaWindow : Window
     /// Caches of rendered tiles and cards. The constructor clears both when pictures arrive, so
     /// RenderGroups builds them again with the images.
     /// </summary>
-    readonly Dictionary<string, (string Id, Border Box)> tiles = [];
-    readonly Dictionary<string, (string Id, Border Box)> cards = [];
+    readonly Dictionary<string, (string key, Border view)> tiles = [];
+    readonly Dictionary<string, (string key, Border card)> cards = [];
     readonly Dictionary<string, List<PartGroup>> landGroups = [];
     string stadFilter = "all", stadQuery = "";
     double pageScale = 1;
     readonly Dictionary<string, string> openVersion = [];
     readonly HashSet<string> openGroups = new(StringComparer.OrdinalIgnoreCase);               // vouw-sectie → wel of niet open
-    List<(string File, string Name, bool Off, bool Asked)> ownMods = [];                       // de eigen mods, met hun beginstand en of die al gevraagd is
+    List<(string name, string path, bool on, bool locked)> ownMods = [];                     // de eigen mods: naam, pad, aan, vast
     HashSet<string> unread = new(StringComparer.OrdinalIgnoreCase);
     readonly List<Working> working = [];                     // de klussen die nu draaien, elk met zijn eigen knop
     readonly Dictionary<string, Button> partButtons = [];     // per onderdeel zijn eigen knop
@@ -174,6 +174,9 @@ public partial class ZendetiaWindow : Window
         };
 
         KeyDown += (_, e) => { if (e.Key == Key.F11) ToggleMaximized(); };
+        MinBtn.Click += (_, _) => WindowState = WindowState.Minimized;
+        MaxBtn.Click += (_, _) => ToggleMaximized();
+        CloseBtn.Click += (_, _) => Close();
         StateChanged += (_, _) => MaxBtn.Content = WindowState == WindowState.Maximized ? "\uE923" : "\uE922";
 
         Overlay.Start(Dispatcher);
@@ -303,7 +306,7 @@ public partial class ZendetiaWindow : Window
                 {
                     // An exception from RefreshAll also lands in the catch, where its message
                     // replaces the success note. Render runs either way.
-                    var code = await launcher.Backend.RedeemCode(p.Code);
+                    var code = await launcher.Backend.RedeemCode(p.Code, CancellationToken.None);
                     codeNote = T.S("Gelukt: je doet nu mee met " + code + ". De testbuild staat op het startscherm.",
                                    "Done: you're now in " + code + ". The test build is on the home screen.");
                     codeNoteColor = Green;

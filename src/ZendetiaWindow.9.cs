@@ -51,31 +51,31 @@ public partial class ZendetiaWindow : Window
         // not logged in, no access, no game found, game running, mod off, auto-update in progress,
         // then the install, update, build and play cases. For example, a member with no game
         // folder never reaches the mod-off card, even with the mod switched off.
-        if (offline || catalog == null) Primary(T.S("Geen verbinding", "No connection"),
+        if (offline || catalog == null) SetAction(T.S("Geen verbinding", "No connection"),
             T.S("bfpmod.com is niet bereikbaar. Kijk of je internet hebt en probeer het opnieuw.", "bfpmod.com can't be reached. Check your internet and try again."),
             T.S("Opnieuw proberen", "Try again"), () => RefreshAll(), Connecting);
-        else if (m == null) Primary(T.S("Log in met Patreon", "Log in with Patreon"),
+        else if (m == null) SetAction(T.S("Log in met Patreon", "Log in with Patreon"),
             T.S("Via je Patreon-account krijg je ZENDETIA en alle updates. Gratis lid zijn is genoeg.", "With your Patreon account you get ZENDETIA and all updates. A free membership is enough."),
             T.S("Inloggen met Patreon", "Log in with Patreon"), Login, LoggingIn);
         else if (m.Access == "none") {
-            Primary(T.S("Word lid van ZENDETIA", "Join ZENDETIA"),
+            SetAction(T.S("Word lid van ZENDETIA", "Join ZENDETIA"),
                 T.S("Je bent ingelogd, maar nog geen lid op Patreon. Word (gratis) lid en kom terug.", "You are logged in, but not a member on Patreon yet. Join (for free) and come back."),
                 T.S("Naar Patreon", "To Patreon"), () => { Backend.Open("https://www.patreon.com/kkdmod"); return Task.CompletedTask; });
             // Refreshing lets a member who has just joined be checked again from this card.
             Secondary(T.S("Ik ben lid geworden", "I joined"), RefreshAll, Connecting);
         } else if (env?.GameExe == null)
-            Primary(T.S("FC 27 niet gevonden", "FC 27 not found"),
+            SetAction(T.S("FC 27 niet gevonden", "FC 27 not found"),
                 T.S("Kies de map waarin EA SPORTS FC 27 staat (FC27.exe).", "Pick the folder with EA SPORTS FC 27 (FC27.exe)."),
                 T.S("Map kiezen", "Pick folder"), () => { PickGame(); return Task.CompletedTask; });
         else if (running)
-            Primary(T.S("FC 27 draait", "FC 27 is running"), T.S("Veel plezier. Wijzigingen gelden de volgende keer dat je het spel start.", "Enjoy. Changes apply the next time you start the game."));
+            SetAction(T.S("FC 27 draait", "FC 27 is running"), T.S("Veel plezier. Wijzigingen gelden de volgende keer dat je het spel start.", "Enjoy. Changes apply the next time you start the game."), "", null);
         else if (modOff) {
-            Primary(T.S("De mod staat uit", "The mod is off"),
+            SetAction(T.S("De mod staat uit", "The mod is off"),
                 T.S("FC 27 start zonder ZENDETIA, met EA AntiCheat. Online spelen kan.", "FC 27 starts without ZENDETIA, with EA AntiCheat. You can play online."),
                 T.S("Spelen zonder mod", "Play without mod"), Play, Starting);
         }
         else if (autoUpdating != null)
-            Primary(T.S("Automatisch bijwerken", "Updating automatically"), autoUpdating, T.S("Spelen", "Play"), Play, Starting);
+            SetAction(T.S("Automatisch bijwerken", "Updating automatically"), autoUpdating, T.S("Spelen", "Play"), Play, Starting);
         else {
             var changes = catalog.Changes(env);
             // want is true when catalog.Changes reports anything for this environment; allTaken is
@@ -84,15 +84,15 @@ public partial class ZendetiaWindow : Window
             bool want = changes.Count > 0, allTaken = catalog.Parts.All(p => Catalog.Installed(p, env, Setup.Enabled(env)) == null);
             if (want && allTaken) {
                 // The count in the text includes only changes whose Installed is set.
-                Primary(T.S("Klaar om te installeren", "Ready to install"),
-                    T.S($"{changes.Count(c => c.Installed != null)} onderdelen. De launcher downloadt ze en zet ze klaar.", $"{changes.Count(c => c.Installed != null)} parts. The launcher downloads and sets them up."),
+                SetAction(T.S("Klaar om te installeren", "Ready to install"),
+                    T.S($"{changes.Count(c => c.Had != null)} onderdelen. De launcher downloadt ze en zet ze klaar.", $"{changes.Count(c => c.Had != null)} parts. The launcher downloads and sets them up."),
                     T.S("Installeren en spelen", "Install and play"), () => Install(play: true), Downloading);
                 Secondary(T.S("Alleen installeren", "Install only"), () => Install(), Downloading);
             } else if (want) {
                 // The headline and subtitle come from Catalog.UpdateCard, given the changes,
                 // whether no part is wanted at all, and catalog.OnTop for this environment.
                 var (line, sub) = Catalog.UpdateCard(changes, catalog.Parts.All(p => !Catalog.Choices.Wanted(p)), catalog.OnTop(env));
-                Primary(line, sub, T.S("Bijwerken en spelen", "Update and play"), () => Install(play: true), Downloading);
+                SetAction(line, sub, T.S("Bijwerken en spelen", "Update and play"), () => Install(play: true), Downloading);
                 Secondary(T.S("Alleen bijwerken", "Update only"), () => Install(), Downloading);
                 Secondary(T.S("Spelen zonder bijwerken", "Play without updating"), Play, Starting);
                 // When Catalog.NewCareer finds a change that needs a new career, the break panel
@@ -103,7 +103,7 @@ public partial class ZendetiaWindow : Window
                 }
             } else if (ModsStale()) {
                 // The mods on disk were built from an older list.
-                Primary(T.S("Wijzigingen staan klaar", "Changes are ready"),
+                SetAction(T.S("Wijzigingen staan klaar", "Changes are ready"),
                     T.S("Je lijst met mods is veranderd. Bij Spelen bouwt de launcher de mods eerst opnieuw (ongeveer een halve minuut).", "Your list of mods changed. At Play the launcher first builds the mods anew (about half a minute)."),
                     T.S("Bouwen en spelen", "Build and play"), Play, SettingUp);
                 // This secondary button runs ApplySelectedMods on its own, without starting the
@@ -116,7 +116,7 @@ public partial class ZendetiaWindow : Window
                 // Just after an install, the subtitle either warns about a new career (when
                 // justNewCareer) or says the career carries on; otherwise it reads up to date,
                 // plus the date when there is one.
-                Primary(justInstalled ? T.S("Klaar! Veel plezier", "Done! Enjoy") : T.S("Klaar om te spelen", "Ready to play"), justInstalled && justNewCareer ? T.S("Begin een NIEUWE carrière: een carrière van vóór deze update werkt hier niet mee.", "Start a NEW career: a career from before this update doesn't work with it.") : (justInstalled ? T.S("Je carrière speelt gewoon verder. Nieuwe spelers en competitiegegevens zie je in een nieuwe carrière.", "Your career carries on. New players and competition data show in a new career.") : T.S("Up-to-date", "Up to date") + (lu.V != null ? T.S(" · laatste update ", " · last update ") + lu.V.DateText : "")), T.S("Spelen", "Play"), Play, Starting);
+                SetAction(justInstalled ? T.S("Klaar! Veel plezier", "Done! Enjoy") : T.S("Klaar om te spelen", "Ready to play"), justInstalled && justNewCareer ? T.S("Begin een NIEUWE carrière: een carrière van vóór deze update werkt hier niet mee.", "Start a NEW career: a career from before this update doesn't work with it.") : (justInstalled ? T.S("Je carrière speelt gewoon verder. Nieuwe spelers en competitiegegevens zie je in een nieuwe carrière.", "Your career carries on. New players and competition data show in a new career.") : T.S("Up-to-date", "Up to date") + (lu.V != null ? T.S(" · laatste update ", " · last update ") + lu.V.DateText : "")), T.S("Spelen", "Play"), Play, Starting);
             }
             // The early-access pitch: shown when a wanted part has an early version this member
             // can't install yet, unless the member is a creator.
@@ -424,7 +424,7 @@ public partial class ZendetiaWindow : Window
     static TextBlock Glyphs(string glyph, double size, Brush color) => new() { Text = glyph, FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = size, Foreground = color, VerticalAlignment = VerticalAlignment.Center };
 
     // A small upper-case label: filled, or outlined when there is no fill.
-    static Border Label(string text, Brush fill) => new() {
+    static Border Label(string text, Brush fill = null) => new() {
         Child = new TextBlock { Text = text.ToUpperInvariant(), FontSize = 11, FontWeight = FontWeights.Bold, Foreground = fill != null ? Dark : Text },
         Background = fill ?? Brushes.Transparent, CornerRadius = new CornerRadius(4), Padding = new Thickness(8, fill != null ? 4d : 3, 8, fill != null ? 4d : 3),
         BorderBrush = fill != null ? null : new SolidColorBrush(Color.FromArgb(102, 238, 240, 242)), BorderThickness = new Thickness(fill == null ? 1 : 0),

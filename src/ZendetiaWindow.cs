@@ -93,7 +93,7 @@ namespace IxdeTor
         private string shownWindow;
         private EventHandler columnTick;
         private double barWidth;
-        private Level shown;
+        private Level shown = Level.None;
         private bool justInstalled;
         private bool justNewCareer;
         private Func<Task> primary;

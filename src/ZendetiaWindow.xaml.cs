@@ -270,7 +270,7 @@ namespace IxdeTor
                 var v = env != null ? Catalog.Installed(p, env, enabledNow) : null;
                 // Every input this key lists is checked before a cached card is reused, including
                 // its queue state and installed, target and locked versions.
-                string key = $"{open}|{setting}|{Catalog.Choices.Wanted(p)}|{queue.Exists(q => q.p.Id == p.Id)}|{v?.Version}|{p.Target?.Version}|{OwnFile(p)}|{p.Locked?.Version}|{p.Versions.Count}|{T.S("nl", "en")}";
+                string key = $"{open}|{setting}|{Catalog.Choices.Wanted(p)}|{queue.Exists(q => q.Part.Id == p.Id)}|{v?.Version}|{p.Target?.Version}|{OwnFile(p)}|{p.Locked?.Version}|{p.Versions.Count}|{T.S("nl", "en")}";
                 // A card that was just opened is always rebuilt so Grow below works on a fresh
                 // view.
                 var card = cards.TryGetValue(p.Id, out var c2) && c2.key == key && !(drilled && open) && c2.card.Parent == null
