@@ -6,6 +6,7 @@ namespace ZendetiaLauncher.Tests;
 // The remote verbs, run here as the launcher runs them without a window: on FIFA Mod Manager's
 // list in a game setup made in a temporary folder (BRINEMEX_LAUNCHER_DATA keeps the launcher's
 // settings there too).
+[Collection("launcher data")]
 public class RemoteVerbTests
 {
     [Fact]
