@@ -95,7 +95,7 @@ namespace IxdeTor
                     // Waiting at Loaded priority ensures layout has run, so the TranslatePoint
                     // below returns real positions.
                     await Dispatcher.InvokeAsync(delegate { }, System.Windows.Threading.DispatcherPriority.Loaded);
-                    var fp = GroupTiles.TranslatePoint(new Point(0, 0), Scroll.Content);
+                    var fp = GroupTiles.TranslatePoint(new Point(0, 0), (UIElement)Scroll.Content);
                     // Scrolls so the tiles sit 20 px below the top, with the layout offset scaled
                     // by pageScale; Y = 400 at scale 1.25 gives an offset of 480.
                     Scroll.ScrollToVerticalOffset(fp.Y * pageScale - 20);
@@ -138,7 +138,7 @@ namespace IxdeTor
                 {
                     string what = view.Substring(5);
                     await Dispatcher.InvokeAsync(delegate { }, System.Windows.Threading.DispatcherPriority.Loaded);
-                    var ap = GroupTiles.TranslatePoint(new Point(0, 0), Scroll.Content);
+                    var ap = GroupTiles.TranslatePoint(new Point(0, 0), (UIElement)Scroll.Content);
                     Scroll.ScrollToVerticalOffset(ap.Y * pageScale - 20);
                     await Task.Delay(1500);
                     if (what.StartsWith("group:")) group = what.Substring(6);
@@ -163,7 +163,7 @@ namespace IxdeTor
                     group = wp?.Group ?? group;
                     RenderGroups();
                     await Dispatcher.InvokeAsync(delegate { }, System.Windows.Threading.DispatcherPriority.Loaded);
-                    var gp = GroupTiles.TranslatePoint(new Point(0, 0), Scroll.Content);
+                    var gp = GroupTiles.TranslatePoint(new Point(0, 0), (UIElement)Scroll.Content);
                     Scroll.ScrollToVerticalOffset(gp.Y * pageScale - 20);
                     Button wb;
                     if (wp != null && partButtons.TryGetValue(wp.Id, out wb))
@@ -178,7 +178,7 @@ namespace IxdeTor
                     // Competition and stadium views scroll to the group panel instead of the
                     // tiles.
                     UIElement tt = view.StartsWith("comp:") || view.StartsWith("stad:") ? (UIElement)GroupPanel : GroupTiles;
-                    var tp = tt.TranslatePoint(new Point(0, 0), Scroll.Content);
+                    var tp = tt.TranslatePoint(new Point(0, 0), (UIElement)Scroll.Content);
                     Scroll.ScrollToVerticalOffset(tp.Y * pageScale - 20);
                 }
                 var modsOpen = Environment.GetEnvironmentVariable("BRINEMEX_SCREENSHOT_OPEN") ?? "";

@@ -20,6 +20,9 @@ namespace IxdeTor
     {
         private sealed partial class et
         {
+            public ZendetiaWindow buz;
+            public MenuItem auto;
+
             internal async void OnSendLogs()
             {
                 // async void is the form a WPF handler needs; the awaited call receives the

@@ -486,7 +486,7 @@ public partial class ZendetiaWindow
         // catalog gives no match.
         var g = catalog?.Groups.FirstOrDefault(x => string.Equals(x.Id, league, StringComparison.OrdinalIgnoreCase)
             || string.Equals(x.TitleNl, league, StringComparison.OrdinalIgnoreCase));
-        if (g != null) return (g.Title, GroupArt(g).Logo);
+        if (g != null) return (g.Title, GroupArt(g).Item2);
         // Unmatched leagues fall back to the raw name with no logo, except eredivisie, which gets
         // a fixed title and logo file.
         return string.Equals(league, "eredivisie", StringComparison.OrdinalIgnoreCase)

@@ -68,7 +68,7 @@ public partial class ZendetiaWindow {
         // The PC chip also appears when "pc" is the active filter with a count of zero, so the
         // selected filter still has a chip.
         if (onPc > 0 || stadFilter == "pc") Chip(T.S("Op je pc", "On your PC"), onPc, "pc");
-        bar.Children.Add(chips);
+        bar.Children.Add(stadTabs = chips); HighlightTabs();
         root.Children.Add(bar);
 
         // Standaard is dit aan. Zet je het uit, dan blijft de switch staan; nieuwe stadions moet je dan zelf zetten.
@@ -152,7 +152,7 @@ public partial class ZendetiaWindow {
             if (stadFilter != "all" && stadFilter != "pc" && stadFilter != league) continue;
             var withLeague = parts.Where(p => p.League == league).ToList();
             // The query is matched in lowercase against the name, the club and the league label.
-            var shown = withLeague.Where(p => p.Name.ToLowerInvariant().Contains(q) || p.Club.ToLowerInvariant().Contains(q) || p.LeagueLabel.ToLowerInvariant().Contains(q)).ToList();
+            var shown = withLeague.Where(p => p.NameAndClub.Name.ToLowerInvariant().Contains(q) || p.NameAndClub.Club.ToLowerInvariant().Contains(q) || LeagueOf(p.League).label.ToLowerInvariant().Contains(q)).ToList();
             if (shown.Count == 0) continue;
 
             var (label, logo) = LeagueOf(league);
@@ -180,7 +180,7 @@ public partial class ZendetiaWindow {
                     var c = new List<(Part, bool)>();
                     foreach (var p in these) Catalog.Choices.SetPart(p, true);
                     await Task.Delay(TabHoldMs());
-                    Draw();
+                    Render();
                     foreach (var p in these) if (StadiumState(p, enabled).Item1) Add(c, p);
                     QueueAll(c);
                 };

@@ -46,7 +46,7 @@ namespace IxdeTor
                 public AsyncVoidMethodBuilder hnr;
 
                 /// <summary>
-                /// Supplies the window (bzw), the clicked button (b), the part to add and the
+                /// Supplies the window, the clicked button (b), the part to add and the
                 /// cached delegate.
                 /// </summary>
                 public hk hns;
@@ -70,9 +70,9 @@ namespace IxdeTor
                             // While other work runs or items still wait, the part goes into the
                             // window's queue instead of starting a second install at the same
                             // time.
-                            if (hk.bzw.busy || hk.bzw.queue.Count > 0)
+                            if (hk.window.busy || hk.window.queue.Count > 0)
                             {
-                                hk.bzw.Enqueue(hk.b, hk.part);
+                                hk.window.Enqueue(hk.b, hk.part);
                             }
                             else
                             {
@@ -80,14 +80,14 @@ namespace IxdeTor
                                 // the install delegate runs with these choices already in place.
                                 Catalog.Choices.SetGroup(hk.part.Group, true);
                                 Catalog.Choices.SetPart(hk.part, true);
-                                ZendetiaWindow zendetiaWindow = hk.bzw;
+                                ZendetiaWindow zendetiaWindow = hk.window;
                                 Button b = hk.b;
                                 Func<Task> obj;
-                                // The delegate is made once and cached in bzx, so later clicks
+                                // The delegate is made once and cached in installTask, so later clicks
                                 // reuse the same Func.
-                                if ((obj = hk.bzx) == null)
+                                if ((obj = hk.installTask) == null)
                                 {
-                                    obj = hk.bzx = hk.caa;
+                                    obj = hk.installTask = hk.Install;
                                 }
                                 TaskAwaiter awaiter = zendetiaWindow.Work(b, obj, ZendetiaWindow.Downloading).GetAwaiter();
                                 // If Work is still running, the state becomes 0, the awaiter is

@@ -199,7 +199,7 @@ namespace IxdeTor {
 		FrameworkElement SpeedRow(bool le) {
 			// le or a disabled speedhack turns the row off. That only dims it to 40%; the buttons
 			// still depend on running alone.
-			var on = !le && BrinemexOptions.Speedhack; float speed = BrinemexOptions.Speed;
+			var on = !le && BrinemexOptions.Speedhack; double speed = BrinemexOptions.Speed;
 			var val = new TextBlock { Text = BrinemexOptions.SpeedText(speed), FontSize = 16, FontWeight = FontWeights.SemiBold,
 				Width = 70, TextAlignment = TextAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
 			var row = SettingRow(T.S("Snelheid", "Speed"), null, Buttons(Step("−", -1), val, Step("+", 1)));
@@ -208,20 +208,17 @@ namespace IxdeTor {
 
 			Button Step(string text, int dir) {
 				var b = new Button { Content = text, Style = (Style)FindResource("Ghost"), Height = 36,
-					Width = BrinemexOptions.Step(BrinemexOptions.Speed, dir) != BrinemexOptions.Speed ? 38 : 56, IsEnabled = running };
+					Width = BrinemexOptions.StepSpeed(BrinemexOptions.Speed, dir) != BrinemexOptions.Speed ? 38 : 56, IsEnabled = running };
 				b.ToolTip = b.IsEnabled ? null : T.S("Wordt toegepast als je FC 27 start", "Applied when you start FC 27");
 				ToolTipService.SetShowOnDisabled(b, true);
 				b.Click += async (s, e) => {
 					// At either end of the range Step returns the same speed, and the click does
 					// nothing.
-					float next = BrinemexOptions.Step(BrinemexOptions.Speed, dir); if (next == BrinemexOptions.Speed) return;
+					double next = BrinemexOptions.StepSpeed(BrinemexOptions.Speed, dir); if (next == BrinemexOptions.Speed) return;
 					var button = (Button)s; button.IsEnabled = false;
 					try {
-						// The speed is applied to the running process first and stored after that.
-						// If SetSpeed throws, the stored setting stays as it was and the catch
-						// reports the error.
-						Speedhack.SetSpeed(ProcessPid(), next);
-						await Speedhack.WriteSetting(on, next);
+						// The running game takes the stored speed, as with the F9 menu's speed.
+						BrinemexOptions.Speed = next;
 						await RefreshAll();
 					} catch (Exception ex) { LogFile.Write(T.S("Snelheid wijzigen niet gelukt: ", "Changing speed failed: ") + ex); Report(Level.Error, T.S("Snelheid wijzigen niet gelukt: ", "Changing speed failed: ") + ex.Message, false); Render(); }
 				};

@@ -213,7 +213,7 @@ public partial class ZendetiaWindow : Window
 
     // Entrance: fade (plus a little lift), once, the first time an element is drawn. Cached as a
     // bitmap so the fade is one opacity change per frame. Off when the system animations are off.
-    static void FadeIn(UIElement el, double x, double y, double delay, double seconds, bool cache = true) {
+    static void FadeIn(UIElement el, double x = 0, double y = 18, double delay = 0, double seconds = 0.7, bool cache = true) {
         if (!Motion) return;
         var t = new TranslateTransform(x, y);
         el.RenderTransform = t;

@@ -282,4 +282,58 @@ public partial class ZendetiaWindow
         Setup.MoveCustomMod(env, ownMods[at].name, down ? 1 : -1);
         Render();
     }
+
+    /// <summary>The account menu under the account button; a creator also gets View as.</summary>
+    void AccountMenu()
+    {
+        var on = new et { buz = this };
+        var s = new MenuScope { window = this, menu = new ContextMenu { PlacementTarget = AccountBtn } };
+        if (catalog?.Account?.Access == "creator") s.menu.Items.Add(ViewAsMenu());
+        s.auto = on.auto = new MenuItem { Header = T.S("Mods automatisch bijwerken", "Update mods automatically"), IsCheckable = true, IsChecked = BrinemexOptions.AutoUpdate };
+        on.auto.Click += on.OnAutoUpdateClick;
+        s.menu.Items.Add(on.auto);
+        s.AddItem(T.S("Vernieuwen", "Refresh"), on.OnRefresh);
+        s.AddItem(T.S("Savegames openen", "Open save games"), on.OnOpenSaves);
+        s.AddItem(T.S("Logs versturen", "Send logs"), on.OnSendLogs);
+        s.AddItem(T.S("Instellingen", "Settings"), s.OpenSettings);
+        s.AddItem(T.S("Uitloggen", "Log out"), on.OnLogout);
+        s.menu.IsOpen = true;
+    }
+
+    /// <summary>On a wide window the pages grow with it: pageScale is the width over 1280, at least 1.</summary>
+    void FitWide(double width)
+    {
+        pageScale = Math.Max(1, width / 1280);
+        foreach (var page in new[] { (FrameworkElement)Scroll.Content, ModsPage, SettingsPage })
+            page.LayoutTransform = pageScale == 1 ? Transform.Identity : new ScaleTransform(pageScale, pageScale);
+    }
+
+    /// <summary>Picks mods or packages on the PC and adds them, as a drop on the window does.</summary>
+    async Task PickOwnMods()
+    {
+        var pick = new Microsoft.Win32.OpenFileDialog
+        {
+            Multiselect = true, Title = T.S("Mods kiezen", "Pick mods"),
+            Filter = T.S("Mods en pakketten", "Mods and packages") + "|*.fifamod;*.zip;*.rar;*.7z|" + T.S("Alle bestanden", "All files") + "|*.*",
+        };
+        if (pick.ShowDialog(this) != true) return;
+        var mods = pick.FileNames.Where(p => p.EndsWith(".fifamod", StringComparison.OrdinalIgnoreCase)).ToArray();
+        var packages = pick.FileNames.Except(mods).Where(IsPackagePath).ToArray();
+        if (mods.Length != 0) await Busy(() => AddOwnMods(mods));
+        if (packages.Length != 0) await Busy(() => AddPackages(packages));
+    }
+
+    /// <summary>Every update of the catalog, in a window of its own.</summary>
+    void ShowAllUpdates()
+    {
+        if (catalog == null) return;
+        var list = new StackPanel { Margin = new Thickness(24) };
+        foreach (var u in catalog.Updates()) list.Children.Add(UpdateRow(u));
+        new Window
+        {
+            Owner = this, Title = T.S("Alle updates", "All updates"), Width = 760, Height = 720, Background = Background,
+            Foreground = Foreground, FontFamily = FontFamily, Resources = Resources, WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Content = new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
+        }.ShowDialog();
+    }
 }

@@ -231,7 +231,7 @@ namespace IxdeTor
                 landKey = lkey; landView = view;
                 Grid.SetColumnSpan(view, 4);
                 PartGrid.Children.Add(view);
-                if (switched || arriving) FadeIn(view, 0, 12, 0.08, 0.4, pop: true);
+                if (switched || arriving) FadeIn(view, 0, 12, 0.08, 0.4, true);
                 // shownGroup and shownOpen are recorded on every return path, as the next render
                 // compares against them.
                 shownGroup = group; shownOpen = openPart?.Id;
@@ -249,7 +249,7 @@ namespace IxdeTor
                     } } };
                 Grid.SetColumnSpan(soonCard, 4);
                 PartGrid.Children.Add(soonCard);
-                if (switched) FadeIn(soonCard, 0, 12, 0.1, 0.4, pop: true);
+                if (switched) FadeIn(soonCard, 0, 12, 0.1, 0.4, true);
                 shownGroup = group; shownOpen = openPart?.Id;
                 return;
             }
@@ -282,7 +282,7 @@ namespace IxdeTor
                 PartGrid.Children.Add(card);
                 // The delay grows with each card added, 0.08 plus 0.05 per child, so the third
                 // card starts at 0.23 seconds and the cards appear one after another.
-                if (switched || arriving) FadeIn(card, 0, 12, 0.08 + PartGrid.Children.Count * 0.05, 0.4, pop: true);
+                if (switched || arriving) FadeIn(card, 0, 12, 0.08 + PartGrid.Children.Count * 0.05, 0.4, true);
                 else if (drilled && open) Grow(card);
                 c += span;
             }
