@@ -1,3 +1,5 @@
+using System.Net;
+using System.Security.Cryptography;
 using IxdeTor;
 using Xunit;
 
@@ -32,5 +34,55 @@ public class InstallTests
         Assert.True(ok);
         Assert.Contains("BRINEMEX27-data-1.6.fifamod", on);
         Assert.DoesNotContain("BRINEMEX27-assets-1.5.fifamod", on);
+    }
+
+    // The parts a catalog offers, downloaded from the service and put in the list: the service is
+    // a listener on this machine, which BRINEMEX_BACKEND points the launcher at.
+    [Fact]
+    public void CatalogPartsDownloadFromTheServiceIntoTheList()
+    {
+        var work = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("BRINEMEX_LAUNCHER_DATA", Path.Combine(work, "data"));
+        var name = "BRINEMEX27-data-1.6.fifamod";
+        AllOffTest.FakeMod(Path.Combine(work, name), Env.Game);
+        var bytes = File.ReadAllBytes(Path.Combine(work, name));
+        var sha = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
+        var catalog = "{\"groups\":[{\"id\":\"g\",\"parts\":[\"p\"]}],\"parts\":[{\"id\":\"p\",\"versions\":[{\"version\":\"1.6\",\"can_have\":true,"
+                    + "\"file\":{\"name\":\"" + name + "\",\"sha256\":\"" + sha + "\",\"size\":" + bytes.Length + "}}]}]}";
+        var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        port.Start();
+        var url = "http://localhost:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
+        port.Stop();
+        using var service = new HttpListener();
+        service.Prefixes.Add(url);
+        service.Start();
+        _ = Task.Run(async () =>
+        {
+            while (service.IsListening)
+            {
+                var c = await service.GetContextAsync();
+                var body = c.Request.Url!.AbsolutePath.StartsWith("/v2/catalog") ? System.Text.Encoding.UTF8.GetBytes(catalog)
+                         : c.Request.Url.AbsolutePath == "/v2/file/" + name ? bytes : null;
+                c.Response.StatusCode = body == null ? 404 : 200;
+                if (body != null) c.Response.OutputStream.Write(body);
+                c.Response.Close();
+            }
+        });
+        Environment.SetEnvironmentVariable("BRINEMEX_BACKEND", url);
+        var mgr = Path.Combine(work, "FMM");
+        Directory.CreateDirectory(Path.Combine(work, "Game"));
+        File.WriteAllBytes(Path.Combine(work, "Game", "FC27.exe"), []);
+        AllOffTest.WriteFmmConfig(mgr, []);
+        var launcher = new Launcher { IgnoreRunning = true };
+        launcher.Settings.FmmDir = mgr;
+        launcher.Settings.GameExe = Path.Combine(work, "Game", "FC27.exe");
+
+        var cat = Catalog.Current = Catalog.Load(launcher.Backend, CancellationToken.None).GetAwaiter().GetResult();
+        Assert.Single(cat.Changes(launcher.Env()));
+        Assert.True(launcher.Install(cat.AsRelease(), null, null, CancellationToken.None).GetAwaiter().GetResult());
+
+        Assert.Contains(name, Setup.Enabled(launcher.Env()));
+        Assert.Empty(cat.Changes(launcher.Env()));
+        Environment.SetEnvironmentVariable("BRINEMEX_BACKEND", null);
     }
 }
