@@ -113,9 +113,11 @@ namespace IxdeTor
                 }
                 var env = Env(release);
                 var on = Setup.Enabled(env);
+                // Everything in the list, on or off: what goes leaves the list and the Mods folder.
+                var listed = Setup.GetConfiguredMods(env).Select(m => m.name).ToHashSet(StringComparer.OrdinalIgnoreCase);
                 // Own test builds that stand in for a part keep it out (Catalog.OverridesOn).
                 var standIns = Catalog.Current?.OverridesOn(env) ?? new Dictionary<string, string>();
-                foreach (var f in release.Files.Where(f => !f.Wanted && hold?.Contains(f.Kind) != true && on.Contains(f.Name)))
+                foreach (var f in release.Files.Where(f => !f.Wanted && hold?.Contains(f.Kind) != true && listed.Contains(f.Name)))
                     Setup.RemoveSingleMod(env, f.Name);
                 var add = new List<string>();
                 foreach (var f in wanted)
@@ -124,9 +126,13 @@ namespace IxdeTor
                     stand ??= on.FirstOrDefault(s => s != f.Name && Setup.BrinemexKindOf(s) == null && Setup.KindPrefixOf(s) == f.Kind);
                     if (stand != null)
                     {
+                        if (listed.Contains(f.Name)) Setup.RemoveSingleMod(env, f.Name);
                         report(Level.Info, T.S(stand + " blijft: de eigen testversie staat voor " + f.Name, stand + " stays: the own test build stands in for " + f.Name));
                         continue;
                     }
+                    // An older release of the same kind makes way, so the part is not in the game twice.
+                    foreach (var old in listed.Where(s => !s.Equals(f.Name, StringComparison.OrdinalIgnoreCase) && Setup.BrinemexKindOf(s) == f.Kind))
+                        Setup.RemoveSingleMod(env, old);
                     if (!on.Contains(f.Name) || !File.Exists(Path.Combine(env.FmmModsDir, f.Name)))
                         add.Add(Path.Combine(staged, f.Name));
                 }

@@ -408,7 +408,8 @@ namespace IxdeTor
                 if (entry == null) mods.Add(entry = new JObject());
                 entry["ModFilePath"] = name;
                 entry["IsEnabled"] = true;
-                entry["Custom"] = true;
+                // A release file is ZENDETIA's own, not the player's (CustomOf reads the same rule).
+                entry["Custom"] = BrinemexKindOf(name) == null;
                 var kind = KindPrefixOf(name);
                 if (kind != null)
                     foreach (var release in Entries(mods).Where(o => o != entry && On(o) && BrinemexKindOf(NameOf(o)) == kind).ToList())

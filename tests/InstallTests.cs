@@ -36,6 +36,29 @@ public class InstallTests
         Assert.DoesNotContain("BRINEMEX27-assets-1.5.fifamod", on);
     }
 
+    [Fact]
+    public void AnUpdateTakesTheOlderReleaseOfItsKindOut()
+    {
+        var work = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("BRINEMEX_LAUNCHER_DATA", Path.Combine(work, "data"));
+        var mgr = Path.Combine(work, "FMM");
+        Directory.CreateDirectory(Path.Combine(work, "Game"));
+        File.WriteAllBytes(Path.Combine(work, "Game", "FC27.exe"), []);
+        AllOffTest.FakeMod(Path.Combine(mgr, "Mods", Env.Game, "BRINEMEX27-data-1.5.fifamod"), Env.Game);
+        AllOffTest.WriteFmmConfig(mgr, ["BRINEMEX27-data-1.5.fifamod"]);
+        var release = new Release { PostId = "p2", Version = "1" };
+        release.Files.Add(new ReleaseFile { Name = "BRINEMEX27-data-1.6.fifamod", WantedBy = () => true });
+        AllOffTest.FakeMod(Path.Combine(Launcher.Staged(release), Env.ModsFolder, "BRINEMEX27-data-1.6.fifamod"), Env.Game);
+        var launcher = new Launcher { IgnoreRunning = true };
+        launcher.Settings.FmmDir = mgr;
+        launcher.Settings.GameExe = Path.Combine(work, "Game", "FC27.exe");
+
+        Assert.True(launcher.Install(release, null, null, CancellationToken.None).GetAwaiter().GetResult());
+
+        Assert.Equal(["BRINEMEX27-data-1.6.fifamod"], Setup.GetConfiguredMods(launcher.Env()).Select(m => m.name));
+        Assert.False(File.Exists(Path.Combine(mgr, "Mods", Env.Game, "BRINEMEX27-data-1.5.fifamod")));
+    }
+
     // The parts a catalog offers, downloaded from the service and put in the list: the service is
     // a listener on this machine, which BRINEMEX_BACKEND points the launcher at.
     [Fact]
