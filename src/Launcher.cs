@@ -117,19 +117,25 @@ namespace IxdeTor
                 var listed = Setup.GetConfiguredMods(env).Select(m => m.name).ToHashSet(StringComparer.OrdinalIgnoreCase);
                 // Own test builds that stand in for a part keep it out (Catalog.OverridesOn).
                 var standIns = Catalog.Current?.OverridesOn(env) ?? new Dictionary<string, string>();
+                var onTop = Catalog.Current?.OnTop(env) ?? new Dictionary<string, string>();
                 foreach (var f in release.Files.Where(f => !f.Wanted && hold?.Contains(f.Kind) != true && listed.Contains(f.Name)))
                     Setup.RemoveSingleMod(env, f.Name);
                 var add = new List<string>();
                 foreach (var f in wanted)
                 {
                     var stand = standIns.Values.FirstOrDefault(s => Setup.KindPrefixOf(s) == f.Kind && on.Contains(s));
-                    stand ??= on.FirstOrDefault(s => s != f.Name && Setup.BrinemexKindOf(s) == null && Setup.KindPrefixOf(s) == f.Kind);
+                    // Without a catalogue a test build of the part's kind that is on stands in; with one, a
+                    // test build beside its release that is on too is a mod on top, and the release updates.
+                    if (Catalog.Current == null)
+                        stand ??= on.FirstOrDefault(s => s != f.Name && Setup.BrinemexKindOf(s) == null && Setup.KindPrefixOf(s) == f.Kind);
                     if (stand != null)
                     {
                         if (listed.Contains(f.Name)) Setup.RemoveSingleMod(env, f.Name);
                         report(Level.Info, T.S(stand + " blijft: de eigen testversie staat voor " + f.Name, stand + " stays: the own test build stands in for " + f.Name));
                         continue;
                     }
+                    if (onTop.TryGetValue(f.Kind, out var top))
+                        report(Level.Info, T.S(top + " blijft: de eigen testversie staat bovenop " + f.Name, top + " stays: the own test build stays on top of " + f.Name));
                     // An older release of the same kind makes way, so the part is not in the game twice.
                     foreach (var old in listed.Where(s => !s.Equals(f.Name, StringComparison.OrdinalIgnoreCase) && Setup.BrinemexKindOf(s) == f.Kind))
                         Setup.RemoveSingleMod(env, old);

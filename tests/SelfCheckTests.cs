@@ -4,7 +4,7 @@ using Xunit;
 namespace ZendetiaLauncher.Tests;
 
 // The program's own self-checks that run on plain .NET, each in a new work folder, as the
-// --test-lands and --test-stray-patch-toc modes run them.
+// --test-lands, --test-stray-patch-toc and --test-own-part-file modes run them.
 [Collection("launcher data")]
 public class SelfCheckTests
 {
@@ -20,4 +20,7 @@ public class SelfCheckTests
 
     [Fact]
     public void StrayPatchTocPass() => Assert.Equal(0, StrayPatchTocTest.Run(Work()));
+
+    [Fact]
+    public void OwnPartFilePass() => Assert.Equal(0, OwnPartFileTest.Run(Work()));
 }
