@@ -4,7 +4,8 @@ using Xunit;
 namespace ZendetiaLauncher.Tests;
 
 // The program's own self-checks that run on plain .NET, each in a new work folder, as the
-// --test-lands, --test-stray-patch-toc and --test-own-part-file modes run them.
+// --test-lands, --test-stray-patch-toc, --test-own-part-file and --test-runtime-wait modes run
+// them.
 [Collection("launcher data")]
 public class SelfCheckTests
 {
@@ -23,4 +24,13 @@ public class SelfCheckTests
 
     [Fact]
     public void OwnPartFilePass() => Assert.Equal(0, OwnPartFileTest.Run(Work()));
+
+    // Its checks read the launcher's Dutch texts.
+    [Fact]
+    public void RuntimeWaitPass()
+    {
+        var work = Work();
+        BrinemexOptions.Language = "nl";
+        Assert.Equal(0, RuntimeWaitTest.Run(work));
+    }
 }
