@@ -12,21 +12,13 @@ public class InstallTests
     [Fact]
     public void InstallPutsTheWantedFilesInTheListAndKeepsTheHeldKinds()
     {
-        var work = Directory.CreateTempSubdirectory().FullName;
-        Environment.SetEnvironmentVariable("BRINEMEX_LAUNCHER_DATA", Path.Combine(work, "data"));
-        var mgr = Path.Combine(work, "FMM");
-        Directory.CreateDirectory(Path.Combine(work, "Game"));
-        File.WriteAllBytes(Path.Combine(work, "Game", "FC27.exe"), []);
-        AllOffTest.WriteFmmConfig(mgr, []);
+        var (_, launcher) = GameFolder.Make();
         var release = new Release { PostId = "p1", Version = "1" };
         foreach (var name in new[] { "BRINEMEX27-data-1.6.fifamod", "BRINEMEX27-assets-1.5.fifamod" })
         {
             release.Files.Add(new ReleaseFile { Name = name, WantedBy = () => true });
             AllOffTest.FakeMod(Path.Combine(Launcher.Staged(release), Env.ModsFolder, name), Env.Game);
         }
-        var launcher = new Launcher { IgnoreRunning = true };
-        launcher.Settings.FmmDir = mgr;
-        launcher.Settings.GameExe = Path.Combine(work, "Game", "FC27.exe");
 
         var ok = launcher.Install(release, null, null, CancellationToken.None, [release.Files[1].Kind]).GetAwaiter().GetResult();
 
@@ -39,24 +31,15 @@ public class InstallTests
     [Fact]
     public void AnUpdateTakesTheOlderReleaseOfItsKindOut()
     {
-        var work = Directory.CreateTempSubdirectory().FullName;
-        Environment.SetEnvironmentVariable("BRINEMEX_LAUNCHER_DATA", Path.Combine(work, "data"));
-        var mgr = Path.Combine(work, "FMM");
-        Directory.CreateDirectory(Path.Combine(work, "Game"));
-        File.WriteAllBytes(Path.Combine(work, "Game", "FC27.exe"), []);
-        AllOffTest.FakeMod(Path.Combine(mgr, "Mods", Env.Game, "BRINEMEX27-data-1.5.fifamod"), Env.Game);
-        AllOffTest.WriteFmmConfig(mgr, ["BRINEMEX27-data-1.5.fifamod"]);
+        var (work, launcher) = GameFolder.Make("BRINEMEX27-data-1.5.fifamod");
         var release = new Release { PostId = "p2", Version = "1" };
         release.Files.Add(new ReleaseFile { Name = "BRINEMEX27-data-1.6.fifamod", WantedBy = () => true });
         AllOffTest.FakeMod(Path.Combine(Launcher.Staged(release), Env.ModsFolder, "BRINEMEX27-data-1.6.fifamod"), Env.Game);
-        var launcher = new Launcher { IgnoreRunning = true };
-        launcher.Settings.FmmDir = mgr;
-        launcher.Settings.GameExe = Path.Combine(work, "Game", "FC27.exe");
 
         Assert.True(launcher.Install(release, null, null, CancellationToken.None).GetAwaiter().GetResult());
 
         Assert.Equal(["BRINEMEX27-data-1.6.fifamod"], Setup.GetConfiguredMods(launcher.Env()).Select(m => m.name));
-        Assert.False(File.Exists(Path.Combine(mgr, "Mods", Env.Game, "BRINEMEX27-data-1.5.fifamod")));
+        Assert.False(File.Exists(Path.Combine(work, "FMM", "Mods", Env.Game, "BRINEMEX27-data-1.5.fifamod")));
     }
 
     // The parts a catalog offers, downloaded from the service and put in the list: the service is
@@ -64,8 +47,7 @@ public class InstallTests
     [Fact]
     public void CatalogPartsDownloadFromTheServiceIntoTheList()
     {
-        var work = Directory.CreateTempSubdirectory().FullName;
-        Environment.SetEnvironmentVariable("BRINEMEX_LAUNCHER_DATA", Path.Combine(work, "data"));
+        var (work, launcher) = GameFolder.Make();
         var name = "BRINEMEX27-data-1.6.fifamod";
         AllOffTest.FakeMod(Path.Combine(work, name), Env.Game);
         var bytes = File.ReadAllBytes(Path.Combine(work, name));
@@ -92,13 +74,7 @@ public class InstallTests
             }
         });
         Environment.SetEnvironmentVariable("BRINEMEX_BACKEND", url);
-        var mgr = Path.Combine(work, "FMM");
-        Directory.CreateDirectory(Path.Combine(work, "Game"));
-        File.WriteAllBytes(Path.Combine(work, "Game", "FC27.exe"), []);
-        AllOffTest.WriteFmmConfig(mgr, []);
-        var launcher = new Launcher { IgnoreRunning = true };
-        launcher.Settings.FmmDir = mgr;
-        launcher.Settings.GameExe = Path.Combine(work, "Game", "FC27.exe");
+        launcher = new Launcher { IgnoreRunning = true, Settings = { FmmDir = launcher.Settings.FmmDir, GameExe = launcher.Settings.GameExe } };
 
         var cat = Catalog.Current = Catalog.Load(launcher.Backend, CancellationToken.None).GetAwaiter().GetResult();
         Assert.Single(cat.Changes(launcher.Env()));

@@ -1,0 +1,22 @@
+using IxdeTor;
+
+namespace ZendetiaLauncher.Tests;
+
+// A game and FIFA Mod Manager's list in a new temporary folder, these mods listed and on, and a
+// launcher set to them; BRINEMEX_LAUNCHER_DATA keeps the launcher's own data there too.
+static class GameFolder
+{
+    public static (string Work, Launcher Launcher) Make(params string[] listed)
+    {
+        var work = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("BRINEMEX_LAUNCHER_DATA", Path.Combine(work, "data"));
+        Directory.CreateDirectory(Path.Combine(work, "Game"));
+        File.WriteAllBytes(Path.Combine(work, "Game", "FC27.exe"), []);
+        foreach (var name in listed) AllOffTest.FakeMod(Path.Combine(work, "FMM", "Mods", Env.Game, name), Env.Game);
+        AllOffTest.WriteFmmConfig(Path.Combine(work, "FMM"), listed);
+        var launcher = new Launcher { IgnoreRunning = true };
+        launcher.Settings.FmmDir = Path.Combine(work, "FMM");
+        launcher.Settings.GameExe = Path.Combine(work, "Game", "FC27.exe");
+        return (work, launcher);
+    }
+}
