@@ -35,12 +35,15 @@ namespace IxdeTor
             return string.Equals(Path.GetFileName(path ?? ""), FileName, StringComparison.OrdinalIgnoreCase);
         }
 
-        /// <summary>The list with the built-in menu mod behind it, for FC 27 and a launcher that holds the mod; else the list as it is.</summary>
+        /// <summary>
+        /// The list with the built-in menu mod behind it, for FC 27, a launcher that holds the mod and
+        /// the setting on (BrinemexOptions.NoConnect); else the list as it is.
+        /// </summary>
         public static IReadOnlyList<string> With(string gameDir, IReadOnlyList<string> paths)
         {
             try
             {
-                if (paths == null || paths.Any(IsBuiltIn)) return paths;
+                if (paths == null || paths.Any(IsBuiltIn) || !BrinemexOptions.NoConnect) return paths;
                 if (string.IsNullOrEmpty(gameDir) || !File.Exists(Path.Combine(gameDir, "FC27.exe"))) return paths;
                 if (PatchCarrier.Ensure(Resource, BuiltInPath) == null) return paths;
                 return paths.Concat(new[] { BuiltInPath }).ToList();
