@@ -22,6 +22,12 @@ public class RemoteVerbTests
         Remote.Execute(env, "remove", ["A.fifamod"], null, "test");
         Assert.DoesNotContain(Setup.GetConfiguredMods(env), m => m.name == "A.fifamod");
 
+        var option = LeagueMods.Options[0];
+        Remote.Execute(env, "option", [option.Prefix, option.Name, "off"], null, "test");
+        Assert.False(BrinemexOptions.LeagueOption(option.Prefix, option.Name));
+        Remote.Execute(env, "option", [option.Prefix, option.Name, "on"], null, "test");
+        Assert.True(BrinemexOptions.LeagueOption(option.Prefix, option.Name));
+
         var unknown = Json.Write(Remote.Execute(env, "enable", ["C.fifamod"], null, "test"));
         Assert.Contains("\"error\"", unknown);
     }
