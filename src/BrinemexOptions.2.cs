@@ -65,10 +65,14 @@ namespace IxdeTor
             i++;
         }
 
-        static object Value(string s, ref int i)
+        /// <summary>Deeper than any real file; a text that nests further does not read (SecurityTest).</summary>
+        const int MaxDepth = 512;
+
+        static object Value(string s, ref int i, int depth = 0)
         {
             Ws(s, ref i);
             if (i >= s.Length) throw new FormatException("JSON: unexpected end");
+            if (depth > MaxDepth) throw new FormatException("JSON: nested deeper than " + MaxDepth + " at " + i);
             char c = s[i];
             if (c == '{')
             {
@@ -83,7 +87,7 @@ namespace IxdeTor
                     Expect(s, ref i, ':');
                     // This adds rather than going through the indexer, so repeated keys stay as
                     // separate entries.
-                    o.Items.Add(new KeyValuePair<string, object>(key, Value(s, ref i)));
+                    o.Items.Add(new KeyValuePair<string, object>(key, Value(s, ref i, depth + 1)));
                     Ws(s, ref i);
                     // When a comma is followed by '}', Str fails, so trailing commas are rejected.
                     if (i < s.Length && s[i] == ',') { i++; continue; }
@@ -100,7 +104,7 @@ namespace IxdeTor
                 if (i < s.Length && s[i] == ']') { i++; return list; }
                 while (true)
                 {
-                    list.Add(Value(s, ref i));
+                    list.Add(Value(s, ref i, depth + 1));
                     Ws(s, ref i);
                     if (i < s.Length && s[i] == ',') { i++; continue; }
                     break;
@@ -132,6 +136,7 @@ namespace IxdeTor
                 if (c == '"') break;
                 if (c == '\\')
                 {
+                    if (i >= s.Length) throw new FormatException("JSON: unterminated string");
                     char e = s[i++];
                     switch (e)
                     {
@@ -144,6 +149,7 @@ namespace IxdeTor
                         case 'b': sb.Append('\b'); break;
                         case 'f': sb.Append('\f'); break;
                         case 'u':
+                            if (i + 4 > s.Length) throw new FormatException("JSON: unterminated string");
                             sb.Append((char)int.Parse(s.Substring(i, 4),
                                 NumberStyles.HexNumber, CultureInfo.InvariantCulture));
                             i += 4;
