@@ -235,13 +235,11 @@ namespace IxdeTor {
             // Returns null when no superbundle holds the name.
             return null;
         }
-        public static void BuildModDataForTest(string gameDir, IReadOnlyList<string> fifamodPaths, string modDataDir, string ebxDir, Action<string> log) {
-            // These overrides come from environment variables and are set on static members, so
-            // they also apply to any later build in the same process.
-            LuaScripts.DataDirOverride = Environment.GetEnvironmentVariable("BRINEMEX_LUA_DATA_DIR");
-            LuaScripts.WriteData = !string.IsNullOrEmpty(LuaScripts.DataDirOverride);
-            string banks = Environment.GetEnvironmentVariable("BRINEMEX_DB_BUNDLE_DIR");
-            if (!string.IsNullOrEmpty(banks)) DbBundle.OutDir = banks;
+        /// <summary>
+        /// Builds the mods into modDataDir, once more on a new index when the game's is stale, and
+        /// gives the game's profile, the index and the mods as read.
+        /// </summary>
+        static (FrostbiteGameProfile Profile, ModdingCache Cache, List<FifamodFile> Mods) BuildInto(string gameDir, IReadOnlyList<string> fifamodPaths, string modDataDir, Action<string> log) {
             var profile = DetectGameProfile(gameDir, fifamodPaths);
             OodleCompression.EnsureInitialized(gameDir);
             var fs = new FrostbiteFileSystem(gameDir, profile);
@@ -263,6 +261,16 @@ namespace IxdeTor {
                 }
                 ExecuteModBuild(fs, cache, mods, sources, modDataDir, BuildModsManifestJson(fs, mods), log);
             });
+            return (profile, cache, mods);
+        }
+        public static void BuildModDataForTest(string gameDir, IReadOnlyList<string> fifamodPaths, string modDataDir, string ebxDir, Action<string> log) {
+            // These overrides come from environment variables and are set on static members, so
+            // they also apply to any later build in the same process.
+            LuaScripts.DataDirOverride = Environment.GetEnvironmentVariable("BRINEMEX_LUA_DATA_DIR");
+            LuaScripts.WriteData = !string.IsNullOrEmpty(LuaScripts.DataDirOverride);
+            string banks = Environment.GetEnvironmentVariable("BRINEMEX_DB_BUNDLE_DIR");
+            if (!string.IsNullOrEmpty(banks)) DbBundle.OutDir = banks;
+            var (profile, cache, mods) = BuildInto(gameDir, fifamodPaths, modDataDir, log);
 
             // het spel NA de mod: de EBX van de stadions en van de haken.
             var modFs = new FrostbiteFileSystem(modDataDir, profile);

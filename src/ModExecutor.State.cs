@@ -176,28 +176,8 @@ namespace IxdeTor
         /// Builds the mods, with the built-in ones, into the game's mod data folder (ModSwap.Dir),
         /// which ModSwap.In puts into the game when it starts.
         /// </summary>
-        public static void BuildModData(string gameDir, IReadOnlyList<string> modPaths, Action<string> log)
-        {
-            var paths = WithBuiltIns(gameDir, modPaths);
-            var profile = DetectGameProfile(gameDir, paths);
-            OodleCompression.EnsureInitialized(gameDir);
-            var fs = new FrostbiteFileSystem(gameDir, profile);
-            string cachePath = Path.Combine(Backend.AppData, "cache", profile.GameCode.ToLowerInvariant() + ".cache");
-            AgainOnStaleIndex(gameDir, paths, log, () =>
-            {
-                var cache = ModdingCache.LoadOrCreate(fs, cachePath, log);
-                var mods = new List<FifamodFile>();
-                var sources = new List<string>();
-                foreach (var path in paths)
-                {
-                    var mod = FifamodFile.Read(path, (ushort)sources.Count);
-                    mods.Add(mod);
-                    sources.Add(path);
-                    sources.AddRange(mod.PartFiles);
-                }
-                ExecuteModBuild(fs, cache, mods, sources, ModSwap.Dir(gameDir), BuildModsManifestJson(fs, mods), log);
-            });
-        }
+        public static void BuildModData(string gameDir, IReadOnlyList<string> modPaths, Action<string> log) =>
+            BuildInto(gameDir, WithBuiltIns(gameDir, modPaths), ModSwap.Dir(gameDir), log);
 
         /// <summary>
         /// Asks Windows, through its permission prompt, to let the users of this machine change the
