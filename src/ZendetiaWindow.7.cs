@@ -127,12 +127,7 @@ public partial class ZendetiaWindow : Window
         {
             if (busy) return;
             if (e.Data.GetData(DataFormats.FileDrop) is not string[] files) return;
-            var mods = files.Where(p => p.EndsWith(".fifamod", StringComparison.OrdinalIgnoreCase)).ToArray();
-            var packages = files.Where(p => !p.EndsWith(".fifamod", StringComparison.OrdinalIgnoreCase) && IsPackagePath(p)).ToArray();
-            if (mods.Length == 0 && packages.Length == 0) return;
-            ShowMods(true);
-            if (mods.Length != 0) await Busy(() => AddOwnMods(mods));
-            if (packages.Length != 0) await Busy(() => AddPackages(packages));
+            await AddFiles(files);
         };
 
         // Skipped while busy. Render runs only when the running state flips, not on every

@@ -90,11 +90,7 @@ public partial class ZendetiaWindow
     }
 
     /// <summary>Queues the part's install and starts the queue when no job runs.</summary>
-    void QueueSet(Part part)
-    {
-        Enqueue(partButtons.GetValueOrDefault(part.Id), part);
-        if (!busy) RunQueueSoon();
-    }
+    void QueueSet(Part part) => QueueAll([(part, false)]);
 
     /// <summary>Queues the part; done runs once it stands in the queue.</summary>
     void EnqueueAndRun(Part p, Action done)
@@ -316,9 +312,19 @@ public partial class ZendetiaWindow
             Multiselect = true, Title = T.S("Mods kiezen", "Pick mods"),
             Filter = T.S("Mods en pakketten", "Mods and packages") + "|*.fifamod;*.zip;*.rar;*.7z|" + T.S("Alle bestanden", "All files") + "|*.*",
         };
-        if (pick.ShowDialog(this) != true) return;
-        var mods = pick.FileNames.Where(p => p.EndsWith(".fifamod", StringComparison.OrdinalIgnoreCase)).ToArray();
-        var packages = pick.FileNames.Except(mods).Where(IsPackagePath).ToArray();
+        if (pick.ShowDialog(this) == true) await AddFiles(pick.FileNames);
+    }
+
+    /// <summary>
+    /// Adds dropped or picked files: .fifamod files as own mods, then packages (IsPackagePath) in a
+    /// job of their own; other files are ignored. The two lists never overlap.
+    /// </summary>
+    async Task AddFiles(string[] files)
+    {
+        var mods = files.Where(p => p.EndsWith(".fifamod", StringComparison.OrdinalIgnoreCase)).ToArray();
+        var packages = files.Where(p => !p.EndsWith(".fifamod", StringComparison.OrdinalIgnoreCase) && IsPackagePath(p)).ToArray();
+        if (mods.Length == 0 && packages.Length == 0) return;
+        ShowMods(true);
         if (mods.Length != 0) await Busy(() => AddOwnMods(mods));
         if (packages.Length != 0) await Busy(() => AddPackages(packages));
     }
