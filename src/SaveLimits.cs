@@ -128,10 +128,10 @@ namespace IxdeTor {
 			[UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate uint IsErrorF(nuint code);
 			[UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate nuint SetParameterF(IntPtr c, int param, int value);
 
-			[DllImport("kernel32.dll", EntryPoint = "LoadLibrary", CharSet = CharSet.Unicode, SetLastError = true)]
-			static extern IntPtr LoadLibrary(string f);
-			[DllImport("kernel32.dll", EntryPoint = "GetProcAddress", CharSet = CharSet.Ansi)]
-			static extern IntPtr GetProcAddress(IntPtr m, string n);
+			// Through the runtime's loader, which calls LoadLibrary and GetProcAddress on Windows
+			// and the platform's own on others (the tests run on Linux).
+			static IntPtr LoadLibrary(string f) {return NativeLibrary.TryLoad(f, out IntPtr h) ? h : IntPtr.Zero;}
+			static IntPtr GetProcAddress(IntPtr m, string n) {return NativeLibrary.TryGetExport(m, n, out IntPtr p) ? p : IntPtr.Zero;}
 
 			/// <summary>
 			/// A failure part-way leaves decompress null, so the next call retries the whole load.

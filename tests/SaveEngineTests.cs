@@ -7,30 +7,13 @@ namespace ZendetiaLauncher.Tests;
 // for, and which of its objects belong to the save's tree.
 public class SaveEngineTests
 {
-    // A section of 45 empty records per table, laid out as Fce reads it.
-    static byte[] Section()
-    {
-        var s = new MemoryStream();
-        s.Write(new byte[] { 1, 4, 0, 0, 0, (byte)'m', (byte)'e', (byte)'c', (byte)'f', 1, 1, 0, 0, 0, 0, 0, 0, 0 });
-        foreach (var t in Fce.Tables)
-        {
-            s.WriteByte(1);
-            if (t.Fmt == null) { s.Write(new byte[t.Size]); continue; }
-            if (t.Name == "STANDINGS") s.WriteByte(1);
-            if (t.Name == "STATISTICS") s.Write(new byte[] { 1, 1 });
-            if (t.Name == "STANDINGS" || t.Name == "STATISTICS") s.Write(BitConverter.GetBytes(45));
-            for (int i = 0; i < 45; i++) { var r = new byte[t.Size]; r[0] = 1; s.Write(r); }
-        }
-        return s.ToArray();
-    }
-
     static byte[] Object(Fce f, int id, int kind, int parent, string name) =>
         f.Pack("COMPOBJECTS", 0, id, kind, parent, System.Text.Encoding.ASCII.GetBytes(name), new byte[0], 1);
 
     [Fact]
     public void FitLimitsGrowsAndCutsTablesButNeverARowInUse()
     {
-        var fce = new Fce(Section());
+        var fce = new Fce(SaveFile.Engine());
         fce.T["COMPOBJECTS"][2] = Object(fce, 7, 3, -1, "NED1");
         var want = SaveLimits.Limits.BuiltIn();
         want.Max[0x0008] = 60; want.Max[0x0080] = 50;
@@ -48,7 +31,7 @@ public class SaveEngineTests
     [Fact]
     public void OwnObjectsAreThoseWhoseOwnersReachARoot()
     {
-        var fce = new Fce(Section());
+        var fce = new Fce(SaveFile.Engine());
         var rows = fce.T["COMPOBJECTS"];
         rows[0] = Object(fce, 1, 0, -1, "WORLD");
         rows[1] = Object(fce, 2, 2, 1, "NED");
