@@ -15,6 +15,16 @@ public class SaveToolTests
         return Path.Combine(work, "Career20261231");
     }
 
+    // An engine holding these competition objects (id, kind, parent, name).
+    static Fce Tree(params (int Id, int Kind, int Parent, string Name)[] objects)
+    {
+        var engine = new Fce(SaveFile.Engine());
+        for (int i = 0; i < objects.Length; i++)
+            engine.T["COMPOBJECTS"][i] = engine.Pack("COMPOBJECTS", 0, objects[i].Id, objects[i].Kind, objects[i].Parent,
+                System.Text.Encoding.ASCII.GetBytes(objects[i].Name), new byte[0], 1);
+        return engine;
+    }
+
     [Fact]
     public void SaveLimitsConvertsTheEngineAndWritesTheSaveBack()
     {
@@ -28,6 +38,46 @@ public class SaveToolTests
         var after = new CareerSave(File.ReadAllBytes(save + ".out"));
         Assert.Equal((60, 50), (after.Fce().Limit("COMPAVGS"), after.Fce().Limit("STAGEADVANCE")));
         Assert.Equal(File.ReadAllBytes(save).Length, after.Data.Length);
+    }
+
+    [Fact]
+    public void SaveLabelsGivesTheSavesOwnLeagueTodaysLabels()
+    {
+        var engine = Tree((1, 0, -1, "WORLD"), (3, 3, 1, "NED1"));
+        var save = Save("My career", ("fcem", engine.Build()), ("dbsg", []));
+        var compdata = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(save)!, "compdata")).FullName;
+        File.WriteAllText(Path.Combine(compdata, "compobj.txt"), "1,0,WORLD,World,-1\n3,3,NED1,Eredivisie,1\n");
+        File.WriteAllText(Path.Combine(compdata, "settings.txt"), "3,info_label_slot_champ,1\n");
+        var log = new List<string>();
+
+        Assert.Equal(0, SaveLabels.Cli(["--save-labels", save, "--compdata", compdata, "--out", save + ".out"], log.Add));
+
+        Assert.Contains("Career20261231 \"My career\": 1 object(s) with other labels", log);
+        Assert.Contains("written " + save + ".out, read back: the same labels as today's", log);
+        var settings = new CareerSave(File.ReadAllBytes(save + ".out")).Fce().Rows("SETTINGS").Select(r => (Fce.L(r[0]), Fce.L(r[1]), Fce.L(r[2])));
+        Assert.Equal([(3L, 50L, 1L)], settings);
+    }
+
+    [Fact]
+    public void SavePlacesSwapsAGroupOutsideItsCompetitionWithTheDrawGroup()
+    {
+        // NED1's league group 14 holds places 0-1 and its draw group 12 places 2-3; group 21, of
+        // NED1's league stage but numbered after the next competition, holds places 40-41.
+        var engine = Tree((1, 0, -1, "WORLD"), (10, 3, 1, "NED1"), (11, 4, 10, "DRAW"), (12, 5, 11, "G1"),
+            (13, 4, 10, "LEAGUE"), (14, 5, 13, "G1"), (20, 3, 1, "NED2"), (21, 5, 13, "G2"));
+        engine.T["SETTINGS"][0] = engine.Pack("SETTINGS", 11, Fce.SettingIds["match_stagetype"], 4, 255);
+        foreach (var (place, group) in new[] { (0, 14), (1, 14), (2, 12), (3, 12), (40, 21), (41, 21) })
+            engine.T["STANDINGS"][place] = engine.Pack("STANDINGS", place, group, 100 + place, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 1);
+        var save = Save("My career", ("fcem", engine.Build()), ("dbsg", []));
+        var log = new List<string>();
+
+        Assert.Equal(0, SavePlaces.Cli(["--save-places", save, "--out", save + ".out"], log.Add));
+
+        Assert.Contains("  NED1: NED1/LEAGUE/G2 (places 40-41) <-> NED1/DRAW/G1 (2-3)", log);
+        Assert.Contains("written " + save + ".out, read back: nothing left to swap", log);
+        var standings = new CareerSave(File.ReadAllBytes(save + ".out")).Fce().Rows("STANDINGS").ToDictionary(r => Fce.L(r[0]), r => (Fce.L(r[1]), Fce.L(r[2])));
+        Assert.Equal((21L, 140L), standings[2]);
+        Assert.Equal((12L, 103L), standings[41]);
     }
 
     [Fact]
