@@ -81,6 +81,28 @@ public class SaveToolTests
     }
 
     [Fact]
+    public void SaveOwnPlacesFillsACupsTableFromTheLeagueThatFeedsIt()
+    {
+        // The cup's table script asks for 2 places; its table has none, and the league's first two
+        // clubs advance into it.
+        var engine = Tree((1, 0, -1, "WORLD"), (10, 3, 1, "NED1"), (20, 3, 1, "CUP"), (21, 4, 20, "FINAL"), (22, 5, 21, "G1"));
+        engine.T["SCRIPTFUNCS"][0] = engine.Pack("SCRIPTFUNCS", 0, SaveOwnPlaces.UpdateTable, 20, 0, 0, 2, 1);
+        engine.T["COMPTEAMS"][0] = engine.Pack("COMPTEAMS", 10, 0, 501, 255);
+        engine.T["COMPTEAMS"][1] = engine.Pack("COMPTEAMS", 10, 1, 502, 255);
+        engine.T["ADVANCEMENT"][0] = engine.Pack("ADVANCEMENT", 10, 22, 1, 0, 1);
+        engine.T["ADVANCEMENT"][1] = engine.Pack("ADVANCEMENT", 10, 22, 2, 0, 1);
+        var save = Save("My career", ("fcem", engine.Build()), ("dbsg", []));
+        var log = new List<string>();
+
+        Assert.Equal(0, SaveOwnPlaces.Cli(["--save-own-places", save, "--out", save + ".out"], log.Add));
+
+        Assert.Contains("  CUP (20): 0 -> 2 places [501 502]", log);
+        Assert.Contains("written " + save + ".out, read back: no gaps", log);
+        var teams = new CareerSave(File.ReadAllBytes(save + ".out")).Fce().Rows("COMPTEAMS").Select(r => (Fce.L(r[0]), Fce.L(r[1]), Fce.L(r[2])));
+        Assert.Equal([(10L, 0L, 501L), (10L, 1L, 502L), (20L, 0L, 501L), (20L, 1L, 502L)], teams);
+    }
+
+    [Fact]
     public void ToolsRefuseAFileThatIsNoCareerSave()
     {
         var save = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Career20261231");
