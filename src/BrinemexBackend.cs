@@ -255,11 +255,11 @@ namespace IxdeTor
         {
             // Written without a BOM, both to the file and to stdout.
             if (outFile != null) File.WriteAllText(outFile, answer, new UTF8Encoding(false));
-            // -1 attaches to the console of the parent process. A failure is ignored, and so is a
-            // failing write.
-            AttachConsole(-1);
+            // -1 attaches to the console of the parent process. A failure is ignored (off Windows
+            // the call itself throws), and so is a failing write.
             try
             {
+                AttachConsole(-1);
                 var o = Console.OpenStandardOutput();
                 var bytes = new UTF8Encoding(false).GetBytes(answer + "\r\n");
                 o.Write(bytes, 0, bytes.Length);

@@ -31,4 +31,19 @@ public class RemoteVerbTests
         var unknown = Json.Write(Remote.Execute(env, "enable", ["C.fifamod"], null, "test"));
         Assert.Contains("\"error\"", unknown);
     }
+
+    [Fact]
+    public void AVerbIsForwardedToTheLauncherThatServesIt()
+    {
+        var (work, launcher) = GameFolder.Make("A.fifamod");
+        var env = launcher.Env();
+        Remote.Serve((verb, items) => Task.FromResult(Remote.Execute(env, verb, items, null, "test")));
+        var answer = Path.Combine(work, "answer.json");
+
+        Assert.True(Remote.TryForward(["--disable", "A.fifamod", "--out", answer], out var code));
+
+        Assert.Equal(0, code);
+        Assert.DoesNotContain("A.fifamod", Setup.Enabled(env));
+        Assert.Contains("\"ok\": true", File.ReadAllText(answer));
+    }
 }
