@@ -4,8 +4,8 @@ using Xunit;
 namespace ZendetiaLauncher.Tests;
 
 // The program's own self-checks that run on plain .NET, each in a new work folder, as the
-// --test-lands, --test-stray-patch-toc, --test-own-part-file and --test-runtime-wait modes run
-// them.
+// --test-lands, --test-stray-patch-toc, --test-own-part-file, --test-runtime-wait and
+// --test-db-bundle-ids modes run them.
 [Collection("launcher data")]
 public class SelfCheckTests
 {
@@ -32,5 +32,42 @@ public class SelfCheckTests
         var work = Work();
         BrinemexOptions.Language = "nl";
         Assert.Equal(0, RuntimeWaitTest.Run(work));
+    }
+
+    // A game database of formations and default mentalities, written by the project's own
+    // table writer, and its meta.
+    [Fact]
+    public void DbBundleIdsPass()
+    {
+        var work = Directory.CreateDirectory(Work()).FullName;
+        var meta =
+            "<database><table name=\"formations\" shortname=\"form\"><fields>"
+            + "<field name=\"formationid\" shortname=\"fmid\" key=\"True\" /><field name=\"teamid\" shortname=\"tmid\" />"
+            + "<field name=\"formationname\" shortname=\"fmnm\" /></fields></table>"
+            + "<table name=\"default_mentalities\" shortname=\"dfmt\"><fields>"
+            + "<field name=\"mentalityid\" shortname=\"mtid\" key=\"True\" /><field name=\"sourceformationid\" shortname=\"sfid\" />"
+            + "<field name=\"teamid\" shortname=\"tmid\" /></fields></table></database>";
+        var pool = EaMeta.Parse(meta);
+        var db = new EaDb();
+        void Table(string name, int recSize, EaField[] fields, params Dictionary<string, object>[] rows)
+        {
+            // The header's field count sits in HdrRest, which the writer keeps as it is.
+            var t = new EaTable { Short = pool[name].Short, RecSize = recSize, RecBits = recSize * 8, Fields = fields.ToList() };
+            BitConverter.GetBytes(fields.Length).CopyTo(t.HdrRest, 4);
+            var r = new EaRows(t, pool[name]) { Rows = rows.ToList() };
+            r.Save();
+            db.Tables.Add(t);
+            db.Order.Add(t.Short);
+        }
+        EaField Int(string shortName, int bit, int bits) => new EaField { Type = 3, Short = shortName, Bit = bit, Bits = bits };
+        Table("formations", 22, [Int("fmid", 0, 16), Int("tmid", 16, 32), new EaField { Type = 0, Short = "fmnm", Bit = 48, Bits = 128 }],
+            new Dictionary<string, object> { ["formationid"] = 1L, ["teamid"] = 10L, ["formationname"] = "4-4-2" },
+            new Dictionary<string, object> { ["formationid"] = 2L, ["teamid"] = 11L, ["formationname"] = "4-3-3" });
+        Table("default_mentalities", 8, [Int("mtid", 0, 16), Int("sfid", 16, 16), Int("tmid", 32, 32)],
+            new Dictionary<string, object> { ["mentalityid"] = 1L, ["sourceformationid"] = 1L, ["teamid"] = 10L });
+        File.WriteAllBytes(Path.Combine(work, "fifa_ng_db.db"), db.Build());
+        File.WriteAllText(Path.Combine(work, "fifa_ng_db-meta.xml"), meta);
+
+        Assert.Equal(0, DbBundleIdsTest.Run(Path.Combine(work, "fifa_ng_db.db"), Path.Combine(work, "fifa_ng_db-meta.xml")));
     }
 }
