@@ -4,8 +4,8 @@ using Xunit;
 namespace ZendetiaLauncher.Tests;
 
 // The program's own self-checks that run on plain .NET, each in a new work folder, as the
-// --test-lands, --test-stray-patch-toc, --test-own-part-file, --test-runtime-wait and
-// --test-db-bundle-ids modes run them.
+// --test-lands, --test-league-parts, --test-stray-patch-toc, --test-own-part-file,
+// --test-runtime-wait and --test-db-bundle-ids modes run them.
 [Collection("launcher data")]
 public class SelfCheckTests
 {
@@ -24,6 +24,20 @@ public class SelfCheckTests
 
     [Fact]
     public void OwnPartFilePass() => Assert.Equal(0, OwnPartFileTest.Run(Work()));
+
+    // One check names a path with a Windows separator, which only Windows takes as one.
+    [Fact]
+    public void LeaguePartsPassButForTheWindowsPath()
+    {
+        var work = Work();
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try { LeaguePartsTest.Run(work); } finally { Console.SetOut(console); }
+        var failed = output.ToString().Split('\n').Where(l => l.StartsWith("FAIL")).ToList();
+        Assert.All(failed, l => Assert.Contains("a path stays inside", l));
+        Assert.Equal(OperatingSystem.IsWindows() ? 0 : 1, failed.Count);
+    }
 
     // Its checks read the launcher's Dutch texts.
     [Fact]
