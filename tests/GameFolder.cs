@@ -3,7 +3,8 @@ using IxdeTor;
 namespace ZendetiaLauncher.Tests;
 
 // A game and FIFA Mod Manager's list in a new temporary folder, these mods listed and on, and a
-// launcher set to them; BRINEMEX_LAUNCHER_DATA keeps the launcher's own data there too.
+// launcher set to them; BRINEMEX_LAUNCHER_DATA keeps the launcher's own data there too. The
+// game's layout names no superbundles.
 static class GameFolder
 {
     public static (string Work, Launcher Launcher) Make(params string[] listed)
@@ -12,6 +13,10 @@ static class GameFolder
         Environment.SetEnvironmentVariable("BRINEMEX_LAUNCHER_DATA", Path.Combine(work, "data"));
         Directory.CreateDirectory(Path.Combine(work, "Game"));
         File.WriteAllBytes(Path.Combine(work, "Game", "FC27.exe"), []);
+        var layout = DbObject.CreateObject();
+        layout.AddValue("superBundles", DbObject.CreateList());
+        Directory.CreateDirectory(Path.Combine(work, "Game", "Data"));
+        File.WriteAllBytes(Path.Combine(work, "Game", "Data", "layout.toc"), layout.WriteToBytes([1]));
         foreach (var name in listed) AllOffTest.FakeMod(Path.Combine(work, "FMM", "Mods", Env.Game, name), Env.Game);
         AllOffTest.WriteFmmConfig(Path.Combine(work, "FMM"), listed);
         var launcher = new Launcher { IgnoreRunning = true };
