@@ -102,6 +102,33 @@ public class SaveToolTests
         Assert.Equal([(10L, 0L, 501L), (10L, 1L, 502L), (20L, 0L, 501L), (20L, 1L, 502L)], teams);
     }
 
+    // The saves page: the career saves whose limits differ from the wanted ones are listed, and
+    // converting one rewrites it in place with a backup; a damaged save is reported, not listed.
+    [Fact]
+    public void SavesPageListsAndConvertsTheSavesWithOtherLimits()
+    {
+        var save = Save("My career", ("fcem", SaveFile.Engine()), ("dbsg", []));
+        var saves = Path.GetDirectoryName(save)!;
+        Environment.SetEnvironmentVariable("BRINEMEX_SAVES_DIR", saves);
+        File.Move(save, Path.Combine(saves, "CmMgrC20261231"));
+        File.WriteAllBytes(Path.Combine(saves, "CmMgrC20261230"), new byte[4096]);
+        var want = SaveLimits.InfoOf(new Fce(SaveFile.Engine())).Limits;
+        want.Max[4] = 60; want.Max[512] = 50;
+        var said = new List<(Level, string)>();
+
+        var found = SaveLimits.Mismatched(want, (level, text) => said.Add((level, text)));
+        SaveLimits.Convert(found, want, (level, text) => said.Add((level, text)));
+
+        Assert.Equal("CmMgrC20261231", Assert.Single(found).Name);
+        Assert.Contains(said, m => m.Item1 == Level.Info && m.Item2.Contains("CmMgrC20261230"));
+        Assert.Contains(said, m => m.Item1 == Level.Ok && m.Item2.Contains("\"My career\""));
+        var info = SaveLimits.InfoOf(new CareerSave(File.ReadAllBytes(Path.Combine(saves, "CmMgrC20261231"))).Fce());
+        Assert.Empty(info.Limits.Differ(want));
+        Assert.Single(Directory.GetFiles(SaveLimits.BackupFolder, "CmMgrC20261231_45_45_*"));
+        Assert.Empty(SaveLimits.Mismatched(want, (level, text) => { }));
+        Environment.SetEnvironmentVariable("BRINEMEX_SAVES_DIR", null);
+    }
+
     [Fact]
     public void ToolsRefuseAFileThatIsNoCareerSave()
     {
