@@ -129,6 +129,24 @@ public class SaveToolTests
         Environment.SetEnvironmentVariable("BRINEMEX_SAVES_DIR", null);
     }
 
+    // A save whose bytes no longer match its CRC is refused; a conversion that needs more room than
+    // the save's data has left writes nothing.
+    [Fact]
+    public void SaveLimitsRefusesADamagedSaveAndOneWithoutRoom()
+    {
+        var save = Save("My career", ("fcem", SaveFile.Engine()), ("dbsg", []));
+        var bytes = File.ReadAllBytes(save);
+        var log = new List<string>();
+
+        var full = Assert.Throws<InvalidDataException>(() => SaveLimits.Cli(["--save-limits", save, "--to", "60,9000", "--out", save + ".out"], log.Add));
+        Assert.Equal("no room left in the save's data", full.Message);
+        Assert.False(File.Exists(save + ".out"));
+        bytes[^10] ^= 1;
+        File.WriteAllBytes(save, bytes);
+        var damaged = Assert.Throws<InvalidDataException>(() => SaveLimits.Cli(["--save-limits", save], log.Add));
+        Assert.StartsWith("CRC32 of the save does not match", damaged.Message);
+    }
+
     [Fact]
     public void ToolsRefuseAFileThatIsNoCareerSave()
     {
