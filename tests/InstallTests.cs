@@ -54,25 +54,9 @@ public class InstallTests
         var sha = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
         var catalog = "{\"groups\":[{\"id\":\"g\",\"parts\":[\"p\"]}],\"parts\":[{\"id\":\"p\",\"versions\":[{\"version\":\"1.6\",\"can_have\":true,"
                     + "\"file\":{\"name\":\"" + name + "\",\"sha256\":\"" + sha + "\",\"size\":" + bytes.Length + "}}]}]}";
-        var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        port.Start();
-        var url = "http://localhost:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
-        port.Stop();
-        using var service = new HttpListener();
-        service.Prefixes.Add(url);
-        service.Start();
-        _ = Task.Run(async () =>
-        {
-            while (service.IsListening)
-            {
-                var c = await service.GetContextAsync();
-                var body = c.Request.Url!.AbsolutePath.StartsWith("/v2/catalog") ? System.Text.Encoding.UTF8.GetBytes(catalog)
-                         : c.Request.Url.AbsolutePath == "/v2/file/" + name ? bytes : null;
-                c.Response.StatusCode = body == null ? 404 : 200;
-                if (body != null) c.Response.OutputStream.Write(body);
-                c.Response.Close();
-            }
-        });
+        var (service, url) = Service.Start(path =>
+            path.StartsWith("/v2/catalog") ? (200, System.Text.Encoding.UTF8.GetBytes(catalog)) : path == "/v2/file/" + name ? (200, bytes) : (404, null));
+        using var _ = service;
         Environment.SetEnvironmentVariable("BRINEMEX_BACKEND", url);
         launcher = new Launcher { IgnoreRunning = true, Settings = { FmmDir = launcher.Settings.FmmDir, GameExe = launcher.Settings.GameExe } };
 
@@ -83,5 +67,23 @@ public class InstallTests
         Assert.Contains(name, Setup.Enabled(launcher.Env()));
         Assert.Empty(cat.Changes(launcher.Env()));
         Environment.SetEnvironmentVariable("BRINEMEX_BACKEND", null);
+    }
+
+    // A download whose bytes do not match the published hash is refused and leaves nothing behind,
+    // not even over a file that was there; the service refusing the account says so.
+    [Fact]
+    public void DownloadRefusesADamagedFileAndOneWithoutAccess()
+    {
+        var (service, url) = Service.Start(path => path == "/locked" ? (403, null) : (200, "damaged"u8.ToArray()));
+        using var _ = service;
+        var dest = Path.Combine(Directory.CreateTempSubdirectory().FullName, "A.fifamod");
+        File.WriteAllText(dest, "older");
+        var file = new RemoteFile { Url = url + "file", Sha256 = Convert.ToHexString(SHA256.HashData("whole"u8.ToArray())).ToLowerInvariant(), Size = 5 };
+
+        Assert.ThrowsAsync<InvalidDataException>(() => Backend.Download(file, dest, n => { }, CancellationToken.None)).GetAwaiter().GetResult();
+        Assert.Equal("older", File.ReadAllText(dest));
+        Assert.False(File.Exists(dest + ".part"));
+        file.Url = url + "locked";
+        Assert.ThrowsAsync<UnauthorizedAccessException>(() => Backend.Download(file, dest, n => { }, CancellationToken.None)).GetAwaiter().GetResult();
     }
 }
