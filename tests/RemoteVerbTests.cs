@@ -46,4 +46,21 @@ public class RemoteVerbTests
         Assert.DoesNotContain("A.fifamod", Setup.Enabled(env));
         Assert.Contains("\"ok\": true", File.ReadAllText(answer));
     }
+
+    // Run here, as the program does when no launcher serves the pipe: the launcher's own mods
+    // folder (no FIFA Mod Manager set) and its saved game; the exit code says whether it went well.
+    [Fact]
+    public void RunHereListsTheModsAndFailsOnAnUnknownOne()
+    {
+        var (work, launcher) = GameFolder.Make();
+        launcher.Settings.Save();
+        var mods = Path.Combine(Backend.AppData, "mods");
+        AllOffTest.FakeMod(Path.Combine(mods, "Mods", Env.Game, "A.fifamod"), Env.Game);
+        AllOffTest.WriteFmmConfig(mods, ["A.fifamod"]);
+        var answer = Path.Combine(work, "answer.json");
+
+        Assert.Equal(0, Remote.RunHere(["--list", "--out", answer]));
+        Assert.Contains("\"name\": \"A.fifamod\"", File.ReadAllText(answer));
+        Assert.Equal(1, Remote.RunHere(["--enable", "C.fifamod"]));
+    }
 }
