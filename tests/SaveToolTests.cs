@@ -147,6 +147,22 @@ public class SaveToolTests
         Assert.StartsWith("CRC32 of the save does not match", damaged.Message);
     }
 
+    // The crests tool names each save's club (its first active team); the crest itself is a
+    // picture that only the window's WPF can decode, and with no mod or game holding one it says so.
+    [Fact]
+    public void SaveCrestsNamesTheSavesClub()
+    {
+        var engine = new Fce(SaveFile.Engine());
+        engine.T["ACTIVETEAMS"][0] = engine.Pack("ACTIVETEAMS", 0, 245, 1);
+        var save = Save("My career", ("fcem", engine.Build()), ("dbsg", []));
+        var log = new List<string>();
+
+        Assert.Equal(0, SaveCrests.Cli(["--save-crests", save], log.Add));
+
+        Assert.Contains(log, l => l.StartsWith("Career20261231 \"My career\": "));
+        Assert.Contains("Career20261231: club 245, crest not found", log);
+    }
+
     [Fact]
     public void ToolsRefuseAFileThatIsNoCareerSave()
     {
