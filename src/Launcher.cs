@@ -173,6 +173,7 @@ namespace IxdeTor
                 report(Level.Error, T.S("FC 27 draait al.", "FC 27 is already running."));
                 return false;
             }
+            FitSaves(env, report);
             ModSwap.Lock session;
             try { session = ModSwap.In(env.GameDir, t => report(Level.Info, t)); }
             catch (Exception ex) { report(Level.Error, ex.Message); return false; }
@@ -186,6 +187,26 @@ namespace IxdeTor
             }
             _ = ModSwap.OutAfterGame(session, t => report(Level.Info, t), null, () => RuntimePid(RuntimeLogs(), started));
             return true;
+        }
+
+        /// <summary>
+        /// Before the game starts: the career saves that today's league mods no longer load are
+        /// offered (AskSaves, "adjust and play"), and each chosen one is completed with the mods'
+        /// leagues, stripped of the leagues that are off, or converted in place; then every save's
+        /// own tables and standings places are put right.
+        /// </summary>
+        internal void FitSaves(Env env, Action<Level, string> report)
+        {
+            var want = SaveLimits.Current();
+            var found = SaveLimits.Mismatched(want, report, () => LeagueDataModsOf(env), null).Where(c => c.Fits || c.CanFill || c.CanStrip).ToList();
+            SaveCrests.Fill(found.Where(c => c.Fits || c.CanFill), env);
+            var chosen = found.Count > 0 ? AskSaves?.Invoke(found, want) : null;
+            var picked = found.Where(c => chosen != null && chosen.Contains(c.Path)).ToList();
+            SaveLimits.Fill(picked, want, BrinemexOptions.LeagueOption, report);
+            SaveLimits.Strip(picked.Where(c => !c.CanFill), want, report);
+            SaveLimits.Convert(picked.Where(c => !c.CanFill && !c.CanStrip && c.Fits), want, report);
+            SaveOwnPlaces.Sync(report);
+            SavePlaces.Sync(report);
         }
 
         /// <summary>The runtime's log files: the one in the launcher's data folder.</summary>

@@ -11,7 +11,7 @@ static class SaveFile
     {
         var sections = given.ToList();
         for (int i = 0; sections.Count < 9; i++) sections.Add(("x" + i, []));
-        sections.Add(("room", new byte[1 << 17]));
+        sections.Add(("room", new byte[1 << 20]));
         int n = sections.Count, pre = 14 + 8 * n;
         var index = new byte[pre];
         "BNRY"u8.CopyTo(index);
@@ -42,7 +42,7 @@ static class SaveFile
         d.Write(BitConverter.GetBytes((long)raw.Length));
         d.Write(BitConverter.GetBytes((long)frame.Length));
         d.Write(frame);
-        d.Write(new byte[8 + 4096]);
+        d.Write(new byte[8 + (1 << 16)]);
         var save = d.ToArray();
         BitConverter.GetBytes(128).CopyTo(save, 10);
         BitConverter.GetBytes(save.Length - 18 - 128).CopyTo(save, 14);

@@ -102,30 +102,35 @@ public class SaveToolTests
         Assert.Equal([(10L, 0L, 501L), (10L, 1L, 502L), (20L, 0L, 501L), (20L, 1L, 502L)], teams);
     }
 
-    // The saves page: the career saves whose limits differ from the wanted ones are listed, and
-    // converting one rewrites it in place with a backup; a damaged save is reported, not listed.
+    // Play's first step: the career saves that today's competitions (NED1 alone here) no longer
+    // load with the launcher's limits are offered, and the one chosen is converted in place with a
+    // backup, gaining the COMPAVGS row it lacked; a damaged save is reported, not offered.
     [Fact]
-    public void SavesPageListsAndConvertsTheSavesWithOtherLimits()
+    public void PlayFitsTheChosenSavesToTodaysLimits()
     {
-        var save = Save("My career", ("fcem", SaveFile.Engine()), ("dbsg", []));
-        var saves = Path.GetDirectoryName(save)!;
+        var (work, launcher) = GameFolder.Make();
+        var engine = Tree((1, 0, -1, "WORLD"), (10, 3, 1, "NED1"));
+        engine.T["STAGEADVANCE"][0] = engine.Pack("STAGEADVANCE", 10, 0, 0, 0, 0, 0, 1);
+        var saves = Directory.CreateDirectory(Path.Combine(work, "saves")).FullName;
         Environment.SetEnvironmentVariable("BRINEMEX_SAVES_DIR", saves);
-        File.Move(save, Path.Combine(saves, "CmMgrC20261231"));
+        File.WriteAllBytes(Path.Combine(saves, "CmMgrC20261231"), SaveFile.Make("My career", ("fcem", engine.Build()), ("dbsg", [])));
         File.WriteAllBytes(Path.Combine(saves, "CmMgrC20261230"), new byte[4096]);
-        var want = SaveLimits.InfoOf(new Fce(SaveFile.Engine())).Limits;
-        want.Max[4] = 60; want.Max[512] = 50;
+        Directory.CreateDirectory(Backend.AppData);
+        File.WriteAllText(LegacyMergeLimits.IdsPath, "10\n");
+        File.WriteAllText(LegacyMergeLimits.CodesPath, "NED1\n");
+        var offered = new List<string>();
+        launcher.AskSaves = (list, want) => { offered.AddRange(list.Select(c => c.Name)); return list.Select(c => c.Path).ToHashSet(); };
         var said = new List<(Level, string)>();
 
-        var found = SaveLimits.Mismatched(want, (level, text) => said.Add((level, text)));
-        SaveLimits.Convert(found, want, (level, text) => said.Add((level, text)));
+        launcher.FitSaves(launcher.Env(), (level, text) => said.Add((level, text)));
 
-        Assert.Equal("CmMgrC20261231", Assert.Single(found).Name);
+        Assert.Equal(["CmMgrC20261231"], offered);
         Assert.Contains(said, m => m.Item1 == Level.Info && m.Item2.Contains("CmMgrC20261230"));
         Assert.Contains(said, m => m.Item1 == Level.Ok && m.Item2.Contains("\"My career\""));
         var info = SaveLimits.InfoOf(new CareerSave(File.ReadAllBytes(Path.Combine(saves, "CmMgrC20261231"))).Fce());
-        Assert.Empty(info.Limits.Differ(want));
+        Assert.Empty(info.Limits.Differ(SaveLimits.Current()));
+        Assert.Empty(info.MissingAvgs);
         Assert.Single(Directory.GetFiles(SaveLimits.BackupFolder, "CmMgrC20261231_45_45_*"));
-        Assert.Empty(SaveLimits.Mismatched(want, (level, text) => { }));
         Environment.SetEnvironmentVariable("BRINEMEX_SAVES_DIR", null);
     }
 
@@ -138,7 +143,7 @@ public class SaveToolTests
         var bytes = File.ReadAllBytes(save);
         var log = new List<string>();
 
-        var full = Assert.Throws<InvalidDataException>(() => SaveLimits.Cli(["--save-limits", save, "--to", "60,9000", "--out", save + ".out"], log.Add));
+        var full = Assert.Throws<InvalidDataException>(() => SaveLimits.Cli(["--save-limits", save, "--to", "60,90000", "--out", save + ".out"], log.Add));
         Assert.Equal("no room left in the save's data", full.Message);
         Assert.False(File.Exists(save + ".out"));
         bytes[^10] ^= 1;
