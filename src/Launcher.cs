@@ -193,7 +193,8 @@ namespace IxdeTor
         /// Before the game starts: the career saves that today's league mods no longer load are
         /// offered (AskSaves, "adjust and play"), and each chosen one is completed with the mods'
         /// leagues, stripped of the leagues that are off, or converted in place; then every save's
-        /// own tables and standings places are put right.
+        /// own tables, standings places and labels are put right, and the database rows the last
+        /// build stored for new careers are added.
         /// </summary>
         internal void FitSaves(Env env, Action<Level, string> report)
         {
@@ -207,6 +208,8 @@ namespace IxdeTor
             SaveLimits.Convert(picked.Where(c => !c.CanFill && !c.CanStrip && c.Fits), want, report);
             SaveOwnPlaces.Sync(report);
             SavePlaces.Sync(report);
+            SaveLabels.Sync(report);
+            DbLimits.Sync(report);
         }
 
         /// <summary>The runtime's log files: the one in the launcher's data folder.</summary>

@@ -414,6 +414,8 @@ namespace IxdeTor
                 }
             // De competitielimieten die de samengevoegde compdata nodig heeft
             var limits = LegacyMergeLimits.Write(r.Compids, r.Compdata);
+            // The labels the merged compdata gives its competitions, stored when the build is done.
+            SaveLabels.Write(r.Compdata);
             if (limits != null && log != null)
                 log(T.S("Competitielimieten verhoogd voor de samengevoegde compdata: " + limits + " (compdata_limits.txt, geldt bij de volgende start van het spel)",
                         "Competition limits raised for the merged compdata: " + limits + " (compdata_limits.txt, applies at the next game start)"));

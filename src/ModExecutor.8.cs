@@ -547,6 +547,10 @@ namespace IxdeTor
                 }
                 // Mods.json is written last, so it is not written when an earlier step throws.
                 File.WriteAllText(Path.Combine(modDataDir, "Mods.json"), modsJsonContent, Encoding.UTF8);
+                // What the build worked out for the career saves (labels, database rows) is stored
+                // only now; Play fits the saves to it.
+                SaveLabels.Commit();
+                DbLimits.Commit(null);
             }
             finally
             {

@@ -104,7 +104,8 @@ public class SaveToolTests
 
     // Play's first step: the career saves that today's competitions (NED1 alone here) no longer
     // load with the launcher's limits are offered, and the one chosen is converted in place with a
-    // backup, gaining the COMPAVGS row it lacked; a damaged save is reported, not offered.
+    // backup, gaining the COMPAVGS row it lacked; a damaged save is reported, not offered. The
+    // saves then get the labels the last build stored for today's competitions.
     [Fact]
     public void PlayFitsTheChosenSavesToTodaysLimits()
     {
@@ -118,6 +119,7 @@ public class SaveToolTests
         Directory.CreateDirectory(Backend.AppData);
         File.WriteAllText(LegacyMergeLimits.IdsPath, "10\n");
         File.WriteAllText(LegacyMergeLimits.CodesPath, "NED1\n");
+        SaveLabels.Write(new() { ["compobj"] = "1,0,WORLD,World,-1\n10,3,NED1,Eredivisie,1\n"u8.ToArray(), ["settings"] = "10,info_label_slot_champ,1\n"u8.ToArray() }, SaveLabels.FilePath);
         var offered = new List<string>();
         launcher.AskSaves = (list, want) => { offered.AddRange(list.Select(c => c.Name)); return list.Select(c => c.Path).ToHashSet(); };
         var said = new List<(Level, string)>();
@@ -130,6 +132,7 @@ public class SaveToolTests
         var info = SaveLimits.InfoOf(new CareerSave(File.ReadAllBytes(Path.Combine(saves, "CmMgrC20261231"))).Fce());
         Assert.Empty(info.Limits.Differ(SaveLimits.Current()));
         Assert.Empty(info.MissingAvgs);
+        Assert.Contains(new CareerSave(File.ReadAllBytes(Path.Combine(saves, "CmMgrC20261231"))).Fce().Rows("SETTINGS"), r => Fce.L(r[0]) == 10 && Fce.L(r[1]) == 50);
         Assert.Single(Directory.GetFiles(SaveLimits.BackupFolder, "CmMgrC20261231_45_45_*"));
         Environment.SetEnvironmentVariable("BRINEMEX_SAVES_DIR", null);
     }
