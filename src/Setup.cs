@@ -436,6 +436,7 @@ namespace IxdeTor
             if (paths.Count == 0) { report(Level.Warn, T.S("Er staan geen mods aan.", "No mods are on.")); return; }
             ModExecutor.BuildModData(env.GameDir, paths, t => report(Level.Info, t));
             BrinemexOptions.ModDisabled = false;
+            Squads.Follow(true, report);
             report(Level.Ok, T.S("De mods staan klaar: ze gaan mee als je speelt.", "The mods are ready: they come along when you play."));
         }
 
@@ -444,6 +445,7 @@ namespace IxdeTor
         {
             ModExecutor.RestoreVanillaGame(env.GameDir, t => report(Level.Info, t));
             BrinemexOptions.ModDisabled = true;
+            Squads.Follow(false, report);
             report(Level.Ok, T.S("FC 27 start weer zonder mods, met EA AntiCheat.", "FC 27 starts without mods again, with EA AntiCheat."));
         }
     }

@@ -4,17 +4,39 @@ using Xunit;
 namespace ZendetiaLauncher.Tests;
 
 // Applying the mods that are on: they are built into the game's mod data folder, which then
-// counts as up to date until the list of mods changes. Putting that folder into the game
+// counts as up to date until the list of mods changes, and the squad files without the league's
+// teams go aside until the game starts without mods again. Putting that folder into the game
 // (ModSwap) takes Windows file calls and is not run here.
 [Collection("launcher data")]
 public class ApplyModsTests
 {
+    // A squad file: the header, its title and a database whose teams table (qdZF) holds one team
+    // of this league id in its league field (aQrQ, stored one above).
+    static byte[] Squad(string title, int league)
+    {
+        var table = new EaTable { Short = "qdZF", RecSize = 4, RecBits = 32, Fields = [new EaField { Type = 3, Short = "aQrQ", Bit = 0, Bits = 16 }] };
+        BitConverter.GetBytes(1).CopyTo(table.HdrRest, 4);
+        table.Records.Add(BitConverter.GetBytes(league + 1));
+        table.Valid = 1;
+        var db = new EaDb();
+        db.Tables.Add(table);
+        db.Order.Add("qdZF");
+        var head = new byte[64];
+        "FBCHUNKS"u8.CopyTo(head);
+        System.Text.Encoding.UTF8.GetBytes(title).CopyTo(head, 18);
+        return [.. head, .. db.Build()];
+    }
+
     [Fact]
     public void ApplyBuildsTheModsThatAreOnUntilTheListChanges()
     {
         var (work, launcher) = GameFolder.Make("A.fifamod");
         var env = launcher.Env();
         var said = new List<string>();
+        var squads = Directory.CreateDirectory(Path.Combine(work, "settings")).FullName;
+        Environment.SetEnvironmentVariable("BRINEMEX_SQUADS_DIR", squads);
+        File.WriteAllBytes(Path.Combine(squads, "Squads20261230"), Squad("EA's squads", 10));
+        File.WriteAllBytes(Path.Combine(squads, "Squads20261231"), Squad("BRINEMEX squads", 3300));
 
         new Setup(env, (level, text) => said.Add(text)).ApplyModsToGame();
 
@@ -22,12 +44,15 @@ public class ApplyModsTests
         Assert.Contains("\"Name\":\"A\"", File.ReadAllText(Path.Combine(ModSwap.Dir(env.GameDir), "Mods.json")));
         Assert.True(ModExecutor.IsUpToDate(env.GameDir, Setup.GetActiveModPaths(env)));
         Assert.False(BrinemexOptions.ModDisabled);
+        Assert.Equal(["Squads20261231"], Directory.GetFiles(squads).Select(Path.GetFileName));
         AllOffTest.FakeMod(Path.Combine(work, "B.fifamod"), Env.Game);
         Remote.Execute(env, "local", [Path.Combine(work, "B.fifamod")], null, "test");
         Assert.False(ModExecutor.IsUpToDate(env.GameDir, Setup.GetActiveModPaths(env)));
 
         new Setup(env, (level, text) => said.Add(text)).DisableModAndRestoreAntiCheat();
         Assert.True(BrinemexOptions.ModDisabled);
+        Assert.Equal(["Squads20261230", "Squads20261231"], Directory.GetFiles(squads).Select(Path.GetFileName).Order());
+        Environment.SetEnvironmentVariable("BRINEMEX_SQUADS_DIR", null);
     }
 
     [Fact]
