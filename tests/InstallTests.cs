@@ -86,4 +86,30 @@ public class InstallTests
         file.Url = url + "locked";
         Assert.ThrowsAsync<UnauthorizedAccessException>(() => Backend.Download(file, dest, n => { }, CancellationToken.None)).GetAwaiter().GetResult();
     }
+
+    // The launcher updates itself only to a newer version than its own: the same version, or a
+    // service that refuses the login, downloads nothing; a newer one is downloaded and checked
+    // before it is started.
+    [Fact]
+    public void SelfUpdateTakesOnlyANewerLauncher()
+    {
+        var (work, launcher) = GameFolder.Make();
+        var version = Launcher.Version.ToString(3);
+        var refused = false;
+        (HttpListener, string) service = default;
+        service = Service.Start(path => path == "/launcher" && !refused
+            ? (200, System.Text.Encoding.UTF8.GetBytes("{\"version\":\"" + version + "\",\"url\":\"" + service.Item2 + "file\",\"sha256\":\"00\",\"size\":1}"))
+            : path == "/file" ? (200, "x"u8.ToArray()) : (401, null));
+        using var _ = service.Item1;
+        Environment.SetEnvironmentVariable("BRINEMEX_BACKEND", service.Item2);
+        launcher = new Launcher { IgnoreRunning = true };
+
+        Assert.False(launcher.SelfUpdate(null, CancellationToken.None).GetAwaiter().GetResult());
+        refused = true;
+        Assert.False(launcher.SelfUpdate(null, CancellationToken.None).GetAwaiter().GetResult());
+        Assert.False(Directory.Exists(Path.Combine(Backend.AppData, "update")));
+        (refused, version) = (false, "99.0.0");
+        Assert.ThrowsAsync<InvalidDataException>(() => launcher.SelfUpdate(null, CancellationToken.None)).GetAwaiter().GetResult();
+        Environment.SetEnvironmentVariable("BRINEMEX_BACKEND", null);
+    }
 }
