@@ -66,4 +66,17 @@ public class ApplyModsTests
         Assert.Equal([Level.Warn + " " + T.S("Er staan geen mods aan.", "No mods are on.")], said);
         Assert.False(ModSwap.IsBuilt(launcher.Env().GameDir));
     }
+
+    // Play without the game found says so and starts nothing, before any save or file is touched.
+    [Fact]
+    public void PlayWithoutTheGameSaysSo()
+    {
+        var (work, launcher) = GameFolder.Make("A.fifamod");
+        File.Delete(launcher.Settings.GameExe!);
+        var said = new List<(Level, string)>();
+
+        Assert.False(launcher.Play((level, text) => said.Add((level, text))));
+
+        Assert.Equal([(Level.Error, T.S("FC 27 is niet gevonden.", "FC 27 was not found."))], said);
+    }
 }
