@@ -128,17 +128,7 @@ namespace IxdeTor
                 if (written.TryGetValue(common.Sha1, out var location))
                     return location;
 
-                byte[] payload;
-                if (common.FileOffset == -1)
-                {
-                    if (!generatedPayloads.TryGetValue(common.Sha1, out payload))
-                        throw new InvalidOperationException($"Generated payload not found for Sha1={BitConverter.ToString(common.Sha1)}");
-                }
-                else
-                {
-                    payload = ReadModPayload(sourceStreams, common);
-                }
-
+                byte[] payload = StoredPayload(common, sourceStreams, generatedPayloads);
                 var slot = Reserve(payload.Length);
                 // The position is taken before the write, so it is the payload's first byte.
                 uint offset = (uint)slot.Position;
@@ -222,6 +212,19 @@ namespace IxdeTor
         }
 
         /// <summary>
+        /// The stored (compressed) bytes of common: a payload the build made itself (FileOffset -1,
+        /// filed in generatedPayloads by SHA-1), else the mod file's bytes.
+        /// </summary>
+        private static byte[] StoredPayload(CommonAssetIndex common, FileStream[] sourceStreams, Dictionary<byte[], byte[]> generatedPayloads)
+        {
+            if (common.FileOffset != -1)
+                return ReadModPayload(sourceStreams, common);
+            if (common.Sha1 == null || !generatedPayloads.TryGetValue(common.Sha1, out var payload))
+                throw new InvalidOperationException($"Generated payload not found for Sha1={(common.Sha1 == null ? "null" : BitConverter.ToString(common.Sha1))}");
+            return payload;
+        }
+
+        /// <summary>
         /// The stored bytes of a chunk that one bundle references. A chunk with a BundleRanges row
         /// for bundleHash (Item2 logical offset, Item3 logical size, 0 meaning to the end) gets the
         /// compressed blocks covering that range; any other chunk gets its whole payload. Ranges
@@ -248,16 +251,7 @@ namespace IxdeTor
                 return;
             }
 
-            byte[] payload;
-            if (chunk.Common.FileOffset == -1)
-            {
-                if (chunk.Common.Sha1 == null || !generatedPayloads.TryGetValue(chunk.Common.Sha1, out payload))
-                    throw new InvalidOperationException($"Generated payload not found for chunk {chunk.Id}");
-            }
-            else
-            {
-                payload = ReadModPayload(sourceStreams, chunk.Common);
-            }
+            byte[] payload = StoredPayload(chunk.Common, sourceStreams, generatedPayloads);
 
             // Block headers as FrostbiteStreamSize reads them: the low 24 bits of the first word
             // are the block's output size, the low 20 bits of the second the bytes after the
