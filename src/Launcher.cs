@@ -200,8 +200,13 @@ namespace IxdeTor
         {
             var want = SaveLimits.Current();
             var found = SaveLimits.Mismatched(want, report, () => LeagueDataModsOf(env), null).Where(c => c.Fits || c.CanFill || c.CanStrip).ToList();
-            SaveCrests.Fill(found.Where(c => c.Fits || c.CanFill), env);
-            var chosen = found.Count > 0 ? AskSaves?.Invoke(found, want) : null;
+            ISet<string> chosen = null;
+            if (found.Count > 0 && AskSaves != null)
+            {
+                // The crests only show in the dialog.
+                SaveCrests.Fill(found.Where(c => c.Fits || c.CanFill), env);
+                chosen = AskSaves(found, want);
+            }
             var picked = found.Where(c => chosen != null && chosen.Contains(c.Path)).ToList();
             SaveLimits.Fill(picked, want, BrinemexOptions.LeagueOption, report);
             SaveLimits.Strip(picked.Where(c => !c.CanFill), want, report);
