@@ -7,6 +7,18 @@ namespace ZendetiaLauncher.Tests;
 // game's layout names no superbundles.
 static class GameFolder
 {
+    // What the tests write stays in their own temporary folders: for the test run, the user's
+    // application-data folders (where Settings keeps settings.json) point into one. This is how
+    // .NET finds them on Linux; on Windows they are the known folders, which this cannot move.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void OwnHome()
+    {
+        var home = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
+    }
+
     public static (string Work, Launcher Launcher) Make(params string[] listed)
     {
         var work = Directory.CreateTempSubdirectory().FullName;

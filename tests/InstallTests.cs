@@ -59,14 +59,21 @@ public class InstallTests
         using var _ = service;
         Environment.SetEnvironmentVariable("BRINEMEX_BACKEND", url);
         launcher = new Launcher { IgnoreRunning = true, Settings = { FmmDir = launcher.Settings.FmmDir, GameExe = launcher.Settings.GameExe } };
+        var before = Catalog.Current;
+        try
+        {
+            var cat = Catalog.Current = Catalog.Load(launcher.Backend, CancellationToken.None).GetAwaiter().GetResult();
+            Assert.Single(cat.Changes(launcher.Env()));
+            Assert.True(launcher.Install(cat.AsRelease(), null, null, CancellationToken.None).GetAwaiter().GetResult());
 
-        var cat = Catalog.Current = Catalog.Load(launcher.Backend, CancellationToken.None).GetAwaiter().GetResult();
-        Assert.Single(cat.Changes(launcher.Env()));
-        Assert.True(launcher.Install(cat.AsRelease(), null, null, CancellationToken.None).GetAwaiter().GetResult());
-
-        Assert.Contains(name, Setup.Enabled(launcher.Env()));
-        Assert.Empty(cat.Changes(launcher.Env()));
-        Environment.SetEnvironmentVariable("BRINEMEX_BACKEND", null);
+            Assert.Contains(name, Setup.Enabled(launcher.Env()));
+            Assert.Empty(cat.Changes(launcher.Env()));
+        }
+        finally
+        {
+            Catalog.Current = before;
+            Environment.SetEnvironmentVariable("BRINEMEX_BACKEND", null);
+        }
     }
 
     // A download whose bytes do not match the published hash is refused and leaves nothing behind,

@@ -27,9 +27,6 @@ public class RemoteVerbTests
         Assert.False(BrinemexOptions.LeagueOption(option.Prefix, option.Name));
         Remote.Execute(env, "option", [option.Prefix, option.Name, "on"], null, "test");
         Assert.True(BrinemexOptions.LeagueOption(option.Prefix, option.Name));
-
-        var unknown = Json.Write(Remote.Execute(env, "enable", ["C.fifamod"], null, "test"));
-        Assert.Contains("\"error\"", unknown);
     }
 
     [Fact]

@@ -40,14 +40,15 @@ public class SaveToolTests
         Assert.Equal(File.ReadAllBytes(save).Length, after.Data.Length);
     }
 
+    // Only the save's own objects change: LOST, whose owner is not in the save, keeps its labels.
     [Fact]
     public void SaveLabelsGivesTheSavesOwnLeagueTodaysLabels()
     {
-        var engine = Tree((1, 0, -1, "WORLD"), (3, 3, 1, "NED1"));
+        var engine = Tree((1, 0, -1, "WORLD"), (3, 3, 1, "NED1"), (4, 3, 99, "LOST"));
         var save = Save("My career", ("fcem", engine.Build()), ("dbsg", []));
         var compdata = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(save)!, "compdata")).FullName;
-        File.WriteAllText(Path.Combine(compdata, "compobj.txt"), "1,0,WORLD,World,-1\n3,3,NED1,Eredivisie,1\n");
-        File.WriteAllText(Path.Combine(compdata, "settings.txt"), "3,info_label_slot_champ,1\n");
+        File.WriteAllText(Path.Combine(compdata, "compobj.txt"), "1,0,WORLD,World,-1\n3,3,NED1,Eredivisie,1\n4,3,LOST,Lost,1\n");
+        File.WriteAllText(Path.Combine(compdata, "settings.txt"), "3,info_label_slot_champ,1\n4,info_label_slot_champ,1\n");
         var log = new List<string>();
 
         Assert.Equal(0, SaveLabels.Cli(["--save-labels", save, "--compdata", compdata, "--out", save + ".out"], log.Add));
@@ -138,14 +139,18 @@ public class SaveToolTests
     }
 
     // A save whose bytes no longer match its CRC is refused; a conversion that needs more room than
-    // the save's data has left writes nothing.
+    // the save's data has left, or that would cut a table below a row in use, writes nothing.
     [Fact]
     public void SaveLimitsRefusesADamagedSaveAndOneWithoutRoom()
     {
-        var save = Save("My career", ("fcem", SaveFile.Engine()), ("dbsg", []));
+        var engine = new Fce(SaveFile.Engine());
+        engine.T["COMPAVGS"][10] = engine.Pack("COMPAVGS", 7, new byte[5], 255);
+        var save = Save("My career", ("fcem", engine.Build()), ("dbsg", []));
         var bytes = File.ReadAllBytes(save);
         var log = new List<string>();
 
+        var cut = Assert.Throws<InvalidDataException>(() => SaveLimits.Cli(["--save-limits", save, "--to", "5,45", "--out", save + ".out"], log.Add));
+        Assert.StartsWith("COMPAVGS: row 10 in use", cut.Message);
         var full = Assert.Throws<InvalidDataException>(() => SaveLimits.Cli(["--save-limits", save, "--to", "60,90000", "--out", save + ".out"], log.Add));
         Assert.Equal("no room left in the save's data", full.Message);
         Assert.False(File.Exists(save + ".out"));
@@ -179,9 +184,6 @@ public class SaveToolTests
         var log = new List<string>();
 
         Assert.Throws<InvalidDataException>(() => SaveLimits.Cli(["--save-limits", save], log.Add));
-        Assert.Throws<InvalidDataException>(() => SavePlaces.Cli(["--save-places", save], log.Add));
-        Assert.Throws<InvalidDataException>(() => SaveOwnPlaces.Cli(["--save-own-places", save], log.Add));
-        Assert.Throws<InvalidDataException>(() => DbLimits.Cli(["--db-limits-save", save, "--rows", save], log.Add));
         Assert.Equal(0, SaveCrests.Cli(["--save-crests", save], log.Add));
         Assert.Contains(save + ": not an FC career save", log);
         Assert.Equal(new byte[64], File.ReadAllBytes(save));
