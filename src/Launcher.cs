@@ -118,8 +118,10 @@ namespace IxdeTor
                 // Own test builds that stand in for a part keep it out (Catalog.OverridesOn).
                 var standIns = Catalog.Current?.OverridesOn(env) ?? new Dictionary<string, string>();
                 var onTop = Catalog.Current?.OnTop(env) ?? new Dictionary<string, string>();
-                foreach (var f in release.Files.Where(f => !f.Wanted && hold?.Contains(f.Kind) != true && listed.Contains(f.Name)))
-                    Setup.RemoveSingleMod(env, f.Name);
+                // A part not wanted leaves with every listed release of its kind, an older one too.
+                foreach (var f in release.Files.Where(f => !f.Wanted && hold?.Contains(f.Kind) != true))
+                    foreach (var old in listed.Where(s => s.Equals(f.Name, StringComparison.OrdinalIgnoreCase) || Setup.BrinemexKindOf(s) == f.Kind))
+                        Setup.RemoveSingleMod(env, old);
                 var add = new List<string>();
                 foreach (var f in wanted)
                 {

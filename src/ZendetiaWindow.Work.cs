@@ -89,8 +89,9 @@ public partial class ZendetiaWindow
         LookQueued(b);
     }
 
-    /// <summary>Queues the part's install and starts the queue when no job runs.</summary>
-    void QueueSet(Part part) => QueueAll([(part, false)]);
+    /// <summary>Queues the part's install, to be switched on when its turn comes, and starts the
+    /// queue when no job runs.</summary>
+    void QueueSet(Part part) => QueueAll([(part, true)]);
 
     /// <summary>Queues the part; done runs once it stands in the queue.</summary>
     void EnqueueAndRun(Part p, Action done)

@@ -42,31 +42,63 @@ public class InstallTests
         Assert.False(File.Exists(Path.Combine(work, "FMM", "Mods", Env.Game, "BRINEMEX27-data-1.5.fifamod")));
     }
 
-    // The parts a catalog offers, downloaded from the service and put in the list: the service is
-    // a listener on this machine, which BRINEMEX_BACKEND points the launcher at.
+    // A part queued from a Download button is switched on when its turn comes (RunQueueSoon), and
+    // the window's Install downloads it from the service and puts it in the list; not chosen
+    // before, nothing installs it. The service is a listener on this machine, which
+    // BRINEMEX_BACKEND points the launcher at.
     [Fact]
-    public void CatalogPartsDownloadFromTheServiceIntoTheList()
+    public void APartQueuedFromADownloadButtonIsSwitchedOnAndDownloadedIntoTheList()
     {
         var (work, launcher) = GameFolder.Make();
         var name = "BRINEMEX27-data-1.6.fifamod";
         AllOffTest.FakeMod(Path.Combine(work, name), Env.Game);
         var bytes = File.ReadAllBytes(Path.Combine(work, name));
         var sha = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
-        var catalog = "{\"groups\":[{\"id\":\"g\",\"parts\":[\"p\"]}],\"parts\":[{\"id\":\"p\",\"versions\":[{\"version\":\"1.6\",\"can_have\":true,"
+        var catalog = "{\"groups\":[{\"id\":\"g\",\"parts\":[\"p\"]}],\"parts\":[{\"id\":\"p\",\"toggle\":true,\"versions\":[{\"version\":\"1.6\",\"can_have\":true,"
                     + "\"file\":{\"name\":\"" + name + "\",\"sha256\":\"" + sha + "\",\"size\":" + bytes.Length + "}}]}]}";
         var (service, url) = Service.Start(path =>
             path.StartsWith("/v2/catalog") ? (200, System.Text.Encoding.UTF8.GetBytes(catalog)) : path == "/v2/file/" + name ? (200, bytes) : (404, null));
         using var _ = service;
         Environment.SetEnvironmentVariable("BRINEMEX_BACKEND", url);
         launcher = new Launcher { IgnoreRunning = true, Settings = { FmmDir = launcher.Settings.FmmDir, GameExe = launcher.Settings.GameExe } };
+        var previous = Catalog.Current;
+        Part? part = null;
+        try
+        {
+            var cat = Catalog.Current = Catalog.Load(launcher.Backend, CancellationToken.None).GetAwaiter().GetResult();
+            part = cat.Parts.Single();
+            Assert.Empty(cat.Changes(launcher.Env()));
+            Catalog.Choices.SetPart(part, true);
+            Assert.True(launcher.Install(cat.AsRelease(), null, null, CancellationToken.None).GetAwaiter().GetResult());
 
-        var cat = Catalog.Current = Catalog.Load(launcher.Backend, CancellationToken.None).GetAwaiter().GetResult();
+            Assert.Contains(name, Setup.Enabled(launcher.Env()));
+            Assert.Empty(cat.Changes(launcher.Env()));
+        }
+        finally
+        {
+            if (part != null) Catalog.Choices.SetPart(part, false);
+            Catalog.Current = previous;
+            Environment.SetEnvironmentVariable("BRINEMEX_BACKEND", null);
+        }
+    }
+
+    // A part switched off whose installed version is older than its target comes out: the install
+    // takes that file out of the list and the Mods folder, and nothing is left to change.
+    [Fact]
+    public void SwitchingOffAPartTakesItsOlderInstalledVersionOut()
+    {
+        var (work, launcher) = GameFolder.Make("BRINEMEX27-older-1.5.fifamod");
+        var cat = Catalog.Parse(Json.Parse("{\"groups\":[{\"id\":\"g\",\"parts\":[\"older\"]}],\"parts\":[{\"id\":\"older\",\"toggle\":true,\"versions\":["
+            + "{\"version\":\"1.6\",\"can_have\":true,\"file\":{\"name\":\"BRINEMEX27-older-1.6.fifamod\"}},"
+            + "{\"version\":\"1.5\",\"can_have\":true,\"file\":{\"name\":\"BRINEMEX27-older-1.5.fifamod\"}}]}]}") as JObject, "");
+        Catalog.Choices.SetPart(cat.Parts[0], false);
         Assert.Single(cat.Changes(launcher.Env()));
+
         Assert.True(launcher.Install(cat.AsRelease(), null, null, CancellationToken.None).GetAwaiter().GetResult());
 
-        Assert.Contains(name, Setup.Enabled(launcher.Env()));
+        Assert.Empty(Setup.GetConfiguredMods(launcher.Env()));
+        Assert.False(File.Exists(Path.Combine(work, "FMM", "Mods", Env.Game, "BRINEMEX27-older-1.5.fifamod")));
         Assert.Empty(cat.Changes(launcher.Env()));
-        Environment.SetEnvironmentVariable("BRINEMEX_BACKEND", null);
     }
 
     // A download whose bytes do not match the published hash is refused and leaves nothing behind,
