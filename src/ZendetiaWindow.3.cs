@@ -77,8 +77,14 @@ public partial class ZendetiaWindow {
         var autoSw = new CheckBox { Style = (Style)FindResource("Switch"), IsChecked = auto, VerticalAlignment = VerticalAlignment.Center };
         var autoId = g.Id;
         // autoId captures the group id for the handler; a click saves the new state through
-        // SetGroup and then refills the sections.
-        autoSw.Click += (s, a) => { Catalog.Choices.SetGroup(autoId, autoSw.IsChecked.GetValueOrDefault()); FillStadiums(); };
+        // SetAuto, writes back what each stadium was (so nothing switches on or off with it) and
+        // then refills the sections.
+        autoSw.Click += (s, a) => {
+            var before = parts.ToDictionary(p => p, p => Catalog.Choices.Wanted(p));
+            Catalog.Choices.SetAuto(autoId, autoSw.IsChecked.GetValueOrDefault());
+            foreach (var kv in before) Catalog.Choices.SetPart(kv.Key, kv.Value);
+            FillStadiums();
+        };
         var end = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 0, 0, 0), TextWrapping = TextWrapping.Wrap };
         end.Inlines.Add(new Run(T.S("Nieuwe stadions vanzelf meenemen", "Take new stadiums along by themselves")) { FontWeight = FontWeights.Bold });
         // The caption after the dot explains the mode that was active when the view was built.
@@ -153,6 +159,8 @@ public partial class ZendetiaWindow {
             var withLeague = parts.Where(p => p.League == league).ToList();
             // The query is matched in lowercase against the name, the club and the league label.
             var shown = withLeague.Where(p => p.NameAndClub.Name.ToLowerInvariant().Contains(q) || p.NameAndClub.Club.ToLowerInvariant().Contains(q) || LeagueOf(p.League).label.ToLowerInvariant().Contains(q)).ToList();
+            // The "pc" chip keeps only the parts on the PC.
+            if (stadFilter == "pc") shown = shown.Where(p => OnPc(p, enabled)).ToList();
             if (shown.Count == 0) continue;
 
             var (label, logo) = LeagueOf(league);
@@ -174,14 +182,14 @@ public partial class ZendetiaWindow {
                     VerticalAlignment = VerticalAlignment.Center, IsEnabled = !busy && queue.Count == 0,
                     Content = (missing.Count == 1 ? T.S("Downloaden · ", "Download · ") : T.S($"Alle {missing.Count} downloaden · ", $"Download all {missing.Count} · ")) + Size(size) };
                 var these = missing;
-                // Marks each part as wanted, waits TabHoldMs and redraws; it then adds to c only
-                // the parts whose StadiumState first value is true, and hands c to QueueAll.
+                // Marks each part as wanted, waits TabHoldMs and redraws; it then adds to c the
+                // parts now wanted (StadiumState's second value), and hands c to QueueAll.
                 all1.Click += async (s, a) => {
                     var c = new List<(Part, bool)>();
                     foreach (var p in these) Catalog.Choices.SetPart(p, true);
                     await Task.Delay(TabHoldMs());
                     Render();
-                    foreach (var p in these) if (StadiumState(p, enabled).Item1) Add(c, p);
+                    foreach (var p in these) if (StadiumState(p, enabled).Item2) Add(c, p);
                     QueueAll(c);
                 };
                 DockPanel.SetDock(all1, Dock.Right);
