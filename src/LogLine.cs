@@ -11,8 +11,8 @@ namespace IxdeTor {
     /// <summary>One line of a log.</summary>
     public sealed class LogLine {
         /// <summary>The time of day from the log, "" for continuation lines and separators.</summary>
-        public string Time = "";
-        public string Text = "";
+        public string Time { get; set; } = "";
+        public string Text { get; set; } = "";
         public LogKind Kind;
         /// <summary>Written by a Lua script (the runtime log's "lua: " marker).</summary>
         public bool Lua;

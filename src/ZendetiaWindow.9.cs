@@ -83,9 +83,9 @@ public partial class ZendetiaWindow : Window
             // first-install card over the update card.
             bool want = changes.Count > 0, allTaken = catalog.Parts.All(p => Catalog.Installed(p, env, Setup.Enabled(env)) == null);
             if (want && allTaken) {
-                // The count in the text includes only changes whose Installed is set.
+                // The count in the text is of the versions to be installed.
                 SetAction(T.S("Klaar om te installeren", "Ready to install"),
-                    T.S($"{changes.Count(c => c.Had != null)} onderdelen. De launcher downloadt ze en zet ze klaar.", $"{changes.Count(c => c.Had != null)} parts. The launcher downloads and sets them up."),
+                    T.S($"{changes.Count(c => c.Want != null)} onderdelen. De launcher downloadt ze en zet ze klaar.", $"{changes.Count(c => c.Want != null)} parts. The launcher downloads and sets them up."),
                     T.S("Installeren en spelen", "Install and play"), () => Install(play: true), Downloading);
                 Secondary(T.S("Alleen installeren", "Install only"), () => Install(), Downloading);
             } else if (want) {
