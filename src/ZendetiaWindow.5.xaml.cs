@@ -217,8 +217,11 @@ namespace IxdeTor {
 					double next = BrinemexOptions.StepSpeed(BrinemexOptions.Speed, dir); if (next == BrinemexOptions.Speed) return;
 					var button = (Button)s; button.IsEnabled = false;
 					try {
-						// The running game takes the stored speed, as with the F9 menu's speed.
-						BrinemexOptions.Speed = next;
+						// The speed is applied to the running process first and stored after that.
+						// If SetSpeed throws, the stored setting stays as it was and the catch
+						// reports the error.
+						Speedhack.SetSpeed(ProcessPid(), next);
+						await Speedhack.WriteSetting(on, next);
 						await RefreshAll();
 					} catch (Exception ex) { LogFile.Write(T.S("Snelheid wijzigen niet gelukt: ", "Changing speed failed: ") + ex); Report(Level.Error, T.S("Snelheid wijzigen niet gelukt: ", "Changing speed failed: ") + ex.Message, false); Render(); }
 				};

@@ -3,7 +3,8 @@
  * switches for the Live Editor limits, the menus that do not wait for EA and the speedhack, the
  * installation rows (the Live Editor's version and the squad files, which LookForSquads reads off
  * the UI thread into their own slot), the virus-scanner exclusion for the Live Editor's folders,
- * and the log: ShowLog opens the newest launcher log, SendLogs uploads the support zip.
+ * and the log: ShowLog opens the newest launcher log, SendLogs uploads the support zip. ProcessPid
+ * finds the running game for the speed step.
  */
 using System.Diagnostics;
 using System.IO;
@@ -31,6 +32,9 @@ public partial class ZendetiaWindow
             live ? T.S("Werkt niet met de FC 27 Live Editor (FC 27 Live Editor gebruiken staat aan).", "Doesn't work with FC 27 Live Editor (Use FC 27 Live Editor is on).")
                  : T.S("Het spel sneller of langzamer, op de snelheid hieronder. In het spel ook met F9.", "The game faster or slower, at the speed below. In the game with F9 too."),
             SettingSwitch(!live && BrinemexOptions.Speedhack, !live, async sw => { BrinemexOptions.Speedhack = sw.IsChecked == true; await AfterSwitch(sw); }));
+
+    /// <summary>The running game's pid (the process Env looks for), or 0 when none runs.</summary>
+    static int ProcessPid() => Process.GetProcessesByName(Env.Game).Select(p => p.Id).FirstOrDefault();
 
     /// <summary>What the launcher knows about the PC: the Live Editor (while used) and the squad files.</summary>
     IEnumerable<FrameworkElement> InstallationRows(bool live)
