@@ -269,34 +269,34 @@ namespace IxdeTor
                 foreach (int id in map.Keys)
                 {
                     var p = objs[id];
-                    Put(fce, "COMPOBJECTS", at => fce.Pack("COMPOBJECTS", at, map[id], N(p[1]), Id(p[4]), EaDb.Latin1.GetBytes(p[2]), EaDb.Latin1.GetBytes(p[3].Trim()), 1));
+                    Put(fce, "COMPOBJECTS", at => fce.Pack("COMPOBJECTS", at, map[id], N(p[1]), Id(p[4]), EaDb.Latin1.GetBytes(p[2]), EaDb.Latin1.GetBytes(p[3].Trim()), 255));
                 }
                 foreach (var p in Lines(m.Files, "settings", optionOn, m.Name).Where(Mine))
                 {
                     int sid = Fce.SettingIds.TryGetValue(p[1], out int k) ? k : (int)N(p[1].Substring("setting_".Length));
                     long v = Fce.SettingWords.TryGetValue(p[1], out var words) && words.TryGetValue(p[2], out int w) ? w : N(p[2]);
-                    Put(fce, "SETTINGS", at => fce.Pack("SETTINGS", Id(p[0]), sid, v, 1));
+                    Put(fce, "SETTINGS", at => fce.Pack("SETTINGS", Id(p[0]), sid, v, 255));
                 }
-                foreach (var p in Lines(m.Files, "advancement", optionOn, m.Name).Where(Mine)) Put(fce, "ADVANCEMENT", at => fce.Pack("ADVANCEMENT", Id(p[0]), Id(p[2]), N(p[1]), N(p[3]), 1));
-                foreach (var p in Lines(m.Files, "schedule", optionOn, m.Name).Where(Mine)) Put(fce, "SCHEDULING", at => fce.Pack("SCHEDULING", new object[] { (long)Id(p[0]) }.Concat(p.Skip(1).Take(5).Select(x => (object)N(x))).Concat(new object[] { 1L }).ToArray()));
+                foreach (var p in Lines(m.Files, "advancement", optionOn, m.Name).Where(Mine)) Put(fce, "ADVANCEMENT", at => fce.Pack("ADVANCEMENT", Id(p[0]), Id(p[2]), N(p[1]), N(p[3]), 255));
+                foreach (var p in Lines(m.Files, "schedule", optionOn, m.Name).Where(Mine)) Put(fce, "SCHEDULING", at => fce.Pack("SCHEDULING", new object[] { (long)Id(p[0]) }.Concat(p.Skip(1).Take(5).Select(x => (object)N(x))).Concat(new object[] { 255L }).ToArray()));
                 // A place has no club yet (-1) until the season fills it.
-                foreach (var p in Lines(m.Files, "standings", optionOn, m.Name).Where(Mine)) Put(fce, "STANDINGS", at => fce.Pack("STANDINGS", new object[] { at, Id(p[0]), -1L, N(p[1]) }.Concat(Enumerable.Repeat((object)0L, 11)).Concat(new object[] { 1L }).ToArray()));
+                foreach (var p in Lines(m.Files, "standings", optionOn, m.Name).Where(Mine)) Put(fce, "STANDINGS", at => fce.Pack("STANDINGS", new object[] { at, Id(p[0]), -1L, N(p[1]) }.Concat(Enumerable.Repeat((object)0L, 11)).Concat(new object[] { 255L }).ToArray()));
                 foreach (var p in Lines(m.Files, "tasks", optionOn, m.Name).Where(Mine))
                 {
                     int f = Fce.Tasks.Where(t => t.Value.Item2 == p[2]).Select(t => t.Key).DefaultIfEmpty(-1).First();
                     if (f < 0) f = (int)N(p[2].Substring("func_".Length));
-                    Put(fce, "SCRIPTFUNCS", at => fce.Pack("SCRIPTFUNCS", Id(p[0]), f, Id(p[3]), map.TryGetValue((int)N(p[4]), out int g) ? g : N(p[4]), N(p[5]), N(p[6]), 1));
+                    Put(fce, "SCRIPTFUNCS", at => fce.Pack("SCRIPTFUNCS", Id(p[0]), f, Id(p[3]), map.TryGetValue((int)N(p[4]), out int g) ? g : N(p[4]), N(p[5]), N(p[6]), 255));
                 }
-                foreach (var p in Lines(m.Files, "initteams", optionOn, m.Name).Where(Mine)) { clubs.Add(N(p[2])); Put(fce, "COMPTEAMS", at => fce.Pack("COMPTEAMS", Id(p[0]), N(p[1]), N(p[2]), 1)); }
-                foreach (var p in Lines(m.Files, "weather", optionOn, m.Name).Where(Mine)) Put(fce, "WEATHER", at => fce.Pack("WEATHER", new object[] { (long)Id(p[0]) }.Concat(p.Skip(1).Take(8).Select(x => (object)N(x))).Concat(new object[] { 1L }).ToArray()));
+                foreach (var p in Lines(m.Files, "initteams", optionOn, m.Name).Where(Mine)) { clubs.Add(N(p[2])); Put(fce, "COMPTEAMS", at => fce.Pack("COMPTEAMS", Id(p[0]), N(p[1]), N(p[2]), 255)); }
+                foreach (var p in Lines(m.Files, "weather", optionOn, m.Name).Where(Mine)) Put(fce, "WEATHER", at => fce.Pack("WEATHER", new object[] { (long)Id(p[0]) }.Concat(p.Skip(1).Take(8).Select(x => (object)N(x))).Concat(new object[] { 255L }).ToArray()));
                 foreach (var p in Lines(m.Files, "objectives", optionOn, m.Name).Where(Mine))
                 {
                     int ob = Array.IndexOf(Fce.Objectives, p[1]);
-                    Put(fce, "OBJECTIVES", at => fce.Pack("OBJECTIVES", Id(p[0]), ob >= 0 ? ob : N(p[1]), N(p[2]), 1));
+                    Put(fce, "OBJECTIVES", at => fce.Pack("OBJECTIVES", Id(p[0]), ob >= 0 ? ob : N(p[1]), N(p[2]), 255));
                 }
                 foreach (var p in Lines(m.Files, "compids", optionOn, m.Name).Where(Mine))
                 {
-                    Put(fce, "STAGEADVANCE", at => fce.Pack("STAGEADVANCE", Id(p[0]), 0, 0, 0, 0, 0, 1));
+                    Put(fce, "STAGEADVANCE", at => fce.Pack("STAGEADVANCE", Id(p[0]), 0, 0, 0, 0, 0, 255));
                     Put(fce, "COMPAVGS", at => fce.Pack("COMPAVGS", Id(p[0]), new byte[5], 255));
                 }
                 foreach (var kv in map) { byPath[PathOf(kv.Key, 0)] = kv.Value; }

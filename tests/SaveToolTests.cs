@@ -58,6 +58,36 @@ public class SaveToolTests
         Assert.Equal([(3L, 50L, 1L)], settings);
     }
 
+    // A league mod as a folder of compdata files: NED1 (object 3) under the save's WORLD.
+    static string League(string work, string settings)
+    {
+        var compdata = Directory.CreateDirectory(Path.Combine(work, "NED1", "compdata")).FullName;
+        File.WriteAllText(Path.Combine(compdata, "compobj.txt"), "1,0,WORLD,World,-1\n3,3,NED1,Eredivisie,1\n4,5,G1,Group,3\n");
+        File.WriteAllText(Path.Combine(compdata, "compids.txt"), "3\n");
+        File.WriteAllText(Path.Combine(compdata, "settings.txt"), settings);
+        return Path.GetDirectoryName(compdata)!;
+    }
+
+    // Play completes a save with a league mod (SaveLimits.Fill's call); the labels tool then finds
+    // the league's own settings as its writers write them, and changes its labels only.
+    [Fact]
+    public void SaveLabelsTakesALeagueThatTheSaveAddPutIn()
+    {
+        var save = Save("My career", ("fcem", Tree((1, 0, -1, "WORLD")).Build()), ("dbsg", []));
+        var work = Path.GetDirectoryName(save)!;
+        var mod = SaveAddLeague.ReadAny(League(work, "3,match_matchimportance,5\n3,info_label_slot_champ,1\n"), null);
+        var added = SaveAddLeague.Run(File.ReadAllBytes(save), [mod], (m, o) => false, [], null, "My career + NED1", true, [], true);
+        File.WriteAllBytes(save, added.Save);
+        var today = Directory.CreateDirectory(Path.Combine(work, "today")).FullName;
+        File.WriteAllText(Path.Combine(today, "compobj.txt"), "1,0,WORLD,World,-1\n3,3,NED1,Eredivisie,1\n");
+        File.WriteAllText(Path.Combine(today, "settings.txt"), "3,match_matchimportance,5\n3,info_label_slot_champ,2\n");
+        var log = new List<string>();
+
+        Assert.Equal(0, SaveLabels.Cli(["--save-labels", save, "--compdata", today, "--out", save + ".out"], log.Add));
+
+        Assert.Contains("written " + save + ".out, read back: the same labels as today's", log);
+    }
+
     [Fact]
     public void SavePlacesSwapsAGroupOutsideItsCompetitionWithTheDrawGroup()
     {
