@@ -329,8 +329,8 @@ namespace IxdeTor
 
         /// <summary>
         /// Takes the mods' competitions out of the save: their rows are emptied in place. Refused
-        /// when the player's club plays in one, when its clubs differ from the mod's, or when they
-        /// play in another competition's own table too.
+        /// when the player's club plays in one, when the fixtures hold their matches, when its clubs
+        /// differ from the mod's, or when they play in another competition's own table too.
         /// </summary>
         internal static Removal Remove(byte[] save, List<Mod> mods, Dictionary<string, EaMetaTable> meta, SaveLimits.Limits want, string title, bool readBack, List<string> log)
         {
@@ -345,6 +345,8 @@ namespace IxdeTor
             var theirs = new HashSet<long>(teams.Where(t => gone.Contains((int)Fce.L(t[0]))).Select(t => Fce.L(t[2])));
             var modClubs = new HashSet<long>(mods.SelectMany(m => Lines(m.Files, "initteams").Where(p => p.Length > 2).Select(p => N(p[2]))));
             if (theirs.Contains(SaveCrests.TeamOf(fce))) throw new Refused(Refusal.OwnCompetition, "the player's club plays in " + league);
+            var slots = new HashSet<long>(fce.Rows("STANDINGS").Where(p => gone.Contains((int)Fce.L(p[1]))).Select(p => Fce.L(p[0])));
+            if (fce.Rows("FIXTURES").Any(f => slots.Contains(Fce.L(f[5])) || slots.Contains(Fce.L(f[8])))) throw new Refused(Refusal.Playing, "the fixtures have matches of " + league);
             if (modClubs.Count > 0 && !theirs.SetEquals(modClubs)) throw new Refused(Refusal.ClubsMoved, "the clubs of " + league + " are not the mod's clubs any more");
             if (teams.Any(t => !gone.Contains((int)Fce.L(t[0])) && theirs.Contains(Fce.L(t[2])))) throw new Refused(Refusal.InOtherCompetition, "clubs of " + league + " are in another competition too");
             foreach (var kv in ObjectColumn)

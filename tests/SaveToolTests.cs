@@ -88,6 +88,24 @@ public class SaveToolTests
         Assert.Contains("written " + save + ".out, read back: the same labels as today's", log);
     }
 
+    // A league whose matches stand in the save's fixtures (a fixture between two of its group's
+    // places) is not taken out, and the save-remove self-check says why.
+    [Fact]
+    public void RemovingALeagueIsRefusedWhileTheFixturesHoldItsMatches()
+    {
+        var engine = Tree((1, 0, -1, "WORLD"), (3, 3, 1, "NED1"), (4, 5, 3, "G1"));
+        foreach (var place in new[] { 0, 1 })
+            engine.T["STANDINGS"][place] = engine.Pack("STANDINGS", place, 4, 500 + place, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 255);
+        engine.T["FIXTURES"][0] = engine.Pack("FIXTURES", 0, 3, 0, 20270101, 0, 0, 0, 0, 1, 0, 0, 0, 255);
+        var save = Save("My career", ("fcem", engine.Build()), ("dbsg", []));
+        var mod = League(Path.GetDirectoryName(save)!, "");
+        var log = new List<string>();
+
+        Assert.Equal(0, SaveAddLeagueTest.RunRemove(["--test-save-remove-league", "--mod", mod, save], log.Add));
+
+        Assert.Contains("      \"My career\": geweigerd (Playing): the fixtures have matches of NED1", log);
+    }
+
     [Fact]
     public void SavePlacesSwapsAGroupOutsideItsCompetitionWithTheDrawGroup()
     {
