@@ -116,13 +116,15 @@ namespace IxdeTor
             }
         }
 
+        // The game archives its files are read from (the crests' too); here, where no WPF type is loaded with it.
+        internal static readonly string[] Collectors = { "core/chunkfiles/cfc_gamemodes", "core/chunkfiles/launch/cfc_gm_launch" };
         static readonly Dictionary<string, HashSet<string>> gameCodes = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>The database meta of the game that Env finds; empty when there is none.</summary>
         internal static Dictionary<string, EaMetaTable> BuiltInMeta()
         {
             string game = Env.Detect(Settings.Load(), null)?.GameDir;
-            var files = game == null ? new Dictionary<string, byte[]>() : ModExecutor.ReadGameLegacyFiles(game, SaveCrests.Collectors, new[] { DbLimits.MetaPath });
+            var files = game == null ? new Dictionary<string, byte[]>() : ModExecutor.ReadGameLegacyFiles(game, Collectors, new[] { DbLimits.MetaPath });
             return files.TryGetValue(DbLimits.MetaPath, out byte[] xml) ? EaMeta.Parse(System.Text.Encoding.UTF8.GetString(xml)) : new Dictionary<string, EaMetaTable>();
         }
 
@@ -177,7 +179,7 @@ namespace IxdeTor
             HashSet<string> game = null;
             if (gameDir != null && !gameCodes.TryGetValue(gameDir, out game))
             {
-                var g = ModExecutor.ReadGameLegacyFiles(gameDir, SaveCrests.Collectors, new[] { LegacyMerge.CompdataDir + "compobj.txt", LegacyMerge.CompdataDir + "compids.txt" });
+                var g = ModExecutor.ReadGameLegacyFiles(gameDir, Collectors, new[] { LegacyMerge.CompdataDir + "compobj.txt", LegacyMerge.CompdataDir + "compids.txt" });
                 game = g.Count == 2 ? new HashSet<string>(Codes(g)) : null;
                 if (game != null) gameCodes[gameDir] = game;
             }

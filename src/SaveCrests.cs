@@ -27,7 +27,7 @@ namespace IxdeTor;
 internal static class SaveCrests
 {
     // the game archives the crests are read from.
-    internal static readonly string[] Collectors = { "core/chunkfiles/cfc_gamemodes", "core/chunkfiles/launch/cfc_gm_launch" };
+    private static readonly string[] Collectors = SaveAddLeague.Collectors;
 
     /// <summary>
     /// Team id to decoded crest, shared across calls; entries are frozen, so any thread can use
