@@ -16,7 +16,8 @@ public static class Program
         if (Remote.IsCommand(args))
             return Remote.TryForward(args, out int answered) ? answered : Remote.RunHere(args);
         if (args.Length > 0 && Mode(args[0]) is { } mode)
-            return mode(args);
+            try { return mode(args); }
+            catch (Exception e) { Console.WriteLine(e.Message); return 1; }
 #if ZENDETIA_WINDOW
         return Window();
 #else

@@ -199,8 +199,12 @@ public class SaveToolTests
         Assert.False(File.Exists(save + ".out"));
         bytes[^10] ^= 1;
         File.WriteAllBytes(save, bytes);
-        var damaged = Assert.Throws<InvalidDataException>(() => SaveLimits.Cli(["--save-limits", save], log.Add));
-        Assert.StartsWith("CRC32 of the save does not match", damaged.Message);
+        var said = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(said);
+        try { Assert.Equal(1, Program.Main(["--save-limits", save])); }
+        finally { Console.SetOut(console); }
+        Assert.Contains("CRC32 of the save does not match", said.ToString());
     }
 
     // The crests tool names each save's club (its first active team); the crest itself is a
