@@ -205,7 +205,7 @@ namespace IxdeTor
                 if (args[i].Equals("--out", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length)
                     outFile = Path.GetFullPath(args[++i]);
                 else if (verb == "local" && Directory.Exists(args[i]))
-                    items.AddRange(Directory.GetFiles(args[i], "*.fifamod").OrderBy(f => f, StringComparer.OrdinalIgnoreCase));
+                    items.AddRange(Directory.GetFiles(Path.GetFullPath(args[i]), "*.fifamod").OrderBy(f => f, StringComparer.OrdinalIgnoreCase));
                 else if (verb == "local") items.Add(Path.GetFullPath(args[i]));
                 else items.Add(args[i]);
             }

@@ -32,18 +32,24 @@ public class RemoteVerbTests
         Assert.Contains("\"error\"", unknown);
     }
 
+    // The serving launcher runs in a folder of its own (the game's here), so a folder given
+    // relative to the caller's reaches it as its mods' full paths.
     [Fact]
     public void AVerbIsForwardedToTheLauncherThatServesIt()
     {
         var (work, launcher) = GameFolder.Make("A.fifamod");
         var env = launcher.Env();
-        Remote.Serve((verb, items) => Task.FromResult(Remote.Execute(env, verb, items, null, "test")));
+        Remote.Serve((verb, items) => { Environment.CurrentDirectory = env.GameDir; return Task.FromResult(Remote.Execute(env, verb, items, null, "test")); });
+        AllOffTest.FakeMod(Path.Combine(work, "new", "B.fifamod"), Env.Game);
         var answer = Path.Combine(work, "answer.json");
-
-        Assert.True(Remote.TryForward(["--disable", "A.fifamod", "--out", answer], out var code));
+        var here = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = work;
+        int code;
+        try { Assert.True(Remote.TryForward(["--local", "new", "--out", answer], out code)); }
+        finally { Environment.CurrentDirectory = here; }
 
         Assert.Equal(0, code);
-        Assert.DoesNotContain("A.fifamod", Setup.Enabled(env));
+        Assert.Contains("B.fifamod", Setup.Enabled(env));
         Assert.Contains("\"ok\": true", File.ReadAllText(answer));
     }
 
