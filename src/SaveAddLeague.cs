@@ -116,13 +116,15 @@ namespace IxdeTor
             }
         }
 
+        // The game archives its files are read from (the crests' too); here, where no WPF type is loaded with it.
+        internal static readonly string[] Collectors = { "core/chunkfiles/cfc_gamemodes", "core/chunkfiles/launch/cfc_gm_launch" };
         static readonly Dictionary<string, HashSet<string>> gameCodes = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>The database meta of the game that Env finds; empty when there is none.</summary>
         internal static Dictionary<string, EaMetaTable> BuiltInMeta()
         {
             string game = Env.Detect(Settings.Load(), null)?.GameDir;
-            var files = game == null ? new Dictionary<string, byte[]>() : ModExecutor.ReadGameLegacyFiles(game, SaveCrests.Collectors, new[] { DbLimits.MetaPath });
+            var files = game == null ? new Dictionary<string, byte[]>() : ModExecutor.ReadGameLegacyFiles(game, Collectors, new[] { DbLimits.MetaPath });
             return files.TryGetValue(DbLimits.MetaPath, out byte[] xml) ? EaMeta.Parse(System.Text.Encoding.UTF8.GetString(xml)) : new Dictionary<string, EaMetaTable>();
         }
 
@@ -177,7 +179,7 @@ namespace IxdeTor
             HashSet<string> game = null;
             if (gameDir != null && !gameCodes.TryGetValue(gameDir, out game))
             {
-                var g = ModExecutor.ReadGameLegacyFiles(gameDir, SaveCrests.Collectors, new[] { LegacyMerge.CompdataDir + "compobj.txt", LegacyMerge.CompdataDir + "compids.txt" });
+                var g = ModExecutor.ReadGameLegacyFiles(gameDir, Collectors, new[] { LegacyMerge.CompdataDir + "compobj.txt", LegacyMerge.CompdataDir + "compids.txt" });
                 game = g.Count == 2 ? new HashSet<string>(Codes(g)) : null;
                 if (game != null) gameCodes[gameDir] = game;
             }
@@ -269,34 +271,34 @@ namespace IxdeTor
                 foreach (int id in map.Keys)
                 {
                     var p = objs[id];
-                    Put(fce, "COMPOBJECTS", at => fce.Pack("COMPOBJECTS", at, map[id], N(p[1]), Id(p[4]), EaDb.Latin1.GetBytes(p[2]), EaDb.Latin1.GetBytes(p[3].Trim()), 1));
+                    Put(fce, "COMPOBJECTS", at => fce.Pack("COMPOBJECTS", at, map[id], N(p[1]), Id(p[4]), EaDb.Latin1.GetBytes(p[2]), EaDb.Latin1.GetBytes(p[3].Trim()), 255));
                 }
                 foreach (var p in Lines(m.Files, "settings", optionOn, m.Name).Where(Mine))
                 {
                     int sid = Fce.SettingIds.TryGetValue(p[1], out int k) ? k : (int)N(p[1].Substring("setting_".Length));
                     long v = Fce.SettingWords.TryGetValue(p[1], out var words) && words.TryGetValue(p[2], out int w) ? w : N(p[2]);
-                    Put(fce, "SETTINGS", at => fce.Pack("SETTINGS", Id(p[0]), sid, v, 1));
+                    Put(fce, "SETTINGS", at => fce.Pack("SETTINGS", Id(p[0]), sid, v, 255));
                 }
-                foreach (var p in Lines(m.Files, "advancement", optionOn, m.Name).Where(Mine)) Put(fce, "ADVANCEMENT", at => fce.Pack("ADVANCEMENT", Id(p[0]), Id(p[2]), N(p[1]), N(p[3]), 1));
-                foreach (var p in Lines(m.Files, "schedule", optionOn, m.Name).Where(Mine)) Put(fce, "SCHEDULING", at => fce.Pack("SCHEDULING", new object[] { (long)Id(p[0]) }.Concat(p.Skip(1).Take(5).Select(x => (object)N(x))).Concat(new object[] { 1L }).ToArray()));
+                foreach (var p in Lines(m.Files, "advancement", optionOn, m.Name).Where(Mine)) Put(fce, "ADVANCEMENT", at => fce.Pack("ADVANCEMENT", Id(p[0]), Id(p[2]), N(p[1]), N(p[3]), 255));
+                foreach (var p in Lines(m.Files, "schedule", optionOn, m.Name).Where(Mine)) Put(fce, "SCHEDULING", at => fce.Pack("SCHEDULING", new object[] { (long)Id(p[0]) }.Concat(p.Skip(1).Take(5).Select(x => (object)N(x))).Concat(new object[] { 255L }).ToArray()));
                 // A place has no club yet (-1) until the season fills it.
-                foreach (var p in Lines(m.Files, "standings", optionOn, m.Name).Where(Mine)) Put(fce, "STANDINGS", at => fce.Pack("STANDINGS", new object[] { at, Id(p[0]), -1L, N(p[1]) }.Concat(Enumerable.Repeat((object)0L, 11)).Concat(new object[] { 1L }).ToArray()));
+                foreach (var p in Lines(m.Files, "standings", optionOn, m.Name).Where(Mine)) Put(fce, "STANDINGS", at => fce.Pack("STANDINGS", new object[] { at, Id(p[0]), -1L, N(p[1]) }.Concat(Enumerable.Repeat((object)0L, 11)).Concat(new object[] { 255L }).ToArray()));
                 foreach (var p in Lines(m.Files, "tasks", optionOn, m.Name).Where(Mine))
                 {
                     int f = Fce.Tasks.Where(t => t.Value.Item2 == p[2]).Select(t => t.Key).DefaultIfEmpty(-1).First();
                     if (f < 0) f = (int)N(p[2].Substring("func_".Length));
-                    Put(fce, "SCRIPTFUNCS", at => fce.Pack("SCRIPTFUNCS", Id(p[0]), f, Id(p[3]), map.TryGetValue((int)N(p[4]), out int g) ? g : N(p[4]), N(p[5]), N(p[6]), 1));
+                    Put(fce, "SCRIPTFUNCS", at => fce.Pack("SCRIPTFUNCS", Id(p[0]), f, Id(p[3]), map.TryGetValue((int)N(p[4]), out int g) ? g : N(p[4]), N(p[5]), N(p[6]), 255));
                 }
-                foreach (var p in Lines(m.Files, "initteams", optionOn, m.Name).Where(Mine)) { clubs.Add(N(p[2])); Put(fce, "COMPTEAMS", at => fce.Pack("COMPTEAMS", Id(p[0]), N(p[1]), N(p[2]), 1)); }
-                foreach (var p in Lines(m.Files, "weather", optionOn, m.Name).Where(Mine)) Put(fce, "WEATHER", at => fce.Pack("WEATHER", new object[] { (long)Id(p[0]) }.Concat(p.Skip(1).Take(8).Select(x => (object)N(x))).Concat(new object[] { 1L }).ToArray()));
+                foreach (var p in Lines(m.Files, "initteams", optionOn, m.Name).Where(Mine)) { clubs.Add(N(p[2])); Put(fce, "COMPTEAMS", at => fce.Pack("COMPTEAMS", Id(p[0]), N(p[1]), N(p[2]), 255)); }
+                foreach (var p in Lines(m.Files, "weather", optionOn, m.Name).Where(Mine)) Put(fce, "WEATHER", at => fce.Pack("WEATHER", new object[] { (long)Id(p[0]) }.Concat(p.Skip(1).Take(8).Select(x => (object)N(x))).Concat(new object[] { 255L }).ToArray()));
                 foreach (var p in Lines(m.Files, "objectives", optionOn, m.Name).Where(Mine))
                 {
                     int ob = Array.IndexOf(Fce.Objectives, p[1]);
-                    Put(fce, "OBJECTIVES", at => fce.Pack("OBJECTIVES", Id(p[0]), ob >= 0 ? ob : N(p[1]), N(p[2]), 1));
+                    Put(fce, "OBJECTIVES", at => fce.Pack("OBJECTIVES", Id(p[0]), ob >= 0 ? ob : N(p[1]), N(p[2]), 255));
                 }
                 foreach (var p in Lines(m.Files, "compids", optionOn, m.Name).Where(Mine))
                 {
-                    Put(fce, "STAGEADVANCE", at => fce.Pack("STAGEADVANCE", Id(p[0]), 0, 0, 0, 0, 0, 1));
+                    Put(fce, "STAGEADVANCE", at => fce.Pack("STAGEADVANCE", Id(p[0]), 0, 0, 0, 0, 0, 255));
                     Put(fce, "COMPAVGS", at => fce.Pack("COMPAVGS", Id(p[0]), new byte[5], 255));
                 }
                 foreach (var kv in map) { byPath[PathOf(kv.Key, 0)] = kv.Value; }
@@ -329,8 +331,8 @@ namespace IxdeTor
 
         /// <summary>
         /// Takes the mods' competitions out of the save: their rows are emptied in place. Refused
-        /// when the player's club plays in one, when its clubs differ from the mod's, or when they
-        /// play in another competition's own table too.
+        /// when the player's club plays in one, when the fixtures hold their matches, when its clubs
+        /// differ from the mod's, or when they play in another competition's own table too.
         /// </summary>
         internal static Removal Remove(byte[] save, List<Mod> mods, Dictionary<string, EaMetaTable> meta, SaveLimits.Limits want, string title, bool readBack, List<string> log)
         {
@@ -345,6 +347,8 @@ namespace IxdeTor
             var theirs = new HashSet<long>(teams.Where(t => gone.Contains((int)Fce.L(t[0]))).Select(t => Fce.L(t[2])));
             var modClubs = new HashSet<long>(mods.SelectMany(m => Lines(m.Files, "initteams").Where(p => p.Length > 2).Select(p => N(p[2]))));
             if (theirs.Contains(SaveCrests.TeamOf(fce))) throw new Refused(Refusal.OwnCompetition, "the player's club plays in " + league);
+            var slots = new HashSet<long>(fce.Rows("STANDINGS").Where(p => gone.Contains((int)Fce.L(p[1]))).Select(p => Fce.L(p[0])));
+            if (fce.Rows("FIXTURES").Any(f => slots.Contains(Fce.L(f[5])) || slots.Contains(Fce.L(f[8])))) throw new Refused(Refusal.Playing, "the fixtures have matches of " + league);
             if (modClubs.Count > 0 && !theirs.SetEquals(modClubs)) throw new Refused(Refusal.ClubsMoved, "the clubs of " + league + " are not the mod's clubs any more");
             if (teams.Any(t => !gone.Contains((int)Fce.L(t[0])) && theirs.Contains(Fce.L(t[2])))) throw new Refused(Refusal.InOtherCompetition, "clubs of " + league + " are in another competition too");
             foreach (var kv in ObjectColumn)

@@ -59,6 +59,54 @@ public class SaveToolTests
         Assert.Equal([(3L, 50L, 1L)], settings);
     }
 
+    // A league mod as a folder of compdata files: NED1 (object 3) under the save's WORLD.
+    static string League(string work, string settings)
+    {
+        var compdata = Directory.CreateDirectory(Path.Combine(work, "NED1", "compdata")).FullName;
+        File.WriteAllText(Path.Combine(compdata, "compobj.txt"), "1,0,WORLD,World,-1\n3,3,NED1,Eredivisie,1\n4,5,G1,Group,3\n");
+        File.WriteAllText(Path.Combine(compdata, "compids.txt"), "3\n");
+        File.WriteAllText(Path.Combine(compdata, "settings.txt"), settings);
+        return Path.GetDirectoryName(compdata)!;
+    }
+
+    // Play completes a save with a league mod (SaveLimits.Fill's call); the labels tool then finds
+    // the league's own settings as its writers write them, and changes its labels only.
+    [Fact]
+    public void SaveLabelsTakesALeagueThatTheSaveAddPutIn()
+    {
+        var save = Save("My career", ("fcem", Tree((1, 0, -1, "WORLD")).Build()), ("dbsg", []));
+        var work = Path.GetDirectoryName(save)!;
+        var mod = SaveAddLeague.ReadAny(League(work, "3,match_matchimportance,5\n3,info_label_slot_champ,1\n"), null);
+        var added = SaveAddLeague.Run(File.ReadAllBytes(save), [mod], (m, o) => false, [], null, "My career + NED1", true, [], true);
+        File.WriteAllBytes(save, added.Save);
+        var today = Directory.CreateDirectory(Path.Combine(work, "today")).FullName;
+        File.WriteAllText(Path.Combine(today, "compobj.txt"), "1,0,WORLD,World,-1\n3,3,NED1,Eredivisie,1\n");
+        File.WriteAllText(Path.Combine(today, "settings.txt"), "3,match_matchimportance,5\n3,info_label_slot_champ,2\n");
+        var log = new List<string>();
+
+        Assert.Equal(0, SaveLabels.Cli(["--save-labels", save, "--compdata", today, "--out", save + ".out"], log.Add));
+
+        Assert.Contains("written " + save + ".out, read back: the same labels as today's", log);
+    }
+
+    // A league whose matches stand in the save's fixtures (a fixture between two of its group's
+    // places) is not taken out, and the save-remove self-check says why.
+    [Fact]
+    public void RemovingALeagueIsRefusedWhileTheFixturesHoldItsMatches()
+    {
+        var engine = Tree((1, 0, -1, "WORLD"), (3, 3, 1, "NED1"), (4, 5, 3, "G1"));
+        foreach (var place in new[] { 0, 1 })
+            engine.T["STANDINGS"][place] = engine.Pack("STANDINGS", place, 4, 500 + place, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 255);
+        engine.T["FIXTURES"][0] = engine.Pack("FIXTURES", 0, 3, 0, 20270101, 0, 0, 0, 0, 1, 0, 0, 0, 255);
+        var save = Save("My career", ("fcem", engine.Build()), ("dbsg", []));
+        var mod = League(Path.GetDirectoryName(save)!, "");
+        var log = new List<string>();
+
+        Assert.Equal(0, SaveAddLeagueTest.RunRemove(["--test-save-remove-league", "--mod", mod, save], log.Add));
+
+        Assert.Contains("      \"My career\": geweigerd (Playing): the fixtures have matches of NED1", log);
+    }
+
     [Fact]
     public void SavePlacesSwapsAGroupOutsideItsCompetitionWithTheDrawGroup()
     {
@@ -156,8 +204,12 @@ public class SaveToolTests
         Assert.False(File.Exists(save + ".out"));
         bytes[^10] ^= 1;
         File.WriteAllBytes(save, bytes);
-        var damaged = Assert.Throws<InvalidDataException>(() => SaveLimits.Cli(["--save-limits", save], log.Add));
-        Assert.StartsWith("CRC32 of the save does not match", damaged.Message);
+        var said = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(said);
+        try { Assert.Equal(1, Program.Main(["--save-limits", save])); }
+        finally { Console.SetOut(console); }
+        Assert.Contains("CRC32 of the save does not match", said.ToString());
     }
 
     // The crests tool names each save's club (its first active team); the crest itself is a
