@@ -155,9 +155,11 @@ namespace IxdeTor
         }
 
         /// <summary>
-        /// Puts the mods that are on into the game folder (ModSwap.In), starts the game and takes
-        /// them out again after it closed (ModSwap.OutAfterGame), following the runtime's pid.
-        /// False when the game could not be started.
+        /// Builds the mods that are on when the build is stale (Setup.ApplyModsToGame), puts them
+        /// into the game folder (ModSwap.In), starts the game and takes them out again after it
+        /// closed (ModSwap.OutAfterGame), following the runtime's pid. With the mod off
+        /// (BrinemexOptions.ModDisabled) it only starts the game. False when the game could not be
+        /// started.
         /// </summary>
         public bool Play(Action<Level, string> report)
         {
@@ -173,19 +175,28 @@ namespace IxdeTor
                 report(Level.Error, T.S("FC 27 draait al.", "FC 27 is already running."));
                 return false;
             }
-            FitSaves(env, report);
-            ModSwap.Lock session;
-            try { session = ModSwap.In(env.GameDir, t => report(Level.Info, t)); }
-            catch (Exception ex) { report(Level.Error, ex.Message); return false; }
+            ModSwap.Lock session = null;
+            if (!BrinemexOptions.ModDisabled)
+            {
+                try
+                {
+                    if (!ModExecutor.IsUpToDate(env.GameDir, Setup.GetActiveModPaths(env)))
+                        new Setup(env, report).ApplyModsToGame();
+                }
+                catch (Exception ex) { report(Level.Error, ex.Message); return false; }
+                FitSaves(env, report);
+                try { session = ModSwap.In(env.GameDir, t => report(Level.Info, t)); }
+                catch (Exception ex) { report(Level.Error, ex.Message); return false; }
+            }
             DateTime started = DateTime.Now;
             try { Process.Start(new ProcessStartInfo(env.GameExe) { UseShellExecute = true, WorkingDirectory = env.GameDir }); }
             catch (Exception ex)
             {
                 report(Level.Error, ex.Message);
-                ModSwap.Out(session, t => report(Level.Info, t));
+                if (session != null) ModSwap.Out(session, t => report(Level.Info, t));
                 return false;
             }
-            _ = ModSwap.OutAfterGame(session, t => report(Level.Info, t), null, () => RuntimePid(RuntimeLogs(), started));
+            if (session != null) _ = ModSwap.OutAfterGame(session, t => report(Level.Info, t), null, () => RuntimePid(LogUpload.RuntimeLogs(env), started));
             return true;
         }
 
@@ -216,9 +227,6 @@ namespace IxdeTor
             SaveLabels.Sync(report);
             DbLimits.Sync(report);
         }
-
-        /// <summary>The runtime's log files: the one in the launcher's data folder.</summary>
-        static string[] RuntimeLogs() => new[] { Path.Combine(Brand.LocalAppData, "ZENDETIA Launcher", "brinemex_runtime.log") };
 
         /// <summary>
         /// Takes mods a crashed or closed session left in the game folder out again (ModSwap.Out).

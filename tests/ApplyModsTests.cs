@@ -79,4 +79,42 @@ public class ApplyModsTests
 
         Assert.Equal([(Level.Error, T.S("FC 27 is niet gevonden.", "FC 27 was not found."))], said);
     }
+
+    // With the mod off Play only starts the game: nothing is built, fitted or put in. The empty
+    // FC27.exe cannot start here, so the start is what fails, and Play says so.
+    [Fact]
+    public void PlayWithTheModOffOnlyStartsTheGame()
+    {
+        var (work, launcher) = GameFolder.Make("A.fifamod");
+        var was = BrinemexOptions.ModDisabled;
+        BrinemexOptions.ModDisabled = true;
+        var said = new List<(Level Level, string Text)>();
+
+        Assert.False(GameFolder.NothingStarts(() => launcher.Play((level, text) => said.Add((level, text)))));
+
+        BrinemexOptions.ModDisabled = was;
+        Assert.Equal(Level.Error, Assert.Single(said).Level);
+        Assert.Contains(launcher.Settings.GameExe!, said[0].Text);
+        Assert.False(Directory.Exists(ModSwap.Dir(launcher.Env().GameDir)));
+    }
+
+    // Play on a list that the build no longer matches builds the mods that are on first. Putting
+    // them into the game folder next (ModSwap.In) takes Windows file calls, which stop the run here.
+    [Fact]
+    public void PlayOnAStaleListBuildsFirst()
+    {
+        var (work, launcher) = GameFolder.Make("A.fifamod");
+        var env = launcher.Env();
+        var was = BrinemexOptions.ModDisabled;
+        BrinemexOptions.ModDisabled = false;
+        Environment.SetEnvironmentVariable("BRINEMEX_SAVES_DIR", Directory.CreateDirectory(Path.Combine(work, "settings")).FullName);
+        Environment.SetEnvironmentVariable("BRINEMEX_SQUADS_DIR", Path.Combine(work, "settings"));
+
+        Assert.False(launcher.Play(null));
+
+        BrinemexOptions.ModDisabled = was;
+        Environment.SetEnvironmentVariable("BRINEMEX_SAVES_DIR", null);
+        Environment.SetEnvironmentVariable("BRINEMEX_SQUADS_DIR", null);
+        Assert.True(ModExecutor.IsUpToDate(env.GameDir, Setup.GetActiveModPaths(env)));
+    }
 }

@@ -4,7 +4,7 @@ namespace ZendetiaLauncher.Tests;
 
 // A game and FIFA Mod Manager's list in a new temporary folder, these mods listed and on, and a
 // launcher set to them; BRINEMEX_LAUNCHER_DATA keeps the launcher's own data there too. The
-// game's layout names no superbundles.
+// game's layout names no superbundles, and its FC27.exe is an empty file.
 static class GameFolder
 {
     public static (string Work, Launcher Launcher) Make(params string[] listed)
@@ -23,5 +23,15 @@ static class GameFolder
         launcher.Settings.FmmDir = Path.Combine(work, "FMM");
         launcher.Settings.GameExe = Path.Combine(work, "Game", "FC27.exe");
         return (work, launcher);
+    }
+
+    // Runs a job with no program on the PATH that opens files, so that starting a file that is no
+    // program here (the empty FC27.exe, a downloaded launcher) fails instead of opening it.
+    public static T NothingStarts<T>(Func<T> job)
+    {
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", "");
+        try { return job(); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 }
