@@ -252,19 +252,33 @@ namespace IxdeTor
         }
 
         /// <summary>
-        /// Downloads the newest launcher (Backend.LauncherUpdate) next to this one and starts it to
-        /// replace this build. True when the new build was started and this one should close.
+        /// Downloads the newest launcher (Backend.LauncherUpdate), from an address that
+        /// Backend.DownloadUrlOk allows (else it throws the reason and downloads nothing), sets this
+        /// launcher's exe aside, puts the new one in its place and starts it. True when the new
+        /// build was started and this one should close.
         /// </summary>
         public async Task<bool> SelfUpdate(Action<long, long> progress, CancellationToken cancel)
         {
             var (version, file) = await Backend.LauncherUpdate(cancel);
             if (version == null || file == null || version <= Version) return false;
+            if (!Backend.DownloadUrlOk(file.Url, Backend.Url))
+                throw new InvalidDataException(T.S("De nieuwe launcher komt niet via https van de service zelf: ", "The new launcher does not come over https from the service itself: ") + file.Url);
             var dest = Path.Combine(Backend.AppData, "update", Brand.ExeName);
             Directory.CreateDirectory(Path.GetDirectoryName(dest));
             await Backend.Download(file, dest, n => progress?.Invoke(n, 0), cancel, Backend.Token);
-            Process.Start(new ProcessStartInfo(dest) { UseShellExecute = true });
+            // A running exe can be renamed but not overwritten; it goes back when the new one does not land.
+            File.Move(Exe, SetAside, true);
+            try { File.Move(dest, Exe); }
+            catch (Exception) { File.Move(SetAside, Exe); throw; }
+            Process.Start(new ProcessStartInfo(Exe) { UseShellExecute = true });
             return true;
         }
+
+        /// <summary>This launcher's exe: Brand.ExeName in the folder it runs from.</summary>
+        static string Exe => Path.Combine(AppContext.BaseDirectory, Brand.ExeName);
+
+        /// <summary>Where SelfUpdate sets the replaced exe aside; CleanUp removes it.</summary>
+        static string SetAside => Exe + ".old";
 
         /// <summary>
         /// Stops taking part in a test build: its parts are no longer chosen. Returns the message
@@ -293,7 +307,10 @@ namespace IxdeTor
             return list;
         }
 
-        /// <summary>Removes what an earlier run left in the launcher's data folder (downloads, staging, updates).</summary>
+        /// <summary>
+        /// Removes what an earlier run left in the launcher's data folder (downloads, staging,
+        /// updates) and the exe an update set aside.
+        /// </summary>
         public static void CleanUp()
         {
             foreach (var sub in new[] { "update" })
@@ -301,6 +318,8 @@ namespace IxdeTor
                 try { var d = Path.Combine(Backend.AppData, sub); if (Directory.Exists(d)) Directory.Delete(d, true); }
                 catch (Exception) { }
             }
+            try { File.Delete(SetAside); }
+            catch (Exception) { }
         }
 
         // [stamp] [tag] BRINEMEXRuntime loaded inside FC27.exe (PID 4800), ...

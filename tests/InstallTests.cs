@@ -88,28 +88,49 @@ public class InstallTests
     }
 
     // The launcher updates itself only to a newer version than its own: the same version, or a
-    // service that refuses the login, downloads nothing; a newer one is downloaded and checked
-    // before it is started.
+    // service that refuses the login, downloads nothing; a newer one from another host is refused
+    // before anything is downloaded; one from the service is downloaded and checked, then put in
+    // place of the launcher's exe, which is set aside until the next start's CleanUp. The exe is
+    // Brand.ExeName in the folder the launcher runs from, here a temporary one (the runtime's
+    // APP_CONTEXT_BASE_DIRECTORY); starting the new one fails here, as nothing can start.
     [Fact]
     public void SelfUpdateTakesOnlyANewerLauncher()
     {
         var (work, launcher) = GameFolder.Make();
         var version = Launcher.Version.ToString(3);
         var refused = false;
+        var newer = "newer launcher"u8.ToArray();
+        string sha = "00", from = "";
         (HttpListener, string) service = default;
         service = Service.Start(path => path == "/launcher" && !refused
-            ? (200, System.Text.Encoding.UTF8.GetBytes("{\"version\":\"" + version + "\",\"url\":\"" + service.Item2 + "file\",\"sha256\":\"00\",\"size\":1}"))
-            : path == "/file" ? (200, "x"u8.ToArray()) : (401, null));
+            ? (200, System.Text.Encoding.UTF8.GetBytes("{\"version\":\"" + version + "\",\"url\":\"" + (from == "" ? service.Item2 : from) + "file\",\"sha256\":\"" + sha + "\",\"size\":" + newer.Length + "}"))
+            : path == "/file" ? (200, newer) : (401, null));
         using var _ = service.Item1;
         Environment.SetEnvironmentVariable("BRINEMEX_BACKEND", service.Item2);
         launcher = new Launcher { IgnoreRunning = true };
+        var installed = Directory.CreateDirectory(Path.Combine(work, "installed")).FullName;
+        var exe = Path.Combine(installed, Brand.ExeName);
+        File.WriteAllText(exe, "older launcher");
+        var baseDir = AppContext.GetData("APP_CONTEXT_BASE_DIRECTORY");
+        AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", installed + Path.DirectorySeparatorChar);
 
         Assert.False(launcher.SelfUpdate(null, CancellationToken.None).GetAwaiter().GetResult());
         refused = true;
         Assert.False(launcher.SelfUpdate(null, CancellationToken.None).GetAwaiter().GetResult());
+        (refused, version, from) = (false, "99.0.0", "https://elsewhere.invalid/");
+        Assert.Contains("https://elsewhere.invalid/file", Assert.ThrowsAsync<InvalidDataException>(() => launcher.SelfUpdate(null, CancellationToken.None)).GetAwaiter().GetResult().Message);
         Assert.False(Directory.Exists(Path.Combine(Backend.AppData, "update")));
-        (refused, version) = (false, "99.0.0");
+        from = "";
         Assert.ThrowsAsync<InvalidDataException>(() => launcher.SelfUpdate(null, CancellationToken.None)).GetAwaiter().GetResult();
+        Assert.Equal("older launcher", File.ReadAllText(exe));
+        sha = Convert.ToHexString(SHA256.HashData(newer)).ToLowerInvariant();
+        Assert.Throws<System.ComponentModel.Win32Exception>(() => GameFolder.NothingStarts(() => launcher.SelfUpdate(null, CancellationToken.None).GetAwaiter().GetResult()));
+
+        Assert.Equal("newer launcher", File.ReadAllText(exe));
+        Assert.Equal("older launcher", File.ReadAllText(exe + ".old"));
+        Launcher.CleanUp();
+        Assert.Equal([exe], Directory.GetFiles(installed));
+        AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", baseDir);
         Environment.SetEnvironmentVariable("BRINEMEX_BACKEND", null);
     }
 }
