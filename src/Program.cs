@@ -60,6 +60,6 @@ public static class Program
 #if ZENDETIA_WINDOW
     /// <summary>Kept apart from Main, so that the command-line modes load no WPF type.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    static int Window() => new Application().Run(new ZendetiaWindow());
+    static int Window() => new Application { ShutdownMode = ShutdownMode.OnMainWindowClose }.Run(new ZendetiaWindow());
 #endif
 }
