@@ -157,9 +157,11 @@ namespace IxdeTor
         }
 
         /// <summary>
-        /// Puts the mods that are on into the game folder (ModSwap.In), starts the game and takes
-        /// them out again after it closed (ModSwap.OutAfterGame), following the runtime's pid.
-        /// False when the game could not be started.
+        /// Builds the mods that are on when the build is stale (Setup.ApplyModsToGame), puts them
+        /// into the game folder (ModSwap.In), starts the game and takes them out again after it
+        /// closed (ModSwap.OutAfterGame), following the runtime's pid. With the mod off
+        /// (BrinemexOptions.ModDisabled) it only starts the game. False when the game could not be
+        /// started.
         /// </summary>
         public bool Play(Action<Level, string> report)
         {
@@ -175,19 +177,28 @@ namespace IxdeTor
                 report(Level.Error, T.S("FC 27 draait al.", "FC 27 is already running."));
                 return false;
             }
-            FitSaves(env, report);
-            ModSwap.Lock session;
-            try { session = ModSwap.In(env.GameDir, t => report(Level.Info, t)); }
-            catch (Exception ex) { report(Level.Error, ex.Message); return false; }
+            ModSwap.Lock session = null;
+            if (!BrinemexOptions.ModDisabled)
+            {
+                try
+                {
+                    if (!ModExecutor.IsUpToDate(env.GameDir, Setup.GetActiveModPaths(env)))
+                        new Setup(env, report).ApplyModsToGame();
+                }
+                catch (Exception ex) { report(Level.Error, ex.Message); return false; }
+                FitSaves(env, report);
+                try { session = ModSwap.In(env.GameDir, t => report(Level.Info, t)); }
+                catch (Exception ex) { report(Level.Error, ex.Message); return false; }
+            }
             DateTime started = DateTime.Now;
             try { Process.Start(new ProcessStartInfo(env.GameExe) { UseShellExecute = true, WorkingDirectory = env.GameDir }); }
             catch (Exception ex)
             {
                 report(Level.Error, ex.Message);
-                ModSwap.Out(session, t => report(Level.Info, t));
+                if (session != null) ModSwap.Out(session, t => report(Level.Info, t));
                 return false;
             }
-            _ = ModSwap.OutAfterGame(session, t => report(Level.Info, t), null, () => RuntimePid(RuntimeLogs(), started));
+            if (session != null) _ = ModSwap.OutAfterGame(session, t => report(Level.Info, t), null, () => RuntimePid(LogUpload.RuntimeLogs(env), started));
             return true;
         }
 
@@ -219,9 +230,6 @@ namespace IxdeTor
             DbLimits.Sync(report);
         }
 
-        /// <summary>The runtime's log files: the one in the launcher's data folder.</summary>
-        static string[] RuntimeLogs() => new[] { Path.Combine(Brand.LocalAppData, "ZENDETIA Launcher", "brinemex_runtime.log") };
-
         /// <summary>
         /// Takes mods a crashed or closed session left in the game folder out again (ModSwap.Out).
         /// </summary>
@@ -246,19 +254,33 @@ namespace IxdeTor
         }
 
         /// <summary>
-        /// Downloads the newest launcher (Backend.LauncherUpdate) next to this one and starts it to
-        /// replace this build. True when the new build was started and this one should close.
+        /// Downloads the newest launcher (Backend.LauncherUpdate), from an address that
+        /// Backend.DownloadUrlOk allows (else it throws the reason and downloads nothing), sets this
+        /// launcher's exe aside, puts the new one in its place and starts it. True when the new
+        /// build was started and this one should close.
         /// </summary>
         public async Task<bool> SelfUpdate(Action<long, long> progress, CancellationToken cancel)
         {
             var (version, file) = await Backend.LauncherUpdate(cancel);
             if (version == null || file == null || version <= Version) return false;
+            if (!Backend.DownloadUrlOk(file.Url, Backend.Url))
+                throw new InvalidDataException(T.S("De nieuwe launcher komt niet via https van de service zelf: ", "The new launcher does not come over https from the service itself: ") + file.Url);
             var dest = Path.Combine(Backend.AppData, "update", Brand.ExeName);
             Directory.CreateDirectory(Path.GetDirectoryName(dest));
             await Backend.Download(file, dest, n => progress?.Invoke(n, 0), cancel, Backend.Token);
-            Process.Start(new ProcessStartInfo(dest) { UseShellExecute = true });
+            // A running exe can be renamed but not overwritten; it goes back when the new one does not land.
+            File.Move(Exe, SetAside, true);
+            try { File.Move(dest, Exe); }
+            catch (Exception) { File.Move(SetAside, Exe); throw; }
+            Process.Start(new ProcessStartInfo(Exe) { UseShellExecute = true });
             return true;
         }
+
+        /// <summary>This launcher's exe: Brand.ExeName in the folder it runs from.</summary>
+        static string Exe => Path.Combine(AppContext.BaseDirectory, Brand.ExeName);
+
+        /// <summary>Where SelfUpdate sets the replaced exe aside; CleanUp removes it.</summary>
+        static string SetAside => Exe + ".old";
 
         /// <summary>
         /// Stops taking part in a test build: its parts are no longer chosen. Returns the message
@@ -287,7 +309,10 @@ namespace IxdeTor
             return list;
         }
 
-        /// <summary>Removes what an earlier run left in the launcher's data folder (downloads, staging, updates).</summary>
+        /// <summary>
+        /// Removes what an earlier run left in the launcher's data folder (downloads, staging,
+        /// updates) and the exe an update set aside.
+        /// </summary>
         public static void CleanUp()
         {
             foreach (var sub in new[] { "update" })
@@ -295,6 +320,8 @@ namespace IxdeTor
                 try { var d = Path.Combine(Backend.AppData, sub); if (Directory.Exists(d)) Directory.Delete(d, true); }
                 catch (Exception) { }
             }
+            try { File.Delete(SetAside); }
+            catch (Exception) { }
         }
 
         // [stamp] [tag] BRINEMEXRuntime loaded inside FC27.exe (PID 4800), ...
