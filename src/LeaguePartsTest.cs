@@ -211,7 +211,7 @@ namespace IxdeTor
                 (Mod: "SomeMod", Name: "other.lua", Bytes: script) }, lines.Add, autorun, false);
             // Sorted without case so the joined string can be compared exactly.
             var got = Directory.GetFiles(autorun).Select(Path.GetFileName).OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToArray();
-            Check(string.Join(",", got) == "FET_brinemex_escape.lua,FET_other.lua,FET_thing.lua,brinemex_stadion_927.lua" && !File.Exists(Path.Combine(work, "brinemex_escape.lua")), "a mod's brinemex_*.lua goes into the runtime's autorun under its name, its other scripts as FET_<name>, a path stays inside: " + string.Join(",", got));
+            Check(string.Join(",", got) == "brinemex_stadion_927.lua,FET_brinemex_escape.lua,FET_other.lua,FET_thing.lua" && !File.Exists(Path.Combine(work, "brinemex_escape.lua")), "a mod's brinemex_*.lua goes into the runtime's autorun under its name, its other scripts as FET_<name>, a path stays inside: " + string.Join(",", got));
             Check(lines.Count(l => l.Contains("brinemex_stadion_927.lua")) == 1 && lines.Any(l => l.Contains("brinemex_stadion_927.lua") && l.Contains("BRINEMEX27-goffert-test5")), "the report names the script and its mod");
             lines.Clear();
             // The same brinemex_ script with the same bytes again, and no other mod's scripts. It must

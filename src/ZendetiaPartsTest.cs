@@ -72,9 +72,9 @@ namespace IxdeTor
                     "catalogue: a ZENDETIA27 part's name is its part's title (" + (fromCatalog != null ? fromCatalog.League : null) + ")");
                 Check(fromCatalog != null && fromCatalog.Requires.SequenceEqual(new[] { "data" }),
                     "catalogue: its needs come from \"requires\"");
-                // bfperedivisie is the key an eredivisie file gets, as a later check shows, and
+                // zendetiaeredivisie is the key an eredivisie file gets, as a later check shows, and
                 // the order 4 set above is expected back.
-                Check(LeagueMods.PartOrder("bfperedivisie") == 4, "catalogue: its order comes from the part");
+                Check(LeagueMods.PartOrder(LeagueMods.ZendetiaShort + "eredivisie") == 4, "catalogue: its order comes from the part");
                 // A test3 build, which has no release version, still finds the same part and
                 // title.
                 Check(LeagueMods.Of("ZENDETIA27-eredivisie-test3.fifamod")?.League == "Extra tenues",
@@ -85,17 +85,17 @@ namespace IxdeTor
             // Fixed tables stand in for the catalogue: cpl needs data and cplextra needs cpl;
             // orders are cpl 1, eredivisie 2, nationsleague 3, and any other key gets 9999, so it
             // sorts last.
-            var otherRequires = new Dictionary<string, string[]> { ["bfpcpl"] = new[] { "data" }, ["bfpcplextra"] = new[] { "bfpcpl" } };
-            var otherOrder = new Dictionary<string, int> { ["bfpcpl"] = 1, ["bfperedivisie"] = 2, ["bfpnationsleague"] = 3 };
+            var otherRequires = new Dictionary<string, string[]> { [LeagueMods.ZendetiaShort + "cpl"] = new[] { "data" }, [LeagueMods.ZendetiaShort + "cplextra"] = new[] { LeagueMods.ZendetiaShort + "cpl" } };
+            var otherOrder = new Dictionary<string, int> { [LeagueMods.ZendetiaShort + "cpl"] = 1, [LeagueMods.ZendetiaShort + "eredivisie"] = 2, [LeagueMods.ZendetiaShort + "nationsleague"] = 3 };
             // The real delegates are kept so the finally block can put them back.
             var realRequires = LeagueMods.RequiresOf;
             var realOrder = LeagueMods.PartOrder;
             var realTitle = LeagueMods.PartTitle;
             LeagueMods.RequiresOf = k => otherRequires.TryGetValue(k, out var n) ? n : new string[0];
             LeagueMods.PartOrder = k => otherOrder.TryGetValue(k, out var n) ? n : 9999;
-            // bfpcpl gets a fixed title; any other part gets its name with the first letter
+            // zendetiacpl gets a fixed title; any other part gets its name with the first letter
             // upper-cased, so cplextra becomes Cplextra, which the message check expects.
-            LeagueMods.PartTitle = (k, part) => k == "bfpcpl" ? "Challenger Pro League"
+            LeagueMods.PartTitle = (k, part) => k == LeagueMods.ZendetiaShort + "cpl" ? "Challenger Pro League"
                 : char.ToUpperInvariant(part[0]) + part.Substring(1);
             try
             {
@@ -107,13 +107,13 @@ namespace IxdeTor
                     "ZENDETIA27-eredivisie-0.1: a ZENDETIA part, kind eredivisie, family ZENDETIA27-eredivisie");
                 // Prefix, kind and extension in other letter cases still parse.
                 Check(LeagueMods.Of("zendetia27-EREDIVISIE-test3.FIFAMOD")?.Kind == "eredivisie", "case does not matter");
-                // A release file maps to the kind bfperedivisie; a test build has no release kind,
+                // A release file maps to the kind zendetiaeredivisie; a test build has no release kind,
                 // yet KindPrefixOf still gives it that kind.
-                Check(Setup.BrinemexKindOf("ZENDETIA27-eredivisie-0.1.fifamod") == "bfperedivisie"
+                Check(Setup.BrinemexKindOf("ZENDETIA27-eredivisie-0.1.fifamod") == LeagueMods.ZendetiaShort + "eredivisie"
                     && Setup.BrinemexKindOf("ZENDETIA27-eredivisie-test3.fifamod") == null
-                    && Setup.KindPrefixOf("ZENDETIA27-eredivisie-test3.fifamod") == "bfperedivisie",
-                    "kind as the server has it: bfperedivisie; a test build has no release kind but stands in for the part");
-                Check(new ReleaseFile { Name = "ZENDETIA27-eredivisie-0.1.fifamod" }.Kind == "bfperedivisie",
+                    && Setup.KindPrefixOf("ZENDETIA27-eredivisie-test3.fifamod") == LeagueMods.ZendetiaShort + "eredivisie",
+                    "kind as the server has it: zendetiaeredivisie; a test build has no release kind but stands in for the part");
+                Check(new ReleaseFile { Name = "ZENDETIA27-eredivisie-0.1.fifamod" }.Kind == LeagueMods.ZendetiaShort + "eredivisie",
                     "ReleaseFile.Kind of a ZENDETIA part");
                 // Two versions of the same kind share a slot, so one replaces the other; a
                 // different kind does not.
@@ -137,9 +137,9 @@ namespace IxdeTor
                 // The message for cpl names the missing BRINEMEX27-data; the one for cplextra
                 // starts with its title and the title of cpl.
                 Check(LeagueMods.NeedsMessage(LeagueMods.Of("ZENDETIA27-cpl-0.1.fifamod"), new[] { "data" }).Contains("BRINEMEX27-data")
-                    && LeagueMods.NeedsMessage(LeagueMods.Of("ZENDETIA27-cplextra-test1.fifamod"), new[] { "bfpcpl" })
+                    && LeagueMods.NeedsMessage(LeagueMods.Of("ZENDETIA27-cplextra-test1.fifamod"), new[] { LeagueMods.ZendetiaShort + "cpl" })
                         .StartsWith("Cplextra kan alleen aan als Challenger Pro League aan staat"),
-                    "the message names what is missing: " + LeagueMods.NeedsMessage(LeagueMods.Of("ZENDETIA27-cplextra-test1.fifamod"), new[] { "bfpcpl" }));
+                    "the message names what is missing: " + LeagueMods.NeedsMessage(LeagueMods.Of("ZENDETIA27-cplextra-test1.fifamod"), new[] { LeagueMods.ZendetiaShort + "cpl" }));
 
                 // Input in mixed order; expected: own mod, BRINEMEX data then assets, the league
                 // file, then ZENDETIA parts by order, with cplextra (9999) last.
@@ -254,7 +254,7 @@ namespace IxdeTor
         /// <summary>
         /// Feeds OrderActive one tuple per name (name, name, true, and whether BrinemexKindOf has
         /// no kind for it) and returns the names in its order. Example:
-        /// ZENDETIA27-eredivisie-0.1.fifamod maps to bfperedivisie and gets false;
+        /// ZENDETIA27-eredivisie-0.1.fifamod maps to zendetiaeredivisie and gets false;
         /// ZENDETIA27-eredivisie-test3.fifamod maps to null and gets true.
         /// </summary>
         internal static List<string> ActiveOrder(params string[] names)

@@ -5,7 +5,7 @@ namespace ZendetiaLauncher.Tests;
 
 // The program's own self-checks that run on plain .NET, each in a new work folder, as the
 // --test-lands, --test-league-parts, --test-stray-patch-toc, --test-own-part-file,
-// --test-runtime-wait and --test-db-bundle-ids modes run them.
+// --test-zendetia-parts, --test-runtime-wait and --test-db-bundle-ids modes run them.
 [Collection("launcher data")]
 public class SelfCheckTests
 {
@@ -25,17 +25,35 @@ public class SelfCheckTests
     [Fact]
     public void OwnPartFilePass() => Assert.Equal(0, OwnPartFileTest.Run(Work()));
 
-    // One check names a path with a Windows separator, which only Windows takes as one.
-    [Fact]
-    public void LeaguePartsPassButForTheWindowsPath()
+    // The FAIL lines a self-check prints.
+    static List<string> Failures(Func<string, int> run)
     {
         var work = Work();
         var output = new StringWriter();
         var console = Console.Out;
         Console.SetOut(output);
-        try { LeaguePartsTest.Run(work); } finally { Console.SetOut(console); }
-        var failed = output.ToString().Split('\n').Where(l => l.StartsWith("FAIL")).ToList();
-        Assert.All(failed, l => Assert.Contains("a path stays inside", l));
+        try { run(work); } finally { Console.SetOut(console); }
+        return output.ToString().Split('\n').Where(l => l.StartsWith("FAIL")).ToList();
+    }
+
+    // One check names a path with a Windows separator, which only Windows takes as one; apart
+    // from that path its scripts are the ones the check expects.
+    [Fact]
+    public void LeaguePartsPassButForTheWindowsPath()
+    {
+        var failed = Failures(LeaguePartsTest.Run);
+        Assert.All(failed, l => Assert.EndsWith("a path stays inside: brinemex_stadion_927.lua,FET_brinemex_escape.lua,FET_other.lua,FET_thing.lua",
+            l.Replace("..\\", "")));
+        Assert.Equal(OperatingSystem.IsWindows() ? 0 : 1, failed.Count);
+    }
+
+    // Its last check builds the mods folder with a Windows separator, which only Windows takes
+    // as two folders.
+    [Fact]
+    public void ZendetiaPartsPassButForTheWindowsPath()
+    {
+        var failed = Failures(ZendetiaPartsTest.Run);
+        Assert.All(failed, l => Assert.Contains("cpl taken away", l));
         Assert.Equal(OperatingSystem.IsWindows() ? 0 : 1, failed.Count);
     }
 
