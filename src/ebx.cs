@@ -41,6 +41,8 @@ namespace IxdeTor
             {
                 string id = Encoding.ASCII.GetString(data, p, 4);
                 int size = BitConverter.ToInt32(data, p + 4);
+                if (size < 0 || size > data.Length - p - 8)
+                    throw new System.IO.InvalidDataException("EBX: chunk " + id + " van " + size + " bytes past niet in het bestand");
                 chunks[id] = (p + 8, size);
                 // RIFF chunk data is padded to an even length, and the pad byte is not counted in
                 // size.

@@ -57,6 +57,15 @@ public class SelfCheckTests
         Assert.Equal(OperatingSystem.IsWindows() ? 0 : 1, failed.Count);
     }
 
+    // The security self-check's damaged EBX files: a chunk whose length points back at its own
+    // header (which once stepped nowhere, forever) or past the end of the file.
+    [Fact(Timeout = 5000)]
+    public async Task EbxChunkOutsideTheFileRefused() => await Task.Run(() =>
+    {
+        foreach (var size in new[] { -8, 100000 })
+            Assert.Throws<InvalidDataException>(() => new RiffEbx(SecurityTest.EbxWithChunk(size)));
+    });
+
     // Its checks read the launcher's Dutch texts.
     [Fact]
     public void RuntimeWaitPass()
