@@ -25,14 +25,23 @@ public class SelfCheckTests
     [Fact]
     public void OwnPartFilePass() => Assert.Equal(0, OwnPartFileTest.Run(Work()));
 
-    // The FAIL lines a self-check prints.
+    // The FAIL lines a self-check prints; what it sets for itself (its service address, the Live
+    // Editor's registry, the language) is put back after it.
     static List<string> Failures(Func<string, int> run)
     {
         var work = Work();
         var output = new StringWriter();
         var console = Console.Out;
+        var set = new[] { "BRINEMEX_BACKEND", "BRINEMEX_IGNORE_LE_REGISTRY" }.ToDictionary(v => v, Environment.GetEnvironmentVariable);
+        var language = BrinemexOptions.Language;
         Console.SetOut(output);
-        try { run(work); } finally { Console.SetOut(console); }
+        try { run(work); }
+        finally
+        {
+            Console.SetOut(console);
+            foreach (var v in set) Environment.SetEnvironmentVariable(v.Key, v.Value);
+            BrinemexOptions.Language = language;
+        }
         return output.ToString().Split('\n').Where(l => l.StartsWith("FAIL")).ToList();
     }
 
@@ -71,8 +80,10 @@ public class SelfCheckTests
     public void RuntimeWaitPass()
     {
         var work = Work();
+        var language = BrinemexOptions.Language;
         BrinemexOptions.Language = "nl";
-        Assert.Equal(0, RuntimeWaitTest.Run(work));
+        try { Assert.Equal(0, RuntimeWaitTest.Run(work)); }
+        finally { BrinemexOptions.Language = language; }
     }
 
     // A game database of formations and default mentalities, written by the project's own
