@@ -32,6 +32,7 @@ public class ApplyModsTests
     {
         var (work, launcher) = GameFolder.Make("A.fifamod");
         var env = launcher.Env();
+        var was = BrinemexOptions.ModDisabled;
         var said = new List<string>();
         var squads = Directory.CreateDirectory(Path.Combine(work, "settings")).FullName;
         Environment.SetEnvironmentVariable("BRINEMEX_SQUADS_DIR", squads);
@@ -52,6 +53,7 @@ public class ApplyModsTests
         new Setup(env, (level, text) => said.Add(text)).DisableModAndRestoreAntiCheat();
         Assert.True(BrinemexOptions.ModDisabled);
         Assert.Equal(["Squads20261230", "Squads20261231"], Directory.GetFiles(squads).Select(Path.GetFileName).Order());
+        BrinemexOptions.ModDisabled = was;
         Environment.SetEnvironmentVariable("BRINEMEX_SQUADS_DIR", null);
     }
 
