@@ -5,8 +5,11 @@
  * mod's compdata lines for those competitions into engine rows under new object ids, each row into
  * an empty slot or behind the table, and Remove empties the slots of a league's rows again, so
  * every other row keeps its slot and every other object its id. FitLimits brings each table to the
- * wanted limits. The save's databases (dbsg) are read, never written here: the clubs a competition
- * takes must already be in the save's teams table.
+ * wanted limits. The clubs a competition takes that the save's teams table lacks go into the save's
+ * databases (dbsg) from the mod's database files (its row patches under brinemex_patch/db/): each
+ * table's rows of those clubs and of the players linked to them, behind the table; Remove takes the
+ * rows of the clubs the mod brings and of the players who leave with them out again, off a table's
+ * end or marked deleted in place. A save without databases gets its engine changed only.
  */
 using System;
 using System.Collections.Generic;
@@ -113,6 +116,33 @@ namespace IxdeTor
                 T.Valid = T.Records.Count;
                 var keys = rows.Select(r => Int(r, keyField)).ToList();
                 return string.Format("slots {0}-{1}, {2} {3}-{4}", first, T.Records.Count - 1, keyField, keys.Min(), keys.Max());
+            }
+
+            /// <summary>
+            /// Takes the live records that match out: those at the table's end come off it onto its unused slots, the
+            /// others are marked deleted in place, each put at the head of the table's chain of deleted records.
+            /// </summary>
+            public string Take(Func<byte[], bool> match)
+            {
+                int off = 0, marked = 0;
+                while (T.Records.Count > 0 && !SquadTable.IsDeleted(T.Records[T.Records.Count - 1]) && match(T.Records[T.Records.Count - 1]))
+                {
+                    T.Records.RemoveAt(T.Records.Count - 1);
+                    T.Unused.Insert(0, new byte[T.RecSize]);
+                    off++;
+                }
+                T.Valid = T.Records.Count;
+                for (int i = 0; i < T.Records.Count; i++)
+                {
+                    var rec = T.Records[i];
+                    if (SquadTable.IsDeleted(rec) || !match(rec)) continue;
+                    BitConverter.GetBytes((ushort)(T.Deleted == 0 ? 0xFFFF : T.FirstDeleted)).CopyTo(rec, 0);
+                    rec[rec.Length - 1] |= 0x80;
+                    BitConverter.GetBytes((ushort)(T.Deleted + 1)).CopyTo(T.HdrRest, 0);
+                    BitConverter.GetBytes((ushort)i).CopyTo(T.HdrRest, 2);
+                    marked++;
+                }
+                return string.Format("{0} records off the table's end, {1} marked deleted", off, marked);
             }
         }
 
@@ -238,9 +268,93 @@ namespace IxdeTor
 
         static long N(string s) => long.Parse(s.Trim(), CultureInfo.InvariantCulture);
 
+        /// <summary>The rows the mods' database files (row patches under brinemex_patch/db/) insert, by table.</summary>
+        static Dictionary<string, List<EaDbPatch.Op>> DbRows(List<Mod> mods) =>
+            mods.SelectMany(m => m.Files.Where(kv => kv.Key.StartsWith(BrinemexPatch.DbFolder, StringComparison.OrdinalIgnoreCase) && kv.Key.EndsWith(".tsv", StringComparison.OrdinalIgnoreCase)))
+                .SelectMany(kv => EaDbPatch.Read(System.Text.Encoding.UTF8.GetString(kv.Value))).Where(op => op.Kind == "I")
+                .GroupBy(op => op.Table).ToDictionary(g => g.Key, g => g.ToList());
+
+        static List<EaDbPatch.Op> Of(Dictionary<string, List<EaDbPatch.Op>> rows, string table) => rows.TryGetValue(table, out var l) ? l : new List<EaDbPatch.Op>();
+        /// <summary>A field's value in an inserted row; null when the row names none.</summary>
+        static string Val(EaDbPatch.Op op, string field) => op.Key.Concat(op.Fields).Where(kv => kv.Key == field).Select(kv => kv.Value).LastOrDefault();
+        static long IdOf(EaDbPatch.Op op, string field) { string v = Val(op, field); return v == null ? -1 : N(v); }
+
+        /// <summary>The save's table of that name, from whichever of its databases holds it; null when none does.</summary>
+        static Tab TabOf(List<SquadDb> dbs, Dictionary<string, EaMetaTable> meta, string name)
+        {
+            var db = meta.TryGetValue(name, out EaMetaTable mt) ? dbs.FirstOrDefault(d => d.Table(mt.Short) != null) : null;
+            return db == null ? null : new Tab(db, meta, name);
+        }
+
+        /// <summary>
+        /// Puts the mods' rows of these clubs, and of the players linked to them, into the save's tables that
+        /// have them, behind each table; refused when a club has no row there, when a row's key stands in
+        /// the save already, or when a field of the save's table gets no value. Returns the players that went in.
+        /// </summary>
+        static int PutIn(List<SquadDb> dbs, Dictionary<string, EaMetaTable> meta, Dictionary<string, List<EaDbPatch.Op>> rows, List<long> clubs, List<string> log)
+        {
+            var brought = new HashSet<long>(Of(rows, "teams").Select(op => IdOf(op, "teamid")));
+            var missing = clubs.Where(c => !brought.Contains(c)).ToList();
+            if (missing.Count > 0) throw new InvalidDataException("clubs not in this save nor in the mod's database: " + string.Join(", ", missing.Take(12)));
+            var players = new HashSet<long>(Of(rows, "teamplayerlinks").Where(op => clubs.Contains(IdOf(op, "teamid"))).Select(op => IdOf(op, "playerid")));
+            foreach (var kv in rows)
+            {
+                var ops = kv.Value.Where(op => clubs.Contains(IdOf(op, "teamid")) || players.Contains(IdOf(op, "playerid"))).ToList();
+                var tab = ops.Count == 0 ? null : TabOf(dbs, meta, kv.Key);
+                if (tab == null) continue;
+                long next = tab.Has("artificialkey") ? tab.T.Records.Select(r => tab.Int(r, "artificialkey")).DefaultIfEmpty(0).Max() : 0;
+                var taken = new Dictionary<string, HashSet<string>>();
+                var recs = new List<byte[]>();
+                var empty = new HashSet<string>();
+                foreach (var op in ops)
+                {
+                    var key = op.Key.Select(k => k.Key).Where(tab.Has).ToList();
+                    string names = string.Join("|", key);
+                    if (!taken.TryGetValue(names, out var have)) taken[names] = have = new HashSet<string>(tab.Live.Select(r => string.Join("|", key.Select(k => tab.Int(r, k)))));
+                    if (key.Count > 0 && have.Contains(string.Join("|", key.Select(k => N(Val(op, k))))))
+                        throw new InvalidDataException(kv.Key + ": " + string.Join(", ", key.Select(k => k + " " + Val(op, k))) + " stands in this save for another row");
+                    string ak = Val(op, "artificialkey") ?? (++next).ToString(CultureInfo.InvariantCulture);
+                    recs.Add(tab.Encode(f => f == "artificialkey" ? ak : Val(op, f), empty));
+                }
+                if (empty.Count > 0) throw new InvalidDataException(kv.Key + ": fields without a value in the mod's rows: " + string.Join(", ", empty));
+                log?.Add(kv.Key + ": " + recs.Count + " records added, " + tab.Add(recs, ops[0].Key.Select(k => k.Key).Concat(new[] { "teamid", "playerid" }).First(tab.Has)));
+            }
+            return players.Count;
+        }
+
+        /// <summary>
+        /// Takes the rows of the clubs the mods' database files bring out of the save's tables that have
+        /// them, and the rows of their players but for those the save links to a team the mods did not;
+        /// sets the removal's player counts.
+        /// </summary>
+        static void TakeOut(List<SquadDb> dbs, Dictionary<string, EaMetaTable> meta, Dictionary<string, List<EaDbPatch.Op>> rows, HashSet<long> theirs, Removal r, List<string> log)
+        {
+            var clubs = new HashSet<long>(Of(rows, "teams").Select(op => IdOf(op, "teamid")).Where(theirs.Contains));
+            var modLinks = new HashSet<(long, long)>(Of(rows, "teamplayerlinks").Select(op => (IdOf(op, "teamid"), IdOf(op, "playerid"))));
+            var links = TabOf(dbs, meta, "teamplayerlinks");
+            var saved = links == null ? new List<(long, long)>() : links.Live.Select(x => (links.Int(x, "teamid"), links.Int(x, "playerid"))).ToList();
+            var mine = new HashSet<long>(modLinks.Where(l => clubs.Contains(l.Item1)).Select(l => l.Item2));
+            var all = new HashSet<long>(saved.Where(l => clubs.Contains(l.Item1)).Select(l => l.Item2).Concat(mine));
+            var stay = new HashSet<long>(saved.Where(l => !clubs.Contains(l.Item1) && !modLinks.Contains(l)).Select(l => l.Item2).Where(all.Contains));
+            var leave = new HashSet<long>(all.Where(p => !stay.Contains(p)));
+            var gone = new HashSet<long>();
+            foreach (string name in rows.Keys)
+            {
+                var tab = TabOf(dbs, meta, name);
+                if (tab == null) continue;
+                Func<byte[], bool> match = x => tab.Has("teamid") && clubs.Contains(tab.Int(x, "teamid")) || tab.Has("playerid") && leave.Contains(tab.Int(x, "playerid"));
+                if (tab.Has("playerid")) gone.UnionWith(tab.Live.Where(match).Select(x => tab.Int(x, "playerid")));
+                log?.Add(name + ": " + tab.Take(match));
+            }
+            r.Players = gone.Count(leave.Contains);
+            r.Newcomers = leave.Count(p => gone.Contains(p) && !mine.Contains(p));
+            r.Elsewhere = stay.Count(mine.Contains);
+        }
+
         /// <summary>
         /// Adds the mods' own competitions that the save lacks; refuses with InvalidDataException
-        /// when it has them all. Their clubs must be in the save's teams table.
+        /// when it has them all. Their clubs that the save's teams table lacks go into the save's
+        /// databases from the mods' database files, with their players.
         /// </summary>
         internal static Outcome Run(byte[] save, List<Mod> mods, Func<string, string, bool> optionOn, Dictionary<string, EaMetaTable> meta, SaveLimits.Limits want, string title, bool readBack, List<string> log, bool season)
         {
@@ -309,7 +423,7 @@ namespace IxdeTor
                 var teams = new Tab(dbs[1], meta, "teams");
                 var have = new HashSet<long>(teams.Live.Select(r => teams.Int(r, "teamid")));
                 var missing = clubs.Where(c => !have.Contains(c)).ToList();
-                if (missing.Count > 0) throw new InvalidDataException("clubs not in this save: " + string.Join(", ", missing.Take(12)));
+                if (missing.Count > 0) { o.Players = PutIn(dbs, meta, DbRows(mods), missing, log); s.SetDatabases(dbs); }
             }
             if (want != null) FitLimits(fce, want, log);
             o.Clubs = clubs.Count;
@@ -328,7 +442,9 @@ namespace IxdeTor
         }
 
         /// <summary>
-        /// Takes the mods' competitions out of the save: their rows are emptied in place. Refused
+        /// Takes the mods' competitions out of the save: their rows are emptied in place, and the rows
+        /// of the clubs the mods' database files bring and of their players go out of the save's
+        /// databases, but for players now at other clubs, who stay. Refused
         /// when the player's club plays in one, when its clubs differ from the mod's, or when they
         /// play in another competition's own table too.
         /// </summary>
@@ -353,6 +469,8 @@ namespace IxdeTor
                 foreach (int i in fce.Used(kv.Key))
                     if (gone.Contains((int)Fce.L(fce.Unpack(kv.Key, rows[i])[kv.Value]))) rows[i] = fce.Empty(kv.Key);
             }
+            var dbs = s.Databases();
+            if (dbs.Count > 1) { TakeOut(dbs, meta, DbRows(mods), theirs, r, log); s.SetDatabases(dbs); }
             if (want != null) FitLimits(fce, want, log);
             r.Removed.AddRange(codes);
             r.Clubs = theirs.Count;
