@@ -13,10 +13,11 @@ static class GameFolder
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void OwnHome()
     {
+        // .NET names a folder only once it exists.
         var home = Directory.CreateTempSubdirectory().FullName;
         Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, ".config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, ".local", "share")).FullName);
     }
 
     public static (string Work, Launcher Launcher) Make(params string[] listed)
