@@ -212,7 +212,7 @@ namespace IxdeTor
         internal void FitSaves(Env env, Action<Level, string> report)
         {
             var want = SaveLimits.Current();
-            var found = SaveLimits.Mismatched(want, report, () => LeagueDataModsOf(env), null).Where(c => c.Fits || c.CanFill || c.CanStrip).ToList();
+            var found = SaveLimits.Mismatched(want, report, () => LeagueDataModsOf(env), () => LeagueDataModsOff(env)).Where(c => c.Fits || c.CanFill || c.CanStrip).ToList();
             ISet<string> chosen = null;
             if (found.Count > 0 && AskSaves != null)
             {
@@ -298,10 +298,26 @@ namespace IxdeTor
         /// <summary>
         /// The league mods that are on, for fitting career saves to them (SaveLimits.Mismatched).
         /// </summary>
-        public static List<SaveAddLeague.Mod> LeagueDataModsOf(Env env)
+        public static List<SaveAddLeague.Mod> LeagueDataModsOf(Env env) => LeagueDataMods(Setup.GetActiveModPaths(env), env);
+
+        /// <summary>
+        /// The league mods that are off but still have a file, for taking their leagues out of career
+        /// saves: those switched off in the mod list, then those left only in a release's staging
+        /// folder (a switched-off part leaves the Mods folder); one file of each name.
+        /// </summary>
+        public static List<SaveAddLeague.Mod> LeagueDataModsOff(Env env)
+        {
+            var seen = new HashSet<string>(Setup.GetActiveModPaths(env).Select(Path.GetFileName), StringComparer.OrdinalIgnoreCase);
+            var staging = Path.Combine(Backend.AppData, "staged");
+            var staged = (Directory.Exists(staging) ? Directory.GetDirectories(staging) : new string[0]).Select(d => Path.Combine(d, IxdeTor.Env.ModsFolder))
+                .Where(Directory.Exists).SelectMany(Directory.GetFiles);
+            return LeagueDataMods(Setup.GetConfiguredMods(env).Where(m => !m.enabled).Select(m => m.path).Concat(staged).Where(p => File.Exists(p) && seen.Add(Path.GetFileName(p))), env);
+        }
+
+        static List<SaveAddLeague.Mod> LeagueDataMods(IEnumerable<string> paths, Env env)
         {
             var list = new List<SaveAddLeague.Mod>();
-            foreach (var path in Setup.GetActiveModPaths(env).Where(p => LeagueMods.Is(Path.GetFileName(p))))
+            foreach (var path in paths.Where(p => LeagueMods.Is(Path.GetFileName(p))))
             {
                 var m = SaveAddLeague.ReadMod(path, env.GameDir);
                 if (m != null) list.Add(m);

@@ -186,6 +186,75 @@ public class SaveToolTests
         Environment.SetEnvironmentVariable("BRINEMEX_SAVES_DIR", null);
     }
 
+    // A .fifamod for the game whose legacy files are these, each a stored Frostbite block.
+    static void LegacyMod(string path, params (string Name, string Text)[] files)
+    {
+        var payloads = files.Select(f => OodleX.OodleCompression.CompressFrostbiteStream(System.Text.Encoding.UTF8.GetBytes(f.Text))).ToList();
+        var head = new MemoryStream();
+        var w = new BigEndianWriter(head, true);
+        void Text(string t) { var b = System.Text.Encoding.UTF8.GetBytes(t); w.Write7BitEncodedInt(b.Length); w.WriteBytes(b); }
+        w.WriteBytes("FETM"u8.ToArray());
+        w.WriteByte(1);
+        Text(Env.Game);
+        w.WriteEmpty(3 + 1 + 1 + 2 + 4 + 8 + 4 + 2);                 // head, title to description, eight strings, four empty lists, two for version 1
+        long dataOffset = head.Position;
+        w.WriteEmpty(4 + 3 * 3);                                        // the data offset, no added bundles, ebx or res
+        w.WriteBytes(BitConverter.GetBytes(files.Length), 0, 3);
+        for (int i = 0, at = 0; i < files.Length; at += payloads[i].Length, i++)
+        {
+            w.WriteGuidLE(Guid.NewGuid());
+            w.WriteEmpty(20);
+            w.WriteUInt16LE(0x02);                                      // a legacy file
+            w.Write7BitEncodedInt(at);
+            w.Write7BitEncodedInt(payloads[i].Length);
+            w.WriteUInt64LE(0);
+            Text(files[i].Name);
+        }
+        w.WriteEmpty(2);                                                // no collectors, no hashes
+        BitConverter.GetBytes((uint)head.Length).CopyTo(head.GetBuffer(), dataOffset);
+        foreach (var p in payloads) w.WriteBytes(p);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path, head.ToArray());
+    }
+
+    // Play with a league's mod off: a career save that holds the league (NEW1 beside today's NED1)
+    // is offered to have it taken out, its mod read from the release's staging folder, which is
+    // the only file left of a switched-off part. The league leaves as a new save; the old one stays.
+    [Fact]
+    public void PlayTakesALeagueThatIsOffOutOfAChosenSaveAsANewSave()
+    {
+        var (work, launcher) = GameFolder.Make();
+        var engine = Tree((1, 0, -1, "WORLD"), (10, 3, 1, "NED1"), (2, 3, 1, "NEW1"));
+        engine.T["STAGEADVANCE"][0] = engine.Pack("STAGEADVANCE", 10, 0, 0, 0, 0, 0, 1);
+        engine.T["STAGEADVANCE"][1] = engine.Pack("STAGEADVANCE", 2, 0, 0, 0, 0, 0, 1);
+        var saves = Directory.CreateDirectory(Path.Combine(work, "saves")).FullName;
+        Environment.SetEnvironmentVariable("BRINEMEX_SAVES_DIR", saves);
+        var old = Path.Combine(saves, "CmMgrC20261231");
+        File.WriteAllBytes(old, SaveFile.Make("My career", ("fcem", engine.Build()), ("dbsg", [])));
+        Directory.CreateDirectory(Backend.AppData);
+        File.WriteAllText(LegacyMergeLimits.IdsPath, "10\n");
+        File.WriteAllText(LegacyMergeLimits.CodesPath, "NED1\n");
+        var release = new Release { PostId = "tweede", Version = "0.1" };
+        LegacyMod(Path.Combine(Launcher.Staged(release), Env.ModsFolder, "TweedeDivisie27-data-0.1.fifamod"),
+            (LegacyMerge.CompdataDir + "compobj.txt", "1,0,WORLD,World,-1\n2,3,NEW1,New league,1\n"), (LegacyMerge.CompdataDir + "compids.txt", "2\n"));
+        var offered = new List<SaveLimits.Candidate>();
+        launcher.AskSaves = (list, want) => { offered.AddRange(list); return list.Select(c => c.Path).ToHashSet(); };
+        var said = new List<(Level, string)>();
+
+        launcher.FitSaves(launcher.Env(), (level, text) => said.Add((level, text)));
+
+        var offer = Assert.Single(offered);
+        Assert.True(offer.CanStrip);
+        Assert.Equal(["Tweede Divisie"], offer.Removes);
+        Assert.Contains(said, m => m.Item1 == Level.Ok && m.Item2.Contains("Tweede Divisie"));
+        var made = new CareerSave(File.ReadAllBytes(Assert.Single(Directory.GetFiles(saves, "CmMgrC*"), f => f != old)));
+        var codes = made.Fce().Objects().Values.Select(o => o.Item3);
+        Assert.Contains("NED1", codes);
+        Assert.DoesNotContain("NEW1", codes);
+        Assert.Contains("NEW1", new CareerSave(File.ReadAllBytes(old)).Fce().Objects().Values.Select(o => o.Item3));
+        Environment.SetEnvironmentVariable("BRINEMEX_SAVES_DIR", null);
+    }
+
     // A save whose bytes no longer match its CRC is refused; a conversion that needs more room than
     // the save's data has left, or that would cut a table below a row in use, writes nothing.
     [Fact]
