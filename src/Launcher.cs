@@ -71,8 +71,11 @@ namespace IxdeTor
         {
             string name = (r.PostId ?? "release") + (string.IsNullOrEmpty(r.Version) ? "" : "-" + r.Version);
             foreach (char c in Path.GetInvalidFileNameChars()) name = name.Replace(c, '_');
-            return Path.Combine(Backend.AppData, "staged", name);
+            return Path.Combine(StagingRoot, name);
         }
+
+        /// <summary>The folder that holds every release's staging folder.</summary>
+        static string StagingRoot => Path.Combine(Backend.AppData, "staged");
 
         /// <summary>
         /// Whether a release file is in FIFA Mod Manager's Mods folder and in the given set of
@@ -308,8 +311,7 @@ namespace IxdeTor
         public static List<SaveAddLeague.Mod> LeagueDataModsOff(Env env)
         {
             var seen = new HashSet<string>(Setup.GetActiveModPaths(env).Select(Path.GetFileName), StringComparer.OrdinalIgnoreCase);
-            var staging = Path.Combine(Backend.AppData, "staged");
-            var staged = (Directory.Exists(staging) ? Directory.GetDirectories(staging) : new string[0]).Select(d => Path.Combine(d, IxdeTor.Env.ModsFolder))
+            var staged = (Directory.Exists(StagingRoot) ? Directory.GetDirectories(StagingRoot) : new string[0]).Select(d => Path.Combine(d, IxdeTor.Env.ModsFolder))
                 .Where(Directory.Exists).SelectMany(Directory.GetFiles);
             return LeagueDataMods(Setup.GetConfiguredMods(env).Where(m => !m.enabled).Select(m => m.path).Concat(staged).Where(p => File.Exists(p) && seen.Add(Path.GetFileName(p))), env);
         }
