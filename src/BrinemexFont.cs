@@ -370,7 +370,7 @@ namespace IxdeTor
                 // (platform 1, encoding 0) are read with a single-byte code page, and any other
                 // platform or encoding is left out.
                 if (plat == 0 || plat == 3) text = Encoding.BigEndianUnicode.GetString(name, off, len);
-                else if (plat == 1 && enc == 0) text = Encoding.GetEncoding(28591).GetString(name, off, len);
+                else if (plat == 1 && enc == 0) text = CodePagesEncodingProvider.Instance.GetEncoding(10000)!.GetString(name, off, len);
                 else continue;
                 list.Add((plat, enc, lang, nid, text));
             }
@@ -470,7 +470,7 @@ namespace IxdeTor
                 var (p, e, l, n, s) = keep[i];
                 // Macintosh records become single bytes with characters above 255 replaced by '?';
                 // the others are UTF-16 big-endian, matching how Names reads them back.
-                byte[] raw = p == 1 ? Encoding.GetEncoding(28591).GetBytes(new string(s.Select(c => c < 256 ? c : '?').ToArray()))
+                byte[] raw = p == 1 ? CodePagesEncodingProvider.Instance.GetEncoding(10000)!.GetBytes(new string(s.Select(c => c < 256 ? c : '?').ToArray()))
                                     : Encoding.BigEndianUnicode.GetBytes(s);
                 int rec = 6 + 12 * i;
                 W16(table, rec, p); W16(table, rec + 2, e); W16(table, rec + 4, l); W16(table, rec + 6, n);
