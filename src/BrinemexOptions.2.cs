@@ -261,6 +261,8 @@ namespace IxdeTor
                 // object. The result is kept for the whole process, so the next Save replaces an
                 // unreadable file with just these values.
                 try { values = Json.Parse(System.IO.File.ReadAllText(File_)) as JObject; }
+                // A file that exists but cannot be read right now is not cached, so it is tried again.
+                catch (IOException) when (System.IO.File.Exists(File_)) { return new JObject(); }
                 catch (Exception) { }
                 return values ?? (values = new JObject());
             }
@@ -290,6 +292,7 @@ namespace IxdeTor
         static void Save()
         {
             // Failures are swallowed, so a change may exist only in memory.
+            if (values == null) return;
             try
             {
                 Directory.CreateDirectory(Backend.AppData);
