@@ -91,8 +91,8 @@ internal sealed class BundleRefTable
         int    tablesStart   = (int)brPointers;
 
         Dictionary<uint, string> stringCache = new((int)tableCount);
-        // Paths compare ignoring case; a later row with an equal path replaces the earlier entry,
-        // though each entry keeps its own Index.
+        // Paths compare ignoring case; a later row with an equal path takes the path key, and the
+        // earlier entry stays under its path plus "\0" plus its Index, each keeping its own Index.
         Dictionary<string, BundleRef>  bundleRefs   = new((int)brefsCount, StringComparer.OrdinalIgnoreCase);
         Dictionary<ulong, AssetLookup> lookupDict   = new((int)assetLookupsCount);
         List<(int, int)> scratch = new(64);
@@ -109,6 +109,8 @@ internal sealed class BundleRefTable
                 ? ""
                 : DecompressString(data, rawPtr, asLookupOff, stringCache,
                                    scratch, ref chars, data.Length);
+            if (bundleRefs.TryGetValue(path, out BundleRef? prevRef))
+                bundleRefs[path + "\0" + prevRef.Index] = prevRef;
             bundleRefs[path] = new BundleRef { Path = path, ParentBundleIndex = parentIdx, Index = i };
             // An all-ones parent reads as -1 here and never raises max.
             if (parentIdx > max) max = parentIdx;
