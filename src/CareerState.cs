@@ -25,7 +25,7 @@ namespace IxdeTor{sealed class SaveSummary{public string Club,League,Opponent;pu
   // Type 3 is a bit-packed integer shifted by the low bound, so raw 7 with low bound -5 gives 2.
   // Type 0 is UTF-8 text that ends at the first zero byte, and its width is clamped to the row
   // length.
-  foreach(var db in dbs){var t=db.Table(mt.Short);if(t==null)continue;foreach(var live in t.Live){var row=new Dictionary<string,object>();foreach(var f in t.Fields){(string name,long lo) w;if(!want.TryGetValue(f.Short,out w))continue;if(f.Type==3)row[w.name]=(long)EaRows.GetBits(live,f.Bit,f.Bits)+w.lo;else if(f.Type==0){int o=f.Bit/8,n=Math.Max(0,Math.Min(f.Bits/8,live.Length-o));int z=Array.IndexOf(live,(byte)0,o,n);row[w.name]=System.Text.Encoding.UTF8.GetString(live,o,(z<0?o+n:z)-o);}}object k;if(row.TryGetValue(key,out k)&&k!=null)r[Convert.ToString(k,System.Globalization.CultureInfo.InvariantCulture)]=row;}return r;}
+  foreach(var db in dbs){var t=db.Table(mt.Short);if(t==null)continue;foreach(var live in t.Live){var row=new Dictionary<string,object>();foreach(var f in t.Fields){(string name,long lo) w;if(!want.TryGetValue(f.Short,out w))continue;if(f.Type==3)row[w.name]=(long)EaRows.GetBits(live,f.Bit,f.Bits)+w.lo;else if(f.Type==0){int o=f.Bit/8,n=Math.Max(0,Math.Min(f.Bits/8,live.Length-o));int z=Array.IndexOf(live,(byte)0,o,n);row[w.name]=System.Text.Encoding.UTF8.GetString(live,o,(z<0?o+n:z)-o);}}object k;if(row.TryGetValue(key,out k)&&k!=null)r[Convert.ToString(k,System.Globalization.CultureInfo.InvariantCulture)]=row;}}
   return r;}
  /// <summary>
  /// Gives -1 for a null row, a missing field or a non-integer value.
