@@ -147,9 +147,9 @@ static class CompdataPatch
                     for (int i = n; i < kv.Value; i++) changes.Add(new[] { "-", file }.Concat(kv.Key.Split(',')).ToArray());
                 }
             var add = new Dictionary<string, int>();
-            foreach (var kv in mod_) { bas_.TryGetValue(kv.Key, out var n); if (kv.Value > n) add[kv.Key] = kv.Value - n; }
-            // Additions follow the mod's own row order, and each key is added only up to its
-            // surplus over the base.
+            foreach (var kv in mod_) { bas_.TryGetValue(kv.Key, out var n); if (kv.Value > n) add[kv.Key] = kv.Value; }
+            // Additions follow the mod's own row order, and each key with a surplus over the base
+            // is listed as often as the mod holds it, so Apply brings it up to that count.
             foreach (var k in modKeys)
             {
                 if (add.TryGetValue(k, out var n) && n > 0) { changes.Add(new[] { "+", file }.Concat(k.Split(',')).ToArray()); add[k] = n - 1; }
@@ -244,6 +244,7 @@ static class CompdataPatch
             var pos = new Dictionary<string, int>(StringComparer.Ordinal);
             for (int i = 0; i < order.Count; i++) pos[order[i]] = i;
             var added2 = new Dictionary<string, int>(StringComparer.Ordinal);
+            var before = new Dictionary<string, int>(StringComparer.Ordinal);
             foreach (var c in changes.Where(c => c[1] != "compobj"))
             {
                 if (!lines.TryGetValue(c[1], out var L)) lines[c[1]] = L = new();
@@ -263,12 +264,14 @@ static class CompdataPatch
                 else
                 {
                     var key = Key(want);
-                    added2.TryGetValue(key, out var n);
-                    // A row already present more often than this set has added it is skipped, so
-                    // replaying a mod over data that holds its row does not double it.
-                    if (L.Count(p => Key(p) == key) > n) { already++; continue; }
+                    var fk = c[1] + "\t" + key;
+                    added2.TryGetValue(fk, out var n);
+                    // The n-th '+' of a row in this set is met by the n-th copy present before the
+                    // set, so replaying a mod over data that holds its row does not double it.
+                    if (!before.TryGetValue(fk, out var had)) before[fk] = had = L.Count(p => Key(p) == key);
+                    added2[fk] = n + 1;
+                    if (had > n) { already++; continue; }
                     L.Insert(InsertAt(L, want, pos, c[1] == "standings"), want);
-                    added2[key] = n + 1;
                     rowsAdded++;
                 }
             }
