@@ -735,7 +735,7 @@ namespace IxdeTor
                 var o = Diff(mods[i].entry, useUpd ? afterUpd : diffBase, modDbs[i], remap[i], oOut, metaOf, longOf, pick);
                 if (useUpd)
                 {
-                    var oBase = Diff(mods[i].entry, diffBase, modDbs[i], remap[i], false, metaOf, longOf, pick);
+                    var oBase = Diff(mods[i].entry, diffBase, modDbs[i], remap[i], oOut, metaOf, longOf, pick);
                     // Fewer ops against the plain file means the mod was made on the file before
                     // the update. For example, 3 ops plain against 40 on top of the update keeps
                     // the 3, so the mod does not undo the update's changes.
