@@ -369,7 +369,7 @@ namespace IxdeTor
             int o = bit >> 3, s = bit & 7;
             for (int k = 0; k < 9 && o + k < rec.Length; k++)
             {
-                ulong part = k == 0 ? value << s : value >> (8 * k - s);
+                ulong part = k == 0 ? value << s : (8 * k - s >= 64 ? 0UL : value >> (8 * k - s));
                 rec[o + k] |= (byte)part;
                 if (k > 0 && (value >> (8 * k - s)) == 0) break;
             }
