@@ -283,6 +283,8 @@ internal static class EaDbPatch
                     !key.Any(k => k.Key == "artificialkey") &&
                     !fields.Any(k => k.Key == "artificialkey"))
                     r["artificialkey"] = ++maxkey;
+                else if (r.TryGetValue("artificialkey", out var ak) && ak is long)
+                    maxkey = Math.Max(maxkey, (long)ak);
                 rows.Rows.Add(r);
                 ins++;
                 return r;
@@ -382,12 +384,22 @@ internal static class EaDbPatch
                         log.Add(tname + ": update finds no row with " +
                                 string.Join("|", op.Key.Select(kv => kv.Key + "=" + kv.Value)));
                     foreach (var row in hit)
+                    {
+                        bool changed = fields.Any(kv => !Same(row[kv.Key], kv.Value));
+                        if (changed)
+                            foreach (var ix in index.Values)
+                            {
+                                List<Dictionary<string, object>> l;
+                                if (ix.Item2.TryGetValue(string.Join("\x0001", ix.Item1.Select(c => Sig(row[c]))), out l)) l.Remove(row);
+                            }
                         foreach (var kv in fields)
                         {
                             // upd counts changed fields, not rows, and values equal within
                             // tolerance are not counted.
                             if (!Same(row[kv.Key], kv.Value)) { row[kv.Key] = kv.Value; upd++; }
                         }
+                        if (changed) indexRow(row);
+                    }
                 }
                 else if (op.Kind == "D")
                 {
