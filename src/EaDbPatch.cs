@@ -320,6 +320,8 @@ namespace IxdeTor
                     foreach (var kv in key.Concat(fields)) row[kv.Key] = kv.Value;
                     if (names.Contains("artificialkey") && !key.Any(kv => kv.Key == "artificialkey") &&
                         !fields.Any(kv => kv.Key == "artificialkey")) row["artificialkey"] = ++maxkey;
+                    else if (row.TryGetValue("artificialkey", out var ak) && ak is long)
+                        maxkey = Math.Max(maxkey, (long)ak);
                     // NewRow does not touch the cached indexes; each caller passes the new row to
                     // Index.
                     rows.Rows.Add(row);
@@ -384,8 +386,21 @@ namespace IxdeTor
                         }
                         if (hits.Count == 0) { log.Add($"{tname}: update finds no row with " + string.Join("|", o.Key.Select(kv => $"{kv.Key}={kv.Value}"))); continue; }
                         foreach (var r in hits)
+                        {
+                            // A row whose key fields change moves to its new bucket in each built index.
+                            var was = index.Values.Select(ix => Sig(r, ix.ks)).ToArray();
                             foreach (var kv in fields)
                                 if (!Same(r[kv.Key], kv.Value)) { r[kv.Key] = kv.Value; upd++; }
+                            int at = 0;
+                            foreach (var ix in index.Values)
+                            {
+                                string old = was[at++], now = Sig(r, ix.ks);
+                                if (old == now) continue;
+                                if (ix.m.TryGetValue(old, out var l)) l.Remove(r);
+                                if (!ix.m.TryGetValue(now, out l)) ix.m[now] = l = new List<Dictionary<string, object>>();
+                                l.Add(r);
+                            }
+                        }
                     }
                     else if (o.Kind == "D")
                     {
