@@ -66,7 +66,7 @@ namespace IxdeTor
             new Spec{Name="SETTINGS",     Id=0x00100,          Size=9,     Fmt="HBiB"},
             new Spec{Name="STAGEADVANCE",  Id=0x00200,         Size=15,   Fmt="HBBIBIB"},
             new Spec{Name="STANDINGS",   Id=0x00400,           Size=23,    Fmt="HHiB10BHB"},
-            new Spec{Name="STATISTICS",      Id=0x00800,       Size=64,    Fmt="H61sB"},
+            new Spec{Name="STATISTICS",      Id=0x00800,       Size=64,    Fmt="H60sB"},
             new Spec{Name="WEATHER",     Id=0x01000,           Size=14,    Fmt="HB5BHHB"},
             new Spec{Name="OBJECTIVES",    Id=0x02000,         Size=6,     Fmt="HBBB"},
             new Spec{Name="STADIUM",     Id=0x04000,           Size=14,    Fmt="13s"},
@@ -475,7 +475,7 @@ namespace IxdeTor
                     // Bytes 2 to 5 are the i column of "BiB".
                     case "ACTIVETEAMS": used=r[2]!=0xFF||r[3]!=0xFF||r[4]!=0xFF||r[5]!=0xFF; break; // an unused row has all four team boxes at -1
                     case "STADIUM": case "DEEPSIM": case "X10000": used=r.Skip(1).Any(b=>b!=0); break; // anything but zero behind the 01 byte
-                    // Bytes 1 and 2 are the record's first column, the H of "H61sB".
+                    // Bytes 1 and 2 are the record's first column, the H of "H60sB".
                     case "STATISTICS": used=r[1]!=0 || r[2]!=0; break;
                     // Every table reaching this case has a format ending in B, so this reads that
                     // last column.
