@@ -108,6 +108,7 @@ namespace IxdeTor
                 }
             }
 
+            HashSet<int> assignedChunk = new HashSet<int>();
             DbObject installChunks = layout.GetValue<DbObject>("installManifest", null)?.GetValue<DbObject>("installChunks", null);
             if (installChunks != null && installChunks.IsList)
             {
@@ -129,6 +130,7 @@ namespace IxdeTor
                             // several chunks ends with the last chunk's index.
                             if (SuperBundleNameToIndex.TryGetValue(normalizedSb, out idx))
                             {
+                                assignedChunk.Add(idx);
                                 SuperBundleInfo info = SuperBundles[idx];
                                 info.InstallChunkPersistentIndex = pIndex;
                                 SuperBundles[idx] = info;
@@ -155,9 +157,9 @@ namespace IxdeTor
                             if (SuperBundleNameToIndex.TryGetValue(splName, out idx))
                             {
                                 SuperBundleInfo info = SuperBundles[idx];
-                                // Only a super bundle with no chunk yet (0) is given this chunk's
+                                // Only a super bundle with no chunk assigned yet is given this chunk's
                                 // index.
-                                if (info.InstallChunkPersistentIndex == 0)
+                                if (assignedChunk.Add(idx))
                                 {
                                     info.InstallChunkPersistentIndex = pIndex;
                                     SuperBundles[idx] = info;
