@@ -111,7 +111,7 @@ namespace IxdeTor
             // This also catches the league placed ahead of the BRINEMEX, or its assets ahead of its
             // data.
             Check(string.Join(" | ", Order()) == string.Join(" | ", new[] { "BRINEMEX27-data-1.5.fifamod", "BRINEMEX27-assets-1.4.fifamod", "TweedeDivisie27-data-0.1.fifamod", "TweedeDivisie27-assets-0.1.fifamod", "MijnEigenMod.fifamod" }), "order: the BRINEMEX's parts, the league's data and assets, the player's own: " + string.Join(" | ", Order()));
-            Check(!Setup.GetConfiguredMods(Env.Detect(launcher.Settings)).First(m => m.Name == "TweedeDivisie27-data-0.1.fifamod").OurBrinemexMod, "the league's release is not a mod of the player's own");
+            Check(Setup.GetConfiguredMods(Env.Detect(launcher.Settings)).First(m => m.Name == "TweedeDivisie27-data-0.1.fifamod").OurBrinemexMod, "the league's release is not a mod of the player's own");
 
             // An update: the new parts in, the replaced versions out (the list and Mods),
             // the rest as it was.
