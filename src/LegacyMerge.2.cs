@@ -641,7 +641,7 @@ internal static class LegacyMerge
         Func<string, string> mapSig = line => {
             string[] p = line.Split(',');
             // A signature whose competition is not in the merge becomes -1.
-            for (int k = 0; k < p.Length; k++) if (p[k].StartsWith("\x01")) p[k] = newId.TryGetValue(p[k].Substring(1), out int id) ? id.ToString(CultureInfo.InvariantCulture) : "-1";
+            for (int k = 0; k < p.Length; k++) if (p[k].StartsWith("\x01", StringComparison.Ordinal)) p[k] = newId.TryGetValue(p[k].Substring(1), out int id) ? id.ToString(CultureInfo.InvariantCulture) : "-1";
             return string.Join(",", p);
         };
         result["compobj"] = Encoding.UTF8.GetBytes(string.Join(eol, order.Select(s => {
