@@ -1469,7 +1469,7 @@ namespace IxdeTor
                     // Identical copies need no merge, but a bundle still applies them to the
                     // game's file.
                     bool allSame = v.Count > 1 && datas.Skip(1).All(d => d.Data.AsSpanEquals(datas[0].Data));
-                    if (allSame && !bundles(v)) continue;
+                    if (allSame && !bundles(v) && kind != Kind.Csv) continue;
                     byte[] merged = null;
                     bool bundled = false;
                     if (kind == Kind.Db)
