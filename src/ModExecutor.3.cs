@@ -75,6 +75,19 @@ namespace IxdeTor {
                     ?? throw new InvalidDataException(name + " niet gevonden in het spel"), entries.Values, built);
                 foreach (string line in built) if (log != null) log(T.S("Intro: " + line, "Intro: " + line));
 
+                var compressedFiles = new Dictionary<string, byte[]>();
+                foreach (var kv in files) {
+                    compressedFiles[kv.Key] = OodleCompression.CompressFrostbiteStream(kv.Value);
+                    string name = kv.Key;
+                    byte[] ebx = kv.Value;
+                    // When BRINEMEX_INTRO_DUMP is set, each uncompressed EBX is also written
+                    // there, named by its last path segment plus .ebx.
+                    string introDump = Environment.GetEnvironmentVariable("BRINEMEX_INTRO_DUMP");
+                    if (!string.IsNullOrEmpty(introDump)) {
+                        Directory.CreateDirectory(introDump);
+                        File.WriteAllBytes(Path.Combine(introDump, name.Substring(name.LastIndexOf('/') + 1) + ".ebx"), ebx);
+                    }
+                }
                 foreach (var kv in files) {
                     string name = kv.Key;
                     byte[] ebx = kv.Value;
@@ -82,7 +95,7 @@ namespace IxdeTor {
                     // The SHA-1 is taken over the compressed bytes and becomes the key in
                     // generatedPayloads. The dumps pass a ByteArrayHashComparer so that arrays
                     // with equal content match.
-                    byte[] compressed = OodleCompression.CompressFrostbiteStream(ebx);
+                    byte[] compressed = compressedFiles[name];
                     byte[] sha1 = FrostbiteHashes.Sha1(compressed);
                     generatedPayloads[sha1] = compressed;
                     ModEbxEntry entry;
@@ -113,13 +126,6 @@ namespace IxdeTor {
                     if (copies.TryGetValue(name, out var ebxCopyMods) && log != null)
                         log(T.S("Intro: " + string.Join(", ", ebxCopyMods) + " brengt een eigen kopie van " + name.Substring(name.LastIndexOf('/') + 1) + " mee; de opgebouwde haak gaat voor",
                             "Intro: " + string.Join(", ", ebxCopyMods) + " carries its own copy of " + name.Substring(name.LastIndexOf('/') + 1) + "; the built hook wins"));
-                    // When BRINEMEX_INTRO_DUMP is set, each uncompressed EBX is also written
-                    // there, named by its last path segment plus .ebx.
-                    string introDump = Environment.GetEnvironmentVariable("BRINEMEX_INTRO_DUMP");
-                    if (!string.IsNullOrEmpty(introDump)) {
-                        Directory.CreateDirectory(introDump);
-                        File.WriteAllBytes(Path.Combine(introDump, name.Substring(name.LastIndexOf('/') + 1) + ".ebx"), ebx);
-                    }
                 }
                 var withList = new HashSet<string>(manifests.Select(m => Path.GetFileNameWithoutExtension(m.Mod.Header.Path)), StringComparer.OrdinalIgnoreCase);
                 // Mods that carry a rebuilt EA file but gave no intro manifest are each warned
@@ -180,8 +186,10 @@ namespace IxdeTor {
             }
             // Streams are opened only after every mod has been read, with a 64 KiB buffer, and the
             // finally block disposes them.
-            var sourceStreams = sourcePaths.Select(f => new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.Read, 65536)).ToArray();
+            var sourceStreams = new FileStream[sourcePaths.Count];
             try {
+                for (int i = 0; i < sourceStreams.Length; i++)
+                    sourceStreams[i] = new FileStream(sourcePaths[i], FileMode.Open, FileAccess.Read, FileShare.Read, 65536);
                 // Empty bundle and payload maps are passed, so the results only go to disk and the
                 // game stays untouched.
                 var files = BuildIntroHook(fs, cache, mods, manifests, eaCopies, sourceStreams, modifiedEbx,
@@ -195,7 +203,7 @@ namespace IxdeTor {
                     // log is called without a null check here, so it must not be null.
                     log(kv.Key + " " + kv.Value.Length);
                 }
-            } finally { foreach (var s in sourceStreams) s.Dispose(); }
+            } finally { foreach (var s in sourceStreams) s?.Dispose(); }
         }
 
         private static byte[] ReadGameEbx(FrostbiteFileSystem fs, ModdingCache cache,
