@@ -153,7 +153,7 @@ internal sealed partial class ModExecutor
 			// logged.
 			if (modifiedLegacyFiles.TryGetValue(metaKey, out var metaEntry))
 			{
-				meta = DecompressModPayload(sourceStreams, metaEntry);
+				meta = (metaEntry.Common.FileOffset >= 0 || !generatedPayloads.TryGetValue(metaEntry.Common.Sha1, out var generatedMeta)) ? DecompressModPayload(sourceStreams, metaEntry) : OodleCompression.DecompressFrostbiteBytes(generatedMeta, (int)metaEntry.LogicalSize);
 			}
 			else
 			{
