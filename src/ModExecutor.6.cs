@@ -147,9 +147,12 @@ namespace IxdeTor
                         continue;
                     // Every file of the mod is opened read-only with read sharing, and the whole
                     // array goes to DecompressModPayload for each chunk.
-                    var src = FifamodFile.FilesOf(modPath).Select(f => new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.Read)).ToArray();
+                    var files = FifamodFile.FilesOf(modPath).ToArray();
+                    var src = new FileStream[files.Length];
                     try
                     {
+                        for (int i = 0; i < files.Length; i++)
+                            src[i] = new FileStream(files[i], FileMode.Open, FileAccess.Read, FileShare.Read);
                         foreach (var chk in theirs)
                             try { result[chk.LegacyFileName.Replace('\\', '/')] = DecompressModPayload(src, chk); }
                             catch (Exception) { }
@@ -159,7 +162,7 @@ namespace IxdeTor
                         // Runs even when a payload fails, so every stream opened for this mod is
                         // closed before the next mod.
                         foreach (var s in src)
-                            s.Dispose();
+                            s?.Dispose();
                     }
                 }
                 catch (Exception) { }
