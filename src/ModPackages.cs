@@ -421,7 +421,7 @@ namespace IxdeTor {
 
         /// <summary>what the choice takes when unpacked from an archive; a folder needs nothing</summary>
         public static long Needed(ModPackage p, Choice c) =>
-            p.IsArchive ? p.Items.Where(i => (i.IsMod && c.Mods.Contains(i.Rel)) || (i.IsSquad && c.Squad) || (i.IsLua && c.Scripts)).Sum(i => i.Size) : 0;
+            p.IsArchive ? p.Items.Where(i => (i.IsMod && c.Mods.Contains(i.Rel)) || (i.IsSquad && c.Squad && i == p.Squad) || (i.IsLua && c.Scripts)).Sum(i => i.Size) : 0;
 
         /// <returns>the installed mod files</returns>
         public static List<string> Install(ModPackage p, Choice c, Env env, Action<Level, string> report,
