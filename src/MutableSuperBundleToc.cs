@@ -280,7 +280,8 @@ namespace IxdeTor
 
         public void Write(string path, FrostbiteGameProfile profile, bool regenerateCompressedStrings = false)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            var directory = Path.GetDirectoryName(path);
+            if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
             if (File.Exists(path)) File.Delete(path);
 
             using var fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read);
@@ -391,8 +392,14 @@ namespace IxdeTor
                 // Writing strings
                 foreach (var b in Bundles.Values)
                 {
+                    b.NameOffset = (uint)(writer.Position - tocBodyStart - stringsOffset);
                     writer.WriteNullTerminatedAscii(b.Name);
                 }
+
+                long afterStrings = writer.Position;
+                writer.Position = bundleValuesPos;
+                WriteBundleValues(writer, sortedBundles);
+                writer.Position = afterStrings;
             }
 
             uint bundleNameOffset = (uint)(writer.Position - tocBodyStart);
