@@ -60,7 +60,7 @@ namespace IxdeTor
                 {
                     rest.TryGetValue(c.Id, out object value);
                     rest.Remove(c.Id);
-                    if (c.Type == Pointer)
+                    if (c.Type == Pointer && c.Guids != null)
                         c.Guids.Add(value is Guid g ? g : Guid.Empty);
                     else if (c.Type == String)
                         c.Texts.Add(value as string ?? "");
@@ -270,7 +270,10 @@ namespace IxdeTor
                         for (int r = 0; r < rows; r++)
                         {
                             int idx = (b[indexes + r * index / 8] >> (r * index % 8)) & ((1 << index) - 1);
-                            raws.Add(ReadWidth(b, data + indexWidth * idx, indexWidth));
+                            ulong entry = ReadWidth(b, data + indexWidth * idx, indexWidth);
+                            if (indexWidth == 2) entry = (ulong)(long)(short)entry;
+                            else if (indexWidth == 4) entry = (ulong)(long)(int)entry;
+                            raws.Add(entry);
                         }
                         break;
                     }
@@ -433,7 +436,7 @@ namespace IxdeTor
                 foreach (Column c in ds.Columns)
                 {
                     List<long> v;
-                    if (c.Type == Pointer)
+                    if (c.Type == Pointer && c.Guids != null)
                     {
                         v = new List<long>();
                         foreach (Guid g in c.Guids)
