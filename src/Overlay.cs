@@ -525,7 +525,7 @@ namespace IxdeTor
                 : Color.FromRgb(0xFF, 0x7A, 0x1A);
             // MaxWidth 380 caps the card, so long body text wraps and a long title is trimmed.
             var stack = new StackPanel { Margin = new Thickness(14, 8, 18, 10), MaxWidth = 380 };
-            var head = new StackPanel { Orientation = Orientation.Horizontal };
+            var head = new DockPanel();
             head.Children.Add(new TextBlock { Text = "ZENDETIA", FontFamily = ZendetiaDisplay, FontStyle = FontStyles.Italic,
                 FontWeight = FontWeights.ExtraBold, FontSize = 18,
                 Foreground = new SolidColorBrush(Color.FromRgb(0xFF, 0x7A, 0x1A)),
