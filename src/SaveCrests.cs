@@ -115,7 +115,7 @@ internal static class SaveCrests
                 // again.
                 if (image == null) continue;
                 result[t] = image;
-                lock (cache) cache[t] = image;
+                lock (cache) if (key == cacheKey) cache[t] = image;
             }
         }
         catch (Exception) { }
