@@ -477,7 +477,7 @@ namespace IxdeTor {
             var d = Array.IndexOf(args, "--compdata");
             var f = Array.IndexOf(args, "--labels");
             var o = Array.IndexOf(args, "--out");
-            if (save == null || !File.Exists(save) || d < 0 && f < 0) { log("--save-labels <save> (--compdata <folder> | --labels <compdata_labels.txt>) [--out file]"); return 2; }
+            if (save == null || !File.Exists(save) || d < 0 && f < 0 || (d >= 0 ? d : f) + 1 >= args.Length) { log("--save-labels <save> (--compdata <folder> | --labels <compdata_labels.txt>) [--out file]"); return 2; }
 
             Dictionary<string, List<(int, int)>> today;
             List<string> competitions = null;
