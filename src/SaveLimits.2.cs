@@ -436,12 +436,14 @@ public static class SaveLimits {
       // Extracted from the resources only once; later runs reuse the file.
       if (!File.Exists(f)) {
         Directory.CreateDirectory(dir);
+        string part = f + ".part";
         using (Stream s = typeof(SaveLimits).Assembly.GetManifestResourceStream("zstd/libzstd.dll"))
-        using (FileStream o = File.Create(f)) {
+        using (FileStream o = File.Create(part)) {
           if (s == null)
             throw new FileNotFoundException("libzstd.dll is not in the launcher");
           s.CopyTo(o);
         }
+        File.Move(part, f, true);
       }
 
       var lib = new Library();
