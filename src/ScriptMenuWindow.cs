@@ -1705,10 +1705,10 @@ namespace IxdeTor
             }
 
             // Een run die het spel niet oppakt, krijgt ook zonder nieuwe regels zijn melding.
-            runsChanged |= scriptRuns.Values.Any(w => w.NotPickedUp && !w.Failed);
+            runsChanged |= scriptRuns.Values.Count(FirstNotPickedUp) > 0;
             // Same for console entries, so their "not picked up" state appears after three seconds
             // even if the log stays silent.
-            consoleChanged |= console.Any(c => c.watch != null && c.watch.NotPickedUp && !c.watch.Failed);
+            consoleChanged |= console.Count(c => FirstNotPickedUp(c.watch)) > 0;
             if (runsChanged) ShowRun();
             if (consoleChanged) ShowConsole();
 
@@ -1720,6 +1720,17 @@ namespace IxdeTor
                 ShowStatus();
                 if (tab == Tab.Game) ShowGame();
             }
+        }
+
+        /// <summary>
+        /// True only on the first call after a watch has gone three seconds without being picked
+        /// up, so that state is drawn once.
+        /// </summary>
+        private static bool FirstNotPickedUp(RunWatch w)
+        {
+            if (w == null || w.Reported || w.Failed || !w.NotPickedUp) return false;
+            w.Reported = true;
+            return true;
         }
 
         /// <summary>
@@ -1798,7 +1809,7 @@ namespace IxdeTor
                 // Continuation lines are skipped here, so a multi-line error counts once.
                 if (l.More) continue;
                 if (l.Text == "BRINEMEXRuntime hooks active") s.Hooks = true;
-                else if (l.Text.StartsWith("BRINEMEXRuntime NOT active")) s.Failed = l.Text.Substring(Math.Min(l.Text.Length, 23)).TrimStart(':', ' ');
+                else if (l.Text.StartsWith("BRINEMEXRuntime NOT active")) s.Failed = l.Text.Substring(Math.Min(l.Text.Length, 26)).TrimStart(':', ' ');
                 else if (l.Lua && l.Text.Contains(" ready in ")) s.Lua = l.Text.Substring(0, l.Text.IndexOf(" ready in "));
                 else if (l.Lua && l.Text.StartsWith("running ") && l.Text.IndexOf("\\autorun\\", StringComparison.OrdinalIgnoreCase) >= 0) s.Autorun++;
                 // Counts every error and warning since the start marker, including those from
@@ -2299,6 +2310,10 @@ namespace IxdeTor
             /// line was collected. Failed: the run could not be started.
             /// </summary>
             public bool Seen, Done, Error, Failed;
+            /// <summary>
+            /// Set once the "not picked up" state has been drawn.
+            /// </summary>
+            public bool Reported;
             /// <summary>
             /// Lua lines collected for this run, continuation lines included.
             /// </summary>
