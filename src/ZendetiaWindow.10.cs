@@ -105,7 +105,7 @@ namespace IxdeTor
             double size = title.FontSize, lineHeight = title.LineHeight;
             grid.SizeChanged += (s, e) => {
                 // 44 subtracts the stack's 22-unit margin on both sides.
-                double avail = e.NewSize.Width - 44;
+                double avail = Math.Min(e.NewSize.Width - 44, stack.MaxWidth);
                 if (avail <= 0) return;
                 Typeface face = new Typeface(title.FontFamily, title.FontStyle, title.FontWeight, title.FontStretch);
                 // Only the widest single word is measured, because wrapping can break lines
