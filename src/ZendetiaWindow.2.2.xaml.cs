@@ -517,7 +517,7 @@ public partial class ZendetiaWindow : Window
             if (File.Exists(local)) File.Delete(part); else File.Move(part, local); // eerste winnaar
             PicturesArrived?.Invoke();
         }
-        catch { }
+        catch { fetching.Remove(url); }
     }
 
     // Foto en logo per groep: uit de catalogus, anders de ingebouwde bestanden.
