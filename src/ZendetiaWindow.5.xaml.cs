@@ -221,7 +221,7 @@ namespace IxdeTor {
 						// If SetSpeed throws, the stored setting stays as it was and the catch
 						// reports the error.
 						Speedhack.SetSpeed(ProcessPid(), next);
-						await Speedhack.WriteSetting(on, next);
+						await Speedhack.WriteSetting(BrinemexOptions.Speedhack, next);
 						await RefreshAll();
 					} catch (Exception ex) { LogFile.Write(T.S("Snelheid wijzigen niet gelukt: ", "Changing speed failed: ") + ex); Report(Level.Error, T.S("Snelheid wijzigen niet gelukt: ", "Changing speed failed: ") + ex.Message, false); Render(); }
 				};

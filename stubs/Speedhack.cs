@@ -15,8 +15,8 @@ namespace IxdeTor
             if (pid == 0) throw new InvalidOperationException(T.S("FC 27 draait niet.", "FC 27 is not running."));
         }
 
-        /// <summary>Stores the speed the game reads. on (the speedhack on, without the Live Editor) is
-        /// not stored: the option keeps its own switch, which the settings row sets.</summary>
+        /// <summary>Stores the speed the game reads. on (the stored speedhack switch) is not stored
+        /// again: the option keeps its own switch, which the settings row sets.</summary>
         public static Task WriteSetting(bool on, double speed)
         {
             BrinemexOptions.Speed = speed;
