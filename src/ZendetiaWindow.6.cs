@@ -249,10 +249,13 @@ namespace IxdeTor
                     // The list is rebuilt on every change of the query and keeps the items whose
                     // title or relative path contain it, ignoring case. An empty or blank query
                     // shows every item, and the query "kit" would match the title "Home Kits".
+                    bool filling = false;
                     void Fill()
                     {
                         string q = (search.Text ?? "").Trim();
+                        filling = true;
                         box.Items.Clear();
+                        filling = false;
                         foreach (var i in g.Items)
                             if (q.Length == 0
                                 || i.Title.IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0
@@ -267,6 +270,7 @@ namespace IxdeTor
                     }
                     box.SelectionChanged += (_, __) =>
                     {
+                        if (filling) return;
                         var mod = box.SelectedItem as ListBoxItem;
                         // Every mod of this group is removed from the choice before the new pick
                         // is added, so the group holds at most one pick. Mods of other groups are
