@@ -62,10 +62,11 @@ public partial class ZendetiaWindow {
     // settled is an optional part the user has not chosen. Its card drops the status line and
     // offers a Download button instead.
     bool settled = target != null && p.Optional && !wanted;
-    // TakeWhile walks the versions in list order and stops at the first one that is not
-    // obtainable. With [A ok, B ok and NewCareer, C gated] the result is true. With [A gated, B ok
-    // and NewCareer] it is false, because the walk stops at A.
-    bool needsCareer = update && p.Versions.TakeWhile(x => x.CanHave).Any(x => x.CanHave && x.NewCareer);
+    // Only obtainable versions count, walked in list order up to the installed one, which is left
+    // out. With [A ok, B ok and NewCareer, C installed] the result is true. With [A gated, B ok
+    // and NewCareer, C installed] it is true as well, and with [A ok, B installed and NewCareer]
+    // it is false.
+    bool needsCareer = update && p.Versions.Where(x => x.CanHave).TakeWhile(x => x != have).Any(x => x.NewCareer);
 
     string pic = PartPicture(p);
     var media = new Grid { MinHeight = 220 };
