@@ -21,8 +21,8 @@ namespace IxdeTor {
       }
 
       /// <summary>
-      /// Null only until the first read of Values; after that it is never null again, and the file
-      /// is not re-read, so outside edits during a session are not seen.
+      /// Null until the file has been read (or found missing or unparsable); after that it is never
+      /// null again, and the file is not re-read, so outside edits during a session are not seen.
       /// </summary>
       static JObject values;
       static JObject Values {
@@ -34,7 +34,10 @@ namespace IxdeTor {
                   // cast yields null and the empty object below is used instead.
                   values = Json.Parse(File.ReadAllText(File_)) as JObject;
                }
-            } catch (Exception) { }
+            }
+            // A file that exists but cannot be read right now is not cached, so it is tried again.
+            catch (IOException) when (File.Exists(File_)) { return new JObject(); }
+            catch (Exception) { }
             return values ?? (values = new JObject());
          }
       }
@@ -51,6 +54,7 @@ namespace IxdeTor {
       }
 
       static void Save() {
+         if (values == null) return;
          try {
             Directory.CreateDirectory(Backend.AppData);
             // On a failed write the change stays in memory for this session but is lost on
