@@ -988,7 +988,7 @@ namespace IxdeTor
             {
                 var p = line.Split(',');
                 for (int i = 0; i < p.Length; i++)
-                    if (p[i].StartsWith("\x01")) p[i] = newId.TryGetValue(p[i].Substring(1), out var k) ? k.ToString(CultureInfo.InvariantCulture) : "-1";
+                    if (p[i].StartsWith("\x01", StringComparison.Ordinal)) p[i] = newId.TryGetValue(p[i].Substring(1), out var k) ? k.ToString(CultureInfo.InvariantCulture) : "-1";
                 return string.Join(",", p);
             };
 
