@@ -145,11 +145,13 @@ namespace IxdeTor {
 				// folder; once that file exists it is loaded as it is.
 				if (!File.Exists(path)) {
 					Directory.CreateDirectory(bin);
+					string part = path + ".part";
 					using (Stream s = typeof(SaveLimits).Assembly.GetManifestResourceStream("zstd/libzstd.dll"))
-					using (FileStream o = File.Create(path)) {
+					using (FileStream o = File.Create(part)) {
 						if (s == null) throw new FileNotFoundException("libzstd.dll is not in the launcher");
 						s.CopyTo(o);
 					}
+					File.Move(part, path, true);
 				}
 				m.m = LoadLibrary(path);
 				if (m.m == IntPtr.Zero) throw new InvalidOperationException("libzstd could not be loaded");
