@@ -324,8 +324,10 @@ namespace IxdeTor {
                     modifiedEbx[FrostbiteHashes.AssetNameHash(e.Name)] = e;
                 }
             }
-            var sourceStreams = sourcePaths.Select(f => new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.Read, 65536)).ToArray();
+            var sourceStreams = new FileStream[sourcePaths.Count];
             try {
+                for (int i = 0; i < sourceStreams.Length; i++)
+                    sourceStreams[i] = new FileStream(sourcePaths[i], FileMode.Open, FileAccess.Read, FileShare.Read, 65536);
                 var files = BuildCrowdCardsHook(fs, cache, manifests, holders, sourceStreams, modifiedEbx,
                     new Dictionary<ulong, AddedBundleAssets>(), new Dictionary<byte[], byte[]>(ByteArrayHashComparer.Instance), log);
                 // Both null and an empty result count as failure.
@@ -335,7 +337,7 @@ namespace IxdeTor {
                     File.WriteAllBytes(Path.Combine(outDir, kv.Key.Substring(kv.Key.LastIndexOf('/') + 1) + ".ebx"), kv.Value);
                     log(kv.Key + " " + kv.Value.Length);
                 }
-            } finally { foreach (var s in sourceStreams) s.Dispose(); }
+            } finally { foreach (var s in sourceStreams) s?.Dispose(); }
         }
 
         public static void DumpCommentaryMerge(string gameDir, IReadOnlyList<string> fifamodPaths, string outDir, Action<string> log) {
@@ -354,8 +356,11 @@ namespace IxdeTor {
                 // own stream array of the main file followed by its part files.
                 var mod = FifamodFile.Read(path, 0);
                 foreach (var c in mod.ChunkEntries) chunkIds.Add(c.Id);
-                var streams = new[] { path }.Concat(mod.PartFiles).Select(f => new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.Read)).ToArray();
+                var paths = new[] { path }.Concat(mod.PartFiles).ToArray();
+                var streams = new FileStream[paths.Length];
                 try {
+                    for (int i = 0; i < paths.Length; i++)
+                        streams[i] = new FileStream(paths[i], FileMode.Open, FileAccess.Read, FileShare.Read);
                     foreach (var ebx in mod.EbxEntries)
                         if (CommentaryMerge.IsBank(ebx.Name) && !ebx.BundleAssignmentOnly) latestEbx.Add(ebx.Name);
                     foreach (var res in mod.ResEntries) {
@@ -371,7 +376,7 @@ namespace IxdeTor {
                         // in the order of fifamodPaths.
                         list.Add((OodleCompression.DecompressFrostbiteBytes(payload, (int)res.Common.OriginalSize), res.ResMeta));
                     }
-                } finally { foreach (var s in streams) s.Dispose(); }
+                } finally { foreach (var s in streams) s?.Dispose(); }
             }
             Directory.CreateDirectory(outDir);
             var tocs = new Dictionary<(uint, bool), MutableSuperBundleToc>();

@@ -65,9 +65,11 @@ internal sealed partial class ModExecutor
 		}
 		// The streams are opened in the same order as sourcePaths, so the stream indexes set
 		// during Read resolve to the right files.
-		FileStream[] sourceStreams = sourcePaths.Select((string sourcePath) => new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536)).ToArray();
+		FileStream[] sourceStreams = new FileStream[sourcePaths.Count];
 		try
 		{
+			for (int i = 0; i < sourceStreams.Length; i++)
+				sourceStreams[i] = new FileStream(sourcePaths[i], FileMode.Open, FileAccess.Read, FileShare.Read, 65536);
 			// Fresh, empty bundle and generated-payload dictionaries are passed in and thrown away
 			// afterwards, so the export changes nothing beyond the files written below.
 			Dictionary<ulong, (string, byte[], List<string>)> merged = MergeStadiumRegistrations(frostbiteFileSystem, cache, ebxEntriesByOriginalNameHash, sourceStreams, savedEntriesByOriginalNameHash, new Dictionary<ulong, AddedBundleAssets>(), new Dictionary<byte[], byte[]>(ByteArrayHashComparer.Instance), log);
@@ -84,7 +86,7 @@ internal sealed partial class ModExecutor
 			FileStream[] streams = sourceStreams;
 			foreach (FileStream fileStream in streams)
 			{
-				fileStream.Dispose();
+				fileStream?.Dispose();
 			}
 		}
 	}
