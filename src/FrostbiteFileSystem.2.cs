@@ -82,6 +82,7 @@ namespace IxdeTor
             }
 
             var installManifest = tocFile.GetValue<DbObject>("installManifest", null);
+            var assignedChunk = new HashSet<int>();
             var installChunks = installManifest?.GetValue<DbObject>("installChunks", null);
             if (installChunks != null && installChunks.IsList)
             {
@@ -101,6 +102,7 @@ namespace IxdeTor
                             string normalized = FrostbiteHashes.StripWin32Prefix(sbName).ToLowerInvariant();
                             if (SuperBundleNameToIndex.TryGetValue(normalized, out int idx))
                             {
+                                assignedChunk.Add(idx);
                                 // SuperBundleInfo is a struct, so it is copied out, changed and
                                 // written back. Changing the copy alone would be lost.
                                 var sb = SuperBundles[idx];
@@ -127,9 +129,9 @@ namespace IxdeTor
                             if (SuperBundleNameToIndex.TryGetValue(sbName, out int idx))
                             {
                                 var sb = SuperBundles[idx];
-                                // A split listing only fills an index that is still 0. It never
-                                // replaces one that is already set.
-                                if (sb.InstallChunkPersistentIndex == 0)
+                                // A split listing only fills an index that no chunk has set yet.
+                                // It never replaces one that is already set, 0 included.
+                                if (assignedChunk.Add(idx))
                                 {
                                     sb.InstallChunkPersistentIndex = persistentIdx;
                                     SuperBundles[idx] = sb;
