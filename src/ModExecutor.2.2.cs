@@ -389,9 +389,11 @@ namespace IxdeTor
             }
             // Streams are opened for every source file, split parts included, and the finally
             // block disposes them all.
-            var modStreams = sourcePaths.Select(p => new FileStream(p, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16)).ToArray();
+            var modStreams = new FileStream[sourcePaths.Count];
             try
             {
+                for (int i = 0; i < modStreams.Length; i++)
+                    modStreams[i] = new FileStream(sourcePaths[i], FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16);
                 var tocCache = new Dictionary<(uint Hash, bool InPatch), MutableSuperBundleToc>();
                 var kindStats = new Dictionary<string, int[]>();
                 int reported = 0;
@@ -440,7 +442,7 @@ namespace IxdeTor
             finally
             {
                 foreach (var s in modStreams)
-                    s.Dispose();
+                    s?.Dispose();
             }
         }
     }

@@ -53,9 +53,11 @@ internal sealed partial class ModExecutor
                 if (!collectors.ContainsKey(kv.Key) || !IsOutdated(fs, mod)) collectors[kv.Key] = kv.Value;
             if (IsOutdated(fs, mod)) outdatedModNames.Add(Path.GetFileNameWithoutExtension(path));
         }
-        var streams = parsedMods.Select(f => new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16)).ToArray();
+        var streams = new FileStream[parsedMods.Count];
         try
         {
+            for (int i = 0; i < streams.Length; i++)
+                streams[i] = new FileStream(parsedMods[i], FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16);
             var cachedTocs = new Dictionary<(uint TocSbIndex, bool Cas), MutableSuperBundleToc>();
             var mergeInput = versions.ToDictionary(kv => kv.Key, kv => kv.Value.Select(v =>
             {
@@ -70,7 +72,7 @@ internal sealed partial class ModExecutor
             foreach (var file in merged.Files) File.WriteAllBytes(Path.Combine(outDir, legacyNames[file.Key].Replace('/', '_')), file.Value);
             log($"{merged.Files.Count} files, compids {merged.Compids}");
         }
-        finally { foreach (var s in streams) s.Dispose(); }
+        finally { foreach (var s in streams) s?.Dispose(); }
     }
 
     // Een BRINEMEX-rij is het tekstbestand data/db/brinemex_patch/*.tsv.
@@ -113,7 +115,9 @@ internal sealed partial class ModExecutor
             // A mod's metadata takes precedence over the game's. Missing metadata throws into the
             // outer catch.
             byte[] meta = modifiedLegacyFiles.TryGetValue(metaHash, out ModChunkEntry metaEntry)
-                ? DecompressModPayload(sourceStreams, metaEntry)
+                ? metaEntry.Common.FileOffset < 0 && generatedPayloads.TryGetValue(metaEntry.Common.Sha1, out byte[] genMeta)
+                    ? OodleCompression.DecompressFrostbiteBytes(genMeta, (int)metaEntry.LogicalSize)
+                    : DecompressModPayload(sourceStreams, metaEntry)
                 : ReadGameLegacyFile(fs, cache, collectors, cachedTocs, metaHash);
             if (meta == null) throw new InvalidDataException("data/db/fifa_ng_db-meta.xml niet gevonden in het spel");
             var rows = patches.Select(p => System.Text.Encoding.UTF8.GetString(DecompressModPayload(sourceStreams, p.Entry))).ToList();
@@ -353,16 +357,18 @@ internal sealed partial class ModExecutor
                 gameEntries[key] = e;
             }
         }
-        var streams = parsedMods.Select(f => new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16)).ToArray();
+        var streams = new FileStream[parsedMods.Count];
         try
         {
+            for (int i = 0; i < streams.Length; i++)
+                streams[i] = new FileStream(parsedMods[i], FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16);
             // Throwaway bundle and payload maps keep this dump's results away from any install.
             // Byte-array keys need ByteArrayHashComparer to match by content.
             var merged = MergeStadiumRegistrations(fs, cache, versions, streams, gameEntries, new Dictionary<ulong, AddedBundleAssets>(), new Dictionary<byte[], byte[]>(ByteArrayHashComparer.Instance), log);
             Directory.CreateDirectory(outDir);
             foreach (var f in merged.Values) File.WriteAllBytes(Path.Combine(outDir, f.Name.ToLowerInvariant().Replace('/', '_') + ".ebx"), f.Payload);
         }
-        finally { foreach (var s in streams) s.Dispose(); }
+        finally { foreach (var s in streams) s?.Dispose(); }
     }
 }
 }
