@@ -57,6 +57,9 @@ public class SaveToolTests
         Assert.Contains("written " + save + ".out, read back: the same labels as today's", log);
         var settings = new CareerSave(File.ReadAllBytes(save + ".out")).Fce().Rows("SETTINGS").Select(r => (Fce.L(r[0]), Fce.L(r[1]), Fce.L(r[2])));
         Assert.Equal([(3L, 50L, 1L)], settings);
+        // The folder left out after the last option is wrong use, said as such.
+        Assert.Equal(2, SaveLabels.Cli(["--save-labels", save, "--compdata"], log.Add));
+        Assert.StartsWith("--save-labels <save>", log[^1]);
     }
 
     // A league mod as a folder of compdata files: NED1 (object 3) under the save's WORLD.
