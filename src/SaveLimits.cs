@@ -113,7 +113,7 @@ namespace IxdeTor {
 
 			[StructLayout(LayoutKind.Auto)]
 			internal struct Module {
-				public IntPtr m;
+				public IntPtr Handle;
 			}
 
 			/// <summary>
@@ -153,16 +153,16 @@ namespace IxdeTor {
 					}
 					File.Move(part, path, true);
 				}
-				m.m = LoadLibrary(path);
-				if (m.m == IntPtr.Zero) throw new InvalidOperationException("libzstd could not be loaded");
-				isError = gnl<IsErrorF>("ZSTD_isError", ref m);
-				errorName = gnl<GetErrorNameF>("ZSTD_getErrorName", ref m);
-				createCCtx = gnl<CreateCCtxF>("ZSTD_createCCtx", ref m);
-				freeCCtx = gnl<FreeCCtxF>("ZSTD_freeCCtx", ref m);
-				setParameter = gnl<SetParameterF>("ZSTD_CCtx_setParameter", ref m);
-				compress2 = gnl<Compress2F>("ZSTD_compress2", ref m);
-				bound = gnl<BoundF>("ZSTD_compressBound", ref m);
-				decompress = gnl<DecompressF>("ZSTD_decompress", ref m);
+				m.Handle = LoadLibrary(path);
+				if (m.Handle == IntPtr.Zero) throw new InvalidOperationException("libzstd could not be loaded");
+				isError = Function<IsErrorF>("ZSTD_isError", ref m);
+				errorName = Function<GetErrorNameF>("ZSTD_getErrorName", ref m);
+				createCCtx = Function<CreateCCtxF>("ZSTD_createCCtx", ref m);
+				freeCCtx = Function<FreeCCtxF>("ZSTD_freeCCtx", ref m);
+				setParameter = Function<SetParameterF>("ZSTD_CCtx_setParameter", ref m);
+				compress2 = Function<Compress2F>("ZSTD_compress2", ref m);
+				bound = Function<BoundF>("ZSTD_compressBound", ref m);
+				decompress = Function<DecompressF>("ZSTD_decompress", ref m);
 			}
 
 			/// <summary>
@@ -218,8 +218,8 @@ namespace IxdeTor {
 			/// Looks up an export by name and wraps it as a delegate of type T; a missing export
 			/// throws naming it.
 			/// </summary>
-			internal static T gnl<T>(string n, ref Module m) where T : Delegate {
-				IntPtr p = GetProcAddress(m.m, n);
+			internal static T Function<T>(string n, ref Module m) where T : Delegate {
+				IntPtr p = GetProcAddress(m.Handle, n);
 				if (p == IntPtr.Zero) throw new InvalidOperationException("libzstd: no " + n);
 				return Marshal.GetDelegateForFunctionPointer<T>(p);
 			}
