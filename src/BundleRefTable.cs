@@ -117,7 +117,7 @@ internal sealed class BundleRefTable
         }
 
         bool usesPathAndName = false;
-        var fb27SeenAssetPaths = new HashSet<string>((int)assetLookupsCount, StringComparer.Ordinal);
+        var seenAssetPaths = new HashSet<string>((int)assetLookupsCount, StringComparer.Ordinal);
         for (int i = 0; i < assetLookupsCount; i++)
         {
             int ofs = tablesStart + i * 16;
@@ -137,7 +137,7 @@ internal sealed class BundleRefTable
             };
             // Add returns false on the second sighting of a path, which marks lookups as sharing
             // paths.
-            if (!usesPathAndName && !fb27SeenAssetPaths.Add(assetPath))
+            if (!usesPathAndName && !seenAssetPaths.Add(assetPath))
                 usesPathAndName = true;
         }
 

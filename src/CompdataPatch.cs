@@ -366,9 +366,9 @@ static class CompdataPatch
         Dictionary<string, List<string>>? last = null;
         // Listed mods come first, then names that only have patches. Each name is handled once,
         // and its diff set comes before its patch set.
-        var contencher = mods.Select(m => m.name)
+        var modNames = mods.Select(m => m.name)
             .Concat((patches ?? new List<(string, string, string)>()).Select(p => p.mod)).Distinct().ToList();
-        foreach (var mod in contencher)
+        foreach (var mod in modNames)
         {
             var m = mods.ToList().FindIndex(x => x.name == mod);
             if (m >= 0)

@@ -41,8 +41,8 @@ namespace IxdeTor {
             // describe what was collected when building fails.
             var entries = new Dictionary<(string Source, int Flags), IntroHook.Entry>();
             try {
-                // The stopwatch failure times the whole build for the closing log line.
-                var failure = Stopwatch.StartNew();
+                // The stopwatch times the whole build for the closing log line.
+                var timer = Stopwatch.StartNew();
                 foreach (var (mod, entry) in manifests) {
                     // The manifest payload is decompressed and decoded as UTF-8 JSON. The mod's
                     // file name without extension is passed as the source label.
@@ -138,8 +138,8 @@ namespace IxdeTor {
                 // manifests.Count counts manifest chunks, not mods, so a mod with several lists is
                 // counted more than once.
                 if (log != null) log(T.S(
-                    "Intro van eigen stadions: haak gebouwd uit " + manifests.Count + " lijsten (" + IntroHook.Describe(entries.Values) + ") in " + failure.ElapsedMilliseconds + " ms",
-                    "Own stadiums' intro: hook built from " + manifests.Count + " lists (" + IntroHook.Describe(entries.Values) + ") in " + failure.ElapsedMilliseconds + " ms"));
+                    "Intro van eigen stadions: haak gebouwd uit " + manifests.Count + " lijsten (" + IntroHook.Describe(entries.Values) + ") in " + timer.ElapsedMilliseconds + " ms",
+                    "Own stadiums' intro: hook built from " + manifests.Count + " lists (" + IntroHook.Describe(entries.Values) + ") in " + timer.ElapsedMilliseconds + " ms"));
                 return files;
             } catch (Exception ex) {
                 // Every exception ends here and is logged, never rethrown. Changes already made to
@@ -381,7 +381,7 @@ namespace IxdeTor {
             Directory.CreateDirectory(outDir);
             var tocs = new Dictionary<(uint, bool), MutableSuperBundleToc>();
             int total = 0;
-            var failure = Stopwatch.StartNew();
+            var timer = Stopwatch.StartNew();
             foreach (var kvm in madeBy) {
                 // A bank is merged only if some mod also ships its EBX in full.
                 if (!latestEbx.Contains(kvm.Key)) { log(kvm.Key + ": no EBX in the mods"); continue; }
@@ -402,7 +402,7 @@ namespace IxdeTor {
             }
             // The summary line gives the number of banks that had mod payloads, including skipped
             // ones.
-            log(madeBy.Count + " banks, " + total + " lines, " + failure.ElapsedMilliseconds + " ms");
+            log(madeBy.Count + " banks, " + total + " lines, " + timer.ElapsedMilliseconds + " ms");
         }
     }
 }

@@ -738,7 +738,7 @@ namespace IxdeTor
             // The index of the entry stored under the empty path, or 0 when there is none, is used
             // as the parent for additions with an empty parent path and for parent references
             // created below.
-            int fbMopsIdx = brt.BundleRefs.TryGetValue("", out var rootBr) ? rootBr.Index : 0;
+            int rootBundleIndex = brt.BundleRefs.TryGetValue("", out var rootBr) ? rootBr.Index : 0;
 
             foreach (var kvp in additions)
             {
@@ -751,7 +751,7 @@ namespace IxdeTor
 
                 if (addition.ParentBundleRefPath == "")
                 {
-                    inheritedParentIndex = fbMopsIdx;
+                    inheritedParentIndex = rootBundleIndex;
                 }
                 else if (!string.IsNullOrEmpty(addition.ParentBundleRefPath))
                 {
@@ -759,7 +759,7 @@ namespace IxdeTor
                     // above, so the target can point at its index.
                     if (!brt.BundleRefs.TryGetValue(addition.ParentBundleRefPath, out var pbr))
                     {
-                        pbr = new BundleRefTable.BundleRef { Path = addition.ParentBundleRefPath, ParentBundleIndex = fbMopsIdx, Index = brt.BundleRefs.Count };
+                        pbr = new BundleRefTable.BundleRef { Path = addition.ParentBundleRefPath, ParentBundleIndex = rootBundleIndex, Index = brt.BundleRefs.Count };
                         brt.BundleRefs[addition.ParentBundleRefPath] = pbr;
                     }
                     inheritedParentIndex = pbr.Index;
