@@ -379,7 +379,7 @@ namespace IxdeTor
             var messages = new List<object>();
             // Every message goes through here. A single Error makes ok false, and report, when
             // given, sees each message as it happens.
-            Action<Level, string> cow = delegate (Level level, string text)
+            Action<Level, string> say = delegate (Level level, string text)
             {
                 if (level == Level.Error) ok = false;
                 messages.Add(Message(level, text));
@@ -390,19 +390,19 @@ namespace IxdeTor
             // nothing.
             if ((env == null || env.FmmDir == null) && verb != "list")
             {
-                cow(Level.Error, T.S("FIFA Mod Manager niet gevonden: de lijst met mods is er nog niet.", "FIFA Mod Manager not found: there is no mod list yet."));
+                say(Level.Error, T.S("FIFA Mod Manager niet gevonden: de lijst met mods is er nog niet.", "FIFA Mod Manager not found: there is no mod list yet."));
             }
             else switch (verb)
             {
                 case "local":
                     if (items.Count == 0)
                     {
-                        cow(Level.Error, T.S("Geen .fifamod-bestanden opgegeven.", "No .fifamod files given."));
+                        say(Level.Error, T.S("Geen .fifamod-bestanden opgegeven.", "No .fifamod files given."));
                         break;
                     }
                     // Missing files are reported one by one, and the files that exist are still
                     // added.
-                    foreach (var p in items.Where(p => !File.Exists(p))) cow(Level.Error, T.S("Niet gevonden: " + p, "Not found: " + p));
+                    foreach (var p in items.Where(p => !File.Exists(p))) say(Level.Error, T.S("Niet gevonden: " + p, "Not found: " + p));
                     var mods = items.Where(File.Exists).ToList();
                     // Wat eerst aan stond, om daarna te melden wat vervangen of uitgezet is
                     if (mods.Count > 0)
@@ -410,35 +410,35 @@ namespace IxdeTor
                         // Names that were enabled before the add. Any of them not enabled
                         // afterwards is reported as replaced or off.
                         var oud = new HashSet<string>(Setup.GetConfiguredMods(env).Where(m => m.Item3).Select(m => m.Item1), StringComparer.OrdinalIgnoreCase);
-                        new Setup(env, cow).AddCustomMods(mods);
+                        new Setup(env, say).AddCustomMods(mods);
                         var nieuw = Setup.GetConfiguredMods(env);
                         foreach (var n in oud.Where(n => !nieuw.Any(m => m.Item3 && string.Equals(m.Item1, n, StringComparison.OrdinalIgnoreCase))))
-                            cow(Level.Info, T.S("Vervangen of uit: " + n, "Replaced or switched off: " + n));
+                            say(Level.Info, T.S("Vervangen of uit: " + n, "Replaced or switched off: " + n));
                     }
                     break;
                 case "remove":
                 case "enable":
                 case "disable":
-                    if (items.Count == 0) { cow(Level.Error, T.S("Geen mod opgegeven.", "No mod given.")); break; }
+                    if (items.Count == 0) { say(Level.Error, T.S("Geen mod opgegeven.", "No mod given.")); break; }
                     foreach (var item in items)
                     {
                         var name = FindMod(env, item);
                         // An unknown name fails only that item. The others are still processed.
-                        if (name == null) { cow(Level.Error, T.S("Niet in de lijst: " + item, "Not in the list: " + item)); continue; }
+                        if (name == null) { say(Level.Error, T.S("Niet in de lijst: " + item, "Not in the list: " + item)); continue; }
                         if (verb == "remove")
                         {
                             Setup.RemoveSingleMod(env, name);
-                            cow(Level.Ok, T.S("Verwijderd: " + name, "Removed: " + name));
+                            say(Level.Ok, T.S("Verwijderd: " + name, "Removed: " + name));
                         }
                         else
                         {
                             // The text is the error on failure and an extra note on success.
                             var (okZ, fout) = Setup.SetModEnabled(env, name, verb == "enable");
-                            if (!okZ) cow(Level.Error, fout ?? T.S("Niet gelukt: " + name, "Failed: " + name));
+                            if (!okZ) say(Level.Error, fout ?? T.S("Niet gelukt: " + name, "Failed: " + name));
                             else
                             {
-                                cow(Level.Ok, verb == "enable" ? T.S("Aan: " + name, "On: " + name) : T.S("Uit: " + name, "Off: " + name));
-                                if (fout != null) cow(Level.Info, fout);
+                                say(Level.Ok, verb == "enable" ? T.S("Aan: " + name, "On: " + name) : T.S("Uit: " + name, "Off: " + name));
+                                if (fout != null) say(Level.Info, fout);
                             }
                         }
                     }
@@ -450,26 +450,26 @@ namespace IxdeTor
                         && string.Equals(o.Name, items.Count == 3 ? items[1] : null, StringComparison.OrdinalIgnoreCase));
                     var state = items.Count == 3 ? items[2].ToLowerInvariant() : null;
                     if (opt == null || (state != "on" && state != "off"))
-                        cow(Level.Error, T.S("Gebruik: --option <competitie> <optie> on|off, bijvoorbeeld --option tweede promotie on. Opties: ",
+                        say(Level.Error, T.S("Gebruik: --option <competitie> <optie> on|off, bijvoorbeeld --option tweede promotie on. Opties: ",
                                              "Use: --option <league> <option> on|off, for example --option tweede promotie on. Options: ")
                             + string.Join(", ", LeagueMods.Options.Select(o => o.Prefix + " " + o.Name)));
                     else
                     {
                         BrinemexOptions.SetLeagueOption(opt.Prefix, opt.Name, state == "on");
-                        cow(Level.Ok, T.S(opt.TitleNl + ": " + (state == "on" ? "aan" : "uit"), opt.TitleEn + ": " + state));
+                        say(Level.Ok, T.S(opt.TitleNl + ": " + (state == "on" ? "aan" : "uit"), opt.TitleEn + ": " + state));
                     }
                     break;
                 case "list":
                     break;
                 default:
-                    cow(Level.Error, "Onbekende opdracht: " + verb);
+                    say(Level.Error, "Onbekende opdracht: " + verb);
                     break;
             }
 
             bool gameRunning = Env.RunningGame();
             // ok is true here only if env and FmmDir were present, so env is not null.
             if (verb != "list" && ok && gameRunning)
-                cow(Level.Warn, T.S(env.GameShortName + " draait: de wijziging geldt bij de volgende start van het spel.", env.GameShortName + " is running: the change takes effect the next time the game starts."));
+                say(Level.Warn, T.S(env.GameShortName + " draait: de wijziging geldt bij de volgende start van het spel.", env.GameShortName + " is running: the change takes effect the next time the game starts."));
 
             var result = State(env, mode, gameRunning);
             // ok and messages are put first so they lead the reply, ahead of the state fields.

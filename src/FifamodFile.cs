@@ -36,25 +36,25 @@ namespace IxdeTor
 
         // Maps a payload-relative position to (sourceId, file offset). Without parts the payload lives in the container at dataOffset;
         // for a split mod part n (1-based) has sourceId + n and its data starts after a 12-byte part header.
-        private static (ushort SourceId, long FileOffset) Resolve(long rel, int length, ref ModSource h, ref PayloadLayout i)
+        private static (ushort SourceId, long FileOffset) Resolve(long rel, int length, ref ModSource source, ref PayloadLayout layout)
         {
             // Container mode: the payload sits at dataOffset, so dataOffset 0x400 and rel 0x10
             // give file offset 0x410. Both are added as unsigned values.
-            if (i.partStarts == null)
-                return (h.sourceId, (long)((ulong)i.dataOffset + (ulong)rel));
+            if (layout.partStarts == null)
+                return (source.sourceId, (long)((ulong)layout.dataOffset + (ulong)rel));
             // Only the first partCount starts are searched. An exact hit gives that part's index;
             // a miss gives the complement of the insertion point, and one less than that is the
             // part containing rel.
-            int p = Array.BinarySearch(i.partStarts, 0, i.partCount, rel);
+            int p = Array.BinarySearch(layout.partStarts, 0, layout.partCount, rel);
             if (p < 0) p = ~p - 1;
             // A negative rel ends at -1, and a range running past the next part's start crosses a
             // boundary; both throw. Example: starts {0,100,250}, rel 120, length 30 gives p = 1,
             // and 150 ≤ 250 passes.
-            if (p < 0 || rel + length > i.partStarts[p + 1])
-                throw new InvalidDataException(T.S(Path.GetFileName(h.path) + " heeft data buiten zijn delen.", Path.GetFileName(h.path) + " has data outside its parts."));
+            if (p < 0 || rel + length > layout.partStarts[p + 1])
+                throw new InvalidDataException(T.S(Path.GetFileName(source.path) + " heeft data buiten zijn delen.", Path.GetFileName(source.path) + " has data outside its parts."));
             // Continuing that example: source id + 2 and file offset 12 + 120 - 100 = 32, skipping
             // the part file's 12-byte header.
-            return ((ushort)(h.sourceId + 1 + p), 12 + rel - i.partStarts[p]);
+            return ((ushort)(source.sourceId + 1 + p), 12 + rel - layout.partStarts[p]);
         }
 
         public FifamodHeader Header;
@@ -315,7 +315,7 @@ namespace IxdeTor
                     int length = br.Read7BitEncodedInt();
                     // The original size is read as a 7-bit encoded int and reinterpreted as
                     // unsigned.
-                    uint res = (uint)br.Read7BitEncodedInt();
+                    uint originalSize = (uint)br.Read7BitEncodedInt();
 
                     if ((iFlags & 0x04) != 0)
                     {
@@ -346,7 +346,7 @@ namespace IxdeTor
                             SourceId = pair.SourceId,
                             FileOffset = pair.FileOffset,
                             Length = length,
-                            OriginalSize = res,
+                            OriginalSize = originalSize,
                             Sha1 = sha,
                             AddBundleNameHashes64 = baCommon
                         }
@@ -543,10 +543,10 @@ namespace IxdeTor
         private static void CheckPart(string modPath, string partPath, uint payload, ulong fingerprint)
         {
             // Both names are used only in the error messages.
-            string game = Path.GetFileName(modPath);
+            string mod = Path.GetFileName(modPath);
             string part = Path.GetFileName(partPath);
             if (!File.Exists(partPath))
-                throw new FileNotFoundException(T.S(game + " mist zijn deel " + part + ". Zet alle bestanden van de mod in dezelfde map.", game + " is missing its part " + part + ". Keep all of the mod's files in the same folder."), partPath);
+                throw new FileNotFoundException(T.S(mod + " mist zijn deel " + part + ". Zet alle bestanden van de mod in dezelfde map.", mod + " is missing its part " + part + ". Keep all of the mod's files in the same folder."), partPath);
             using (var s = new FileStream(partPath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 byte[] t = new byte[12];
@@ -556,7 +556,7 @@ namespace IxdeTor
                 // fingerprint. BitConverter reads them in the platform's byte order.
                 bool valid = s.Length == 12 + payload && s.Read(t, 0, 12) == 12 && BitConverter.ToUInt32(t, 0) == 0x53544546 && BitConverter.ToUInt64(t, 4) == fingerprint;
                 if (!valid)
-                    throw new IOException(T.S("Deel " + part + " is onvolledig of hoort niet bij deze versie van " + game + ". Download de mod opnieuw.", "Part " + part + " is incomplete or does not belong to this version of " + game + ". Download the mod again."));
+                    throw new IOException(T.S("Deel " + part + " is onvolledig of hoort niet bij deze versie van " + mod + ". Download de mod opnieuw.", "Part " + part + " is incomplete or does not belong to this version of " + mod + ". Download the mod again."));
             }
         }
 

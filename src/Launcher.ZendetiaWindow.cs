@@ -65,15 +65,15 @@ namespace IxdeTor
             pin.ToolTip = T.S("ZENDETIA staat altijd bovenaan", "ZENDETIA is always on top");
             g.Children.Add(pin);
 
-            var enabled = new System.Windows.Controls.Image
+            var crest = new System.Windows.Controls.Image
             {
                 Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Assets/Zendetia/zendetia_crest.png")),
                 Width = 26, Height = 26,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left, VerticalAlignment = System.Windows.VerticalAlignment.Center
             };
-            System.Windows.Media.RenderOptions.SetBitmapScalingMode(enabled, System.Windows.Media.BitmapScalingMode.HighQuality);
-            System.Windows.Controls.Grid.SetColumn(enabled, 1);
-            g.Children.Add(enabled);
+            System.Windows.Media.RenderOptions.SetBitmapScalingMode(crest, System.Windows.Media.BitmapScalingMode.HighQuality);
+            System.Windows.Controls.Grid.SetColumn(crest, 1);
+            g.Children.Add(crest);
 
             var label = new System.Windows.Controls.TextBlock
             {

@@ -125,7 +125,7 @@ namespace IxdeTor
 
         /// <summary>fixm's records of a used FIXTURES row with the same
         /// date and teams, as (home offset, away offset, fixture row).</summary>
-        internal static List<(int row, int off, int match)> FixmRecords(CareerSave save, Fce fce)
+        internal static List<(int homeOff, int awayOff, int match)> FixmRecords(CareerSave save, Fce fce)
         {
             var hits = new List<(int, int, int)>();
             if (!save.Sections.TryGetValue("fixm", out var fixm)) return hits;
@@ -236,9 +236,9 @@ namespace IxdeTor
                 // fixm is changed on a copy that is put back whole; at each record's home and away
                 // offsets a little-endian 16-bit place is read and sent through the same move map.
                 var fixm = (byte[])save.Sections["fixm"].Clone();
-                foreach ((int frow, int off, int match) in records)
+                foreach ((int homeOff, int awayOff, int match) in records)
                 {
-                    foreach (int o in new[] { frow, off })
+                    foreach (int o in new[] { homeOff, awayOff })
                     {
                         int d = fixm[o] | fixm[o + 1] << 8;
                         if (move.TryGetValue(d, out int d2)) { fixm[o] = (byte)d2; fixm[o + 1] = (byte)(d2 >> 8); }
@@ -293,7 +293,7 @@ namespace IxdeTor
             var after2 = FixmRecords(after, probe);
             // fixm's records must still find the same fixture rows at the same home offsets, in
             // the same order.
-            if (!records.Select(r => (r.row, r.match)).SequenceEqual(after2.Select(r => (r.row, r.match)))) throw new InvalidDataException("read back: fixm's matches changed");
+            if (!records.Select(r => (r.homeOff, r.match)).SequenceEqual(after2.Select(r => (r.homeOff, r.match)))) throw new InvalidDataException("read back: fixm's matches changed");
             // everything else in that file, byte for byte
             foreach (string n in new[] { "COMPOBJECTS", "SETTINGS", "ADVANCEMENT", "SCHEDULING", "SCRIPTFUNCS", "STAGEADVANCE", "COMPTEAMS" })
                 for (int i = 0; i < before.T[n].Count; i++) if (!CareerSave.Same(before.T[n][i], probe.T[n][i])) throw new InvalidDataException("read back: " + n + " changed");

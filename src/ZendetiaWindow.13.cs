@@ -18,16 +18,16 @@ namespace IxdeTor
 {
     public partial class ZendetiaWindow
     {
-        private sealed partial class et
+        private sealed partial class AccountMenuActions
         {
-            public ZendetiaWindow buz;
+            public ZendetiaWindow window;
             public MenuItem auto;
 
             internal async void OnSendLogs()
             {
                 // async void is the form a WPF handler needs; the awaited call receives the
                 // SendLogs method itself as the action to run.
-                await buz.Busy(buz.SendLogs);
+                await window.Busy(window.SendLogs);
             }
 
             internal void OnOpenSaves()
@@ -36,8 +36,8 @@ namespace IxdeTor
                 // rather than an attempt to open a path that does not exist.
                 string saves = SaveLimits.SavesFolder;
                 if (System.IO.Directory.Exists(saves))
-                    buz.OpenFolder(saves);
-                else buz.Report(Level.Warn, T.S("Er is nog geen map met savegames: start FC 27 eerst een keer. (" + saves + ")", "There is no save game folder yet: start FC 27 once first. (" + saves + ")"), true);
+                    window.OpenFolder(saves);
+                else window.Report(Level.Warn, T.S("Er is nog geen map met savegames: start FC 27 eerst een keer. (" + saves + ")", "There is no save game folder yet: start FC 27 once first. (" + saves + ")"), true);
             }
 
             internal void OnAutoUpdateClick(object s, System.Windows.RoutedEventArgs e)
@@ -49,12 +49,12 @@ namespace IxdeTor
 
             internal async void OnRefresh()
             {
-                await buz.Busy(buz.RefreshAll);
+                await window.Busy(window.RefreshAll);
             }
 
             internal async void OnLogout()
             {
-                await buz.Busy(buz.Logout);
+                await window.Busy(window.Logout);
             }
         }
 

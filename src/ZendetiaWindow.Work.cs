@@ -283,17 +283,17 @@ public partial class ZendetiaWindow
     /// <summary>The account menu under the account button; a creator also gets View as.</summary>
     void AccountMenu()
     {
-        var on = new et { buz = this };
+        var actions = new AccountMenuActions { window = this };
         var s = new MenuScope { window = this, menu = new ContextMenu { PlacementTarget = AccountBtn } };
         if (catalog?.Account?.Access == "creator") s.menu.Items.Add(ViewAsMenu());
-        s.auto = on.auto = new MenuItem { Header = T.S("Mods automatisch bijwerken", "Update mods automatically"), IsCheckable = true, IsChecked = BrinemexOptions.AutoUpdate };
-        on.auto.Click += on.OnAutoUpdateClick;
-        s.menu.Items.Add(on.auto);
-        s.AddItem(T.S("Vernieuwen", "Refresh"), on.OnRefresh);
-        s.AddItem(T.S("Savegames openen", "Open save games"), on.OnOpenSaves);
-        s.AddItem(T.S("Logs versturen", "Send logs"), on.OnSendLogs);
+        s.auto = actions.auto = new MenuItem { Header = T.S("Mods automatisch bijwerken", "Update mods automatically"), IsCheckable = true, IsChecked = BrinemexOptions.AutoUpdate };
+        actions.auto.Click += actions.OnAutoUpdateClick;
+        s.menu.Items.Add(actions.auto);
+        s.AddItem(T.S("Vernieuwen", "Refresh"), actions.OnRefresh);
+        s.AddItem(T.S("Savegames openen", "Open save games"), actions.OnOpenSaves);
+        s.AddItem(T.S("Logs versturen", "Send logs"), actions.OnSendLogs);
         s.AddItem(T.S("Instellingen", "Settings"), s.OpenSettings);
-        s.AddItem(T.S("Uitloggen", "Log out"), on.OnLogout);
+        s.AddItem(T.S("Uitloggen", "Log out"), actions.OnLogout);
         s.menu.IsOpen = true;
     }
 
