@@ -159,7 +159,7 @@ internal static class DbLimits
 		EaDb eaDb = EaDb.Parse(db);
 		Dictionary<string, int> used = eaDb.Tables.ToDictionary((EaTable t) => t.Short, (EaTable t) => (int)t.Valid, StringComparer.Ordinal);
 		Dictionary<string, EaMetaTable> meta2 = EaMeta.Parse(meta);
-		Dictionary<string, int> dictionary = new Dictionary<string, int>(StringComparer.Ordinal);
+		Dictionary<string, int> raised = new Dictionary<string, int>(StringComparer.Ordinal);
 		foreach (MetaTable item in list)
 		{
 			if (item.MaxInsert < 0)
@@ -168,37 +168,37 @@ internal static class DbLimits
 			}
 			// Rows the database already uses in this table, taken from the parsed table's Valid
 			// count; 0 when the table is not in the database.
-			int num = (used.TryGetValue(item.Short, out var value) ? value : 0);
-			int num2 = 0;
-			string text = null;
+			int usedRows = (used.TryGetValue(item.Short, out var value) ? value : 0);
+			int needed = 0;
+			string reason = null;
 			var (Career, Source) = Copies.FirstOrDefault(((string Career, string Source) c) => c.Career == item.Name);
 			// For a career copy the need starts at the source's used rows plus CopyHeadroom; a
 			// larger slot count from a save replaces it below, along with the reason text.
-			if (Career != null && byName.TryGetValue(Source, out var value2) && used.TryGetValue(value2.Short, out var value3) && value3 + CopyHeadroom > num2)
+			if (Career != null && byName.TryGetValue(Source, out var value2) && used.TryGetValue(value2.Short, out var value3) && value3 + CopyHeadroom > needed)
 			{
-				num2 = value3 + CopyHeadroom;
-				text = $"{value3} {Source}";
+				needed = value3 + CopyHeadroom;
+				reason = $"{value3} {Source}";
 			}
-			if (saveSlots != null && saveSlots.TryGetValue(item.Short, out var value4) && value4 > num2)
+			if (saveSlots != null && saveSlots.TryGetValue(item.Short, out var value4) && value4 > needed)
 			{
-				num2 = value4;
-				text = $"a save has {value4} slots";
+				needed = value4;
+				reason = $"a save has {value4} slots";
 			}
 			// Example: default_mentalities uses 500 rows, so cm_default_mentalities needs 530;
 			// with 10 rows used and maxinsert 100 it gets max(100, 530 - 10) = 520, and the line
 			// reads room 110 -> 530.
-			int num3 = Math.Max(item.MaxInsert, num2 - num);
-			if (num3 > item.MaxInsert)
+			int maxInsert = Math.Max(item.MaxInsert, needed - usedRows);
+			if (maxInsert > item.MaxInsert)
 			{
-				dictionary[item.Name] = num3;
-				plan.Lines.Add($"{item.Name}: room {num + item.MaxInsert} -> {num + num3} ({text})");
+				raised[item.Name] = maxInsert;
+				plan.Lines.Add($"{item.Name}: room {usedRows + item.MaxInsert} -> {usedRows + maxInsert} ({reason})");
 			}
 		}
 		// Meta stays null when no table needs more room, which tells Apply and Cli there is
 		// nothing to write back.
-		if (dictionary.Count > 0)
+		if (raised.Count > 0)
 		{
-			plan.Meta = WithMaxInsert(meta, dictionary);
+			plan.Meta = WithMaxInsert(meta, raised);
 		}
 		(string, string)[] copies = Copies;
 		// Copy rows are gathered whether or not any limit changed, so rows are stored even when
@@ -226,8 +226,8 @@ internal static class DbLimits
 			}).ToArray()).ToList();
 			// Room is the total slot count the career table can reach: its new maxinsert, or
 			// today's when unchanged, plus the rows it already uses.
-			int num4 = (dictionary.TryGetValue(Career, out var value7) ? value7 : value5.MaxInsert) + (used.TryGetValue(value5.Short, out var value8) ? value8 : 0);
-			plan.Copies.Add((Career, Source, num4, names, rows));
+			int room = (raised.TryGetValue(Career, out var value7) ? value7 : value5.MaxInsert) + (used.TryGetValue(value5.Short, out var value8) ? value8 : 0);
+			plan.Copies.Add((Career, Source, room, names, rows));
 		}
 		return plan;
 	}
@@ -266,27 +266,27 @@ internal static class DbLimits
 		{
 			// Resources are looked up by a lowercase 64-bit FNV-1 hash of their path, and data
 			// from mergedOrMods is preferred over the game's own copy.
-			ulong num = FrostbiteHashes.Fnv1_64_Lower("data/db/fifa_ng_db.db");
-			ulong num2 = FrostbiteHashes.Fnv1_64_Lower("data/db/fifa_ng_db-meta.xml");
-			byte[] array = mergedOrMods(num) ?? game(num);
-			byte[] array2 = mergedOrMods(num2) ?? game(num2);
+			ulong dbHash = FrostbiteHashes.Fnv1_64_Lower(DbPath);
+			ulong metaHash = FrostbiteHashes.Fnv1_64_Lower(MetaPath);
+			byte[] dbBytes = mergedOrMods(dbHash) ?? game(dbHash);
+			byte[] metaBytes = mergedOrMods(metaHash) ?? game(metaHash);
 			// Only a plain database is parsed; otherwise nothing is sized and pending stays empty.
-			if (array == null || array2 == null || !LegacyMerge.IsPlainDb(array))
+			if (dbBytes == null || metaBytes == null || !LegacyMerge.IsPlainDb(dbBytes))
 			{
 				return;
 			}
-			string meta = Encoding.UTF8.GetString(array2);
+			string meta = Encoding.UTF8.GetString(metaBytes);
 			List<string> notes = new List<string>();
-			Plan plan = Raise(array, meta, SaveSlots(SaveLimits.SavesFolder, notes));
+			Plan plan = Raise(dbBytes, meta, SaveSlots(SaveLimits.SavesFolder, notes));
 			foreach (string item in notes)
 			{
 				log?.Invoke("  " + item);
 			}
 			if (plan.Meta != null)
 			{
-				if (inBuild(num2))
+				if (inBuild(metaHash))
 				{
-					set(num2, Encoding.UTF8.GetBytes(plan.Meta));
+					set(metaHash, Encoding.UTF8.GetBytes(plan.Meta));
 					log?.Invoke(T.S("Databasegrenzen verhoogd voor je mods en saves:", "Database limits raised for your mods and saves:"));
 					foreach (string line in plan.Lines)
 					{

@@ -305,18 +305,18 @@ namespace IxdeTor
                 // Entries are split by mode; only the NoCards and Dynamic keys reach the builder.
                 var noCards = entries.Where(kv => kv.Value.Mode == CrowdCardsHook.Mode.NoCards).Select(kv => kv.Key).ToList();
                 var dynamic = entries.Where(kv => kv.Value.Mode == CrowdCardsHook.Mode.Dynamic).Select(kv => kv.Key).ToList();
-                var fsCache = new Dictionary<(uint, bool), MutableSuperBundleToc>();
+                var tocs = new Dictionary<(uint, bool), MutableSuperBundleToc>();
                 var outputs = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
-                byte[] hook = CrowdCardsHook.Build(ReadGameEbx(fs, cache, fsCache, "content/common/components/crowd/crowd_default_swarmsys")
-                    ?? throw new System.IO.InvalidDataException("content/common/components/crowd/crowd_default_swarmsys niet gevonden in het spel"), noCards, dynamic);
+                byte[] hook = CrowdCardsHook.Build(ReadGameEbx(fs, cache, tocs, CrowdCardsHook.EaFile)
+                    ?? throw new System.IO.InvalidDataException(CrowdCardsHook.EaFile + " niet gevonden in het spel"), noCards, dynamic);
                 if (hook == null) return null;
-                outputs["content/common/components/crowd/crowd_default_swarmsys"] = hook;
+                outputs[CrowdCardsHook.EaFile] = hook;
                 // The runtime channel is rebuilt only when at least one entry is dynamic.
                 if (dynamic.Count > 0)
                 {
-                    byte[] chan = ReadGameEbx(fs, cache, fsCache, "content/common/components/crowd/crowdruntimechannel")
-                        ?? throw new System.IO.InvalidDataException("content/common/components/crowd/crowdruntimechannel niet gevonden in het spel");
-                    outputs["content/common/components/crowd/crowdruntimechannel"] = CrowdCardsHook.BuildChannel(chan);
+                    byte[] chan = ReadGameEbx(fs, cache, tocs, CrowdCardsHook.EaChannelFile)
+                        ?? throw new System.IO.InvalidDataException(CrowdCardsHook.EaChannelFile + " niet gevonden in het spel");
+                    outputs[CrowdCardsHook.EaChannelFile] = CrowdCardsHook.BuildChannel(chan);
                 }
                 foreach (var kv in outputs)
                 {

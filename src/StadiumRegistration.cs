@@ -59,8 +59,7 @@ namespace IxdeTor
                 return current;
             }
 
-            var gameStrings = new RiffEbx(game);
-            var before2 = new HashSet<string>(gameStrings.Strings().Values);
+            var gameStrings = new HashSet<string>(new RiffEbx(game).Strings().Values);
             var modEbx = new RiffEbx(mod);
             var modStrings = modEbx.Strings();
             var modEd = new EbxEditor(modEbx);
@@ -69,11 +68,11 @@ namespace IxdeTor
                 string world = kv.Value;
                 // Candidates are mod strings absent from the game; kv.Key is the string's offset
                 // in the mod.
-                if (before2.Contains(world)) continue;       // staat al in de game
+                if (gameStrings.Contains(world)) continue;       // staat al in de game
                 if (!world.StartsWith("content/worlds/stadiums/", StringComparison.Ordinal)) continue;  // alleen stadionwerelden
                 // DonorOf throws when the name doesn't fit the pattern or the donor isn't unique,
                 // which aborts the whole call.
-                string donor = DonorOf(world, before2);
+                string donor = DonorOf(world, gameStrings);
                 // Current is reparsed each time because the previous addition rebuilt it.
                 var cur = new RiffEbx(current);
                 var curStrings = cur.Strings();
@@ -85,7 +84,7 @@ namespace IxdeTor
                     // The key comes from the mod's 24-byte item whose first field points at this
                     // world's string. It is read at +0x10, and First throws when there is no such
                     // item.
-                    int donorEntry = modEd.Arrays.SelectMany(a => Enumerable.Range(0, a.Count).Select(i => a.Offset + i * 24))
+                    int donorEntry = modEd.Arrays.SelectMany(a => Enumerable.Range(0, a.Count).Select(i => a.Offset + i * SublevelDefItem))
                         .First(f => modEd.Rel.TryGetValue(f, out int r) && r == kv.Key);
                     int key = BitConverter.ToInt32(modEbx.Payload, donorEntry + SublevelKeyId);
                     current = AddSublevelItem(cur, donor, world, key).Build();

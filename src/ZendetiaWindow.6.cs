@@ -63,7 +63,7 @@ namespace IxdeTor
             foreach (var r in f.ResEntries)
             {
                 if (r.BundleAssignmentOnly) continue;
-                if (r.ResType == 0x73312045) continue;
+                if (r.ResType == ShaderDepot.ResType) continue;
                 // a database table shared by several mods is merged, not a clash
                 if (BrtMerge.IsTable(r.Name)) continue;
                 map["res:" + r.Name] = h(r.Common.Sha1);
