@@ -737,12 +737,12 @@ namespace IxdeTor
             var wanted = new HashSet<string>(r.Files, StringComparer.OrdinalIgnoreCase);
             var pass = files.Where(f => wanted.Contains(Path.GetFileName(f)))
                 .Concat(files.Where(f => !wanted.Contains(Path.GetFileName(f))));
-            // byFile is true for files not in the list, and only those must pass NameMatches.
-            foreach (var path in pass.Select(f => (f, byFile: !wanted.Contains(Path.GetFileName(f)))))
+            // byName is true for files not in the list, and only those must pass NameMatches.
+            foreach (var path in pass.Select(f => (f, byName: !wanted.Contains(Path.GetFileName(f)))))
             {
                 var f = Peek(path.f);
                 if (f == null) continue;
-                if (path.byFile && !NameMatches(f.Value.name, r.Family, r.Style)) continue;
+                if (path.byName && !NameMatches(f.Value.name, r.Family, r.Style)) continue;
                 // A match without glyf, or with a CFF table or the CFF version value, is noted and
                 // passed over.
                 if (!f.Value.isGlyf || f.Value.isCff || f.Value.version == 0x4F54544F) { notes.Add(T.S(Path.GetFileName(path.f) + " overgeslagen: OpenType met CFF, geen TrueType", Path.GetFileName(path.f) + " passed over: OpenType with CFF, not TrueType")); continue; }
@@ -938,11 +938,11 @@ namespace IxdeTor
             // their lsb.
             int nh = U16(copy["hhea"], 34), gl = U16(copy["maxp"], 4), sp = Glyph(copy["cmap"], 0x20);
             int m0 = Math.Max(1, sp), z0 = gl - m0;
-            var longEntry = new byte[4 * m0 + 2 * z0];
-            Buffer.BlockCopy(copy["hmtx"], 0, longEntry, 0, 4 * m0);
+            var hmtx = new byte[4 * m0 + 2 * z0];
+            Buffer.BlockCopy(copy["hmtx"], 0, hmtx, 0, 4 * m0);
             // Each lsb is copied from whichever part of the source hmtx held it.
-            for (int i = m0; i < gl; i++) W16(longEntry, 4 * m0 + 2 * (i - m0), i < nh ? S16(copy["hmtx"], 4 * i + 2) : S16(copy["hmtx"], 4 * nh + 2 * (i - nh)));
-            copy["hmtx"] = longEntry;
+            for (int i = m0; i < gl; i++) W16(hmtx, 4 * m0 + 2 * (i - m0), i < nh ? S16(copy["hmtx"], 4 * i + 2) : S16(copy["hmtx"], 4 * nh + 2 * (i - nh)));
+            copy["hmtx"] = hmtx;
             W16(copy["hhea"], 34, m0);
             // Makes a font with only an advance for the space, so Make must grow hmtx up to the
             // space glyph.
@@ -950,7 +950,7 @@ namespace IxdeTor
             var m2 = ext.ToDictionary(x => x.tag, x => x.data);
             // le is the last glyph's lsb after the edit and lsb2 the same lsb before it; they are
             // equal only if growing hmtx shifted no lsb.
-            int le = Lsb(m2, gl - 1, U16(m2["hhea"], 34)), lsb2 = S16(longEntry, 4 * m0 + 2 * (gl - 1 - m0));
+            int le = Lsb(m2, gl - 1, U16(m2["hhea"], 34)), lsb2 = S16(hmtx, 4 * m0 + 2 * (gl - 1 - m0));
             // numberOfHMetrics must become sp + 1, the space advance 170, and the hmtx length must
             // fit the new count exactly.
             expect(sp >= 1 && U16(m2["hhea"], 34) == Math.Max(m0, sp + 1) && U16(m2["hmtx"], 4 * sp) == 170

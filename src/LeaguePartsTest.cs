@@ -34,7 +34,7 @@ namespace IxdeTor
         static void Report(Level level, string text) => log.Add(level + " " + text);
 
         // A staged release with the named files, each wanted as the caller says.
-        internal static Release league(Func<string, bool> wanted, params string[] names)
+        internal static Release StagedRelease(Func<string, bool> wanted, params string[] names)
         {
             // An empty Version and CanView are set on the staged release the installs below
             // consume.
@@ -130,7 +130,7 @@ namespace IxdeTor
             // behind without the other.
             bool Ticked(string n) => on.Contains(n) && InFmm(n);
 
-            bool installed = Install(league(n => true, "BRINEMEX27-data-1.5.fifamod", "BRINEMEX27-assets-1.4.fifamod", "TweedeDivisie27-data-0.1.fifamod", "TweedeDivisie27-assets-0.1.fifamod"));
+            bool installed = Install(StagedRelease(n => true, "BRINEMEX27-data-1.5.fifamod", "BRINEMEX27-assets-1.4.fifamod", "TweedeDivisie27-data-0.1.fifamod", "TweedeDivisie27-assets-0.1.fifamod"));
             on = Enabled();
             Check(installed && !log.Any(l => l.StartsWith("Error")), "install with the league's parts: no error");
             Check(new[] { "BRINEMEX27-data-1.5.fifamod", "BRINEMEX27-assets-1.4.fifamod", "TweedeDivisie27-data-0.1.fifamod", "TweedeDivisie27-assets-0.1.fifamod" }.All(Ticked), "the BRINEMEX's and the league's files are in FIFA Mod Manager, ticked");
@@ -143,7 +143,7 @@ namespace IxdeTor
             Check(!Setup.GetConfiguredMods(Env.Detect(launcher.Settings, null)).First(m => m.Item1 == "TweedeDivisie27-data-0.1.fifamod").Item4, "the league's release is not a mod of the player's own");
 
             // An update to the league's data: the new release's file comes in, the superseded one goes.
-            installed = Install(league(n => true, "BRINEMEX27-data-1.5.fifamod", "BRINEMEX27-assets-1.4.fifamod", "TweedeDivisie27-data-0.2.fifamod", "TweedeDivisie27-assets-0.1.fifamod"));
+            installed = Install(StagedRelease(n => true, "BRINEMEX27-data-1.5.fifamod", "BRINEMEX27-assets-1.4.fifamod", "TweedeDivisie27-data-0.2.fifamod", "TweedeDivisie27-assets-0.1.fifamod"));
             on = Enabled();
             Check(installed && on.Contains("TweedeDivisie27-data-0.2.fifamod") && InFmm("TweedeDivisie27-data-0.2.fifamod"),
                 "update: the league's data 0.2 is in, ticked");
@@ -164,7 +164,7 @@ namespace IxdeTor
             Check(on.Contains("TweedeDivisie27-data-test12.fifamod") && !on.Contains("TweedeDivisie27-data-0.2.fifamod"), "a test build of the league's data replaces the release in the list (same league and kind)");
 
             // The league's parts off.
-            installed = Install(league(n => !n.StartsWith("TweedeDivisie27"), "BRINEMEX27-data-1.5.fifamod", "BRINEMEX27-assets-1.4.fifamod", "TweedeDivisie27-data-0.2.fifamod", "TweedeDivisie27-assets-0.1.fifamod"));
+            installed = Install(StagedRelease(n => !n.StartsWith("TweedeDivisie27"), "BRINEMEX27-data-1.5.fifamod", "BRINEMEX27-assets-1.4.fifamod", "TweedeDivisie27-data-0.2.fifamod", "TweedeDivisie27-assets-0.1.fifamod"));
             on = Enabled();
             Check(installed && !on.Contains("TweedeDivisie27-data-0.2.fifamod") && !on.Contains("TweedeDivisie27-assets-0.1.fifamod") && !InFmm("TweedeDivisie27-data-0.2.fifamod") && !InFmm("TweedeDivisie27-assets-0.1.fifamod"), "the league's parts off: its release files are out");
             // A hand-added build is not a release file, so switching the league off leaves it in
@@ -186,7 +186,7 @@ namespace IxdeTor
             var previous = Catalog.Current;
             Catalog.Current = catalog;
             // Every file is wanted here, yet test12 must keep 0.2 out.
-            installed = Install(league(n => true, "BRINEMEX27-data-1.5.fifamod", "BRINEMEX27-assets-1.4.fifamod", "TweedeDivisie27-data-0.2.fifamod", "TweedeDivisie27-assets-0.1.fifamod"));
+            installed = Install(StagedRelease(n => true, "BRINEMEX27-data-1.5.fifamod", "BRINEMEX27-assets-1.4.fifamod", "TweedeDivisie27-data-0.2.fifamod", "TweedeDivisie27-assets-0.1.fifamod"));
             Catalog.Current = previous;
             on = Enabled();
             Check(installed && on.Contains("TweedeDivisie27-data-test12.fifamod") && !on.Contains("TweedeDivisie27-data-0.2.fifamod") && !InFmm("TweedeDivisie27-data-0.2.fifamod"),

@@ -37,7 +37,7 @@ namespace IxdeTor
                     foreach (var r in mod.ResEntries)
                     {
                         // 1932599365 = ShaderDepot
-                        if (r.ResType != 1932599365u && !BrtMerge.IsTable(r.Name)) continue;
+                        if (r.ResType != ShaderDepot.ResType && !BrtMerge.IsTable(r.Name)) continue;
                         // Entries that only assign bundles have no payload to read, so they are
                         // skipped.
                         if (r.BundleAssignmentOnly) continue;

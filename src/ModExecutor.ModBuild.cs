@@ -73,16 +73,16 @@ namespace IxdeTor
                         if (bundleName.StartsWith("content/character/player/", StringComparison.OrdinalIgnoreCase) && bundleAssets.TryGetValue(bundleFileHash, out oldBundle))
                         {
                             // A later mod replacing this bundle file drops the earlier mod's version.
-                            foreach (ModEbxEntry brot in oldBundle.Ebx.Values)
+                            foreach (ModEbxEntry oldEbx in oldBundle.Ebx.Values)
                             {
                                 // Only entries assigned to exactly one bundle lose their table
                                 // additions, and they lose them in every table by name. Entries
                                 // shared with other bundles keep theirs.
-                                if (brot.Common.AddBundleNameHashes64 != null && brot.Common.AddBundleNameHashes64.Length == 1)
+                                if (oldEbx.Common.AddBundleNameHashes64 != null && oldEbx.Common.AddBundleNameHashes64.Length == 1)
                                 {
                                     foreach (Dictionary<string, BrtAddition> fm in brtResourceRecords.Values)
                                     {
-                                        fm.Remove(brot.Name);
+                                        fm.Remove(oldEbx.Name);
                                     }
                                 }
                             }
@@ -169,7 +169,7 @@ namespace IxdeTor
                         finalRes[nameHash] = winner;
                         // A resource goes into at most one merge group. Entries without 16 bytes
                         // of ResMeta are only layered.
-                        if (entry.ResType == 1932599365u && entry.ResMeta != null && entry.ResMeta.Length == 16)
+                        if (entry.ResType == ShaderDepot.ResType && entry.ResMeta != null && entry.ResMeta.Length == 16)
                         {
                             // Resolved after the whole mod set is in (`MergeShaderDepots`).
                             List<ModResEntry> group;

@@ -516,11 +516,11 @@ namespace IxdeTor {
                                                 .Concat(r.Mods).ToList();
             // The whole list is rewritten with every other pack plus this one, so each name
             // appears once. The header starts with '#' so All skips it.
-            var keep4 = All().Where(x => !x.Name.Equals(r.Name, StringComparison.OrdinalIgnoreCase)).ToList();
-            keep4.Add(r);
+            var packs = All().Where(x => !x.Name.Equals(r.Name, StringComparison.OrdinalIgnoreCase)).ToList();
+            packs.Add(r);
             Directory.CreateDirectory(Path.GetDirectoryName(RegistryPath));
             File.WriteAllLines(RegistryPath, new[] { "# ZENDETIA Launcher: mod-pakketten (ModPackages.cs): naam, map, squad-bestand, mods" }
-                .Concat(keep4.Select(x => string.Join("\t", x.Name, x.Folder ?? "", x.Squad ?? "", string.Join("|", x.Mods)))),
+                .Concat(packs.Select(x => string.Join("\t", x.Name, x.Folder ?? "", x.Squad ?? "", string.Join("|", x.Mods)))),
                 new System.Text.UTF8Encoding(false));
         }
 

@@ -585,7 +585,7 @@ namespace IxdeTor
         private static BundleData ParseBundleDataFromSlice(string bundleName, byte[] buf, int offset, int length)
         {
             uint magic = FrostbiteHashes.ReadU32BE(buf, offset);
-            if (magic != 0xD68E799Du)
+            if (magic != PecmBundleManifest.PecmMagic)
                 throw new InvalidDataException(string.Format("Ongeldige PECM magic in bundle {0}: 0x{1:X8}", bundleName, magic));
 
             int shaCount = (int)FrostbiteHashes.ReadU32LE(buf, offset + 4);

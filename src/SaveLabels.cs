@@ -51,8 +51,8 @@ namespace IxdeTor {
             // parent 3 give the paths A and A/B.
             of = (i, depth) =>
             {
-                string id;
-                if (path.TryGetValue(i, out id)) return id;
+                string known;
+                if (path.TryGetValue(i, out known)) return known;
                 var o = objs[i];
                 return path[i] = (o.Item1 == 4 || o.Item1 == 5) && objs.ContainsKey(o.Item3) && depth < 8
                     ? of(o.Item3, depth + 1) + "/" + o.Item2 : o.Item2;

@@ -582,11 +582,11 @@ namespace IxdeTor {
 					// here.
 					string backup = Path.Combine(BackupFolder, c.Name + "_" + c.Info.CompAvgs + "_" + c.Info.StageAdvance + "_" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
 					File.Copy(c.Path, backup, false);
-					string blank, path;
+					string newName, path;
 					DateTime stamp = DateTime.Now;
 					// New file name: the save's kind prefix plus the current time to the
 					// millisecond (17 digits), moved on by 1 ms until no file has that name.
-					do {blank = KindPrefix(c.Name) + stamp.ToString("yyyyMMddHHmmssfff"); path = Path.Combine(SavesFolder, blank); stamp = stamp.AddMilliseconds(1);}
+					do {newName = KindPrefix(c.Name) + stamp.ToString("yyyyMMddHHmmssfff"); path = Path.Combine(SavesFolder, newName); stamp = stamp.AddMilliseconds(1);}
 					while (File.Exists(path));
 					string tmp = path + ".zendetia-tmp";
 					File.WriteAllBytes(tmp, o.Save);
@@ -594,7 +594,7 @@ namespace IxdeTor {
 					// are written.
 					File.Move(tmp, path);
 					KeepTime(path, File.GetLastWriteTime(c.Path));
-					try {File.AppendAllText(FilledPath, c.Name + "\t" + new CareerSave(before).Crc.ToString("X8") + "\t" + blank + "\t" + o.Title + "\t" + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\n", new UTF8Encoding(false));} catch (Exception) {}	//the record; the save itself is done
+					try {File.AppendAllText(FilledPath, c.Name + "\t" + new CareerSave(before).Crc.ToString("X8") + "\t" + newName + "\t" + o.Title + "\t" + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\n", new UTF8Encoding(false));} catch (Exception) {}	//the record; the save itself is done
 					report(Level.Ok, T.S("Save \"" + c.Title + "\" aangevuld met " + what + " als NIEUWE save: laad in het spel \"" + o.Title + "\". De oude save \"" + c.Title + "\" blijft staan en laadt alleen zonder " + what + " (kopie in " + backup + ").", "Save \"" + c.Title + "\" completed with " + what + " as a NEW save: load \"" + o.Title + "\" in the game. The old save \"" + c.Title + "\" stays and only loads without " + what + " (copy in " + backup + ")."));
 					// The second line details what was added and which limits were left as they
 					// were.
@@ -627,14 +627,14 @@ namespace IxdeTor {
 					Directory.CreateDirectory(BackupFolder);
 					string backup = Path.Combine(BackupFolder, c.Name + "_" + c.Info.CompAvgs + "_" + c.Info.StageAdvance + "_" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
 					File.Copy(c.Path, backup, false);
-					string blank, path;
+					string newName, path;
 					DateTime stamp = DateTime.Now;
-					do {blank = KindPrefix(c.Name) + stamp.ToString("yyyyMMddHHmmssfff"); path = Path.Combine(SavesFolder, blank); stamp = stamp.AddMilliseconds(1);}
+					do {newName = KindPrefix(c.Name) + stamp.ToString("yyyyMMddHHmmssfff"); path = Path.Combine(SavesFolder, newName); stamp = stamp.AddMilliseconds(1);}
 					while (File.Exists(path));
 					string tmp = path + ".zendetia-tmp";
 					File.WriteAllBytes(tmp, o.Save);
 					File.Move(tmp, path);
-					try {File.AppendAllText(FilledPath, c.Name + "\t" + new CareerSave(before).Crc.ToString("X8") + "\t" + blank + "\t" + o.Title + "\t" + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\n", new UTF8Encoding(false));} catch (Exception) {}	//the record; the save itself is done
+					try {File.AppendAllText(FilledPath, c.Name + "\t" + new CareerSave(before).Crc.ToString("X8") + "\t" + newName + "\t" + o.Title + "\t" + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\n", new UTF8Encoding(false));} catch (Exception) {}	//the record; the save itself is done
 					report(Level.Ok, T.S("Save \"" + c.Title + "\": " + what + " eruit gehaald als NIEUWE save: laad in het spel \"" + o.Title + "\". De oude save \"" + c.Title + "\" blijft staan en laadt alleen met " + what + " aan (kopie in " + backup + ").", "Save \"" + c.Title + "\": " + what + " taken out as a NEW save: load \"" + o.Title + "\" in the game. The old save \"" + c.Title + "\" stays and only loads with " + what + " on (copy in " + backup + ")."));
 					// Elsewhere counts players of the removed leagues now at other clubs, who
 					// stay; Newcomers counts players who joined these clubs and leave with them.

@@ -235,10 +235,10 @@ namespace IxdeTor
             while (true)
             {
                 var kinds = KindsOf(Entries(mods).Where(On).Select(NameOf));
-                var needless = Entries(mods).FirstOrDefault(o => On(o) && LeagueMods.Missing(NameOf(o), kinds).Length > 0);
-                if (needless == null) return off;
-                needless["IsEnabled"] = false;
-                off.Add(NameOf(needless));
+                var unmet = Entries(mods).FirstOrDefault(o => On(o) && LeagueMods.Missing(NameOf(o), kinds).Length > 0);
+                if (unmet == null) return off;
+                unmet["IsEnabled"] = false;
+                off.Add(NameOf(unmet));
             }
         }
 

@@ -151,11 +151,10 @@ internal sealed class LogTail {
                 }
                 int from = 0;
                 if (seeded) {       // de eerste regel erna is mogelijk half
-                    // Searching only up to nl always finds a newline, since nl is one, so first is
+                    // Searching only up to nl always finds a newline, since nl is one, so from is
                     // at least 1; if nl is the only newline, nothing is parsed but offset still
                     // advances.
-                    int first = Array.IndexOf(buf, (byte)'\n', 0, nl + 1) + 1;
-                    from = first;
+                    from = Array.IndexOf(buf, (byte)'\n', 0, nl + 1) + 1;
                 }
                 // Decoding only whole lines means a UTF-8 character is never split at the buffer's
                 // end, even when the 4 MB cap cut the read.

@@ -45,7 +45,7 @@ public partial class ZendetiaWindow : Window
         // geen FC 27, en dan pas het echte werk.
         if (offline || catalog == null)
         {
-            wh(T.S("Geen verbinding", "No connection"),
+            SetAction(T.S("Geen verbinding", "No connection"),
                T.S("updates.example is niet bereikbaar. Kijk of je internet hebt en probeer het opnieuw.",
                    "updates.example can't be reached. Check your internet and try again."),
                T.S("Opnieuw proberen", "Try again"), RefreshAll, Connecting);
@@ -53,7 +53,7 @@ public partial class ZendetiaWindow : Window
         }
         if (member == null)
         {
-            wh(T.S("Log in met Patreon", "Log in with Patreon"),
+            SetAction(T.S("Log in met Patreon", "Log in with Patreon"),
                T.S("Via je Patreon-account krijg je ZENDETIA en alle updates. Gratis lid zijn is genoeg.",
                    "With your Patreon account you get ZENDETIA and all updates. A free membership is enough."),
                T.S("Inloggen met Patreon", "Log in with Patreon"), Login, LoggingIn);
@@ -61,7 +61,7 @@ public partial class ZendetiaWindow : Window
         }
         if (member.Access == "none")
         {
-            wh(T.S("Word lid van ZENDETIA", "Join ZENDETIA"),
+            SetAction(T.S("Word lid van ZENDETIA", "Join ZENDETIA"),
                T.S("Je bent ingelogd, maar nog geen lid op Patreon. Word (gratis) lid en kom terug.",
                    "You are logged in, but not a member on Patreon yet. Join (for free) and come back."),
                T.S("Naar Patreon", "To Patreon"), () => { Backend.Open("https://www.patreon.com/examplecreator"); return Task.CompletedTask; }, "");
@@ -70,7 +70,7 @@ public partial class ZendetiaWindow : Window
         }
         if (env?.GameExe == null)
         {
-            wh(T.S("FC 27 niet gevonden", "FC 27 not found"),
+            SetAction(T.S("FC 27 niet gevonden", "FC 27 not found"),
                T.S("Kies de map waarin EA SPORTS FC 27 staat (FC27.exe).", "Pick the folder with EA SPORTS FC 27 (FC27.exe)."),
                T.S("Map kiezen", "Pick folder"), () => { PickGame(); return Task.CompletedTask; }, "");
             return;
@@ -79,7 +79,7 @@ public partial class ZendetiaWindow : Window
         // while FC 27 runs.
         if (running)
         {
-            wh(T.S("FC 27 draait", "FC 27 is running"),
+            SetAction(T.S("FC 27 draait", "FC 27 is running"),
                T.S("Veel plezier. Wijzigingen gelden de volgende keer dat je het spel start.",
                    "Enjoy. Changes apply the next time you start the game."),
                "", null, "");
@@ -87,7 +87,7 @@ public partial class ZendetiaWindow : Window
         }
         if (disabled)
         {
-            wh(T.S("De mod staat uit", "The mod is off"),
+            SetAction(T.S("De mod staat uit", "The mod is off"),
                T.S("FC 27 start zonder ZENDETIA, met EA AntiCheat. Online spelen kan.",
                    "FC 27 starts without ZENDETIA, with EA AntiCheat. You can play online."),
                T.S("Spelen zonder mod", "Play without mod"), Play, Starting);
@@ -95,7 +95,7 @@ public partial class ZendetiaWindow : Window
         }
         if (autoUpdating != null)
         {
-            wh(T.S("Automatisch bijwerken", "Updating automatically"), autoUpdating,
+            SetAction(T.S("Automatisch bijwerken", "Updating automatically"), autoUpdating,
                T.S("Spelen", "Play"), Play, Starting);
             return;
         }
@@ -107,7 +107,7 @@ public partial class ZendetiaWindow : Window
         // de secundaire "Alleen installeren".
         if (changes.Count > 0 && firstInstall)
         {
-            wh(T.S("Klaar om te installeren", "Ready to install"),
+            SetAction(T.S("Klaar om te installeren", "Ready to install"),
                T.S($"{changes.Count(c => c.Want != null)} onderdelen. De launcher downloadt ze en zet ze klaar.",
                    $"{changes.Count(c => c.Want != null)} parts. The launcher downloads and sets them up."),
                T.S("Installeren en spelen", "Install and play"), () => Install(andPlay: true), Downloading);
@@ -120,7 +120,7 @@ public partial class ZendetiaWindow : Window
         {
             var (title, text) = Catalog.UpdateCard(changes,
                 catalog.Parts.All(p => !Catalog.Choices.Wanted(p)));
-            wh(title, text, T.S("Bijwerken en spelen", "Update and play"), () => Install(andPlay: true), Downloading);
+            SetAction(title, text, T.S("Bijwerken en spelen", "Update and play"), () => Install(andPlay: true), Downloading);
             Secondary(T.S("Alleen bijwerken", "Update only"), () => Install(andPlay: false), Downloading);
             Secondary(T.S("Spelen zonder bijwerken", "Play without updating"), Play, Starting);
             // Een update die een nieuwe carrière vraagt: een lopende carrière werkt daarna niet meer.
@@ -133,7 +133,7 @@ public partial class ZendetiaWindow : Window
         }
         else if (ModsStale())
         {
-            wh(T.S("Wijzigingen staan klaar", "Changes are ready"),
+            SetAction(T.S("Wijzigingen staan klaar", "Changes are ready"),
                T.S("Je lijst met mods is veranderd. Bij Spelen bouwt de launcher de mods eerst opnieuw (ongeveer een halve minuut).",
                    "Your list of mods changed. At Play the launcher first builds the mods anew (about half a minute)."),
                T.S("Bouwen en spelen", "Build and play"), Play, SettingUp);
@@ -144,7 +144,7 @@ public partial class ZendetiaWindow : Window
             // This is the first update the member can have. Only its date is shown, and only when
             // one exists.
             var locked = catalog.Updates().FirstOrDefault(u => u.Item2.CanHave);
-            wh(justInstalled ? T.S("Klaar! Veel plezier", "Done! Enjoy")
+            SetAction(justInstalled ? T.S("Klaar! Veel plezier", "Done! Enjoy")
                              : T.S("Klaar om te spelen", "Ready to play"),
                justInstalled && justNewCareer
                    ? T.S("Begin een NIEUWE carrière: een carrière van vóór deze update werkt hier niet mee.",
