@@ -62,10 +62,10 @@ static class CompdataPatch
             {
                 var fp = PathOf[p[0].Trim()];
                 if (Rows.ContainsKey(fp)) throw new InvalidOperationException("compobj: " + fp + " staat er meer dan eens in");
-                var std = PathOf.TryGetValue(p[4].Trim(), out var sp) ? sp : p[4].Trim();
+                var parentPath = PathOf.TryGetValue(p[4].Trim(), out var sp) ? sp : p[4].Trim();
                 // This is the stored layout that Diff and Apply rely on: path, type, the untrimmed
                 // fourth column and parent path. Columns past the fifth are dropped.
-                Rows[fp] = new[] { fp, p[1].Trim(), p[3], std };
+                Rows[fp] = new[] { fp, p[1].Trim(), p[3], parentPath };
                 Order.Add(fp);
             }
         }
@@ -254,9 +254,9 @@ static class CompdataPatch
                     // A '-' with '*', or one that is a prefix of a longer row, removes every
                     // match; otherwise only the first row of the same length is removed. For
                     // example, '- f X' removes both X,1 and X,2.
-                    bool first = want.Contains("*") || (L.Count > 0 && L.Any(p => p.Length > want.Length && Matches(p, want)));
+                    bool removeAll = want.Contains("*") || (L.Count > 0 && L.Any(p => p.Length > want.Length && Matches(p, want)));
                     int n = L.Count;
-                    if (first) L.RemoveAll(p => Matches(p, want));
+                    if (removeAll) L.RemoveAll(p => Matches(p, want));
                     else { int i = L.FindIndex(p => p.Length == want.Length && Matches(p, want)); if (i >= 0) L.RemoveAt(i); }
                     if (L.Count == n && ++miss <= 5) log.Add("!  " + label + ": " + c[1] + " " + string.Join(",", want) + " staat er niet in");
                     rowsRemoved += n - L.Count;

@@ -209,10 +209,10 @@ namespace IxdeTor
                 var b = t.Build();
                 ofs[t.Short] = body; bodies.Add(b); body += b.Length;
             }
-            int thisRun = 24 + 8 * Order.Count + 4 + body;
-            var d = new byte[thisRun];
+            int total = 24 + 8 * Order.Count + 4 + body;
+            var d = new byte[total];
             // The total length is written before the header CRC is computed, so the CRC covers it.
-            Magic.CopyTo(d, 0); BitConverter.GetBytes(thisRun).CopyTo(d, 8); headRest.CopyTo(d, 12);
+            Magic.CopyTo(d, 0); BitConverter.GetBytes(total).CopyTo(d, 8); headRest.CopyTo(d, 12);
             BitConverter.GetBytes(Order.Count).CopyTo(d, 16); BitConverter.GetBytes(EaCrc.Crc(d, 0, 20, uint.MaxValue)).CopyTo(d, 20);
             for (int i = 0; i < Order.Count; i++)
             { EaDb.Latin1.GetBytes(Order[i]).CopyTo(d, 24 + 8 * i); BitConverter.GetBytes(ofs[Order[i]]).CopyTo(d, 28 + 8 * i); }

@@ -465,7 +465,7 @@ namespace IxdeTor
                 var drop = new HashSet<Dictionary<string, object>>(over2);
                 rows.Rows = rows.Rows.Where(r => !drop.Contains(r)).ToList();
                 foreach (var r in over2)
-                    sr3.Rows.Add(Enumerable.Range(0, fnames.Count).ToDictionary(i => sr3.Fields[i].name, i => (object)r[fnames[i]]));
+                    sr3.Rows.Add(Enumerable.Range(0, fnames.Count).ToDictionary(i => sr3.Fields[i].name, i => r[fnames[i]]));
                 log.Add($"  {over} nieuwe rijen van {tname} naar {pending[sidx].Item1} (vol)");
             }
 

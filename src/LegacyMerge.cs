@@ -128,7 +128,7 @@ namespace IxdeTor
         /// </summary>
         private static ISet<string> Outdated
         {
-            get => outdatedMods ?? (ISet<string>)new HashSet<string>();
+            get => outdatedMods ?? new HashSet<string>();
             set => outdatedMods = value;
         }
 
@@ -1604,53 +1604,53 @@ namespace IxdeTor
                         if (!OptionOn(v.Mod, option)) continue;
                         var into = mods2.Where(x => x.Name == v.Mod).Select(x => x.Files).FirstOrDefault();
                         if (into == null) continue;
-                        var fromId = 0; var gone = 0;
+                        var applied = 0; var skipped = 0;
                         foreach (var l in Lines(v.Raw()))
                         {
                             int cm = l.IndexOf(',');
                             var file = cm > 0 ? l.Substring(0, cm) : null;
-                            if (file == null || !CompFiles.Contains(file) || !into.TryGetValue(file, out var old)) { gone++; continue; }
+                            if (file == null || !CompFiles.Contains(file) || !into.TryGetValue(file, out var old)) { skipped++; continue; }
                             string text = Encoding.UTF8.GetString(old);
                             var nl = text.Contains("\r\n") ? "\r\n" : "\n";
                             into[file] = Encoding.UTF8.GetBytes((text.Length == 0 || text.EndsWith("\n") ? text : text + nl) + l.Substring(cm + 1) + nl);
-                            fromId++;
+                            applied++;
                         }
-                        lines.Add($"  {v.Mod}: optie {option} aan ({fromId} regels)");
-                        if (gone > 0) lines.Add($"!  {v.Mod}: {gone} regels van optie {option} niet toegepast (bestand niet in de mod)");
+                        lines.Add($"  {v.Mod}: optie {option} aan ({applied} regels)");
+                        if (skipped > 0) lines.Add($"!  {v.Mod}: {skipped} regels van optie {option} niet toegepast (bestand niet in de mod)");
                     }
-                var before = new Dictionary<string, string>();
+                var builtOn = new Dictionary<string, string>();
                 // Each mod's built_on text, trimmed, keyed by mod name.
-                if (versions.TryGetValue(FrostbiteHashes.Fnv1_64_Lower("dlc/dlc_FootballCompEng/dlc/FootballCompEng/data/compdata/built_on.txt"), out var topList))
-                    foreach (var x in topList) before[x.Mod] = Encoding.UTF8.GetString(x.Raw()).Trim();
-                Dictionary<string, byte[]> t0;
+                if (versions.TryGetValue(FrostbiteHashes.Fnv1_64_Lower(CompdataDir + BuiltOnFile), out var onList))
+                    foreach (var x in onList) builtOn[x.Mod] = Encoding.UTF8.GetString(x.Raw()).Trim();
+                Dictionary<string, byte[]> merged;
                 try
                 {
                     // Mods that bring only patches also appear in the title and in the merge.
                     foreach (var x in compdataPatches.Select(p => p.Name).Distinct()) if (!compdataMods.Contains(x)) compdataMods.Add(x);
                     title = string.Join(", ", compdataMods);
                     foreach (var m in optionsOff) lines.Add("  " + m + ": optie uit");
-                    t0 = CompdataPatch.Merge(g, mods2, before, compdataPatches, Outdated, lines); // wijzigingen op EA's eigen bestanden
+                    merged = CompdataPatch.Merge(g, mods2, builtOn, compdataPatches, Outdated, lines); // wijzigingen op EA's eigen bestanden
                     CompdataPatched = true;
                 }
                 catch (Exception ex)
                 {
                     // On failure the plain merge runs with the same files and built_on map.
                     lines.Add("!  compdata niet als wijzigingen op EA's bestanden (" + ex.Message + "); samengevoegd zoals voorheen");
-                    t0 = MergeCompdata(g, mods2, lines, before);
+                    merged = MergeCompdata(g, mods2, lines, builtOn);
                 }
                 var unbrought = new List<string>();
                 foreach (var f in compFull)
                 {
                     // Only files that some mod brings are written out; changes to other files are
                     // reported below.
-                    if (versions.ContainsKey(f.Hash)) result.Files[f.Hash] = t0[f.File];
-                    else if (!AsSpanEquals(t0[f.File], g[f.File])) unbrought.Add(f.File + ".txt");
+                    if (versions.ContainsKey(f.Hash)) result.Files[f.Hash] = merged[f.File];
+                    else if (!AsSpanEquals(merged[f.File], g[f.File])) unbrought.Add(f.File + ".txt");
                 }
                 if (unbrought.Count > 0)
                     lines.Add("!  compdata: " + string.Join(", ", unbrought) + " veranderd, maar geen mod brengt dat bestand mee; die wijziging gaat niet in het spel");
-                result.Compdata = t0;
+                result.Compdata = merged;
                 // The count is taken from the final compids file.
-                result.Compids = CompidsCount(t0["compids"]);
+                result.Compids = CompidsCount(merged["compids"]);
                 lines.Add($"  {result.Compids} competities in compids.txt");
                 report("compdata", title, lines);
             }

@@ -228,7 +228,7 @@ namespace IxdeTor
             var names = new System.Collections.Generic.Dictionary<ulong, string>();
             // Holds the file names, without extension, of packages that IsOutdated reports, and is
             // passed to MergeAll.
-            var addedByHash = new System.Collections.Generic.HashSet<string>();
+            var outdatedModNames = new System.Collections.Generic.HashSet<string>();
             var brinemexPatch = new System.Collections.Generic.List<(FifamodFile mod, ModChunkEntry entry)>();
             var eaUpdates = new System.Collections.Generic.List<(FifamodFile mod, ModChunkEntry entry)>();
             var dbPatchChunks = new System.Collections.Generic.List<(FifamodFile mod, ModChunkEntry entry)>();
@@ -273,7 +273,7 @@ namespace IxdeTor
                     if (collectors.ContainsKey(col.Key) && IsOutdated(gameFs, mod)) continue;
                     collectors[col.Key] = CollectorOf(gameFs, gameCache, mod, col.Key, col.Value, log);
                 }
-                if (IsOutdated(gameFs, mod)) addedByHash.Add(System.IO.Path.GetFileNameWithoutExtension(modPath));
+                if (IsOutdated(gameFs, mod)) outdatedModNames.Add(System.IO.Path.GetFileNameWithoutExtension(modPath));
             }
             var streams = mods.Select(f => new System.IO.FileStream(f, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read, 1 << 16)).ToArray();
             try
@@ -291,7 +291,7 @@ namespace IxdeTor
                 LegacyMerge.CompdataPatches = brinemexPatch.Where(p => BrinemexPatch.IsCompdata(p.entry.LegacyFileName)).Select(p => (System.IO.Path.GetFileNameWithoutExtension(p.mod.Header.Path), p.entry.LegacyFileName, System.Text.Encoding.UTF8.GetString(DecompressModPayload(streams, p.entry)))).ToList();
                 // The last callback supplies extra text patches only for the DB legacy path and
                 // returns null for every other file.
-                var result = LegacyMerge.MergeAll(datas, gameFile, addedByHash, log, null, file =>
+                var result = LegacyMerge.MergeAll(datas, gameFile, outdatedModNames, log, null, file =>
                 {
                     // Voor de spel-DB: de EA-updates, de DB-patches van de mods en de eigen patches van de gebruiker.
                     if (!string.Equals(file, DbLegacyPath, System.StringComparison.OrdinalIgnoreCase)) return null;

@@ -332,7 +332,7 @@ namespace IxdeTor
             Action<ulong, byte[]> store = (hash, raw) => SetLegacyPayload(hash, raw, modifiedLegacyFiles, modifiedChunks, addedTocChunksBySb, modifiedBundles, generatedPayloads);
 
             // Per bestand de versies van de mods op volgorde, elk pas uitgepakt wanneer nodig
-            var live = versions.ToDictionary(kv => kv.Key, kv => kv.Value.Select(v => (name: Path.GetFileNameWithoutExtension(v.mod.Header.Path), chunk: v.chk.LegacyFileName,
+            var mergeInput = versions.ToDictionary(kv => kv.Key, kv => kv.Value.Select(v => (name: Path.GetFileNameWithoutExtension(v.mod.Header.Path), chunk: v.chk.LegacyFileName,
                 get: (Func<byte[]>)(() => DecompressModPayload(sourceStreams, v.chk)))).ToList());
             var dbHash = FrostbiteHashes.Fnv1_64_Lower(DbLegacyPath);
             // Een squad-bestand gaat in de keten van de database, achter de laatste mod die het
@@ -341,7 +341,7 @@ namespace IxdeTor
             {
                 // A squad file can only join an existing database chain. Without a mod supplying
                 // the database, the squad is logged and skipped.
-                if (!live.TryGetValue(dbHash, out var chain))
+                if (!mergeInput.TryGetValue(dbHash, out var chain))
                 {
                     if (log != null)
                         log(T.S("Let op: squad-bestand van " + modName + " niet toegepast: geen mod met de database van het spel",
@@ -388,11 +388,11 @@ namespace IxdeTor
             }
 
             // De mods die voor een oudere versie van het spel gemaakt zijn
-            var live2 = new HashSet<string>(versions.Values.SelectMany(v => v).Where(v => IsOutdated(fs, v.mod))
+            var outdatedModNames = new HashSet<string>(versions.Values.SelectMany(v => v).Where(v => IsOutdated(fs, v.mod))
                 .Select(v => Path.GetFileNameWithoutExtension(v.mod.Header.Path)));
             // The fraction f from MergeAll is mapped into the progress range between PCollect and
             // PLegacy. With f = 0.5, progress sits halfway between them.
-            var r = LegacyMerge.MergeAll(live, readGame, live2, log, f => ReportProgress(PCollect + (PLegacy - PCollect) * f), dbExtra);
+            var r = LegacyMerge.MergeAll(mergeInput, readGame, outdatedModNames, log, f => ReportProgress(PCollect + (PLegacy - PCollect) * f), dbExtra);
             // Merged files for hashes not in modifiedLegacyFiles are not stored.
             foreach (var kv in r.Files)
                 if (modifiedLegacyFiles.ContainsKey(kv.Key))

@@ -83,8 +83,7 @@ internal sealed partial class ModExecutor
 		}
 		finally
 		{
-			FileStream[] streams = sourceStreams;
-			foreach (FileStream fileStream in streams)
+			foreach (FileStream fileStream in sourceStreams)
 			{
 				fileStream?.Dispose();
 			}
@@ -453,13 +452,13 @@ internal sealed partial class ModExecutor
 				log?.Invoke(T.S("Lua-aanpassingen voor " + @file + " overgeslagen: " + ex.Message, "Lua edits for " + @file + " skipped: " + ex.Message));
 				continue;
 			}
-			int insertAt = text.IndexOf("-- {PLACEHOLDER FOR INSERT} --", StringComparison.Ordinal);
+			int insertAt = text.IndexOf(FifamodFile.LuaPlaceholder, StringComparison.Ordinal);
 			if (insertAt < 0)
 			{
 				log?.Invoke(T.S("Lua-aanpassingen voor " + @file + " overgeslagen: de regel -- {PLACEHOLDER FOR INSERT} -- staat er niet in.", "Lua edits for " + @file + " skipped: the line -- {PLACEHOLDER FOR INSERT} -- is not in it."));
 				continue;
 			}
-			insertAt += "-- {PLACEHOLDER FOR INSERT} --".Length;
+			insertAt += FifamodFile.LuaPlaceholder.Length;
 			// The builder is seeded with the text up to and including the marker. The rest of the
 			// text is appended after the inserted blocks, so the original line break that followed
 			// the marker comes after the new lines.

@@ -507,11 +507,11 @@ namespace IxdeTor
             TimeSpan limit = startWait ?? TimeSpan.FromMinutes(5);
             if (gamePid != null)
             {
-                int startedWaiting;
+                int followedPid;
                 // Polls once a second until the pid delegate reports a process or the limit
                 // passes; GameSeen is also set if the game is detected by GameRunning in the
                 // meantime.
-                while ((startedWaiting = gamePid()) == 0 && Clock() - start < limit)
+                while ((followedPid = gamePid()) == 0 && Clock() - start < limit)
                 {
                     if (session != null && GameRunning()) session.GameSeen = true;
                     await Wait(1000, token);
@@ -520,22 +520,22 @@ namespace IxdeTor
                 // Follows one pid until it exits, then gives a relaunch 20 one-second checks to
                 // show up under a different live pid. Example: the game restarts with a new pid
                 // after 8 s, and that pid is followed next. With no new pid, the wait is over.
-                if (startedWaiting != 0)
+                if (followedPid != 0)
                 {
                     if (session != null) session.GameSeen = true;
 
                     while (true)
                     {
-                        while (ProcessAlive(startedWaiting)) await Wait(2000, token);
+                        while (ProcessAlive(followedPid)) await Wait(2000, token);
                         int next = 0;
                         for (int i = 0; i < 20 && next == 0; i++)
                         {
                             await Wait(1000, token);
                             int seen = gamePid();
-                            if (seen != 0 && seen != startedWaiting && ProcessAlive(seen)) next = seen;
+                            if (seen != 0 && seen != followedPid && ProcessAlive(seen)) next = seen;
                         }
                         if (next == 0) return;
-                        startedWaiting = next;
+                        followedPid = next;
                     }
                 }
             }
@@ -727,8 +727,7 @@ namespace IxdeTor
                     }
                     catch (Exception) { }
 
-                    var locked = new Lock(gameDir, fs);
-                    return locked;
+                    return new Lock(gameDir, fs);
                 }
                 catch (IOException ex) when (IsSharingViolation(ex)) { }
                 catch (UnauthorizedAccessException) when (File.Exists(LockPath(gameDir))) { }

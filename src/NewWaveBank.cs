@@ -301,13 +301,13 @@ namespace IxdeTor
                 {
                     int q = o + colsAt + 24 * (cols + d);
                     uint id = U32(b, q);
-                    int width = BitConverter.ToInt32(b, q + 4), max = BitConverter.ToInt32(b, q + 8);
-                    int got = (int)U32(b, q + 16);
+                    int width = BitConverter.ToInt32(b, q + 4), min = BitConverter.ToInt32(b, q + 8);
+                    int treeAt = (int)U32(b, q + 16);
                     int w = (width >> 24) & 0xFF, count = width & 0xFFFFFF;
-                    if (w != 0 && got != 0) Within(b, got, (long)w * count);
+                    if (w != 0 && treeAt != 0) Within(b, treeAt, (long)w * count);
                     var vs = new List<long>(count);
                     for (int v = 0; v < count; v++)
-                        vs.Add(w != 0 && got != 0 ? (long)ReadWidth(b, got + w * v, w) + max : max + v);
+                        vs.Add(w != 0 && treeAt != 0 ? (long)ReadWidth(b, treeAt + w * v, w) + min : min + v);
                     values[id] = vs;
                     ids.Add(id);
                 }

@@ -278,9 +278,9 @@ namespace IxdeTor
             // The subtitle counts members that are on, in singular or plural. Example: three
             // members of which two are on give "3 mods · 2 on", and one member gives "1 mod · …".
             bool open = openGroups.Contains(key);
-            int licensed = members.Count(m => m.on);
-            string sub = T.S(members.Count + " mod" + (members.Count == 1 ? "" : "s") + " · " + licensed + " aan",
-                             members.Count + " mod" + (members.Count == 1 ? "" : "s") + " · " + licensed + " on");
+            int onCount = members.Count(m => m.on);
+            string sub = T.S(members.Count + " mod" + (members.Count == 1 ? "" : "s") + " · " + onCount + " aan",
+                             members.Count + " mod" + (members.Count == 1 ? "" : "s") + " · " + onCount + " on");
 
             // The full view builds its own four columns: arrow, icon, name that takes the rest,
             // and actions. The compact view relies on the columns that LineGrid provides, and
@@ -404,7 +404,7 @@ namespace IxdeTor
         Border HomeGroupCard(string key, List<(string name, string full, bool on, bool locked)> members)
         {
             bool open = openGroups.Contains(key);
-            int licensed = members.Count(m => m.on);
+            int onCount = members.Count(m => m.on);
 
             // DockPanel needs docked children added before the last child: the chevron on the
             // right and the badge on the left come first, and the text stack, added last, fills
@@ -441,7 +441,7 @@ namespace IxdeTor
             stack.Children.Add(new TextBlock { Text = GroupTitle(key), FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
             // This subtitle always says "mods", even for a single member, unlike the mods page
             // header.
-            stack.Children.Add(new TextBlock { Text = T.S(members.Count + " mods · " + licensed + " aan", members.Count + " mods · " + licensed + " on"),
+            stack.Children.Add(new TextBlock { Text = T.S(members.Count + " mods · " + onCount + " aan", members.Count + " mods · " + onCount + " on"),
                                                FontSize = 12, Foreground = Muted, Margin = new Thickness(0, 2, 0, 0) });
             dock.Children.Add(stack);
 

@@ -394,8 +394,8 @@ public partial class ZendetiaWindow : Window
             // Only images are written to the cache.
             var isImage = url.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? data.Length > 8 && data[0] == 137 && data[1] == 80 && data[2] == 78 && data[3] == 71
                 : data.Length > 3 && data[0] == 255 && data[1] == 216;
-            using var md5 = SHA256.Create();
-            var got = BitConverter.ToString(md5.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
+            using var sha256 = SHA256.Create();
+            var got = BitConverter.ToString(sha256.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
             // Nothing is written unless the bytes start like the expected image type and their
             // hash, as lower-case hex, begins with the local file name without its extension.
             if (!isImage || !got.StartsWith(Path.GetFileNameWithoutExtension(local))) return;
