@@ -26,9 +26,9 @@ namespace IxdeTor
         private sealed partial class hk
         {
             /// <summary>
-            /// Runs the async add of one part in steps. When state hnq is anything but 0 it starts
+            /// Runs the async add of one part in steps. When state state is anything but 0 it starts
             /// from the top; 0 means it is resuming after Work's task finished. Both ways end with
-            /// state -2 and a result or an exception on hnr.
+            /// state -2 and a result or an exception on builder.
             /// </summary>
             [StructLayout(LayoutKind.Auto)]
             internal struct akm : IAsyncStateMachine
@@ -37,32 +37,32 @@ namespace IxdeTor
                 /// Resume point: 0 while suspended on Work's task, -2 once finished by success or
                 /// by failure.
                 /// </summary>
-                public int hnq;
+                public int state;
 
                 /// <summary>
                 /// The method returns void, so an exception handed to this builder never reaches a
                 /// caller's await.
                 /// </summary>
-                public AsyncVoidMethodBuilder hnr;
+                public AsyncVoidMethodBuilder builder;
 
                 /// <summary>
                 /// Supplies the window, the clicked button (b), the part to add and the
                 /// cached delegate.
                 /// </summary>
-                public hk hns;
+                public hk closure;
 
                 /// <summary>
                 /// Keeps the pending awaiter across the suspension so the resumed step can read its
                 /// result.
                 /// </summary>
-                private TaskAwaiter hnt;
+                private TaskAwaiter pendingAwaiter;
 
                 void IAsyncStateMachine.MoveNext()
                 {
                     // Copying the state to a local lets one method body serve both the first call
                     // and the resume.
-                    int num = hnq;
-                    hk hk = hns;
+                    int num = state;
+                    hk hk = closure;
                     try
                     {
                         if (num != 0)
@@ -95,9 +95,9 @@ namespace IxdeTor
                                 // when the task ends.
                                 if (!awaiter.IsCompleted)
                                 {
-                                    num = (hnq = 0);
-                                    hnt = awaiter;
-                                    hnr.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                    num = (state = 0);
+                                    pendingAwaiter = awaiter;
+                                    builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                     return;
                                 }
                                 // Work finished at once: GetResult rethrows any fault from it
@@ -107,14 +107,14 @@ namespace IxdeTor
                         }
                         else
                         {
-                            TaskAwaiter awaiter = hnt;
+                            TaskAwaiter awaiter = pendingAwaiter;
 
                             // The stored awaiter is cleared and the state is set to -1 before
                             // GetResult, so a fault still reaches the catch with no stale awaiter
                             // left behind.
-                            hnt = default(TaskAwaiter);
+                            pendingAwaiter = default(TaskAwaiter);
 
-                            num = (hnq = -1);
+                            num = (state = -1);
 
                             awaiter.GetResult();
                         }
@@ -122,18 +122,18 @@ namespace IxdeTor
                     catch (Exception exception)
                     {
                         // Failure and success both end in -2, so the steps never run again.
-                        hnq = -2;
-                        hnr.SetException(exception);
+                        state = -2;
+                        builder.SetException(exception);
                         return;
                     }
-                    hnq = -2;
-                    hnr.SetResult();
+                    state = -2;
+                    builder.SetResult();
                 }
 
                 [DebuggerHidden]
                 void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
                 {
-                    hnr.SetStateMachine(stateMachine);
+                    builder.SetStateMachine(stateMachine);
                 }
             }
         }
@@ -144,7 +144,7 @@ namespace IxdeTor
         /// </summary>
         private sealed class hm
         {
-            internal ZendetiaWindow cac;
+            internal ZendetiaWindow window;
 
             internal WrapPanel chips;
 
@@ -161,9 +161,9 @@ namespace IxdeTor
             /// not highlighted get click and hover handlers, so the current filter cannot be chosen
             /// again.
             /// </summary>
-            internal void cad(string label, int count, string key)
+            internal void AddChip(string label, int count, string key)
             {
-                bool on = cac.stadFilter == key;
+                bool on = window.stadFilter == key;
                 var sp = new StackPanel { Orientation = Orientation.Horizontal };
                 sp.Children.Add(new TextBlock { Text = label, FontSize = 14, FontWeight = FontWeights.SemiBold, Foreground = on ? ZendetiaWindow.Dark : ZendetiaWindow.Text, VerticalAlignment = VerticalAlignment.Center });
                 // The count sits behind two spaces in its own text block, so it takes the muted
@@ -176,7 +176,7 @@ namespace IxdeTor
                 {
                     // A click sets the new filter, clears the open stadium so nothing stays open
                     // across the change, and rebuilds the group view.
-                    chip.MouseLeftButtonUp += (s, e) => { cac.stadFilter = key; cac.openStadium = null; cac.RenderGroups(); };
+                    chip.MouseLeftButtonUp += (s, e) => { window.stadFilter = key; window.openStadium = null; window.RenderGroups(); };
                     chip.MouseEnter += (s, e) => chip.BorderBrush = ZendetiaWindow.Muted;
                     chip.MouseLeave += (s, e) => chip.BorderBrush = ZendetiaWindow.Rim;
                 }
@@ -187,9 +187,9 @@ namespace IxdeTor
             /// Wraps OnPc with the captured enabled set so it can serve as a one-argument
             /// predicate.
             /// </summary>
-            internal bool cae(Part p)
+            internal bool IsOnPc(Part p)
             {
-                return cac.OnPc(p, enabled);
+                return window.OnPc(p, enabled);
             }
 
             /// <summary>
@@ -197,15 +197,15 @@ namespace IxdeTor
             /// current group that has at least one version, then changes the auto setting; an unset
             /// IsChecked counts as off.
             /// </summary>
-            internal async void caf(object s, RoutedEventArgs e)
+            internal async void OnAutoSwitch(object s, RoutedEventArgs e)
             {
                 // Turning this off keeps whatever is on; nothing is taken away.
-                var before = cac.stadGroup.Parts.Where(x => x.Optional && x.Versions.Count > 0).ToDictionary(x => x, x => Catalog.Choices.Wanted(x));
+                var before = window.stadGroup.Parts.Where(x => x.Optional && x.Versions.Count > 0).ToDictionary(x => x, x => Catalog.Choices.Wanted(x));
                 Catalog.Choices.SetAuto(gid, autoSw.IsChecked.GetValueOrDefault());
                 // The saved flags are written back after SetAuto, so whatever SetAuto does to
                 // single parts is undone; putting this line before SetAuto would lose that.
                 foreach (var kv in before) Catalog.Choices.SetPart(kv.Key, kv.Value);
-                await cac.AfterSwitch(autoSw);
+                await window.AfterSwitch(autoSw);
             }
         }
 
@@ -220,7 +220,7 @@ namespace IxdeTor
             /// </summary>
             internal string q;
 
-            internal ZendetiaWindow cao;
+            internal ZendetiaWindow window;
 
             internal HashSet<string> enabled;
 
@@ -233,11 +233,11 @@ namespace IxdeTor
             /// <summary>
             /// Install delegate, cached on first use by the add-all button.
             /// </summary>
-            internal Func<Task> cav;
+            internal Func<Task> installTask;
 
             internal Predicate<Part> caw;
 
-            internal bool cax(Part p)
+            internal bool MatchesSearch(Part p)
             {
                 // Example: name "Ajax" and club "Amsterdam" become "ajax amsterdam", which the
                 // search text "jax am" matches.
@@ -245,36 +245,36 @@ namespace IxdeTor
                 return q.Length == 0 || (name + " " + club).ToLowerInvariant().Contains(q);
             }
 
-            internal bool cay(Part p)
+            internal bool MatchesSearchAndFilter(Part p)
             {
                 // Search match, narrowed to parts OnPc reports only when the filter is "pc"; other
                 // filter values do not narrow here.
-                return cax(p) && (cao.stadFilter != "pc" || cao.OnPc(p, enabled));
+                return MatchesSearch(p) && (window.stadFilter != "pc" || window.OnPc(p, enabled));
             }
 
-            internal bool caz(Part p)
+            internal bool IsOnPc(Part p)
             {
-                return cao.OnPc(p, enabled);
+                return window.OnPc(p, enabled);
             }
 
-            internal bool cba(Part p)
+            internal bool CanOffer(Part p)
             {
                 // A part that can still be offered: it has a target file, is not wanted yet and is
                 // not on the PC. A null Target or file rules it out.
-                return p.Target?.File != null && !Catalog.Choices.Wanted(p) && !cao.OnPc(p, enabled);
+                return p.Target?.File != null && !Catalog.Choices.Wanted(p) && !window.OnPc(p, enabled);
             }
 
-            internal Task cbb()
+            internal Task Install()
             {
                 // Runs Install with the arguments false, null and false; serves as the add-all
                 // button's Work delegate.
-                return cao.Install(false, null, false);
+                return window.Install(false, null, false);
             }
 
-            internal bool cbc(Part p)
+            internal bool IsOpenStadium(Part p)
             {
                 // When openStadium is null, only a part whose Id is also null matches.
-                return p.Id == cao.openStadium;
+                return p.Id == window.openStadium;
             }
         }
 
@@ -285,12 +285,12 @@ namespace IxdeTor
         {
             internal string league;
 
-            internal hq cbd;
+            internal hq search;
 
             /// <summary>
             /// Plain string equality, so the case of the league name must match.
             /// </summary>
-            internal bool cbe(Part p)
+            internal bool InLeague(Part p)
             {
                 return p.League == league;
             }
@@ -305,19 +305,19 @@ namespace IxdeTor
 
             internal Button all1;
 
-            internal hr cbf;
+            internal hr league;
 
             /// <summary>
             /// Turns on the window's current group, marks each part in these wanted, then runs the
             /// cached install through Work with the button and the Downloading text. Unlike the
             /// single add, it goes straight to Work.
             /// </summary>
-            internal async void cbg(object s, RoutedEventArgs e)
+            internal async void OnAddAllClick(object s, RoutedEventArgs e)
             {
-                ZendetiaWindow zendetiaWindow = cbf.cbd.cao;
+                ZendetiaWindow zendetiaWindow = league.search.window;
                 Catalog.Choices.SetGroup(zendetiaWindow.stadGroup.Id, true);
                 foreach (var part in these) Catalog.Choices.SetPart(part, true);
-                Func<Task> install = cbf.cbd.cav ?? (cbf.cbd.cav = cbf.cbd.cbb);
+                Func<Task> install = league.search.installTask ?? (league.search.installTask = league.search.Install);
                 await zendetiaWindow.Work(all1, install, ZendetiaWindow.Downloading);
             }
         }
