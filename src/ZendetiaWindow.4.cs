@@ -76,10 +76,10 @@ namespace IxdeTor
                 // pixel mag dus niet onder het raam komen.
                 switch (AutoHiddenTaskbarEdge(whole))
                 {
-                    case 3: work.Bottom--; break;   // onder
-                    case 1: work.Top++; break;      // boven
-                    case 0: work.Left++; break;     // links
-                    case 2: work.Right--; break;    // rechts
+                    case ABE_BOTTOM: work.Bottom--; break;   // onder
+                    case ABE_TOP: work.Top++; break;      // boven
+                    case ABE_LEFT: work.Left++; break;     // links
+                    case ABE_RIGHT: work.Right--; break;    // rechts
                 }
             }
             // ptMaxPosition is relative to the monitor, not the virtual desktop. Example: monitor
@@ -133,7 +133,7 @@ namespace IxdeTor
             // Without the auto-hide bit, the taskbar is either always visible, and then rcWork
             // already accounts for it, or absent; so there is nothing to do.
             if (((int)SHAppBarMessage(ABM_GETSTATE, ref data) & ABS_AUTOHIDE) == 0) return null;
-            if (SHAppBarMessage(5, ref data) == IntPtr.Zero) return 3;   // ABM_GETTASKBARPOS; anders onder
+            if (SHAppBarMessage(ABM_GETTASKBARPOS, ref data) == IntPtr.Zero) return ABE_BOTTOM;   // anders onder
 
             var taskbar = data.rc;
             // The rectangle overlap test keeps a taskbar on another monitor from trimming this
