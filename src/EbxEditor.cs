@@ -33,8 +33,7 @@ namespace IxdeTor
         /// </summary>
         readonly byte[] ebxxRest;
         /// <summary>
-        /// These match the offset 20 and the two flag values that SetExportedFlag writes as
-        /// literals.
+        /// The offset 20 and the two flag values that SetExportedFlag reads and writes.
         /// </summary>
         public const int InstanceFlags = 20;
         public const uint ExportedFlags = 0xB100u;
@@ -93,23 +92,23 @@ namespace IxdeTor
         /// </summary>
         public void Insert(int pos, int n)
         {
-            int Hh(int x) => x < pos ? x : x + n;
+            int Shift(int x) => x < pos ? x : x + n;
 
             var np = new byte[e.Payload.Length + n];
             Buffer.BlockCopy(e.Payload, 0, np, 0, pos);
             Buffer.BlockCopy(e.Payload, pos, np, pos + n, e.Payload.Length - pos);
             e.Payload = np;
-            Rel = Rel.ToDictionary(kv => Hh(kv.Key), kv => Hh(kv.Value));
-            FieldOrder = FieldOrder.Select(Hh).ToList();
-            e.InstanceOffsets = e.InstanceOffsets.Select(Hh).ToList();
-            e.ResourceRefOffsets = e.ResourceRefOffsets.Select(Hh).ToList();
-            e.ImportOffsets = e.ImportOffsets.Select(Hh).ToList();
-            e.TypeInfoOffsets = e.TypeInfoOffsets.Select(Hh).ToList();
-            e.ArrayOffset = Hh(e.ArrayOffset);
-            e.BoxedOffset = Hh(e.BoxedOffset);
-            e.StringOffset = Hh(e.StringOffset);
+            Rel = Rel.ToDictionary(kv => Shift(kv.Key), kv => Shift(kv.Value));
+            FieldOrder = FieldOrder.Select(Shift).ToList();
+            e.InstanceOffsets = e.InstanceOffsets.Select(Shift).ToList();
+            e.ResourceRefOffsets = e.ResourceRefOffsets.Select(Shift).ToList();
+            e.ImportOffsets = e.ImportOffsets.Select(Shift).ToList();
+            e.TypeInfoOffsets = e.TypeInfoOffsets.Select(Shift).ToList();
+            e.ArrayOffset = Shift(e.ArrayOffset);
+            e.BoxedOffset = Shift(e.BoxedOffset);
+            e.StringOffset = Shift(e.StringOffset);
             foreach (var a in Arrays.Concat(Boxed))
-                a.Offset = Hh(a.Offset);
+                a.Offset = Shift(a.Offset);
         }
 
         /// <summary>
@@ -176,9 +175,9 @@ namespace IxdeTor
             int data = at + 16;
             CopyFields(array.Offset, array.Count * stride, data, null);
             RiffEbx.WriteI32(e.Payload, data - 4, array.Count);
-            var card = new EbxArray { Offset = data, Count = array.Count, Hash = array.Hash, Flags = array.Flags, Type = array.Type };
-            Arrays.Add(card);
-            return card;
+            var copy = new EbxArray { Offset = data, Count = array.Count, Hash = array.Hash, Flags = array.Flags, Type = array.Type };
+            Arrays.Add(copy);
+            return copy;
         }
 
         /// <summary>
@@ -202,9 +201,9 @@ namespace IxdeTor
         /// </summary>
         public static void SetExportedFlag(byte[] payload, int inst, bool exported)
         {
-            uint from = exported ? 0xA000u : 0xB100u, to = exported ? 0xB100u : 0xA000u;
-            if (BitConverter.ToUInt32(payload, inst + 20) == from)
-                RiffEbx.WriteU32(payload, inst + 20, to);
+            uint from = exported ? LocalFlags : ExportedFlags, to = exported ? ExportedFlags : LocalFlags;
+            if (BitConverter.ToUInt32(payload, inst + InstanceFlags) == from)
+                RiffEbx.WriteU32(payload, inst + InstanceFlags, to);
         }
 
         /// <summary>
@@ -218,25 +217,25 @@ namespace IxdeTor
             int k = 1;
             while (k < e.Exported && CompareBytes(Guid16(e.InstanceOffsets[k]), guid) < 0)
                 k++;
-            int banner;
+            int at;
             if (k < e.Exported)
-                banner = e.InstanceOffsets[k] - 16;
+                at = e.InstanceOffsets[k] - 16;
             else
-                banner = e.Exported < e.InstanceOffsets.Count
+                at = e.Exported < e.InstanceOffsets.Count
                     ? e.InstanceOffsets[e.Exported]
                     : e.ArrayOffset;
             int n = 16 + Pad16(size);
-            Insert(banner, n);
+            Insert(at, n);
             // src is moved by n because the insert moved the source instance along with everything
             // else.
-            if (src >= banner)
+            if (src >= at)
                 src += n;
-            Buffer.BlockCopy(guid, 0, e.Payload, banner, 16);
-            CopyFields(src, size, banner + 16, null);
-            SetExportedFlag(e.Payload, banner + 16, true);
-            e.InstanceOffsets.Insert(k, banner + 16);
+            Buffer.BlockCopy(guid, 0, e.Payload, at, 16);
+            CopyFields(src, size, at + 16, null);
+            SetExportedFlag(e.Payload, at + 16, true);
+            e.InstanceOffsets.Insert(k, at + 16);
             e.Exported++;
-            return banner + 16;
+            return at + 16;
         }
 
         // De 16 bytes GUID die vóór de instance staan.
