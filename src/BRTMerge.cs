@@ -107,7 +107,7 @@ internal static class BrtMerge {
         added = new List<string>();
 
         // wat niet in deze tabel staat, in de volgorde van de tabellen ervoor
-        var want = new List<(string console, string pc)>();
+        var want = new List<(string name, string path)>();
         for (int t = 0; t < tables.Count - 1; t++)
             foreach (var p in Paths(Open(tables[t].data, tables[t].meta))) {
                 // twee hashes per bestand: de hele naam en de naam zonder map
@@ -127,12 +127,12 @@ internal static class BrtMerge {
                                      tables[tables.Count - 1].meta);
 
         // de eerste tekst in de tabel, om het begin ervan te hergebruiken
-        int prevLen = 0;
+        int startLen = 0;
         // Every new name shares its start with this first printable run, not with the name added
         // before it.
-        while (last.Start + prevLen < last.IdxAt && d[last.Start + prevLen] >= 32 && d[last.Start + prevLen] < 127)
-            prevLen++;
-        string prev = Encoding.ASCII.GetString(d, last.Start, prevLen);
+        while (last.Start + startLen < last.IdxAt && d[last.Start + startLen] >= 32 && d[last.Start + startLen] < 127)
+            startLen++;
+        string startText = Encoding.ASCII.GetString(d, last.Start, startLen);
 
         // laatste echte tekst, de uitvulling is nul bytes
         int textEnd = last.IdxAt;
@@ -149,9 +149,9 @@ internal static class BrtMerge {
         // A shared start becomes a link with offset 0, the inline flag and length common, which
         // Path reads as the first common bytes of the first string. With no shared start, the link
         // is the end mark.
-        foreach (var (console, pc) in want) {
+        foreach (var (name, path) in want) {
             int common = 0;
-            while (common < prev.Length && common < pc.Length && common < 255 && prev[common] == pc[common]) common++;
+            while (common < startText.Length && common < path.Length && common < 255 && startText[common] == path[common]) common++;
 
             if (common > 0)                                   // het begin van het vorige hergebruiken
                 text.AddRange(new byte[] { 0, 0, 0x80, (byte)common });
@@ -161,24 +161,24 @@ internal static class BrtMerge {
             // inline text 4 bytes on. With 100 bytes of text before, the link fills 100..103 and
             // off is 104.
             int off = text.Count;
-            byte[] rest = Encoding.ASCII.GetBytes(pc.Substring(common));
+            byte[] rest = Encoding.ASCII.GetBytes(path.Substring(common));
             // The entry keeps only two offset bytes and one length byte, hence these limits.
             if (rest.Length > 255 || off > 0xFFFF)
-                throw new InvalidDataException($"{pc}: past niet in de tabel");
+                throw new InvalidDataException($"{path}: past niet in de tabel");
             text.AddRange(rest);
             byte[] entry = { (byte)off, (byte)(off >> 8), 0x80, (byte)rest.Length };
 
             int entryIdx = idx.Count;
             idx.Add(entry.Concat(new byte[4]).ToArray());     // samengestelde berging: basis 0
             // een record voor de hele naam en een voor de kale naam, beide naar dezelfde index
-            foreach (var p in new[] { pc, console }) {
+            foreach (var p in new[] { path, name }) {
                 // Each record holds the hash, the new slot number and the same 4-byte reference.
                 rec.Add(BitConverter.GetBytes(FrostbiteHashes.Fnv1_64(p, 0xCBF29CE484222325ul))
                     .Concat(BitConverter.GetBytes((uint)entryIdx))
                     .Concat(entry).ToArray());
             }
 
-            added.Add(pc);
+            added.Add(path);
         }
 
         rec.Sort((a, b) => U64(a, 0).CompareTo(U64(b, 0)));
@@ -212,11 +212,11 @@ internal static class BrtMerge {
             BitConverter.GetBytes(U32(d, 96) + (uint)added.Count).CopyTo(newD, 96);  // entry_count
 
         // The first 16 bytes become the new meta, the rest the data.
-        var delta = new byte[16];
-        Buffer.BlockCopy(newD, 0, delta, 0, 16);
+        var newMeta = new byte[16];
+        Buffer.BlockCopy(newD, 0, newMeta, 0, 16);
         var outD = new byte[newD.Length - 16];
         Buffer.BlockCopy(newD, 16, outD, 0, outD.Length);
-        return (outD, delta);
+        return (outD, newMeta);
     }
 }
 

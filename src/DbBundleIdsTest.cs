@@ -70,16 +70,16 @@ namespace IxdeTor
             {
                 byte[] db = File.ReadAllBytes(dbPath);
                 string meta = File.ReadAllText(metaPath);
-                var pool = EaMeta.Parse(meta);
-                var prepared = EaDb.Parse(db);
+                var metaTables = EaMeta.Parse(meta);
+                var baseDb = EaDb.Parse(db);
                 // The next free formation id and mentality id.
-                var levels = Rows(prepared, pool, "formations");
-                var mentalities = Rows(prepared, pool, "default_mentalities");
+                var formations = Rows(baseDb, metaTables, "formations");
+                var mentalities = Rows(baseDb, metaTables, "default_mentalities");
                 // A base maximum of 500 gives 501. Max throws on an empty table.
-                long level1 = levels.Rows.Max(r => Convert.ToInt64(r["formationid"], CultureInfo.InvariantCulture)) + 1;
+                long formationId = formations.Rows.Max(r => Convert.ToInt64(r["formationid"], CultureInfo.InvariantCulture)) + 1;
                 long mid = mentalities.Rows.Max(r => Convert.ToInt64(r["mentalityid"], CultureInfo.InvariantCulture)) + 1;
                 // The first rows are templates that supply every other column value.
-                var src = levels.Rows[0];
+                var src = formations.Rows[0];
                 var msrc = mentalities.Rows[0];
 
                 // KIARIKA's database holds a new formation on that id for team 140014.
@@ -89,19 +89,19 @@ namespace IxdeTor
                 var kiarika = EaDb.Parse(db);
                 // Patch line: "I", the table, key=value and the row, separated by tabs and ending
                 // in a newline.
-                EaDbPatch.Apply(kiarika, pool, EaDbPatch.Read(string.Format(
-                    "I\tformations\tformationid={0}\t{1}\n", level1, line)));
+                EaDbPatch.Apply(kiarika, metaTables, EaDbPatch.Read(string.Format(
+                    "I\tformations\tformationid={0}\t{1}\n", formationId, line)));
                 byte[] kiarikaDb = kiarika.Build();
 
                 // BRINEMEX's own formation on the same id for team 1905, its mentality, and KIARIKA's line again.
-                string brinemex = string.Format("I\tformations\tformationid={0}\t", level1) + Row(src,
+                string brinemex = string.Format("I\tformations\tformationid={0}\t", formationId) + Row(src,
                     "formationid", new Dictionary<string, object> { ["formationname"] = "BRINEMEX-test", ["teamid"] = 1905L }) + "\n";
-                // The mentality names level1, the id BRINEMEX asked for. The checks expect it to
-                // follow the formation to level1 + 1.
+                // The mentality names formationId, the id BRINEMEX asked for. The checks expect it to
+                // follow the formation to formationId + 1.
                 string mentality = string.Format("I\tdefault_mentalities\tmentalityid={0}\t", mid) + Row(msrc,
-                    "mentalityid", new Dictionary<string, object> { ["sourceformationid"] = level1, ["teamid"] = 1905L }) + "\n";
+                    "mentalityid", new Dictionary<string, object> { ["sourceformationid"] = formationId, ["teamid"] = 1905L }) + "\n";
 
-                // KIARIKA arrives as a built database, so its row already holds level1 and
+                // KIARIKA arrives as a built database, so its row already holds formationId and
                 // BRINEMEX's later claim on it must move.
                 var modDb = new List<(string name, byte[] bytes)> { ("KIARIKA-test", kiarikaDb) };
                 var lines = new List<(string mod, string text)>
@@ -110,7 +110,7 @@ namespace IxdeTor
                     ("BRINEMEX-test.fifamod: brinemex_patch/db/default_mentalities.tsv", mentality),
                     // The same row in a third mod: the earlier renumbering must be reused, not repeated.
                     ("Same-test.fifamod: brinemex_patch/db/formations.tsv", string.Format(
-                        "I\tformations\tformationid={0}\t{1}\n", level1, line)),
+                        "I\tformations\tformationid={0}\t{1}\n", formationId, line)),
                 };
                 var log = new List<string>();
                 byte[] bundle = DbBundle.Build("data/db/fifa_ng_db.db", db, meta, modDb, null, lines, log);
@@ -119,29 +119,29 @@ namespace IxdeTor
                 foreach (string l in log.Where(l => l.Contains("vrij nummer")))
                     Console.WriteLine("     " + l.Trim());
                 var out_ = EaDb.Parse(bundle);
-                var outLevels = Rows(out_, pool, "formations").Rows;
-                var kia = outLevels.Where(r => (string)r["formationname"] == "KIA-test").ToList();
-                var kkds = outLevels.Where(r => (string)r["formationname"] == "BRINEMEX-test").ToList();
-                Check(kia.Count == 1 && Convert.ToInt64(kia[0]["formationid"]) == level1
+                var outFormations = Rows(out_, metaTables, "formations").Rows;
+                var kia = outFormations.Where(r => (string)r["formationname"] == "KIA-test").ToList();
+                var brinemexRows = outFormations.Where(r => (string)r["formationname"] == "BRINEMEX-test").ToList();
+                Check(kia.Count == 1 && Convert.ToInt64(kia[0]["formationid"]) == formationId
                     && Convert.ToInt64(kia[0]["teamid"]) == 140014L,
-                    $"KIARIKA's formation stays on {level1} for team 140014");
+                    $"KIARIKA's formation stays on {formationId} for team 140014");
                 // -1 marks a missing or duplicated row, so the message shows it.
-                long brinemexLevel = kkds.Count == 1 ? Convert.ToInt64(kkds[0]["formationid"]) : -1;
-                Check(kkds.Count == 1 && brinemexLevel == level1 + 1 && Convert.ToInt64(kkds[0]["teamid"]) == 1905L,
-                    $"BRINEMEX's formation on a free id ({brinemexLevel}, expected {level1 + 1}) for team 1905");
-                var outM = Rows(out_, pool, "default_mentalities").Rows
+                long brinemexFormationId = brinemexRows.Count == 1 ? Convert.ToInt64(brinemexRows[0]["formationid"]) : -1;
+                Check(brinemexRows.Count == 1 && brinemexFormationId == formationId + 1 && Convert.ToInt64(brinemexRows[0]["teamid"]) == 1905L,
+                    $"BRINEMEX's formation on a free id ({brinemexFormationId}, expected {formationId + 1}) for team 1905");
+                var outM = Rows(out_, metaTables, "default_mentalities").Rows
                     .Where(r => Convert.ToInt64(r["mentalityid"]) == mid).ToList();
-                Check(outM.Count == 1 && Convert.ToInt64(outM[0]["sourceformationid"]) == brinemexLevel,
+                Check(outM.Count == 1 && Convert.ToInt64(outM[0]["sourceformationid"]) == brinemexFormationId,
                     $"BRINEMEX's mentality points to its formation ({(outM.Count == 1 ? outM[0]["sourceformationid"] : "-")})");
-                Check(outLevels.Count(r => (string)r["formationname"] == "KIA-test") == 1,
+                Check(outFormations.Count(r => (string)r["formationname"] == "KIA-test") == 1,
                     "the same row in a third mod stays one row");
                 // Exactly one line means the third mod's repeat reused the earlier renumbering.
                 Check(log.Count(l => l.Contains("vrij nummer")) == 1, "one renumber line in the log");
                 string tsv = File.ReadAllText(Path.Combine(tmp, "data_db_fifa_ng_db.db.tsv"));
                 // The trailing tab stops a longer id that starts with the same digits from
                 // matching.
-                Check(tsv.Contains("formationid=" + (level1 + 1) + "\t")
-                    && tsv.Contains("sourceformationid=" + (level1 + 1)), "the bundle file shows the new ids");
+                Check(tsv.Contains("formationid=" + (formationId + 1) + "\t")
+                    && tsv.Contains("sourceformationid=" + (formationId + 1)), "the bundle file shows the new ids");
             }
             catch (Exception e)
             {

@@ -252,7 +252,7 @@ namespace IxdeTor
                 : new Dictionary<string, EaMetaTable>();
 
             // Tabellen die niet in het metabestand staan, worden op de bestanden zelf ingericht.
-            var game2 = ms[0];
+            var combined = ms[0];
             int merged = 0;
             // Edited rows per base table; only tables in here get Save before Build.
             var newRows = new Dictionary<EaTable, EaRows>();
@@ -265,7 +265,7 @@ namespace IxdeTor
             // needs each later mod's id map (remaps[i]) to rewrite that mod's rows and references.
             var remaps = Renumber(g, ms, metaOf, mods.Select(m => m.Name).ToList(), log);
 
-            var tableList = game2.Tables.ToList();
+            var tableList = combined.Tables.ToList();
             int ti = 0;
             foreach (var t0 in tableList)
             {
@@ -301,7 +301,7 @@ namespace IxdeTor
             // Een tabel die een latere mod heeft en de eerste niet, zou zwijgend verdwijnen.
             foreach (var mod in ms.Skip(1))
                 foreach (var t in mod.Tables)
-                    if (!game2.Tables.Any(x => x.Short == t.Short))
+                    if (!combined.Tables.Any(x => x.Short == t.Short))
                         throw new InvalidDataException($"tabel {t.Short} staat alleen in een latere mod");
             // Null means no table needed merging, including when later mods only repeat the game
             // or the base; MergeAll then stores no merged bytes for this file.
@@ -319,7 +319,7 @@ namespace IxdeTor
                 var gameRows = new HashSet<string>(new EaRows(gameTable, metaOf(gameTable)).Rows.Select(r => Sig(r, kv.Value.Fields.Select(f => f.Item2).ToList())));
                 // The target is the first other base table with an identical layout; when there is
                 // none the merge fails.
-                EaTable target = game2.Tables.FirstOrDefault(t => t != kv.Key && SameLayout(t, kv.Key));
+                EaTable target = combined.Tables.FirstOrDefault(t => t != kv.Key && SameLayout(t, kv.Key));
                 if (target == null)
                     throw new InvalidDataException($"tabel {kv.Key.Short}: {kv.Value.Rows.Count} rijen, meer dan 65535");
                 // When the target has no merged rows yet, its current rows are loaded so that
@@ -346,10 +346,10 @@ namespace IxdeTor
             // Save writes each edited row list back into its table, and only after that does Build
             // serialise the whole base database.
             foreach (var kv in newRows) kv.Value.Save();
-            var merged1 = game2.Build();
+            var built = combined.Build();
             // Re-encrypting with the same key and IV gives the game the same format as the first
             // mod's file.
-            return encrypted ? Aes(merged1, true) : merged1;
+            return encrypted ? Aes(built, true) : built;
         }
 
         // MARK: - nummers die later weer binnenkomen
@@ -1007,7 +1007,7 @@ namespace IxdeTor
             {
                 // All lines become name-based, so the same line from game and mods compares equal
                 // despite different indexes.
-                var own = g.Lines[f].Select(l => ToSig(g, f, l)).ToList();
+                var gameLines = g.Lines[f].Select(l => ToSig(g, f, l)).ToList();
                 var baseS = vs[0].Lines[f].Select(l => ToSig(vs[0], f, l)).ToList();
                 // The result starts as the base mod's lines.
                 var added = new List<string>(baseS);
@@ -1018,28 +1018,28 @@ namespace IxdeTor
                     var lines = vs[i].Lines[f].Select(l => ToSig(vs[i], f, l)).ToList();
                     // A carrier mod is compared with the first mod's lines, any other mod with the
                     // game's.
-                    var against = isCarrier[i] ? baseS : own;
-                    var gc = lines.Count == 0 ? new Dictionary<string, int>() : Tally(against);
-                    var gameC = Tally(lines);
+                    var against = isCarrier[i] ? baseS : gameLines;
+                    var againstCount = lines.Count == 0 ? new Dictionary<string, int>() : Tally(against);
+                    var modCount = Tally(lines);
                     // For each line the reference has more often than the mod, that many copies
                     // leave the result and are counted in fromGame; outdated mods remove nothing.
                     // Example: the reference has line L twice and the mod never, so up to two
                     // copies of L are removed.
                     foreach (var kv in Outdated.Contains(mods[i].Name) ? new Dictionary<string, int>() : Tally(against))
                     {
-                        gameC.TryGetValue(kv.Key, out var have);
+                        modCount.TryGetValue(kv.Key, out var have);
                         for (int k = have; k < kv.Value; k++) if (added.Remove(kv.Key)) fromGame++;
                     }
-                    var addedC = Tally(added);
-                    var addedc = new Dictionary<string, int>();
+                    var rowCount = Tally(added);
+                    var modSeen = new Dictionary<string, int>();
                     foreach (var s in lines)
                     {
-                        addedc[s] = addedc.TryGetValue(s, out var n) ? n + 1 : 1;
-                        gc.TryGetValue(s, out var gc2);
-                        addedC.TryGetValue(s, out var c2);
+                        modSeen[s] = modSeen.TryGetValue(s, out var n) ? n + 1 : 1;
+                        againstCount.TryGetValue(s, out var gc2);
+                        rowCount.TryGetValue(s, out var c2);
                         // A mod line is added only when its count in the mod exceeds both the
                         // reference count and the current result count.
-                        if (addedc[s] > gc2 && addedc[s] > c2) { added.Add(s); addedC[s] = c2 + 1; newOk++; }
+                        if (modSeen[s] > gc2 && modSeen[s] > c2) { added.Add(s); rowCount[s] = c2 + 1; newOk++; }
                     }
                 }
                 var rows2 = added.Select(remap).ToList();
@@ -1159,12 +1159,12 @@ namespace IxdeTor
                     }
                     if (last >= 0) { mergedRows.Insert(last + 1, own); changed++; continue; }
                     // Anders aan het eind van de groep, voor de lege regels daar.
-                    int otherMod = mergedRows.FindLastIndex(x => x.Section == own.Section);
-                    if (otherMod < 0) { mergedRows.Add((own.Section, null, own.Section)); otherMod = mergedRows.Count - 1; }
-                    while (otherMod > 0 && mergedRows[otherMod].Line.Trim().Length == 0 && mergedRows[otherMod - 1].Section == own.Section) otherMod--;
+                    int end = mergedRows.FindLastIndex(x => x.Section == own.Section);
+                    if (end < 0) { mergedRows.Add((own.Section, null, own.Section)); end = mergedRows.Count - 1; }
+                    while (end > 0 && mergedRows[end].Line.Trim().Length == 0 && mergedRows[end - 1].Section == own.Section) end--;
                     // The while loop above steps back over blank lines at the end of the section,
                     // so the new setting stays before them.
-                    mergedRows.Insert(otherMod + 1, own);
+                    mergedRows.Insert(end + 1, own);
                     changed++;
                 }
             }

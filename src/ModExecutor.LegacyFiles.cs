@@ -461,21 +461,21 @@ namespace IxdeTor
             // Per verzamelbestand: zijn manifest-chunk in de toc van zijn superbundle
             foreach (var wanted in collectors)
             {
-                (Guid chunk, bool patch, uint setStr) p0 = wanted.Value;
+                (Guid chunk, bool patch, uint sbHash) collector = wanted.Value;
                 // A collector whose superbundle hash the file system does not know is skipped.
-                if (!fs.SuperBundleHashToIndex.TryGetValue(p0.setStr, out var sbIx))
+                if (!fs.SuperBundleHashToIndex.TryGetValue(collector.sbHash, out var sbIx))
                     continue;
-                var tPath = fs.GetTocPath(fs.SuperBundles[sbIx].Name, p0.patch);
+                var tPath = fs.GetTocPath(fs.SuperBundles[sbIx].Name, collector.patch);
                 if (!File.Exists(tPath))
                     continue;
-                if (!cachedTocs.TryGetValue((p0.setStr, p0.patch), out var toc))
-                    cachedTocs[(p0.setStr, p0.patch)] = toc = MutableSuperBundleToc.Read(tPath, fs.Profile, false);
-                Guid collChunk = p0.chunk;
+                if (!cachedTocs.TryGetValue((collector.sbHash, collector.patch), out var toc))
+                    cachedTocs[(collector.sbHash, collector.patch)] = toc = MutableSuperBundleToc.Read(tPath, fs.Profile, false);
+                Guid collChunk = collector.chunk;
                 // When the stored chunk id is not in the toc, TryResolveCollectorManifestChunkId
                 // supplies another id. If that also misses, the next collector is tried.
                 if (!toc.Chunks.TryGetValue(collChunk, out var chk))
                     // De chunk staat niet op de opgegeven plek: opnieuw opzoeken
-                    if (!TryResolveCollectorManifestChunkId(fs, cache, toc, p0.setStr, p0.patch, wanted.Key, out collChunk) || !toc.Chunks.TryGetValue(collChunk, out chk))
+                    if (!TryResolveCollectorManifestChunkId(fs, cache, toc, collector.sbHash, collector.patch, wanted.Key, out collChunk) || !toc.Chunks.TryGetValue(collChunk, out chk))
                         continue;
                 var chkPath = fs.GetCasFilePath(chk.InstallChunkPersistentIndex, chk.CasFileNumber, chk.InPatch);
                 var manifestData = ReadAndDecompressFromCas(chkPath, chk.Offset, (int)chk.Size);
@@ -516,9 +516,9 @@ namespace IxdeTor
                     continue;
                 // The first collector whose manifest yields an in-range record supplies the bytes.
                 // Null means no collector could.
-                var bundlePayload = new byte[(int)rec.Size];
-                Buffer.BlockCopy(bytes, (int)rec.Offset, bundlePayload, 0, (int)rec.Size);
-                return bundlePayload;
+                var fileData = new byte[(int)rec.Size];
+                Buffer.BlockCopy(bytes, (int)rec.Offset, fileData, 0, (int)rec.Size);
+                return fileData;
             }
             return null;
         }

@@ -262,17 +262,17 @@ namespace IxdeTor
                     }
                     case LookupTable:
                     {
-                        int index = arg & 0xFF, indexWidth = arg >> 8;
+                        int indexBits = arg & 0xFF, entryWidth = arg >> 8;
                         if (constant > (ulong)b.Length)
                             throw new InvalidOperationException("opzoektabel buiten het bestand");
-                        int indexes = data + (int)constant * indexWidth;
-                        Within(b, indexes, ((long)rows * index + 7) / 8);
+                        int indexes = data + (int)constant * entryWidth;
+                        Within(b, indexes, ((long)rows * indexBits + 7) / 8);
                         for (int r = 0; r < rows; r++)
                         {
-                            int idx = (b[indexes + r * index / 8] >> (r * index % 8)) & ((1 << index) - 1);
-                            ulong entry = ReadWidth(b, data + indexWidth * idx, indexWidth);
-                            if (indexWidth == 2) entry = (ulong)(long)(short)entry;
-                            else if (indexWidth == 4) entry = (ulong)(long)(int)entry;
+                            int idx = (b[indexes + r * indexBits / 8] >> (r * indexBits % 8)) & ((1 << indexBits) - 1);
+                            ulong entry = ReadWidth(b, data + entryWidth * idx, entryWidth);
+                            if (entryWidth == 2) entry = (ulong)(long)(short)entry;
+                            else if (entryWidth == 4) entry = (ulong)(long)(int)entry;
                             raws.Add(entry);
                         }
                         break;
@@ -745,13 +745,13 @@ namespace IxdeTor
         /// die daarop volgen.</summary>
         public static (byte[] bank, int[] ids, byte[] trailer) SplitRes(byte[] res, byte[] meta)
         {
-            int n1 = (int)U32(meta, 0), rows = (int)U32(meta, 8);
-            Within(res, (long)n1 + 24, 8);
-            int idAt = (int)U32(res, n1 + 24), idCount = (int)U32(res, n1 + 28);
+            int trailerAt = (int)U32(meta, 0), bankLength = (int)U32(meta, 8);
+            Within(res, (long)trailerAt + 24, 8);
+            int idAt = (int)U32(res, trailerAt + 24), idCount = (int)U32(res, trailerAt + 28);
             Within(res, idAt, 4L * idCount);
             var ids = new int[idCount];
             for (int i = 0; i < idCount; i++) ids[i] = BitConverter.ToInt32(res, idAt + 4 * i);
-            return (res.Take(rows).ToArray(), ids, res.Skip(n1).Take(24).ToArray());
+            return (res.Take(bankLength).ToArray(), ids, res.Skip(trailerAt).Take(24).ToArray());
         }
 
         /// <summary>Zet bankdeel, id's en trailer weer achter elkaar, op 8-bytegrenzen,

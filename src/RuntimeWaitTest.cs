@@ -86,13 +86,13 @@ namespace IxdeTor
                 Check(traag >= 170 && traag <= 195, string.Format("start van 2,5 minuut: mods eruit na {0:0} s, na het spel (170 s)", traag));
 
                 // FC27.exe sluit na de runtime
-                Func<double, bool> shortRun = s => s < 20 || (s >= 30 && s < 50);
+                Func<double, bool> kortSpel = s => s < 20 || (s >= 30 && s < 50);
                 // Pid 300 lives from 5 s to 20 s, then a restart brings pid 301 from 30 s to 50 s;
                 // the wait must outlast the second process and end between 50 and 75 s.
-                Func<double, int> shortPid = s => s >= 30 ? 301 : (s >= 5 ? 300 : 0);
-                Func<int, double, bool> shortSpel = (p, s) =>
+                Func<double, int> kortPid = s => s >= 30 ? 301 : (s >= 5 ? 300 : 0);
+                Func<int, double, bool> kortLevend = (p, s) =>
                     (p == 300 && s >= 5 && s < 20) || (p == 301 && s >= 30 && s < 50);
-                double kort = Run(shortRun, shortPid, shortSpel, 300);
+                double kort = Run(kortSpel, kortPid, kortLevend, 300);
                 Check(kort >= 50 && kort <= 75, string.Format("herstart na de runtime: mods eruit na {0:0} s, na het tweede spel (50 s)", kort));
 
                 // start niet geschreven (geen runtime-mod): het oude plan blijft

@@ -150,15 +150,15 @@ namespace IxdeTor
                         && System.Linq.Enumerable.All(System.Linq.Enumerable.Where(save.Tags, (t) => !System.Linq.Enumerable.Contains(MayChange, t)), (t) => CareerSave.Same(save.Sections[t], done.Sections[t])),
                         "alle andere secties byte voor byte gelijk");
 
-                    var was = SaveLimits.InfoOf(after);
+                    var now = SaveLimits.InfoOf(after);
                     // The limits recorded in the outcome must match the limits read back from the
                     // new engine, and MissingAvgs must be empty.
-                    check(was.Limits.Differ(result.Limits).Count == 0 && was.MissingAvgs.Count == 0,
-                        System.String.Format("limieten {0} -> {1}, elke tabel op de lengte van haar limiet", before, was));
+                    check(now.Limits.Differ(result.Limits).Count == 0 && now.MissingAvgs.Count == 0,
+                        System.String.Format("limieten {0} -> {1}, elke tabel op de lengte van haar limiet", before, now));
                     // The count must grow by exactly the number added. For example, 40
                     // competitions with 3 added must read back as 43.
-                    check(was.Competitions == before.Competitions + result.Added.Count,
-                        System.String.Format("competities {0} -> {1}", before.Competitions, was.Competitions));
+                    check(now.Competitions == before.Competitions + result.Added.Count,
+                        System.String.Format("competities {0} -> {1}", before.Competitions, now.Competitions));
 
                     // The engine of the save is still in there, every row of it, by
                     // its content and its path; rows may be added.
@@ -182,7 +182,7 @@ namespace IxdeTor
                     // then 10 again. The section tagged "fcem" must come out byte-identical to the
                     // unconverted save.
                     var round = SaveLimits.ConvertBytes(SaveLimits.ConvertBytes(result.Save,
-                        WithPair(was.Limits, was.CompAvgs + 3, was.StageAdvance + 4)), was.Limits);
+                        WithPair(now.Limits, now.CompAvgs + 3, now.StageAdvance + 4)), now.Limits);
                     check(CareerSave.Same(new CareerSave(round).Sections["fcem"], done.Sections["fcem"]),
                         "limieten omgezet en terug: dezelfde engine");
 

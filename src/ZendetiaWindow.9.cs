@@ -78,11 +78,11 @@ public partial class ZendetiaWindow : Window
             SetAction(T.S("Automatisch bijwerken", "Updating automatically"), autoUpdating, T.S("Spelen", "Play"), Play, Starting);
         else {
             var changes = catalog.Changes(env);
-            // want is true when catalog.Changes reports anything for this environment; allTaken is
+            // want is true when catalog.Changes reports anything for this environment; firstInstall is
             // true only when Catalog.Installed returns null for every part, and that picks the
             // first-install card over the update card.
-            bool want = changes.Count > 0, allTaken = catalog.Parts.All(p => Catalog.Installed(p, env, Setup.Enabled(env)) == null);
-            if (want && allTaken) {
+            bool want = changes.Count > 0, firstInstall = catalog.Parts.All(p => Catalog.Installed(p, env, Setup.Enabled(env)) == null);
+            if (want && firstInstall) {
                 // The count in the text is of the versions to be installed.
                 SetAction(T.S("Klaar om te installeren", "Ready to install"),
                     T.S($"{changes.Count(c => c.Want != null)} onderdelen. De launcher downloadt ze en zet ze klaar.", $"{changes.Count(c => c.Want != null)} parts. The launcher downloads and sets them up."),
@@ -120,21 +120,21 @@ public partial class ZendetiaWindow : Window
             }
             // The early-access pitch: shown when a wanted part has an early version this member
             // can't install yet, unless the member is a creator.
-            var modPage = catalog.Parts.Select(p => (p, v: p.Locked)).FirstOrDefault(x => (Catalog.Choices.Wanted(x.p) || x.p.Target == null) && x.v != null);
+            var early = catalog.Parts.Select(p => (p, v: p.Locked)).FirstOrDefault(x => (Catalog.Choices.Wanted(x.p) || x.p.Target == null) && x.v != null);
             // m is never null here, because the earlier branches caught a missing member; creators
             // never see the pitch, and the default tuple (no locked version found) has a null v
             // and skips it too.
-            if (modPage.v != null && m.Access != "creator") {
+            if (early.v != null && m.Access != "creator") {
                 EaPanel.Visibility = Visibility.Visible;
-                EaTitle.Text = T.S("Nieuw in early access: " + modPage.p.Title + " v" + modPage.v.Version, "New in early access: " + modPage.p.Title + " v" + modPage.v.Version);
+                EaTitle.Text = T.S("Nieuw in early access: " + early.p.Title + " v" + early.v.Version, "New in early access: " + early.p.Title + " v" + early.v.Version);
                 // The text joins an optional "now for" tier with either the free-from date or a
                 // not-yet line. For example, an empty OutFor and a null OpensText leave only "Not
                 // for your tier yet."
-                EaText.Text = (string.IsNullOrEmpty(modPage.v.OutFor) ? "" : T.S("Nu voor " + modPage.v.OutFor + ". ", "Now for " + modPage.v.OutFor + ". ")) + (modPage.v.OpensText != null ? T.S("Voor jou gratis vanaf " + modPage.v.OpensText + ".", "Free for you from " + modPage.v.OpensText + ".") : T.S("Nog niet voor jouw tier.", "Not for your tier yet."));
+                EaText.Text = (string.IsNullOrEmpty(early.v.OutFor) ? "" : T.S("Nu voor " + early.v.OutFor + ". ", "Now for " + early.v.OutFor + ". ")) + (early.v.OpensText != null ? T.S("Voor jou gratis vanaf " + early.v.OpensText + ".", "Free for you from " + early.v.OpensText + ".") : T.S("Nog niet voor jouw tier.", "Not for your tier yet."));
                 // The tier is matched by title against OutFor, ignoring case. The button names the
                 // tier and its price only when it costs more than zero cents, and falls back to a
                 // plain Patreon label otherwise.
-                var t = catalog.Tiers.FirstOrDefault(t => string.Equals(t.Title, modPage.v.OutFor, StringComparison.OrdinalIgnoreCase));
+                var t = catalog.Tiers.FirstOrDefault(t => string.Equals(t.Title, early.v.OutFor, StringComparison.OrdinalIgnoreCase));
                 EaBtn.Content = t is { Cents: > 0 } ? T.S("Nu al spelen met " + t.Title + " · " + t.Price, "Play now with " + t.Title + " · " + t.Price) : T.S("Nu al via Patreon", "Now via Patreon");
             }
         }
