@@ -61,8 +61,8 @@ internal sealed class BundleRefTable
 
         // Header pointers are absolute offsets into data; Write emits them in this same order.
         ulong  asPointers        = r.ReadUInt64LE();
-        ulong  brPointers        = r.ReadUInt64LE();
         ulong  assetLookupsOff   = r.ReadUInt64LE();
+        ulong  stringTableOff    = r.ReadUInt64LE();
         ulong  bundleRefsOff     = r.ReadUInt64LE();
         r.ReadUInt64LE();
         Guid   brtInstanceGuid   = r.ReadGuidLE();
@@ -86,9 +86,9 @@ internal sealed class BundleRefTable
 
         // The third pointer is the string table base, the fourth the bundle rows and the second
         // the asset lookup rows, matching the layout Write produces.
-        int    asLookupOff   = (int)assetLookupsOff;
+        int    stringBase    = (int)stringTableOff;
         int    brRefsOff     = (int)bundleRefsOff;
-        int    tablesStart   = (int)brPointers;
+        int    lookupsStart  = (int)assetLookupsOff;
 
         Dictionary<uint, string> stringCache = new((int)tableCount);
         // Paths compare ignoring case; a later row with an equal path takes the path key, and the
@@ -107,7 +107,7 @@ internal sealed class BundleRefTable
             // An all-ones string ref means the row has no path and reads as empty.
             string path    = rawPtr == uint.MaxValue
                 ? ""
-                : DecompressString(data, rawPtr, asLookupOff, stringCache,
+                : DecompressString(data, rawPtr, stringBase, stringCache,
                                    scratch, ref chars, data.Length);
             if (bundleRefs.TryGetValue(path, out BundleRef? prevRef))
                 bundleRefs[path + "\0" + prevRef.Index] = prevRef;
@@ -120,13 +120,13 @@ internal sealed class BundleRefTable
         var seenAssetPaths = new HashSet<string>((int)assetLookupsCount, StringComparer.Ordinal);
         for (int i = 0; i < assetLookupsCount; i++)
         {
-            int ofs = tablesStart + i * 16;
+            int ofs = lookupsStart + i * 16;
             ulong  hash        = FrostbiteHashes.ReadU64LE(data, ofs);
             int    bundleRefIdx= (int)FrostbiteHashes.ReadU32LE(data, ofs + 8);
             uint   rawPtr      = FrostbiteHashes.ReadU32LE(data, ofs + 12);
             string assetPath   = rawPtr == uint.MaxValue
                 ? ""
-                : DecompressString(data, rawPtr, asLookupOff, stringCache,
+                : DecompressString(data, rawPtr, stringBase, stringCache,
                                    scratch, ref chars, data.Length);
             // A repeated hash keeps only the last row.
             lookupDict[hash] = new AssetLookup

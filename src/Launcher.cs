@@ -401,7 +401,7 @@ namespace IxdeTor
         }
 
         /// <summary>
-        /// The message shown when the game started without the BRINEMEX data. outAlready says
+        /// The message shown when the game started without the BRINEMEX data. stillIn says
         /// whether the mods were still in the game folder when the check came in.
         /// </summary>
         public static string BrinemexDataMissingMessage(bool stillIn) => stillIn
