@@ -387,7 +387,8 @@ public partial class ZendetiaWindow : Window
     // Each url is fetched once, checked as an image and against the hash in the name. Every
     // failure is silent (the image stays missing).
     static async void Fetch(string url, string local) {
-        // The fetching set lets each url through once per run, so a failed url is not tried again.
+        // The fetching set lets each url through once per run; a download that fails takes its url
+        // out again, so a later call tries it again.
         if (!fetching.Add(url)) return;
         try {
             var data = await artHttp.GetByteArrayAsync(url);
@@ -408,7 +409,7 @@ public partial class ZendetiaWindow : Window
             // Listeners are told after every successful download, so they can ask Picture for the
             // file again.
             PicturesArrived?.Invoke();
-        } catch { }
+        } catch { fetching.Remove(url); }
     }
 
     // The group picture and its logo, per group: the install file's own, else the packed defaults.
