@@ -62,10 +62,10 @@ static class CompdataPatch
             {
                 var fp = PathOf[p[0].Trim()];
                 if (Rows.ContainsKey(fp)) throw new InvalidOperationException("compobj: " + fp + " staat er meer dan eens in");
-                var std = PathOf.TryGetValue(p[4].Trim(), out var sp) ? sp : p[4].Trim();
+                var parentPath = PathOf.TryGetValue(p[4].Trim(), out var sp) ? sp : p[4].Trim();
                 // This is the stored layout that Diff and Apply rely on: path, type, the untrimmed
                 // fourth column and parent path. Columns past the fifth are dropped.
-                Rows[fp] = new[] { fp, p[1].Trim(), p[3], std };
+                Rows[fp] = new[] { fp, p[1].Trim(), p[3], parentPath };
                 Order.Add(fp);
             }
         }
@@ -147,9 +147,9 @@ static class CompdataPatch
                     for (int i = n; i < kv.Value; i++) changes.Add(new[] { "-", file }.Concat(kv.Key.Split(',')).ToArray());
                 }
             var add = new Dictionary<string, int>();
-            foreach (var kv in mod_) { bas_.TryGetValue(kv.Key, out var n); if (kv.Value > n) add[kv.Key] = kv.Value - n; }
-            // Additions follow the mod's own row order, and each key is added only up to its
-            // surplus over the base.
+            foreach (var kv in mod_) { bas_.TryGetValue(kv.Key, out var n); if (kv.Value > n) add[kv.Key] = kv.Value; }
+            // Additions follow the mod's own row order, and each key with a surplus over the base
+            // is listed as often as the mod holds it, so Apply brings it up to that count.
             foreach (var k in modKeys)
             {
                 if (add.TryGetValue(k, out var n) && n > 0) { changes.Add(new[] { "+", file }.Concat(k.Split(',')).ToArray()); add[k] = n - 1; }
@@ -244,6 +244,7 @@ static class CompdataPatch
             var pos = new Dictionary<string, int>(StringComparer.Ordinal);
             for (int i = 0; i < order.Count; i++) pos[order[i]] = i;
             var added2 = new Dictionary<string, int>(StringComparer.Ordinal);
+            var before = new Dictionary<string, int>(StringComparer.Ordinal);
             foreach (var c in changes.Where(c => c[1] != "compobj"))
             {
                 if (!lines.TryGetValue(c[1], out var L)) lines[c[1]] = L = new();
@@ -253,9 +254,9 @@ static class CompdataPatch
                     // A '-' with '*', or one that is a prefix of a longer row, removes every
                     // match; otherwise only the first row of the same length is removed. For
                     // example, '- f X' removes both X,1 and X,2.
-                    bool first = want.Contains("*") || (L.Count > 0 && L.Any(p => p.Length > want.Length && Matches(p, want)));
+                    bool removeAll = want.Contains("*") || (L.Count > 0 && L.Any(p => p.Length > want.Length && Matches(p, want)));
                     int n = L.Count;
-                    if (first) L.RemoveAll(p => Matches(p, want));
+                    if (removeAll) L.RemoveAll(p => Matches(p, want));
                     else { int i = L.FindIndex(p => p.Length == want.Length && Matches(p, want)); if (i >= 0) L.RemoveAt(i); }
                     if (L.Count == n && ++miss <= 5) log.Add("!  " + label + ": " + c[1] + " " + string.Join(",", want) + " staat er niet in");
                     rowsRemoved += n - L.Count;
@@ -263,12 +264,14 @@ static class CompdataPatch
                 else
                 {
                     var key = Key(want);
-                    added2.TryGetValue(key, out var n);
-                    // A row already present more often than this set has added it is skipped, so
-                    // replaying a mod over data that holds its row does not double it.
-                    if (L.Count(p => Key(p) == key) > n) { already++; continue; }
+                    var fk = c[1] + "\t" + key;
+                    added2.TryGetValue(fk, out var n);
+                    // The n-th '+' of a row in this set is met by the n-th copy present before the
+                    // set, so replaying a mod over data that holds its row does not double it.
+                    if (!before.TryGetValue(fk, out var had)) before[fk] = had = L.Count(p => Key(p) == key);
+                    added2[fk] = n + 1;
+                    if (had > n) { already++; continue; }
                     L.Insert(InsertAt(L, want, pos, c[1] == "standings"), want);
-                    added2[key] = n + 1;
                     rowsAdded++;
                 }
             }
@@ -363,9 +366,9 @@ static class CompdataPatch
         Dictionary<string, List<string>>? last = null;
         // Listed mods come first, then names that only have patches. Each name is handled once,
         // and its diff set comes before its patch set.
-        var contencher = mods.Select(m => m.name)
+        var modNames = mods.Select(m => m.name)
             .Concat((patches ?? new List<(string, string, string)>()).Select(p => p.mod)).Distinct().ToList();
-        foreach (var mod in contencher)
+        foreach (var mod in modNames)
         {
             var m = mods.ToList().FindIndex(x => x.name == mod);
             if (m >= 0)

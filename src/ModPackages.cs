@@ -421,7 +421,7 @@ namespace IxdeTor {
 
         /// <summary>what the choice takes when unpacked from an archive; a folder needs nothing</summary>
         public static long Needed(ModPackage p, Choice c) =>
-            p.IsArchive ? p.Items.Where(i => (i.IsMod && c.Mods.Contains(i.Rel)) || (i.IsSquad && c.Squad) || (i.IsLua && c.Scripts)).Sum(i => i.Size) : 0;
+            p.IsArchive ? p.Items.Where(i => (i.IsMod && c.Mods.Contains(i.Rel)) || (i.IsSquad && c.Squad && i == p.Squad) || (i.IsLua && c.Scripts)).Sum(i => i.Size) : 0;
 
         /// <returns>the installed mod files</returns>
         public static List<string> Install(ModPackage p, Choice c, Env env, Action<Level, string> report,
@@ -516,11 +516,11 @@ namespace IxdeTor {
                                                 .Concat(r.Mods).ToList();
             // The whole list is rewritten with every other pack plus this one, so each name
             // appears once. The header starts with '#' so All skips it.
-            var keep4 = All().Where(x => !x.Name.Equals(r.Name, StringComparison.OrdinalIgnoreCase)).ToList();
-            keep4.Add(r);
+            var packs = All().Where(x => !x.Name.Equals(r.Name, StringComparison.OrdinalIgnoreCase)).ToList();
+            packs.Add(r);
             Directory.CreateDirectory(Path.GetDirectoryName(RegistryPath));
             File.WriteAllLines(RegistryPath, new[] { "# ZENDETIA Launcher: mod-pakketten (ModPackages.cs): naam, map, squad-bestand, mods" }
-                .Concat(keep4.Select(x => string.Join("\t", x.Name, x.Folder ?? "", x.Squad ?? "", string.Join("|", x.Mods)))),
+                .Concat(packs.Select(x => string.Join("\t", x.Name, x.Folder ?? "", x.Squad ?? "", string.Join("|", x.Mods)))),
                 new System.Text.UTF8Encoding(false));
         }
 

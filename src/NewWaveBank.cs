@@ -60,7 +60,7 @@ namespace IxdeTor
                 {
                     rest.TryGetValue(c.Id, out object value);
                     rest.Remove(c.Id);
-                    if (c.Type == Pointer)
+                    if (c.Type == Pointer && c.Guids != null)
                         c.Guids.Add(value is Guid g ? g : Guid.Empty);
                     else if (c.Type == String)
                         c.Texts.Add(value as string ?? "");
@@ -262,15 +262,18 @@ namespace IxdeTor
                     }
                     case LookupTable:
                     {
-                        int index = arg & 0xFF, indexWidth = arg >> 8;
+                        int indexBits = arg & 0xFF, entryWidth = arg >> 8;
                         if (constant > (ulong)b.Length)
                             throw new InvalidOperationException("opzoektabel buiten het bestand");
-                        int indexes = data + (int)constant * indexWidth;
-                        Within(b, indexes, ((long)rows * index + 7) / 8);
+                        int indexes = data + (int)constant * entryWidth;
+                        Within(b, indexes, ((long)rows * indexBits + 7) / 8);
                         for (int r = 0; r < rows; r++)
                         {
-                            int idx = (b[indexes + r * index / 8] >> (r * index % 8)) & ((1 << index) - 1);
-                            raws.Add(ReadWidth(b, data + indexWidth * idx, indexWidth));
+                            int idx = (b[indexes + r * indexBits / 8] >> (r * indexBits % 8)) & ((1 << indexBits) - 1);
+                            ulong entry = ReadWidth(b, data + entryWidth * idx, entryWidth);
+                            if (entryWidth == 2) entry = (ulong)(long)(short)entry;
+                            else if (entryWidth == 4) entry = (ulong)(long)(int)entry;
+                            raws.Add(entry);
                         }
                         break;
                     }
@@ -298,13 +301,13 @@ namespace IxdeTor
                 {
                     int q = o + colsAt + 24 * (cols + d);
                     uint id = U32(b, q);
-                    int width = BitConverter.ToInt32(b, q + 4), max = BitConverter.ToInt32(b, q + 8);
-                    int got = (int)U32(b, q + 16);
+                    int width = BitConverter.ToInt32(b, q + 4), min = BitConverter.ToInt32(b, q + 8);
+                    int treeAt = (int)U32(b, q + 16);
                     int w = (width >> 24) & 0xFF, count = width & 0xFFFFFF;
-                    if (w != 0 && got != 0) Within(b, got, (long)w * count);
+                    if (w != 0 && treeAt != 0) Within(b, treeAt, (long)w * count);
                     var vs = new List<long>(count);
                     for (int v = 0; v < count; v++)
-                        vs.Add(w != 0 && got != 0 ? (long)ReadWidth(b, got + w * v, w) + max : max + v);
+                        vs.Add(w != 0 && treeAt != 0 ? (long)ReadWidth(b, treeAt + w * v, w) + min : min + v);
                     values[id] = vs;
                     ids.Add(id);
                 }
@@ -433,7 +436,7 @@ namespace IxdeTor
                 foreach (Column c in ds.Columns)
                 {
                     List<long> v;
-                    if (c.Type == Pointer)
+                    if (c.Type == Pointer && c.Guids != null)
                     {
                         v = new List<long>();
                         foreach (Guid g in c.Guids)
@@ -742,13 +745,13 @@ namespace IxdeTor
         /// die daarop volgen.</summary>
         public static (byte[] bank, int[] ids, byte[] trailer) SplitRes(byte[] res, byte[] meta)
         {
-            int n1 = (int)U32(meta, 0), rows = (int)U32(meta, 8);
-            Within(res, (long)n1 + 24, 8);
-            int idAt = (int)U32(res, n1 + 24), idCount = (int)U32(res, n1 + 28);
+            int trailerAt = (int)U32(meta, 0), bankLength = (int)U32(meta, 8);
+            Within(res, (long)trailerAt + 24, 8);
+            int idAt = (int)U32(res, trailerAt + 24), idCount = (int)U32(res, trailerAt + 28);
             Within(res, idAt, 4L * idCount);
             var ids = new int[idCount];
             for (int i = 0; i < idCount; i++) ids[i] = BitConverter.ToInt32(res, idAt + 4 * i);
-            return (res.Take(rows).ToArray(), ids, res.Skip(n1).Take(24).ToArray());
+            return (res.Take(bankLength).ToArray(), ids, res.Skip(trailerAt).Take(24).ToArray());
         }
 
         /// <summary>Zet bankdeel, id's en trailer weer achter elkaar, op 8-bytegrenzen,

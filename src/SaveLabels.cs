@@ -51,8 +51,8 @@ namespace IxdeTor {
             // parent 3 give the paths A and A/B.
             of = (i, depth) =>
             {
-                string id;
-                if (path.TryGetValue(i, out id)) return id;
+                string known;
+                if (path.TryGetValue(i, out known)) return known;
                 var o = objs[i];
                 return path[i] = (o.Item1 == 4 || o.Item1 == 5) && objs.ContainsKey(o.Item3) && depth < 8
                     ? of(o.Item3, depth + 1) + "/" + o.Item2 : o.Item2;
@@ -477,7 +477,7 @@ namespace IxdeTor {
             var d = Array.IndexOf(args, "--compdata");
             var f = Array.IndexOf(args, "--labels");
             var o = Array.IndexOf(args, "--out");
-            if (save == null || !File.Exists(save) || d < 0 && f < 0) { log("--save-labels <save> (--compdata <folder> | --labels <compdata_labels.txt>) [--out file]"); return 2; }
+            if (save == null || !File.Exists(save) || d < 0 && f < 0 || (d >= 0 ? d : f) + 1 >= args.Length) { log("--save-labels <save> (--compdata <folder> | --labels <compdata_labels.txt>) [--out file]"); return 2; }
 
             Dictionary<string, List<(int, int)>> today;
             List<string> competitions = null;

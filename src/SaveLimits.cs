@@ -113,7 +113,7 @@ namespace IxdeTor {
 
 			[StructLayout(LayoutKind.Auto)]
 			internal struct Module {
-				public IntPtr m;
+				public IntPtr Handle;
 			}
 
 			/// <summary>
@@ -145,22 +145,24 @@ namespace IxdeTor {
 				// folder; once that file exists it is loaded as it is.
 				if (!File.Exists(path)) {
 					Directory.CreateDirectory(bin);
+					string part = path + ".part";
 					using (Stream s = typeof(SaveLimits).Assembly.GetManifestResourceStream("zstd/libzstd.dll"))
-					using (FileStream o = File.Create(path)) {
+					using (FileStream o = File.Create(part)) {
 						if (s == null) throw new FileNotFoundException("libzstd.dll is not in the launcher");
 						s.CopyTo(o);
 					}
+					File.Move(part, path, true);
 				}
-				m.m = LoadLibrary(path);
-				if (m.m == IntPtr.Zero) throw new InvalidOperationException("libzstd could not be loaded");
-				isError = gnl<IsErrorF>("ZSTD_isError", ref m);
-				errorName = gnl<GetErrorNameF>("ZSTD_getErrorName", ref m);
-				createCCtx = gnl<CreateCCtxF>("ZSTD_createCCtx", ref m);
-				freeCCtx = gnl<FreeCCtxF>("ZSTD_freeCCtx", ref m);
-				setParameter = gnl<SetParameterF>("ZSTD_CCtx_setParameter", ref m);
-				compress2 = gnl<Compress2F>("ZSTD_compress2", ref m);
-				bound = gnl<BoundF>("ZSTD_compressBound", ref m);
-				decompress = gnl<DecompressF>("ZSTD_decompress", ref m);
+				m.Handle = LoadLibrary(path);
+				if (m.Handle == IntPtr.Zero) throw new InvalidOperationException("libzstd could not be loaded");
+				isError = Function<IsErrorF>("ZSTD_isError", ref m);
+				errorName = Function<GetErrorNameF>("ZSTD_getErrorName", ref m);
+				createCCtx = Function<CreateCCtxF>("ZSTD_createCCtx", ref m);
+				freeCCtx = Function<FreeCCtxF>("ZSTD_freeCCtx", ref m);
+				setParameter = Function<SetParameterF>("ZSTD_CCtx_setParameter", ref m);
+				compress2 = Function<Compress2F>("ZSTD_compress2", ref m);
+				bound = Function<BoundF>("ZSTD_compressBound", ref m);
+				decompress = Function<DecompressF>("ZSTD_decompress", ref m);
 			}
 
 			/// <summary>
@@ -216,8 +218,8 @@ namespace IxdeTor {
 			/// Looks up an export by name and wraps it as a delegate of type T; a missing export
 			/// throws naming it.
 			/// </summary>
-			internal static T gnl<T>(string n, ref Module m) where T : Delegate {
-				IntPtr p = GetProcAddress(m.m, n);
+			internal static T Function<T>(string n, ref Module m) where T : Delegate {
+				IntPtr p = GetProcAddress(m.Handle, n);
 				if (p == IntPtr.Zero) throw new InvalidOperationException("libzstd: no " + n);
 				return Marshal.GetDelegateForFunctionPointer<T>(p);
 			}
@@ -580,11 +582,11 @@ namespace IxdeTor {
 					// here.
 					string backup = Path.Combine(BackupFolder, c.Name + "_" + c.Info.CompAvgs + "_" + c.Info.StageAdvance + "_" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
 					File.Copy(c.Path, backup, false);
-					string blank, path;
+					string newName, path;
 					DateTime stamp = DateTime.Now;
 					// New file name: the save's kind prefix plus the current time to the
 					// millisecond (17 digits), moved on by 1 ms until no file has that name.
-					do {blank = KindPrefix(c.Name) + stamp.ToString("yyyyMMddHHmmssfff"); path = Path.Combine(SavesFolder, blank); stamp = stamp.AddMilliseconds(1);}
+					do {newName = KindPrefix(c.Name) + stamp.ToString("yyyyMMddHHmmssfff"); path = Path.Combine(SavesFolder, newName); stamp = stamp.AddMilliseconds(1);}
 					while (File.Exists(path));
 					string tmp = path + ".zendetia-tmp";
 					File.WriteAllBytes(tmp, o.Save);
@@ -592,7 +594,7 @@ namespace IxdeTor {
 					// are written.
 					File.Move(tmp, path);
 					KeepTime(path, File.GetLastWriteTime(c.Path));
-					try {File.AppendAllText(FilledPath, c.Name + "\t" + new CareerSave(before).Crc.ToString("X8") + "\t" + blank + "\t" + o.Title + "\t" + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\n", new UTF8Encoding(false));} catch (Exception) {}	//the record; the save itself is done
+					try {File.AppendAllText(FilledPath, c.Name + "\t" + new CareerSave(before).Crc.ToString("X8") + "\t" + newName + "\t" + o.Title + "\t" + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\n", new UTF8Encoding(false));} catch (Exception) {}	//the record; the save itself is done
 					report(Level.Ok, T.S("Save \"" + c.Title + "\" aangevuld met " + what + " als NIEUWE save: laad in het spel \"" + o.Title + "\". De oude save \"" + c.Title + "\" blijft staan en laadt alleen zonder " + what + " (kopie in " + backup + ").", "Save \"" + c.Title + "\" completed with " + what + " as a NEW save: load \"" + o.Title + "\" in the game. The old save \"" + c.Title + "\" stays and only loads without " + what + " (copy in " + backup + ")."));
 					// The second line details what was added and which limits were left as they
 					// were.
@@ -625,14 +627,14 @@ namespace IxdeTor {
 					Directory.CreateDirectory(BackupFolder);
 					string backup = Path.Combine(BackupFolder, c.Name + "_" + c.Info.CompAvgs + "_" + c.Info.StageAdvance + "_" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
 					File.Copy(c.Path, backup, false);
-					string blank, path;
+					string newName, path;
 					DateTime stamp = DateTime.Now;
-					do {blank = KindPrefix(c.Name) + stamp.ToString("yyyyMMddHHmmssfff"); path = Path.Combine(SavesFolder, blank); stamp = stamp.AddMilliseconds(1);}
+					do {newName = KindPrefix(c.Name) + stamp.ToString("yyyyMMddHHmmssfff"); path = Path.Combine(SavesFolder, newName); stamp = stamp.AddMilliseconds(1);}
 					while (File.Exists(path));
 					string tmp = path + ".zendetia-tmp";
 					File.WriteAllBytes(tmp, o.Save);
 					File.Move(tmp, path);
-					try {File.AppendAllText(FilledPath, c.Name + "\t" + new CareerSave(before).Crc.ToString("X8") + "\t" + blank + "\t" + o.Title + "\t" + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\n", new UTF8Encoding(false));} catch (Exception) {}	//the record; the save itself is done
+					try {File.AppendAllText(FilledPath, c.Name + "\t" + new CareerSave(before).Crc.ToString("X8") + "\t" + newName + "\t" + o.Title + "\t" + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\n", new UTF8Encoding(false));} catch (Exception) {}	//the record; the save itself is done
 					report(Level.Ok, T.S("Save \"" + c.Title + "\": " + what + " eruit gehaald als NIEUWE save: laad in het spel \"" + o.Title + "\". De oude save \"" + c.Title + "\" blijft staan en laadt alleen met " + what + " aan (kopie in " + backup + ").", "Save \"" + c.Title + "\": " + what + " taken out as a NEW save: load \"" + o.Title + "\" in the game. The old save \"" + c.Title + "\" stays and only loads with " + what + " on (copy in " + backup + ")."));
 					// Elsewhere counts players of the removed leagues now at other clubs, who
 					// stay; Newcomers counts players who joined these clubs and leave with them.

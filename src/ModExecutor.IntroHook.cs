@@ -41,8 +41,8 @@ namespace IxdeTor {
             // describe what was collected when building fails.
             var entries = new Dictionary<(string Source, int Flags), IntroHook.Entry>();
             try {
-                // The stopwatch failure times the whole build for the closing log line.
-                var failure = Stopwatch.StartNew();
+                // The stopwatch times the whole build for the closing log line.
+                var timer = Stopwatch.StartNew();
                 foreach (var (mod, entry) in manifests) {
                     // The manifest payload is decompressed and decoded as UTF-8 JSON. The mod's
                     // file name without extension is passed as the source label.
@@ -75,6 +75,19 @@ namespace IxdeTor {
                     ?? throw new InvalidDataException(name + " niet gevonden in het spel"), entries.Values, built);
                 foreach (string line in built) if (log != null) log(T.S("Intro: " + line, "Intro: " + line));
 
+                var compressedFiles = new Dictionary<string, byte[]>();
+                foreach (var kv in files) {
+                    compressedFiles[kv.Key] = OodleCompression.CompressFrostbiteStream(kv.Value);
+                    string name = kv.Key;
+                    byte[] ebx = kv.Value;
+                    // When BRINEMEX_INTRO_DUMP is set, each uncompressed EBX is also written
+                    // there, named by its last path segment plus .ebx.
+                    string introDump = Environment.GetEnvironmentVariable("BRINEMEX_INTRO_DUMP");
+                    if (!string.IsNullOrEmpty(introDump)) {
+                        Directory.CreateDirectory(introDump);
+                        File.WriteAllBytes(Path.Combine(introDump, name.Substring(name.LastIndexOf('/') + 1) + ".ebx"), ebx);
+                    }
+                }
                 foreach (var kv in files) {
                     string name = kv.Key;
                     byte[] ebx = kv.Value;
@@ -82,7 +95,7 @@ namespace IxdeTor {
                     // The SHA-1 is taken over the compressed bytes and becomes the key in
                     // generatedPayloads. The dumps pass a ByteArrayHashComparer so that arrays
                     // with equal content match.
-                    byte[] compressed = OodleCompression.CompressFrostbiteStream(ebx);
+                    byte[] compressed = compressedFiles[name];
                     byte[] sha1 = FrostbiteHashes.Sha1(compressed);
                     generatedPayloads[sha1] = compressed;
                     ModEbxEntry entry;
@@ -113,13 +126,6 @@ namespace IxdeTor {
                     if (copies.TryGetValue(name, out var ebxCopyMods) && log != null)
                         log(T.S("Intro: " + string.Join(", ", ebxCopyMods) + " brengt een eigen kopie van " + name.Substring(name.LastIndexOf('/') + 1) + " mee; de opgebouwde haak gaat voor",
                             "Intro: " + string.Join(", ", ebxCopyMods) + " carries its own copy of " + name.Substring(name.LastIndexOf('/') + 1) + "; the built hook wins"));
-                    // When BRINEMEX_INTRO_DUMP is set, each uncompressed EBX is also written
-                    // there, named by its last path segment plus .ebx.
-                    string introDump = Environment.GetEnvironmentVariable("BRINEMEX_INTRO_DUMP");
-                    if (!string.IsNullOrEmpty(introDump)) {
-                        Directory.CreateDirectory(introDump);
-                        File.WriteAllBytes(Path.Combine(introDump, name.Substring(name.LastIndexOf('/') + 1) + ".ebx"), ebx);
-                    }
                 }
                 var withList = new HashSet<string>(manifests.Select(m => Path.GetFileNameWithoutExtension(m.Mod.Header.Path)), StringComparer.OrdinalIgnoreCase);
                 // Mods that carry a rebuilt EA file but gave no intro manifest are each warned
@@ -132,8 +138,8 @@ namespace IxdeTor {
                 // manifests.Count counts manifest chunks, not mods, so a mod with several lists is
                 // counted more than once.
                 if (log != null) log(T.S(
-                    "Intro van eigen stadions: haak gebouwd uit " + manifests.Count + " lijsten (" + IntroHook.Describe(entries.Values) + ") in " + failure.ElapsedMilliseconds + " ms",
-                    "Own stadiums' intro: hook built from " + manifests.Count + " lists (" + IntroHook.Describe(entries.Values) + ") in " + failure.ElapsedMilliseconds + " ms"));
+                    "Intro van eigen stadions: haak gebouwd uit " + manifests.Count + " lijsten (" + IntroHook.Describe(entries.Values) + ") in " + timer.ElapsedMilliseconds + " ms",
+                    "Own stadiums' intro: hook built from " + manifests.Count + " lists (" + IntroHook.Describe(entries.Values) + ") in " + timer.ElapsedMilliseconds + " ms"));
                 return files;
             } catch (Exception ex) {
                 // Every exception ends here and is logged, never rethrown. Changes already made to
@@ -180,8 +186,10 @@ namespace IxdeTor {
             }
             // Streams are opened only after every mod has been read, with a 64 KiB buffer, and the
             // finally block disposes them.
-            var sourceStreams = sourcePaths.Select(f => new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.Read, 65536)).ToArray();
+            var sourceStreams = new FileStream[sourcePaths.Count];
             try {
+                for (int i = 0; i < sourceStreams.Length; i++)
+                    sourceStreams[i] = new FileStream(sourcePaths[i], FileMode.Open, FileAccess.Read, FileShare.Read, 65536);
                 // Empty bundle and payload maps are passed, so the results only go to disk and the
                 // game stays untouched.
                 var files = BuildIntroHook(fs, cache, mods, manifests, eaCopies, sourceStreams, modifiedEbx,
@@ -195,7 +203,7 @@ namespace IxdeTor {
                     // log is called without a null check here, so it must not be null.
                     log(kv.Key + " " + kv.Value.Length);
                 }
-            } finally { foreach (var s in sourceStreams) s.Dispose(); }
+            } finally { foreach (var s in sourceStreams) s?.Dispose(); }
         }
 
         private static byte[] ReadGameEbx(FrostbiteFileSystem fs, ModdingCache cache,
@@ -316,8 +324,10 @@ namespace IxdeTor {
                     modifiedEbx[FrostbiteHashes.AssetNameHash(e.Name)] = e;
                 }
             }
-            var sourceStreams = sourcePaths.Select(f => new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.Read, 65536)).ToArray();
+            var sourceStreams = new FileStream[sourcePaths.Count];
             try {
+                for (int i = 0; i < sourceStreams.Length; i++)
+                    sourceStreams[i] = new FileStream(sourcePaths[i], FileMode.Open, FileAccess.Read, FileShare.Read, 65536);
                 var files = BuildCrowdCardsHook(fs, cache, manifests, holders, sourceStreams, modifiedEbx,
                     new Dictionary<ulong, AddedBundleAssets>(), new Dictionary<byte[], byte[]>(ByteArrayHashComparer.Instance), log);
                 // Both null and an empty result count as failure.
@@ -327,7 +337,7 @@ namespace IxdeTor {
                     File.WriteAllBytes(Path.Combine(outDir, kv.Key.Substring(kv.Key.LastIndexOf('/') + 1) + ".ebx"), kv.Value);
                     log(kv.Key + " " + kv.Value.Length);
                 }
-            } finally { foreach (var s in sourceStreams) s.Dispose(); }
+            } finally { foreach (var s in sourceStreams) s?.Dispose(); }
         }
 
         public static void DumpCommentaryMerge(string gameDir, IReadOnlyList<string> fifamodPaths, string outDir, Action<string> log) {
@@ -346,8 +356,11 @@ namespace IxdeTor {
                 // own stream array of the main file followed by its part files.
                 var mod = FifamodFile.Read(path, 0);
                 foreach (var c in mod.ChunkEntries) chunkIds.Add(c.Id);
-                var streams = new[] { path }.Concat(mod.PartFiles).Select(f => new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.Read)).ToArray();
+                var paths = new[] { path }.Concat(mod.PartFiles).ToArray();
+                var streams = new FileStream[paths.Length];
                 try {
+                    for (int i = 0; i < paths.Length; i++)
+                        streams[i] = new FileStream(paths[i], FileMode.Open, FileAccess.Read, FileShare.Read);
                     foreach (var ebx in mod.EbxEntries)
                         if (CommentaryMerge.IsBank(ebx.Name) && !ebx.BundleAssignmentOnly) latestEbx.Add(ebx.Name);
                     foreach (var res in mod.ResEntries) {
@@ -363,12 +376,12 @@ namespace IxdeTor {
                         // in the order of fifamodPaths.
                         list.Add((OodleCompression.DecompressFrostbiteBytes(payload, (int)res.Common.OriginalSize), res.ResMeta));
                     }
-                } finally { foreach (var s in streams) s.Dispose(); }
+                } finally { foreach (var s in streams) s?.Dispose(); }
             }
             Directory.CreateDirectory(outDir);
             var tocs = new Dictionary<(uint, bool), MutableSuperBundleToc>();
             int total = 0;
-            var failure = Stopwatch.StartNew();
+            var timer = Stopwatch.StartNew();
             foreach (var kvm in madeBy) {
                 // A bank is merged only if some mod also ships its EBX in full.
                 if (!latestEbx.Contains(kvm.Key)) { log(kvm.Key + ": no EBX in the mods"); continue; }
@@ -389,7 +402,7 @@ namespace IxdeTor {
             }
             // The summary line gives the number of banks that had mod payloads, including skipped
             // ones.
-            log(madeBy.Count + " banks, " + total + " lines, " + failure.ElapsedMilliseconds + " ms");
+            log(madeBy.Count + " banks, " + total + " lines, " + timer.ElapsedMilliseconds + " ms");
         }
     }
 }

@@ -147,9 +147,12 @@ namespace IxdeTor
                         continue;
                     // Every file of the mod is opened read-only with read sharing, and the whole
                     // array goes to DecompressModPayload for each chunk.
-                    var src = FifamodFile.FilesOf(modPath).Select(f => new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.Read)).ToArray();
+                    var files = FifamodFile.FilesOf(modPath).ToArray();
+                    var src = new FileStream[files.Length];
                     try
                     {
+                        for (int i = 0; i < files.Length; i++)
+                            src[i] = new FileStream(files[i], FileMode.Open, FileAccess.Read, FileShare.Read);
                         foreach (var chk in theirs)
                             try { result[chk.LegacyFileName.Replace('\\', '/')] = DecompressModPayload(src, chk); }
                             catch (Exception) { }
@@ -159,7 +162,7 @@ namespace IxdeTor
                         // Runs even when a payload fails, so every stream opened for this mod is
                         // closed before the next mod.
                         foreach (var s in src)
-                            s.Dispose();
+                            s?.Dispose();
                     }
                 }
                 catch (Exception) { }
@@ -329,7 +332,7 @@ namespace IxdeTor
             Action<ulong, byte[]> store = (hash, raw) => SetLegacyPayload(hash, raw, modifiedLegacyFiles, modifiedChunks, addedTocChunksBySb, modifiedBundles, generatedPayloads);
 
             // Per bestand de versies van de mods op volgorde, elk pas uitgepakt wanneer nodig
-            var live = versions.ToDictionary(kv => kv.Key, kv => kv.Value.Select(v => (name: Path.GetFileNameWithoutExtension(v.mod.Header.Path), chunk: v.chk.LegacyFileName,
+            var mergeInput = versions.ToDictionary(kv => kv.Key, kv => kv.Value.Select(v => (name: Path.GetFileNameWithoutExtension(v.mod.Header.Path), chunk: v.chk.LegacyFileName,
                 get: (Func<byte[]>)(() => DecompressModPayload(sourceStreams, v.chk)))).ToList());
             var dbHash = FrostbiteHashes.Fnv1_64_Lower(DbLegacyPath);
             // Een squad-bestand gaat in de keten van de database, achter de laatste mod die het
@@ -338,7 +341,7 @@ namespace IxdeTor
             {
                 // A squad file can only join an existing database chain. Without a mod supplying
                 // the database, the squad is logged and skipped.
-                if (!live.TryGetValue(dbHash, out var chain))
+                if (!mergeInput.TryGetValue(dbHash, out var chain))
                 {
                     if (log != null)
                         log(T.S("Let op: squad-bestand van " + modName + " niet toegepast: geen mod met de database van het spel",
@@ -385,11 +388,11 @@ namespace IxdeTor
             }
 
             // De mods die voor een oudere versie van het spel gemaakt zijn
-            var live2 = new HashSet<string>(versions.Values.SelectMany(v => v).Where(v => IsOutdated(fs, v.mod))
+            var outdatedModNames = new HashSet<string>(versions.Values.SelectMany(v => v).Where(v => IsOutdated(fs, v.mod))
                 .Select(v => Path.GetFileNameWithoutExtension(v.mod.Header.Path)));
             // The fraction f from MergeAll is mapped into the progress range between PCollect and
             // PLegacy. With f = 0.5, progress sits halfway between them.
-            var r = LegacyMerge.MergeAll(live, readGame, live2, log, f => ReportProgress(PCollect + (PLegacy - PCollect) * f), dbExtra);
+            var r = LegacyMerge.MergeAll(mergeInput, readGame, outdatedModNames, log, f => ReportProgress(PCollect + (PLegacy - PCollect) * f), dbExtra);
             // Merged files for hashes not in modifiedLegacyFiles are not stored.
             foreach (var kv in r.Files)
                 if (modifiedLegacyFiles.ContainsKey(kv.Key))
@@ -458,21 +461,21 @@ namespace IxdeTor
             // Per verzamelbestand: zijn manifest-chunk in de toc van zijn superbundle
             foreach (var wanted in collectors)
             {
-                (Guid chunk, bool patch, uint setStr) p0 = wanted.Value;
+                (Guid chunk, bool patch, uint sbHash) collector = wanted.Value;
                 // A collector whose superbundle hash the file system does not know is skipped.
-                if (!fs.SuperBundleHashToIndex.TryGetValue(p0.setStr, out var sbIx))
+                if (!fs.SuperBundleHashToIndex.TryGetValue(collector.sbHash, out var sbIx))
                     continue;
-                var tPath = fs.GetTocPath(fs.SuperBundles[sbIx].Name, p0.patch);
+                var tPath = fs.GetTocPath(fs.SuperBundles[sbIx].Name, collector.patch);
                 if (!File.Exists(tPath))
                     continue;
-                if (!cachedTocs.TryGetValue((p0.setStr, p0.patch), out var toc))
-                    cachedTocs[(p0.setStr, p0.patch)] = toc = MutableSuperBundleToc.Read(tPath, fs.Profile, false);
-                Guid collChunk = p0.chunk;
+                if (!cachedTocs.TryGetValue((collector.sbHash, collector.patch), out var toc))
+                    cachedTocs[(collector.sbHash, collector.patch)] = toc = MutableSuperBundleToc.Read(tPath, fs.Profile, false);
+                Guid collChunk = collector.chunk;
                 // When the stored chunk id is not in the toc, TryResolveCollectorManifestChunkId
                 // supplies another id. If that also misses, the next collector is tried.
                 if (!toc.Chunks.TryGetValue(collChunk, out var chk))
                     // De chunk staat niet op de opgegeven plek: opnieuw opzoeken
-                    if (!TryResolveCollectorManifestChunkId(fs, cache, toc, p0.setStr, p0.patch, wanted.Key, out collChunk) || !toc.Chunks.TryGetValue(collChunk, out chk))
+                    if (!TryResolveCollectorManifestChunkId(fs, cache, toc, collector.sbHash, collector.patch, wanted.Key, out collChunk) || !toc.Chunks.TryGetValue(collChunk, out chk))
                         continue;
                 var chkPath = fs.GetCasFilePath(chk.InstallChunkPersistentIndex, chk.CasFileNumber, chk.InPatch);
                 var manifestData = ReadAndDecompressFromCas(chkPath, chk.Offset, (int)chk.Size);
@@ -513,9 +516,9 @@ namespace IxdeTor
                     continue;
                 // The first collector whose manifest yields an in-range record supplies the bytes.
                 // Null means no collector could.
-                var bundlePayload = new byte[(int)rec.Size];
-                Buffer.BlockCopy(bytes, (int)rec.Offset, bundlePayload, 0, (int)rec.Size);
-                return bundlePayload;
+                var fileData = new byte[(int)rec.Size];
+                Buffer.BlockCopy(bytes, (int)rec.Offset, fileData, 0, (int)rec.Size);
+                return fileData;
             }
             return null;
         }

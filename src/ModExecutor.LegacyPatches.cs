@@ -65,9 +65,11 @@ internal sealed partial class ModExecutor
 		}
 		// The streams are opened in the same order as sourcePaths, so the stream indexes set
 		// during Read resolve to the right files.
-		FileStream[] sourceStreams = sourcePaths.Select((string sourcePath) => new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536)).ToArray();
+		FileStream[] sourceStreams = new FileStream[sourcePaths.Count];
 		try
 		{
+			for (int i = 0; i < sourceStreams.Length; i++)
+				sourceStreams[i] = new FileStream(sourcePaths[i], FileMode.Open, FileAccess.Read, FileShare.Read, 65536);
 			// Fresh, empty bundle and generated-payload dictionaries are passed in and thrown away
 			// afterwards, so the export changes nothing beyond the files written below.
 			Dictionary<ulong, (string, byte[], List<string>)> merged = MergeStadiumRegistrations(frostbiteFileSystem, cache, ebxEntriesByOriginalNameHash, sourceStreams, savedEntriesByOriginalNameHash, new Dictionary<ulong, AddedBundleAssets>(), new Dictionary<byte[], byte[]>(ByteArrayHashComparer.Instance), log);
@@ -81,10 +83,9 @@ internal sealed partial class ModExecutor
 		}
 		finally
 		{
-			FileStream[] streams = sourceStreams;
-			foreach (FileStream fileStream in streams)
+			foreach (FileStream fileStream in sourceStreams)
 			{
-				fileStream.Dispose();
+				fileStream?.Dispose();
 			}
 		}
 	}
@@ -153,7 +154,7 @@ internal sealed partial class ModExecutor
 			// logged.
 			if (modifiedLegacyFiles.TryGetValue(metaKey, out var metaEntry))
 			{
-				meta = DecompressModPayload(sourceStreams, metaEntry);
+				meta = (metaEntry.Common.FileOffset >= 0 || !generatedPayloads.TryGetValue(metaEntry.Common.Sha1, out var generatedMeta)) ? DecompressModPayload(sourceStreams, metaEntry) : OodleCompression.DecompressFrostbiteBytes(generatedMeta, (int)metaEntry.LogicalSize);
 			}
 			else
 			{
@@ -451,13 +452,13 @@ internal sealed partial class ModExecutor
 				log?.Invoke(T.S("Lua-aanpassingen voor " + @file + " overgeslagen: " + ex.Message, "Lua edits for " + @file + " skipped: " + ex.Message));
 				continue;
 			}
-			int insertAt = text.IndexOf("-- {PLACEHOLDER FOR INSERT} --", StringComparison.Ordinal);
+			int insertAt = text.IndexOf(FifamodFile.LuaPlaceholder, StringComparison.Ordinal);
 			if (insertAt < 0)
 			{
 				log?.Invoke(T.S("Lua-aanpassingen voor " + @file + " overgeslagen: de regel -- {PLACEHOLDER FOR INSERT} -- staat er niet in.", "Lua edits for " + @file + " skipped: the line -- {PLACEHOLDER FOR INSERT} -- is not in it."));
 				continue;
 			}
-			insertAt += "-- {PLACEHOLDER FOR INSERT} --".Length;
+			insertAt += FifamodFile.LuaPlaceholder.Length;
 			// The builder is seeded with the text up to and including the marker. The rest of the
 			// text is appended after the inserted blocks, so the original line break that followed
 			// the marker comes after the new lines.
