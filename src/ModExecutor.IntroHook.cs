@@ -186,10 +186,8 @@ namespace IxdeTor {
             }
             // Streams are opened only after every mod has been read, with a 64 KiB buffer, and the
             // finally block disposes them.
-            var sourceStreams = new FileStream[sourcePaths.Count];
+            var sourceStreams = OpenAll(sourcePaths, 65536);
             try {
-                for (int i = 0; i < sourceStreams.Length; i++)
-                    sourceStreams[i] = new FileStream(sourcePaths[i], FileMode.Open, FileAccess.Read, FileShare.Read, 65536);
                 // Empty bundle and payload maps are passed, so the results only go to disk and the
                 // game stays untouched.
                 var files = BuildIntroHook(fs, cache, mods, manifests, eaCopies, sourceStreams, modifiedEbx,
@@ -203,7 +201,7 @@ namespace IxdeTor {
                     // log is called without a null check here, so it must not be null.
                     log(kv.Key + " " + kv.Value.Length);
                 }
-            } finally { foreach (var s in sourceStreams) s?.Dispose(); }
+            } finally { foreach (var s in sourceStreams) s.Dispose(); }
         }
 
         private static byte[] ReadGameEbx(FrostbiteFileSystem fs, ModdingCache cache,
@@ -324,10 +322,8 @@ namespace IxdeTor {
                     modifiedEbx[FrostbiteHashes.AssetNameHash(e.Name)] = e;
                 }
             }
-            var sourceStreams = new FileStream[sourcePaths.Count];
+            var sourceStreams = OpenAll(sourcePaths, 65536);
             try {
-                for (int i = 0; i < sourceStreams.Length; i++)
-                    sourceStreams[i] = new FileStream(sourcePaths[i], FileMode.Open, FileAccess.Read, FileShare.Read, 65536);
                 var files = BuildCrowdCardsHook(fs, cache, manifests, holders, sourceStreams, modifiedEbx,
                     new Dictionary<ulong, AddedBundleAssets>(), new Dictionary<byte[], byte[]>(ByteArrayHashComparer.Instance), log);
                 // Both null and an empty result count as failure.
@@ -337,7 +333,7 @@ namespace IxdeTor {
                     File.WriteAllBytes(Path.Combine(outDir, kv.Key.Substring(kv.Key.LastIndexOf('/') + 1) + ".ebx"), kv.Value);
                     log(kv.Key + " " + kv.Value.Length);
                 }
-            } finally { foreach (var s in sourceStreams) s?.Dispose(); }
+            } finally { foreach (var s in sourceStreams) s.Dispose(); }
         }
 
         public static void DumpCommentaryMerge(string gameDir, IReadOnlyList<string> fifamodPaths, string outDir, Action<string> log) {
@@ -356,11 +352,8 @@ namespace IxdeTor {
                 // own stream array of the main file followed by its part files.
                 var mod = FifamodFile.Read(path, 0);
                 foreach (var c in mod.ChunkEntries) chunkIds.Add(c.Id);
-                var paths = new[] { path }.Concat(mod.PartFiles).ToArray();
-                var streams = new FileStream[paths.Length];
+                var streams = OpenAll(new[] { path }.Concat(mod.PartFiles).ToArray());
                 try {
-                    for (int i = 0; i < paths.Length; i++)
-                        streams[i] = new FileStream(paths[i], FileMode.Open, FileAccess.Read, FileShare.Read);
                     foreach (var ebx in mod.EbxEntries)
                         if (CommentaryMerge.IsBank(ebx.Name) && !ebx.BundleAssignmentOnly) latestEbx.Add(ebx.Name);
                     foreach (var res in mod.ResEntries) {
@@ -376,7 +369,7 @@ namespace IxdeTor {
                         // in the order of fifamodPaths.
                         list.Add((OodleCompression.DecompressFrostbiteBytes(payload, (int)res.Common.OriginalSize), res.ResMeta));
                     }
-                } finally { foreach (var s in streams) s?.Dispose(); }
+                } finally { foreach (var s in streams) s.Dispose(); }
             }
             Directory.CreateDirectory(outDir);
             var tocs = new Dictionary<(uint, bool), MutableSuperBundleToc>();

@@ -147,12 +147,9 @@ namespace IxdeTor
                         continue;
                     // Every file of the mod is opened read-only with read sharing, and the whole
                     // array goes to DecompressModPayload for each chunk.
-                    var files = FifamodFile.FilesOf(modPath).ToArray();
-                    var src = new FileStream[files.Length];
+                    var src = OpenAll(FifamodFile.FilesOf(modPath).ToArray());
                     try
                     {
-                        for (int i = 0; i < files.Length; i++)
-                            src[i] = new FileStream(files[i], FileMode.Open, FileAccess.Read, FileShare.Read);
                         foreach (var chk in theirs)
                             try { result[chk.LegacyFileName.Replace('\\', '/')] = DecompressModPayload(src, chk); }
                             catch (Exception) { }
@@ -162,7 +159,7 @@ namespace IxdeTor
                         // Runs even when a payload fails, so every stream opened for this mod is
                         // closed before the next mod.
                         foreach (var s in src)
-                            s?.Dispose();
+                            s.Dispose();
                     }
                 }
                 catch (Exception) { }
@@ -425,6 +422,25 @@ namespace IxdeTor
             // Returns the hashes MergeAll reports as bundled, kept only if they were merged and
             // are still among the modified files after the removals above.
             return new HashSet<ulong>(r.Bundled.Where(h => r.Files.ContainsKey(h) && modifiedLegacyFiles.ContainsKey(h)));
+        }
+        /// <summary>
+        /// Opens each file read-only with read sharing, in order. When one cannot be opened, the
+        /// ones already open are closed before the exception goes on.
+        /// </summary>
+        private static FileStream[] OpenAll(IReadOnlyList<string> paths, int bufferSize = 4096)
+        {
+            var streams = new FileStream[paths.Count];
+            try
+            {
+                for (int i = 0; i < streams.Length; i++)
+                    streams[i] = new FileStream(paths[i], FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize);
+            }
+            catch
+            {
+                foreach (var s in streams) s?.Dispose();
+                throw;
+            }
+            return streams;
         }
         private static byte[] DecompressModPayload(FileStream[] sourceStreams, ModChunkEntry chk)
         {

@@ -65,11 +65,9 @@ internal sealed partial class ModExecutor
 		}
 		// The streams are opened in the same order as sourcePaths, so the stream indexes set
 		// during Read resolve to the right files.
-		FileStream[] sourceStreams = new FileStream[sourcePaths.Count];
+		FileStream[] sourceStreams = OpenAll(sourcePaths, 65536);
 		try
 		{
-			for (int i = 0; i < sourceStreams.Length; i++)
-				sourceStreams[i] = new FileStream(sourcePaths[i], FileMode.Open, FileAccess.Read, FileShare.Read, 65536);
 			// Fresh, empty bundle and generated-payload dictionaries are passed in and thrown away
 			// afterwards, so the export changes nothing beyond the files written below.
 			Dictionary<ulong, (string, byte[], List<string>)> merged = MergeStadiumRegistrations(frostbiteFileSystem, cache, ebxEntriesByOriginalNameHash, sourceStreams, savedEntriesByOriginalNameHash, new Dictionary<ulong, AddedBundleAssets>(), new Dictionary<byte[], byte[]>(ByteArrayHashComparer.Instance), log);
@@ -85,7 +83,7 @@ internal sealed partial class ModExecutor
 		{
 			foreach (FileStream fileStream in sourceStreams)
 			{
-				fileStream?.Dispose();
+				fileStream.Dispose();
 			}
 		}
 	}
